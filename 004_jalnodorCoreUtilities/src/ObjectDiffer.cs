@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace jalnodor.Core.Utilities;
+
+public class ObjectDiffer<T>
+{
+    private readonly IEnumerable<FieldInfo> Fields;
+    private readonly IEnumerable<PropertyInfo> Properties;
+
+    /// <summary>
+    /// The member lists are resolved once per differ. Inherited members count, and non-public
+    /// fields are filtered out.
+    /// </summary>
+    public ObjectDiffer()
+    {
+        Fields = typeof(T)
+            .GetAllFields()
+            .Where(f => f.IsPublic)
+            .ToList();
+        Properties = typeof(T)
+            .GetAllProperties()
+            .Where(p => p.CanRead && (p.GetMethod?.IsPublic ?? false))
+            .ToList();
+    }
+
+    /// <summary>
+    /// A null side reads as null for every member, so every member that is non-null on the other
+    /// side is reported. Results are lazy and read the values only when enumerated. Field
+    /// differences come before property differences.
+    /// </summary>
+    public IEnumerable<ObjectDifference> GetDifferences(T left, T right)
+    {
+        if (left == null && right == null)
+            return Enumerable.Empty<ObjectDifference>();
+
+        var fieldDifferences =
+            from fieldInfo in Fields
+            let fieldObj = new
+            {
+                fieldInfo,
+                leftValue = left == null ? null : fieldInfo.GetValue(left),
+            }
+            let rightValue = right == null ? null : fieldObj.fieldInfo.GetValue(right)
+            where !Equals(fieldObj.leftValue, rightValue)
+            select new ObjectDifference(fieldObj.fieldInfo, rightValue);
+
+        var propertyDifferences =
+            from propertyInfo in Properties
+            let propertyObj = new
+            {
+                propertyInfo,
+                leftValue =
+                    left == null ? null : propertyInfo.GetValue(left)
+            }
+            let rightValue =
+                right == null ? null : propertyObj.propertyInfo.GetValue(right)
+            where !Equals(propertyObj.leftValue, rightValue)
+            select new ObjectDifference(propertyObj.propertyInfo, rightValue);
+
+        return fieldDifferences.Concat(propertyDifferences);
+    }
+}

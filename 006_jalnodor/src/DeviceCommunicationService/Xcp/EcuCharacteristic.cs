@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using jalnodor.Core.Utilities;
+using jalnodor.DeviceCommunicationService.Can;
+using bravelia.ASAP2;
+using bravelia.ASAP2.Values;
+using bravelia.ASAP2.XCP;
+using bravelia.Comm;
+using bravelia.Comm.CAN;
+using bravelia.Comm.XCP;
+using bravelia.Helpers;
+using Serilog;
+
+namespace jalnodor.DeviceCommunicationService.Xcp
+{
+  public static class EcuCharacteristic
+  {
+    private static void AdjustCANIdValue(ICharValue charValue, bool forWrite)
+    {
+      // Any value whose low 29 bits exceed 2047 cannot be an 11-bit standard CAN identifier, so it
+      // is treated as extended. Values up to 2047 are left unchanged. When reading, only bit 31 is
+      // cleared. For example, 2147487744 becomes 4096, while 291 stays 291. When writing, the
+      // value is replaced by the result of XcpUtilities.BuildCANId.
+      double[] value = (double[]) charValue.Value;
+      for (int index = 0; index < value.Length; ++index)
+      {
+        if (((uint) value[index] & 536870911U) > 2047U)
+          value[index] = forWrite ? (double) XcpUtilities.BuildCANId((uint) value[index]) : (double) ((uint) value[index] & 2147483647U);
+      }
+    }
+
+    /// <summary>
+    /// Each ID characteristic is an array indexed by location. The command ID replaces Item1 and
+    /// the response ID replaces Item2. If only one of the two is present, the other item keeps its
+    /// stored value. These values are already in the form produced for writing.
+    /// </summary>
+    private static void UpdateXcpIDs(XcpUtilities.Location location, IEnumerable<ICharValue> values)
+    {
+      lock (XcpUtilities.A2LOptions.XcpIDs)
+      {
+        Tuple<uint, uint> xcpId = XcpUtilities.A2LOptions.XcpIDs[location];
+        if (values.FirstOrDefault<ICharValue>((Func<ICharValue, bool>) (x => ((A2LNODE) x.Characteristic).Name == "config.can.can_adaptor_configs.can_xcp_cmd_id"))?.Value is double[] rxId)
+          xcpId = XcpUtilities.A2LOptions.XcpIDs[location] = new Tuple<uint, uint>((uint) rxId[(int) location], xcpId.Item2);
+        if (values.FirstOrDefault<ICharValue>((Func<ICharValue, bool>) (x => ((A2LNODE) x.Characteristic).Name == "config.can.can_adaptor_configs.can_xcp_res_id"))?.Value is double[] txId)
+          XcpUtilities.A2LOptions.XcpIDs[location] = new Tuple<uint, uint>(xcpId.Item1, (uint) txId[(int) location]);
+      }
+    }
+
+    /// <summary>
+    /// Reads every data segment from the unit into a2LOptions.DataFile, which overwrites the shared
+    /// image, and then decodes all characteristics from it. Calls that use the same command CAN ID
+    /// are serialized by the lock.
+    /// </summary>
+    public static Result<IList<ICharValue>, XcpUtilities.XcpError> ReadCharacteristics(
+      XcpUtilities.A2LOptions a2LOptions,
+      ICANProvider canProvider,
+      DbcListener dbcListener)
+    {
+      A2LXCP_ON_CAN media = XcpUtilities.GetMedia(a2LOptions);
+      lock (XcpUtilities.GetSyncObject(media.CANIDCmd))
+      {
+        return XcpUtilities.GetXcpMaster(a2LOptions, canProvider, media, default (ResourceType), (NativeSKDLL) null).Either<Result<IList<ICharValue>, XcpUtilities.XcpError>>((Func<XCPMaster, Result<IList<ICharValue>, XcpUtilities.XcpError>>) (master =>
+        {
+          bool flag = false;
+          List<ICharValue> charValueList = new List<ICharValue>();
+          List<ICharValue> values = new List<ICharValue>();
+          using (XCPMaster xcpMaster = master)
+          {
+            foreach (MemorySegment memorySegment in a2LOptions.DataFile.SegmentList.Where<MemorySegment>((Func<MemorySegment, bool>) (x => x.IsDataSegment)))
+            {
+              byte[] bytes;
+              // The first failed segment stops the loop. Segments read before it stay updated in
+              // the data file even though an error is returned.
+              if (!((CommMaster) xcpMaster).readSync(memorySegment.Size, (byte) 0, (uint) memorySegment.Address, out bytes))
+              {
+                flag = true;
+                break;
+              }
+              memorySegment.setDataBytes(bytes, 0U);
+            }
+            ((CommMaster) xcpMaster).Disconnect(-1);
+          }
+          if (flag)
+            return Result<IList<ICharValue>, XcpUtilities.XcpError>.Error(XcpUtilities.XcpError.FailedToReadCharacteristics);
+          foreach (A2LRECORD_LAYOUT_REF a2lrecordLayoutRef in (IEnumerable<A2LRECORD_LAYOUT_REF>) a2LOptions.Project.CharDict.Values)
+          {
+            ICharValue charValue = CharacteristicValue.createValue(a2LOptions.DataFile, a2lrecordLayoutRef);
+            switch (charValue.CharType)
+            {
+              case CHAR_TYPE.ASCII:
+                // Trailing whitespace is removed so that clients do not get the padding of the
+                // fixed-size field.
+                charValue.Value = (object) ((string) charValue.Value).TrimEnd();
+                break;
+              case CHAR_TYPE.VALBLK:
+                if (((A2LNODE) charValue.Characteristic).Name.StartsWith("config.can.can_adaptor_configs.can_"))
+                {
+                  values.Add(charValue);
+                  break;
+                }
+                break;
+            }
+            charValueList.Add(charValue);
+          }
+          // The DBC is synced from the raw stored IDs before they are masked below. Masking
+          // changes the same objects that are in charValueList, so clients receive the masked IDs.
+          dbcListener.SyncDbcFromCharacteristics(a2LOptions.Location, (IEnumerable<ICharValue>) values);
+          foreach (ICharValue charValue in values)
+            AdjustCANIdValue(charValue, false);
+          return Result<IList<ICharValue>, XcpUtilities.XcpError>.Success((IList<ICharValue>) charValueList);
+        }), Result<IList<ICharValue>, XcpUtilities.XcpError>.Error);
+      }
+    }
+
+    /// <summary>
+    /// Builds defaults from the A2L limits without touching the bus. VAL becomes the lower limit
+    /// and ASCII becomes empty. VALBLK is filled with the lower limit, keeping the block's current
+    /// length, so a block of 4 with a lower limit of 0 gives [0,0,0,0]. Any other type keeps the
+    /// value decoded from the data file.
+    /// </summary>
+    internal static IList<ICharValue> GetInitialCharacteristics(XcpUtilities.A2LOptions a2LOptions)
+    {
+      List<ICharValue> initialCharacteristics = new List<ICharValue>();
+      foreach (A2LRECORD_LAYOUT_REF a2lrecordLayoutRef in (IEnumerable<A2LRECORD_LAYOUT_REF>) a2LOptions.Project.CharDict.Values)
+      {
+        ICharValue charValue = CharacteristicValue.createValue(a2LOptions.DataFile, a2lrecordLayoutRef);
+        double lowerLimitEx = charValue.Characteristic.LowerLimitEx;
+        switch (charValue.CharType)
+        {
+          case CHAR_TYPE.VAL:
+            charValue.Value = (object) lowerLimitEx;
+            break;
+          case CHAR_TYPE.ASCII:
+            charValue.Value = (object) string.Empty;
+            break;
+          case CHAR_TYPE.VALBLK:
+            charValue.Value = (object) ((IEnumerable<double>) Enumerable.Repeat<double>(lowerLimitEx, ((double[]) charValue.Value).Length)).ToArray<double>();
+            break;
+        }
+        initialCharacteristics.Add(charValue);
+      }
+      return (IList<ICharValue>) initialCharacteristics;
+    }
+
+    /// <summary>
+    /// Writes each writable value and reads it back. A failure on one characteristic does not stop
+    /// the others. A byte mismatch after readback is only logged and still counts as written.
+    /// Read-only entries are dropped without any error.
+    /// </summary>
+    public static Result<Unit, XcpUtilities.XcpError> WriteCharacteristics(
+      XcpUtilities.A2LOptions a2LOptions,
+      NativeSKDLL seedKeyDll,
+      ICANProvider canProvider,
+      IEnumerable<ICharValue> values,
+      bool callProgramReset)
+    {
+      A2LXCP_ON_CAN media = XcpUtilities.GetMedia(a2LOptions);
+      lock (XcpUtilities.GetSyncObject(media.CANIDCmd))
+      {
+        return XcpUtilities.GetXcpMaster(a2LOptions, canProvider, media, ResourceType.Calibration_Paging_DAQ, seedKeyDll).Either<Result<Unit, XcpUtilities.XcpError>>((Func<XCPMaster, Result<Unit, XcpUtilities.XcpError>>) (master =>
+        {
+          ((XCPMasterBase) master).GetCommModeInfo(out RespGetCommModeInfo _);
+          bool flag = false;
+          List<ICharValue> list = values.Where<ICharValue>((Func<ICharValue, bool>) (x => !x.Characteristic.ReadOnly)).ToList<ICharValue>();
+          List<ICharValue> values1 = new List<ICharValue>();
+          MemorySegmentList memSegList = new MemorySegmentList();
+          // The readback goes into a separate image made of empty copies of the non-FLASH
+          // segments, so DataFile keeps the written bytes for comparison.
+          foreach (MemorySegment memorySegment in a2LOptions.DataFile.SegmentList.Where<MemorySegment>((Func<MemorySegment, bool>) (x => x.PrgType != MEMORYPRG_TYPE.FLASH)).Select<MemorySegment, MemorySegment>((Func<MemorySegment, MemorySegment>) (x => new MemorySegment(x.Address, (uint) x.Size, x.PrgType))))
+            memSegList.Add(memorySegment);
+          DataFileHex dataFileHex = new DataFileHex((string) null, memSegList);
+          using (XCPMaster xcpMaster = master)
+          {
+            foreach (ICharValue charValue in list)
+            {
+              A2LRECORD_LAYOUT_REF characteristic = charValue.Characteristic;
+              if (charValue.CharType == CHAR_TYPE.VALBLK && ((A2LNODE) characteristic).Name.StartsWith("config.can.can_adaptor_configs.can_"))
+                AdjustCANIdValue(charValue, true);
+              CharacteristicValue.setValue(a2LOptions.DataFile, charValue);
+              if (((CommMaster) xcpMaster).writeCharacteristic(a2LOptions.DataFile, characteristic, true) && ((CommMaster) xcpMaster).readCharacteristic(((CommMaster) xcpMaster).ActivePage, (IDataFile) dataFileHex, characteristic, true))
+              {
+                uint address = ((A2LADDRESS) characteristic).Address;
+                uint length = (uint) characteristic.getSize();
+                MemorySegment memorySegment1 = a2LOptions.DataFile.findMemSeg(address);
+                // The comparison is skipped when the address is not in a segment of either image.
+                // Such a value is still counted as written.
+                if (memorySegment1 != null)
+                {
+                  MemorySegment memorySegment2 = dataFileHex.findMemSeg(address);
+                  if (memorySegment2 != null)
+                  {
+                    byte[] dataBytes1 = memorySegment1.getDataBytes((long) address, length);
+                    byte[] dataBytes2 = memorySegment2.getDataBytes((long) address, length);
+                    if (!((IEnumerable<byte>) dataBytes1).SequenceEqual<byte>((IEnumerable<byte>) dataBytes2))
+                    {
+                      ICharValue charValue1 = CharacteristicValue.createValue((IDataFile) dataFileHex, charValue.Characteristic);
+                      Log.Error($"Written and Readback characateristic {((A2LNODE) characteristic).Name} value differs:\n" + $"- Wriiten: {(object) charValue} (raw: {BitConverter.ToString(dataBytes1)})\n" + $"- ReadBack: {(object) charValue1}  (raw: {BitConverter.ToString(dataBytes2)})");
+                    }
+                  }
+                }
+                values1.Add(charValue);
+              }
+              else
+                flag = true;
+            }
+            ((CommMaster) xcpMaster).Disconnect(-1);
+          }
+          // Partial means at least one characteristic was written and read back. In both cases the
+          // stored XCP IDs are left unchanged.
+          if (flag)
+            return Result<Unit, XcpUtilities.XcpError>.Error(values1.Count > 0 ? XcpUtilities.XcpError.PartiallyFailedToWriteCharacteristics : XcpUtilities.XcpError.FailedToWriteCharacteristics);
+          UpdateXcpIDs(a2LOptions.Location, (IEnumerable<ICharValue>) values1);
+          if (!callProgramReset)
+            return (Result<Unit, XcpUtilities.XcpError>) new Unit();
+          // Waits 200 ms after the write session has been disconnected before opening a new
+          // session for the reset. The lock is still held, so other calls on the same command ID
+          // wait as well.
+          Thread.Sleep(200);
+          // If the reset session cannot be opened, an error is returned even though the values
+          // were already written.
+          return XcpUtilities.GetXcpMaster(a2LOptions, canProvider, media, ResourceType.Flash_ProgramMode_Function, seedKeyDll).Either<Result<Unit, XcpUtilities.XcpError>>((Func<XCPMaster, Result<Unit, XcpUtilities.XcpError>>) (resetMaster =>
+          {
+            using (XCPMaster xcpMaster = resetMaster)
+              ((XCPMasterBase) xcpMaster).ProgramReset();
+            return (Result<Unit, XcpUtilities.XcpError>) new Unit();
+          }), Result<Unit, XcpUtilities.XcpError>.Error);
+        }), Result<Unit, XcpUtilities.XcpError>.Error);
+      }
+    }
+  }
+}
