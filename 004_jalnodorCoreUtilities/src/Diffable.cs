@@ -16,4 +16,12 @@ namespace jalnodor.Core.Utilities
     /// </summary>
     /// <param name="Item">The item being removed</param>
     public record ItemRemoved<T>(T Item) : SetDifference<T>;
+
+    /// <summary>
+    /// Describes an item whose members changed
+    /// </summary>
+    /// <param name="First">The item before the change</param>
+    /// <param name="Second">The item after the change</param>
+    /// <param name="Differences">The members that differ, with their new values</param>
+    public record ItemChanged<T>(T First, T Second, System.Collections.Generic.IEnumerable<ObjectDifference> Differences) : SetDifference<T>;
 }

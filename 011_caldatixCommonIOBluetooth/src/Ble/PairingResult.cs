@@ -110,6 +110,11 @@ namespace caldatix.Common.IO.Bluetooth.Ble
         /// <summary>
         /// The pairing failed.
         /// </summary>
-        Failed
+        Failed,
+
+        /// <summary>
+        /// The device is not connected, so it cannot be paired or used.
+        /// </summary>
+        DeviceNotReady
     }
 }
