@@ -1,6 +1,6 @@
 using System;
 using System.Net.NetworkInformation;
-using caldatix.OneSystem.Common.Tpms.Converters;
+using jalnodor.Core.Utilities;
 using caldatix.OneSystem.Common.Tpms.Payload;
 
 namespace caldatix.OneSystem.Common.Tpms.BleAdvertisements;
