@@ -1,7 +1,8 @@
 using jalnodor.Core.FirmwareDataPack.Ecu;
 using jalnodor.Core.FirmwareDataPack.Sensor;
 using jalnodor.Core.License;
-using static jalnodor.Core.UpdateChecker;
+using jalnodor.Core.UpdateChecker;
+using static jalnodor.Core.UpdateChecker.UpdateChecker;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;
 using System.Net.Http;
