@@ -43,17 +43,17 @@ namespace jalnodor.Core.FirmwareDataPack
             DataPacksCollection.EnsureIndex(x => x.DataPackType);
         }
 
-        private static SensorDataPackType? TryGetSensorDataPackType(IDataPackRepositoryLite.DataPackType? type)
+        private static SensorType? TryGetSensorDataPackType(IDataPackRepositoryLite.DataPackType? type)
         {
             if (type != null)
             {
                 switch (type)
                 {
                     case IDataPackRepositoryLite.DataPackType.TPMS:
-                        return SensorDataPackType.TPMS;
+                        return SensorType.TPMS;
 
                     case IDataPackRepositoryLite.DataPackType.IR:
-                        return SensorDataPackType.IR;
+                        return SensorType.IR;
                 }
             }
 
@@ -63,7 +63,7 @@ namespace jalnodor.Core.FirmwareDataPack
         /// <summary>
         /// Only TPMS and IR map to a sensor type. ECU or null throws ArgumentException.
         /// </summary>
-        private static SensorDataPackType GetSensorDataPackType(IDataPackRepositoryLite.DataPackType? type)
+        private static SensorType GetSensorDataPackType(IDataPackRepositoryLite.DataPackType? type)
         {
             var sensorType = TryGetSensorDataPackType(type);
 
@@ -75,14 +75,14 @@ namespace jalnodor.Core.FirmwareDataPack
             return sensorType.Value;
         }
 
-        private static IDataPackRepositoryLite.DataPackType? TryGetDataPackType(SensorDataPackType type)
+        private static IDataPackRepositoryLite.DataPackType? TryGetDataPackType(SensorType type)
         {
             switch (type)
             {
-                case SensorDataPackType.TPMS:
+                case SensorType.TPMS:
                     return IDataPackRepositoryLite.DataPackType.TPMS;
 
-                case SensorDataPackType.IR:
+                case SensorType.IR:
                     return IDataPackRepositoryLite.DataPackType.IR;
             }
 
@@ -92,7 +92,7 @@ namespace jalnodor.Core.FirmwareDataPack
         /// <summary>
         /// Throws for any sensor type other than TPMS and IR.
         /// </summary>
-        private static IDataPackRepositoryLite.DataPackType GetDataPackType(SensorDataPackType type)
+        private static IDataPackRepositoryLite.DataPackType GetDataPackType(SensorType type)
         {
             var dataPackType = TryGetDataPackType(type);
 
@@ -108,7 +108,7 @@ namespace jalnodor.Core.FirmwareDataPack
         {
             return GattFileSerializer.Deserialize(gattFile)
                 .Bind(gatt =>
-                    new VariantsFileSerializer(gatt.CharacteristicsByName)
+                    new Sensor.VariantsFileSerializer(gatt.CharacteristicsByName)
                         .Deserialize(gattFile)
                         .Map(v => (gatt, v)))
                 .Map(gattAndVariants =>
@@ -146,9 +146,9 @@ namespace jalnodor.Core.FirmwareDataPack
                     var variantInfos = variants.Variants
                         .Select(x =>
                         {
-                            if (x.Defaults[new CharacteristicName("MANUFACTURER_ID")] is CharacteristicValue.Number { Value: var manuId }
-                            && x.Defaults[new CharacteristicName("SERIES_ID")] is CharacteristicValue.Number { Value: var seriesId }
-                            && x.Defaults[new CharacteristicName("TEAM_ID")] is CharacteristicValue.Number { Value: var teamId })
+                            if (x.Defaults[new CharacteristicName("MANUFACTURER_ID")] is Sensor.CharacteristicValue.Number { Value: var manuId }
+                            && x.Defaults[new CharacteristicName("SERIES_ID")] is Sensor.CharacteristicValue.Number { Value: var seriesId }
+                            && x.Defaults[new CharacteristicName("TEAM_ID")] is Sensor.CharacteristicValue.Number { Value: var teamId })
                             {
                                 return new VariantInfo(x.Name, (long)manuId, (long)seriesId, (long)teamId);
                             }
@@ -177,7 +177,7 @@ namespace jalnodor.Core.FirmwareDataPack
         {
             return EcuProfileSerializer.Deserialize(ecuProfileContent)
                 .Bind(ecuProfile =>
-                    new VariantsFileSerializer(ecuProfile.CharacteristicsByName)
+                    new Ecu.VariantsFileSerializer(ecuProfile.CharacteristicsByName)
                         .Deserialize(ecuProfileContent)
                         .Map(v => (ecuProfile, v)))
                 .Map(ecuProfileAndVariants =>
@@ -203,9 +203,9 @@ namespace jalnodor.Core.FirmwareDataPack
                     var variantInfos = variants.Variants
                         .Select(x =>
                         {
-                            if (x.Defaults[new CharacteristicName("config.license.manu_id")] is CharacteristicValue.Number { Value: var manuId }
-                            && x.Defaults[new CharacteristicName("config.license.series_id")] is CharacteristicValue.Number { Value: var seriesId }
-                            && x.Defaults[new CharacteristicName("config.license.team_id")] is CharacteristicValue.Number { Value: var teamId })
+                            if (x.Defaults[new CharacteristicName("config.license.manu_id")] is Ecu.CharacteristicValue.Number { Value: var manuId }
+                            && x.Defaults[new CharacteristicName("config.license.series_id")] is Ecu.CharacteristicValue.Number { Value: var seriesId }
+                            && x.Defaults[new CharacteristicName("config.license.team_id")] is Ecu.CharacteristicValue.Number { Value: var teamId })
                             {
                                 return new VariantInfo(x.Name, (long)manuId, (long)seriesId, (long)teamId);
                             }
@@ -392,7 +392,7 @@ namespace jalnodor.Core.FirmwareDataPack
             }
         }
 
-        ISensorFirmwareDataPackRepository.SensorDataPack? ISensorFirmwareDataPackRepository.TryGetSensorDataPackByVersion(SensorDataPackType sensorType, Version version)
+        ISensorFirmwareDataPackRepository.SensorDataPack? ISensorFirmwareDataPackRepository.TryGetSensorDataPackByVersion(SensorType sensorType, Version version)
         {
             var packType = GetDataPackType(sensorType);
             var lookupString = IDataPackRepositoryLite.DataPack.MakeLookupString(packType, version);
@@ -415,11 +415,11 @@ namespace jalnodor.Core.FirmwareDataPack
             // The same GATT text is parsed twice: first as the GATT file, then as a variants file
             // using the characteristics that parse found. A failure at either step gives null.
             return GattFileSerializer.Deserialize(dataPack.GattFile)
-                .SelectMany(gattFile => new VariantsFileSerializer(gattFile.CharacteristicsByName).Deserialize(dataPack.GattFile),
+                .SelectMany(gattFile => new Sensor.VariantsFileSerializer(gattFile.CharacteristicsByName).Deserialize(dataPack.GattFile),
                     (gattFile, variantsFile) => new ISensorFirmwareDataPackRepository.SensorDataPack(
                         gattFile,
                         variantsFile,
-                        getGblFile: () => DownloadFile(dataPack.GblFile)
+                        GblFileRetriever: () => DownloadFile(dataPack.GblFile)
                     )
                 )
                 .DefaultValue(null);
@@ -449,20 +449,20 @@ namespace jalnodor.Core.FirmwareDataPack
 
         ISensorFirmwareDataPackRepository.SensorDataPackInfo ISensorFirmwareDataPackRepository.GetLatestTpmsDataPackInfo()
         {
-            return GetLatestSensorDataPackInfo(SensorDataPackType.TPMS);
+            return GetLatestSensorDataPackInfo(SensorType.TPMS);
         }
 
         ISensorFirmwareDataPackRepository.SensorDataPackInfo ISensorFirmwareDataPackRepository.GetLatestIrDataPackInfo()
         {
-            return GetLatestSensorDataPackInfo(SensorDataPackType.IR);
+            return GetLatestSensorDataPackInfo(SensorType.IR);
         }
 
-        private ISensorFirmwareDataPackRepository.SensorDataPackInfo GetLatestSensorDataPackInfo(SensorDataPackType dataPackType)
+        private ISensorFirmwareDataPackRepository.SensorDataPackInfo GetLatestSensorDataPackInfo(SensorType dataPackType)
         {
             // Ordering here uses the parsed Version from each info, not the stored string.
             return ((ISensorFirmwareDataPackRepository)this)
                 .GetSensorDataPackInfos()
-                .Where(x => x.DataPackType == dataPackType)
+                .Where(x => x.SensorType == dataPackType)
                 .OrderByDescending(x => x.Version)
                 .First();
         }
@@ -492,9 +492,9 @@ namespace jalnodor.Core.FirmwareDataPack
                         dp.VariantInfos = sensorDataPack.VariantsFile.Variants
                             .Select(x =>
                             {
-                                if (x.Defaults[new CharacteristicName("MANUFACTURER_ID")] is CharacteristicValue.Number { Value: var manuId }
-                                && x.Defaults[new CharacteristicName("SERIES_ID")] is CharacteristicValue.Number { Value: var seriesId }
-                                && x.Defaults[new CharacteristicName("TEAM_ID")] is CharacteristicValue.Number { Value: var teamId })
+                                if (x.Defaults[new CharacteristicName("MANUFACTURER_ID")] is Sensor.CharacteristicValue.Number { Value: var manuId }
+                                && x.Defaults[new CharacteristicName("SERIES_ID")] is Sensor.CharacteristicValue.Number { Value: var seriesId }
+                                && x.Defaults[new CharacteristicName("TEAM_ID")] is Sensor.CharacteristicValue.Number { Value: var teamId })
                                 {
                                     return new VariantInfo(x.Name, (long)manuId, (long)seriesId, (long)teamId);
                                 }
@@ -548,9 +548,9 @@ namespace jalnodor.Core.FirmwareDataPack
                         dp.VariantInfos = ecuDataPack.VariantsFile.Variants
                             .Select(x =>
                             {
-                                if (x.Defaults[new CharacteristicName("config.license.manu_id")] is CharacteristicValue.Number { Value: var manuId }
-                                && x.Defaults[new CharacteristicName("config.license.series_id")] is CharacteristicValue.Number { Value: var seriesId }
-                                && x.Defaults[new CharacteristicName("config.license.team_id")] is CharacteristicValue.Number { Value: var teamId })
+                                if (x.Defaults[new CharacteristicName("config.license.manu_id")] is Ecu.CharacteristicValue.Number { Value: var manuId }
+                                && x.Defaults[new CharacteristicName("config.license.series_id")] is Ecu.CharacteristicValue.Number { Value: var seriesId }
+                                && x.Defaults[new CharacteristicName("config.license.team_id")] is Ecu.CharacteristicValue.Number { Value: var teamId })
                                 {
                                     return new VariantInfo(x.Name, (long)manuId, (long)seriesId, (long)teamId);
                                 }
@@ -637,7 +637,7 @@ namespace jalnodor.Core.FirmwareDataPack
 
             var ecuProfile = ecuProfileResult.Force();
 
-            var variantsFileSerializer = new VariantsFileSerializer(ecuProfile.CharacteristicsByName);
+            var variantsFileSerializer = new Ecu.VariantsFileSerializer(ecuProfile.CharacteristicsByName);
             var variantsFileResult = variantsFileSerializer.Deserialize(dataPack.EcuProfile);
             if (!variantsFileResult.IsSuccess)
             {
@@ -649,11 +649,11 @@ namespace jalnodor.Core.FirmwareDataPack
             return new IEcuFirmwareDataPackRepository.EcuDataPack(
                 ecuProfile,
                 variantsFile,
-                getSRecBytes: () => DownloadFile(dataPack.SRecFile!),
-                getA2lFlBytes: () => DownloadFile(dataPack.A2LFLFile!),
-                getA2lFrBytes: () => DownloadFile(dataPack.A2LFRFile!),
-                getA2lRlBytes: () => DownloadFile(dataPack.A2LRLFile!),
-                getA2lRrBytes: () => DownloadFile(dataPack.A2LRRFile!)
+                SRecRetriever: () => DownloadFile(dataPack.SRecFile!),
+                A2LRetrieverFL: () => DownloadFile(dataPack.A2LFLFile!),
+                A2LRetrieverFR: () => DownloadFile(dataPack.A2LFRFile!),
+                A2LRetrieverRL: () => DownloadFile(dataPack.A2LRLFile!),
+                A2LRetrieverRR: () => DownloadFile(dataPack.A2LRRFile!)
             );
         }
     }

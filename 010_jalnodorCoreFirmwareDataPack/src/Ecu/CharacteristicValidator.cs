@@ -52,7 +52,7 @@ public class CharacteristicValidator : CharacteristicValidatorBase<Characteristi
         // Apply gathers errors from the common properties and from the min/max check in one
         // result.
         return ValidationResult.Apply(
-            ValidationResult.Map(ValidateCommonProperties(), (CommonProperties commonProperties) =>
+            ValidationResult.Map<CommonProperties, Func<(double min, double max), CharacteristicDefinition>, ValidationError>(ValidateCommonProperties(), (CommonProperties commonProperties) =>
             {
                 return ((double min, double max) minAndMax) =>
                     (CharacteristicDefinition) new CharacteristicDefinition.NumberArray(commonProperties, minAndMax.min, minAndMax.max, NumberFormatParser.Parse(typeJson.format));
@@ -72,7 +72,7 @@ public class CharacteristicValidator : CharacteristicValidatorBase<Characteristi
         ValidateNumberCharacteristic(NumberTypeJson typeJson)
     {
         return ValidationResult.Apply(
-            ValidationResult.Map(ValidateCommonProperties(), (CommonProperties commonProperties) =>
+            ValidationResult.Map<CommonProperties, Func<(double min, double max), CharacteristicDefinition>, ValidationError>(ValidateCommonProperties(), (CommonProperties commonProperties) =>
             {
                 return ((double min, double max) minAndMax) =>
                     (CharacteristicDefinition) new CharacteristicDefinition.Number(commonProperties, minAndMax.min, minAndMax.max, new CharacteristicUnit(typeJson.unit ?? ""), NumberFormatParser.Parse(typeJson.format));
@@ -105,7 +105,7 @@ public class CharacteristicValidator : CharacteristicValidatorBase<Characteristi
         
         // Apply validates name and value independently. An element missing both yields two errors.
         return ValidationResult.Apply(
-            ValidationResult.Map(ValidateName(), name => (double value) => (name, value)),
+            ValidationResult.Map<EnumElementName, Func<double, (EnumElementName, double)>, ValidationError>(ValidateName(), name => (double value) => (name, value)),
             ValidateValue());
     }
 
@@ -152,7 +152,7 @@ public class CharacteristicValidator : CharacteristicValidatorBase<Characteristi
         }
 
         return ValidationResult.Apply(
-            ValidationResult.Map(ValidateCommonProperties(), (CommonProperties commonProperties) =>
+            ValidationResult.Map<CommonProperties, Func<ImmutableOrderedDictionary<EnumElementName, double>, CharacteristicDefinition>, ValidationError>(ValidateCommonProperties(), (CommonProperties commonProperties) =>
             {
                 return (ImmutableOrderedDictionary<EnumElementName, double> values) =>
                     (CharacteristicDefinition) new CharacteristicDefinition.Enum(commonProperties, values);

@@ -135,7 +135,7 @@ namespace jalnodor.Core.FirmwareDataPack.Ecu
                     // only when both checks succeed.
                     return
                         ValidationResult.Apply(
-                        ValidationResult.Map(value => (CharacteristicVisibility? visibility) => (value, visibility), characteristic.Accept(new DefaultValueValidator(variantDefault, variantName, characteristic.Name))),
+                        ValidationResult.Map<CharacteristicValue, Func<CharacteristicVisibility?, (CharacteristicValue, CharacteristicVisibility?)>, ValidationError>(value => (CharacteristicVisibility? visibility) => (value, visibility), characteristic.Accept(new DefaultValueValidator(variantDefault, variantName, characteristic.Name))),
                         ParseCharacteristicVisibility(variantDefault));
                 }),
                 x => new Variant<CharacteristicValue>(

@@ -1,6 +1,5 @@
 using jalnodor.Core.FirmwareDataPack.Common;
 using jalnodor.Core.Utilities;
-using jalnodor.Core.Utilities.Extensions;
 using jalnodor.Core.Utilities.Validation;
 using System.Collections.Immutable;
 using System.Linq.Expressions;
@@ -43,7 +42,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
         // With no size check supplied, any size from 1 to 255 is accepted.
         sizeValidation = sizeValidation is not null ? sizeValidation : ValidateSize(maxSize: 255);
         var sensorProperties = ValidateUuid()
-            .Map(uuid => (CharacteristicSize size) => new CharacteristicDefinition.CommonSensorProperties(uuid, size))
+            .Map<Guid, Func<CharacteristicSize, CharacteristicDefinition.CommonSensorProperties>, ValidationError>(uuid => (CharacteristicSize size) => new CharacteristicDefinition.CommonSensorProperties(uuid, size))
             .Apply(sizeValidation);
         // The flags must be present and add only their errors; the value returned comes from the
         // UUID and size.
@@ -68,7 +67,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
     /// checked.
     /// </summary>
     private ValidationResult<CharacteristicDefinition, ValidationError> ValidateArrayCharacteristic(ArrayTypeJson a) => ValidateCommonProperties()
-        .Map(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) => new CharacteristicDefinition.Array(commonProperties, commonSensorProperties))
+        .Map<CommonProperties, Func<CharacteristicDefinition.CommonSensorProperties, CharacteristicDefinition>, ValidationError>(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) => new CharacteristicDefinition.Array(commonProperties, commonSensorProperties))
         .Apply(ValidateCommonSensorProperties());
 
     private ValidationResult<CharacteristicDefinition, ValidationError> ValidateNumberCharacteristic(NumberTypeJson typeJson)
@@ -88,7 +87,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
                 maxValue: typeJson.max ?? double.MaxValue));
 
         var sensorCharacteristicValidation  = ValidateCommonProperties()
-            .Map(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) =>
+            .Map<CommonProperties, Func<CharacteristicDefinition.CommonSensorProperties, Func<CharacteristicDefinition.NumberValueConverter, CharacteristicDefinition>>, ValidationError>(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) =>
                 (CharacteristicDefinition.NumberValueConverter valueConverter) => new CharacteristicDefinition.Number(
                     commonProperties,
                     commonSensorProperties,
@@ -110,7 +109,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
     /// checked.
     /// </summary>
     private ValidationResult<CharacteristicDefinition, ValidationError> ValidateTextCharacteristic(TextTypeJson typeJson) => ValidateCommonProperties()
-        .Map(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) => new CharacteristicDefinition.Text(commonProperties, commonSensorProperties, typeJson.min_length, typeJson.max_length))
+        .Map<CommonProperties, Func<CharacteristicDefinition.CommonSensorProperties, CharacteristicDefinition>, ValidationError>(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) => new CharacteristicDefinition.Text(commonProperties, commonSensorProperties, typeJson.min_length, typeJson.max_length))
         .Apply(ValidateCommonSensorProperties(ValidateSize(255)));
 
     private ValidationResult<Tuple<EnumElementName, byte>, ValidationError> ValidateEnumElement(EnumElementJson json)
@@ -132,7 +131,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
         }
         // Name and value are both checked, so one element can report both errors.
         return ValidateName()
-             .Map(name => (byte value) => new Tuple<EnumElementName, byte>(name, value))
+             .Map<EnumElementName, Func<byte, Tuple<EnumElementName, byte>>, ValidationError>(name => (byte value) => new Tuple<EnumElementName, byte>(name, value))
              .Apply(ValidateValue());
     }
 
@@ -172,7 +171,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
 
         // ENUM characteristics must have size 1, or leave size out.
         return ValidateCommonProperties()
-            .Map(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) => (ImmutableList<Tuple<EnumElementName, byte>> values) => new CharacteristicDefinition.Enum(commonProperties, commonSensorProperties, values))
+            .Map<CommonProperties, Func<CharacteristicDefinition.CommonSensorProperties, Func<ImmutableList<Tuple<EnumElementName, byte>>, CharacteristicDefinition>>, ValidationError>(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) => (ImmutableList<Tuple<EnumElementName, byte>> values) => new CharacteristicDefinition.Enum(commonProperties, commonSensorProperties, values))
             .Apply(ValidateCommonSensorProperties(ValidateExactSize(size: 1)))
             .Apply(v);
     }
@@ -182,7 +181,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
     /// </summary>
     private ValidationResult<CharacteristicDefinition, ValidationError> ValidatePointMapCharacteristic(PointMapTypeJson a) =>
         ValidateCommonProperties()
-        .Map(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) => new CharacteristicDefinition.PointMap(commonProperties, commonSensorProperties))
+        .Map<CommonProperties, Func<CharacteristicDefinition.CommonSensorProperties, CharacteristicDefinition>, ValidationError>(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) => new CharacteristicDefinition.PointMap(commonProperties, commonSensorProperties))
         .Apply(ValidateCommonSensorProperties(ValidateExactSize(4)));
 
 }

@@ -123,20 +123,20 @@ public static class GattFileSerializer
         // and "ir" becomes TPMS. Any other name containing "ir" becomes IR.
         var maybeSensorType = json.product_name switch
         {
-            null => ValidationResult<SensorDataPackType, ValidationError>.Error(
+            null => ValidationResult<SensorType, ValidationError>.Error(
                 new ValidationError("Product name is missing")
             ),
             var productName when productName.ToLower().Contains("tpms")
-                => ValidationResult<SensorDataPackType, ValidationError>.Success(SensorDataPackType.TPMS),
+                => ValidationResult<SensorType, ValidationError>.Success(SensorType.TPMS),
             var productName when productName.ToLower().Contains("ir")
-                => ValidationResult<SensorDataPackType, ValidationError>.Success(SensorDataPackType.IR),
-            _ => ValidationResult<SensorDataPackType, ValidationError>.Error(
+                => ValidationResult<SensorType, ValidationError>.Success(SensorType.IR),
+            _ => ValidationResult<SensorType, ValidationError>.Error(
                 new ValidationError("Product name is invalid")
             ),
         };
 
         // Argument order must match the Apply order below.
-        Func<SensorDataPackType, Func<int, Func<int, Func<Characteristics, GattFile>>>> createGattFile =
+        Func<SensorType, Func<int, Func<int, Func<Characteristics, GattFile>>>> createGattFile =
             sensorType =>
                 majorVersion =>
                     minorVersion =>

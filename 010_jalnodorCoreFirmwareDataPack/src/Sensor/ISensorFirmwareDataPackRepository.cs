@@ -14,7 +14,7 @@ public interface ISensorFirmwareDataPackRepository
     ValidationResult<Unit, ValidationError> AddSensorDataPack(string gattFile, byte[] gblFile);
 
     SensorDataPack? TryGetSensorDataPackByVersion(
-        SensorDataPackType sensorType,
+        SensorType sensorType,
         Version version);
 
     SensorDataPack GetLatestTpmsDataPack();
@@ -32,7 +32,7 @@ public interface ISensorFirmwareDataPackRepository
     {
         public Version Version => this.GattFile.Version;
 
-        public SensorDataPackType SensorType => this.GattFile.SensorType;
+        public SensorType SensorType => this.GattFile.SensorType;
 
         /// <summary>
         /// Falls back to the characteristic's default visibility when no variant name is given,
@@ -59,11 +59,11 @@ public interface ISensorFirmwareDataPackRepository
         }
     }
 
-    public record SensorDataPackInfo(SensorDataPackType DataPackType, Version Version,
+    public record SensorDataPackInfo(SensorType SensorType, Version Version,
         IEnumerable<VariantInfo> VariantInfos);
 }
 
-public enum SensorDataPackType
+public enum SensorType
 {
     TPMS,
     IR
