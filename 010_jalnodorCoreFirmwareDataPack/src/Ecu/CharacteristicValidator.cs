@@ -122,7 +122,7 @@ public class CharacteristicValidator : CharacteristicValidatorBase<Characteristi
                 var uniqueNames =
                     values.Select(x => x.name.Value.Trim().ToLower()).ToHashSet().Count == values.Count;
                 var uniqueValues =
-                    values.ToHashSet().Count == values.Count;
+                    values.Select(x => x.value).ToHashSet().Count == values.Count;
 
                 // An empty list fails only the empty check, and a one-element list fails only the
                 // single-element check. Together they require at least two entries.

@@ -215,7 +215,7 @@ namespace jalnodor.Core.FirmwareDataPack.Ecu
             }
             else
             {
-                return ValidationResult<CharacteristicValue, ValidationError>.Error(new ValidationError(errorPrefix + "The characteristic is of type TEXT so the default must be specified as a number in the TEXT json property"));
+                return ValidationResult<CharacteristicValue, ValidationError>.Error(new ValidationError(errorPrefix + "The characteristic is of type TEXT so the default must be specified as a string in the TEXT json property"));
             }
         }
 

@@ -56,7 +56,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
     /// The size must be present and between 1 and maxSize inclusive, so 0 and 256 both fail for the
     /// default 255.
     /// </summary>
-    private ValidationResult<CharacteristicSize, ValidationError> ValidateSize(byte maxSize = 255) => RequireCharacteristicProperty(x=>x.size).Bind(size => size > 0 && size <= maxSize ? (ValidationResult<CharacteristicSize, ValidationError>)new CharacteristicSize((byte)size!) : ValidationResult<CharacteristicSize, ValidationError>.Error(new ValidationError($"'{size}' is not a valid characteristic size for this type of characteristic. Size must be between 1 and ${maxSize}")));
+    private ValidationResult<CharacteristicSize, ValidationError> ValidateSize(byte maxSize = 255) => RequireCharacteristicProperty(x=>x.size).Bind(size => size > 0 && size <= maxSize ? (ValidationResult<CharacteristicSize, ValidationError>)new CharacteristicSize((byte)size!) : ValidationResult<CharacteristicSize, ValidationError>.Error(new ValidationError($"'{size}' is not a valid characteristic size for this type of characteristic. Size must be between 1 and {maxSize}")));
     /// <summary>
     /// A missing size counts as the required size, so omitting it passes; any other value is
     /// rejected.

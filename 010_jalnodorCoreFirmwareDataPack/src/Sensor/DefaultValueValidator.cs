@@ -39,7 +39,7 @@ public class DefaultValueValidator : ICharacteristicDefinitionVisitor<Validation
 
         // The doubled braces survive interpolation as {0}, {1} and {2} for string.Format, giving
         // text such as "too short (min length: 3)".
-        var minMaxErrorMessage = $"The default value {all} is too {{0}} ({{1}} length: {{2}}) for the characteristic\")";
+        var minMaxErrorMessage = $"The default value {all} is too {{0}} ({{1}} length: {{2}}) for the characteristic";
 
         // Limits are checked in order: minimum, then the characteristic size, then the optional
         // maximum, so only the first one exceeded is reported.
