@@ -99,7 +99,7 @@ namespace jalnodor.Controllers
                 // Every sensor type other than Tpms takes the IR firmware version. The
                 // null-forgiving operator only silences the compiler, so a project without an IR
                 // version still produces a task with a null target version.
-                var fwVersion = sensor.SensorType == jalnodor.Core.FirmwareDataPack.Sensor.SensorType.Tpms ? currentProjectTpmsVersion : currentProjectIrVersion!;
+                var fwVersion = sensor.SensorType == jalnodor.Core.FirmwareDataPack.Sensor.SensorType.TPMS ? currentProjectTpmsVersion : currentProjectIrVersion!;
 
                 return new BulkUpdateSensorTask()
                 {

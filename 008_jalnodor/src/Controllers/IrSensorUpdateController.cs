@@ -28,7 +28,7 @@ public class IrSensorUpdateController : ControllerBase
         // Only IR sensor packs are listed, sorted by full version and returned as Major.Minor
         // strings.
         var versions = DataPackRepository.GetSensorDataPackInfos()
-            .Where(x => x.sensorType == SensorType.IR)
+            .Where(x => x.SensorType == SensorType.IR)
             .OrderBy(x => x.Version)
             .Select(x => $"{x.Version.Major}.{x.Version.Minor}")
             .ToList();

@@ -67,7 +67,7 @@ public class ProjectVariantsController(
         // Materialized once so the TPMS and internal-receiver queries share a single repository
         // read.
         var sensorInfos = SensorFirmwareDataPackRepository.GetSensorDataPackInfos().ToList();
-        var tpmsProjectVariants = sensorInfos.Where(x => x.sensorType == SensorType.Tpms).Select(x =>
+        var tpmsProjectVariants = sensorInfos.Where(x => x.SensorType == SensorType.TPMS).Select(x =>
         {
             return new KeyValuePair<string, IEnumerable<string>>(x.Version.MakeVersionString(), x.VariantInfos
                     .Where(vi => LicenseCheck.GetUserSecurityCode(vi.ManufacturerId, vi.SeriesId, vi.TeamId) != null)
@@ -81,7 +81,7 @@ public class ProjectVariantsController(
             result[DeviceType.Tpms] = tpmsDictionary;
         }
 
-        var tpmsIrProjectVariants = sensorInfos.Where(x => x.sensorType == SensorType.InternalReceiver).Select(x =>
+        var tpmsIrProjectVariants = sensorInfos.Where(x => x.SensorType == SensorType.IR).Select(x =>
         {
             return new KeyValuePair<string, IEnumerable<string>>(x.Version.MakeVersionString(), x.VariantInfos
                     .Where(vi => LicenseCheck.GetUserSecurityCode(vi.ManufacturerId, vi.SeriesId, vi.TeamId) != null)

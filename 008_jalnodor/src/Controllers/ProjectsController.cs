@@ -346,7 +346,7 @@ public class ProjectsController : ControllerBase
         {
             var (dataPack, variant) = SensorDataPackRepository.GetSensorDataPackInfos()
                 .Select(dpi => (dpi, v: dpi.VariantInfos.FirstOrDefault(vi => LicenseCheck?.GetUserSecurityCode(vi.ManufacturerId, vi.SeriesId, vi.TeamId) is not null)))
-                .Where(b => b.v is not null && b.dpi.sensorType == type)
+                .Where(b => b.v is not null && b.dpi.SensorType == type)
                 .Select(b => (b.dpi, b.v!))
                 .OrderBy(x => x.dpi.Version)
                 .Last();

@@ -22,7 +22,7 @@ public class SensorUpdateController(
     {
         // Only TPMS packs are listed, not internal-receiver ones, in ascending version order.
         var availableVersions = DataPackRepository.GetSensorDataPackInfos()
-            .Where(x => x.sensorType == SensorType.Tpms)
+            .Where(x => x.SensorType == SensorType.TPMS)
             .OrderBy(x => x.Version)
             .Select(x =>
             {
@@ -42,6 +42,6 @@ public class SensorUpdateController(
     public Task Post(ulong address, string firmwareVersion, CancellationToken cancellationToken)
     {
         // Always uses the TPMS sensor type, matching the versions that Get lists.
-        return BlueGeckoOtaUpdate.UpdateSingle(firmwareVersion, address, SensorType.Tpms, cancellationToken);
+        return BlueGeckoOtaUpdate.UpdateSingle(firmwareVersion, address, SensorType.TPMS, cancellationToken);
     }
 }

@@ -60,8 +60,8 @@ public record SensorDto(
             address: BitConverter.ToString(r.Address.GetAddressBytes()),
             sensorType: r.SensorType switch
             {
-                Core.FirmwareDataPack.Sensor.SensorType.Tpms => "TPMS",
-                Core.FirmwareDataPack.Sensor.SensorType.TpmsIr => "TPMS-IR",
+                Core.FirmwareDataPack.Sensor.SensorType.TPMS => "TPMS",
+                Core.FirmwareDataPack.Sensor.SensorType.IR => "TPMS-IR",
                 _ => null
             },
             temperature: licenseMode == LicenseMode.Random ? null : r.Temperature?.InCelsius,
