@@ -9,6 +9,8 @@ using System.Runtime.InteropServices;
 using System.Net.NetworkInformation;
 using caldatix.Common.IO.Bluetooth.Dongle.Core.Internal;
 using caldatix.Common.IO.Bluetooth.Ble.Advertisements;
+using jalnodor.Core.Utilities;
+using Unit = System.Reactive.Unit;
 
 namespace caldatix.Common.IO.Bluetooth.Dongle.Core;
 
@@ -315,19 +317,19 @@ public class DongleApi : IDisposable, IAdvertisementFeed
         switch(dongleMessage.type)
         {
             case 0:
-                type = BleAdvertisementType.Connectable;
+                type = BleAdvertisementType.UndirectedConnectable;
                 break;
             case 1:
-                type = BleAdvertisementType.ScannableUndirected;
+                type = BleAdvertisementType.UndirectedScannable;
                 break;
             case 2:
                 type = BleAdvertisementType.ScanResponse;
                 break;
             case 3:
-                type = BleAdvertisementType.NonConnectable;
+                type = BleAdvertisementType.UndirectedNonConnectable;
                 break;
             case 4:
-                type = BleAdvertisementType.ScannableDirected;
+                type = BleAdvertisementType.DirectedConnectable;
                 break;
             default:
                 return null;

@@ -1,3 +1,4 @@
+using caldatix.Common.IO.Bluetooth.Ble;
 using caldatix.Common.IO.Bluetooth.Ble.Gatt;
 using caldatix.Common.IO.Bluetooth.Dongle.Core;
 using caldatix.Common.IO.Bluetooth.Exceptions;

@@ -81,6 +81,8 @@ namespace caldatix.Common.IO.Bluetooth.Dongle.Core.Internal
             public string? propFormat { get; set; }
 
             public int? writeStatus { get; set; }
+
+            public string? state { get; set; }
         }
     }
 }

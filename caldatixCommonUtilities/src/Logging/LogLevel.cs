@@ -1,0 +1,16 @@
+namespace caldatix.Common.Utilities.Logging
+{
+    /// <summary>
+    /// Severity of a log entry, from the most detailed to the most severe; None marks no level.
+    /// </summary>
+    public enum LogLevel
+    {
+        Trace,
+        Debug,
+        Information,
+        Warning,
+        Error,
+        Critical,
+        None,
+    }
+}
