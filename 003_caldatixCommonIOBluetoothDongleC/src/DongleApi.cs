@@ -179,6 +179,11 @@ public class DongleApi : IDisposable, IAdvertisementFeed
                         {
                             SendStopScanningCommand();
 
+                            // A fresh subject, so the retry is judged by its own reply, not the first.
+                            replaySubject = new ReplaySubject<DongleMessage>();
+                            token.Dispose();
+                            token = Messages.Subscribe(replaySubject);
+
                             result = SendCommand("AT+FINDSCANDATA=", replaySubject, CommandTimeout);
                         }
 
@@ -697,6 +702,10 @@ public class DongleApi : IDisposable, IAdvertisementFeed
 
         lock(CommandProcessorLock)
         {
+            // The scan is stopped here, as in Connect, so ResumeAdvertisementsIfNeeded below starts
+            // it again.
+            StopAdvertisements();
+
             // Cleared before disconnecting, so ConnectedDeviceChanged reports null even if the
             // disconnect fails.
             DiscoveryState = null;

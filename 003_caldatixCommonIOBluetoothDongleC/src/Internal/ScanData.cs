@@ -77,7 +77,7 @@ namespace caldatix.Common.IO.Bluetooth.Dongle.Core.Internal
                     newBuffer.Add(array[i]);
                 }
 
-                if (newBuffer.Count == length)
+                if (length != 0 && newBuffer.Count == length)
                 {
                     length = 0;
                     buffers.Add(new List<byte>(newBuffer));
@@ -98,7 +98,7 @@ namespace caldatix.Common.IO.Bluetooth.Dongle.Core.Internal
         }
 
         /// <summary>
-        /// Returns null on any parse failure, e.g. non-hex characters or an empty structure.
+        /// Returns null on any parse failure, e.g. non-hex characters.
         /// </summary>
         public static ScanData? TryParse(string data)
         {
