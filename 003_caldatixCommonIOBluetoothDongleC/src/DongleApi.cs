@@ -334,6 +334,7 @@ public class DongleApi : IDisposable, IAdvertisementFeed
                 type = BleAdvertisementType.UndirectedNonConnectable;
                 break;
             case 4:
+                // Directed advertising is always the connectable kind.
                 type = BleAdvertisementType.DirectedConnectable;
                 break;
             default:
