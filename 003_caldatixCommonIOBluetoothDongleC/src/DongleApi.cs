@@ -9,6 +9,8 @@ using System.Runtime.InteropServices;
 using System.Net.NetworkInformation;
 using caldatix.Common.IO.Bluetooth.Dongle.Core.Internal;
 using caldatix.Common.IO.Bluetooth.Ble.Advertisements;
+using jalnodor.Core.Utilities;
+using Unit = System.Reactive.Unit;
 
 namespace caldatix.Common.IO.Bluetooth.Dongle.Core;
 
@@ -177,6 +179,11 @@ public class DongleApi : IDisposable, IAdvertisementFeed
                         {
                             SendStopScanningCommand();
 
+                            // A fresh subject, so the retry is judged by its own reply, not the first.
+                            replaySubject = new ReplaySubject<DongleMessage>();
+                            token.Dispose();
+                            token = Messages.Subscribe(replaySubject);
+
                             result = SendCommand("AT+FINDSCANDATA=", replaySubject, CommandTimeout);
                         }
 
@@ -315,19 +322,20 @@ public class DongleApi : IDisposable, IAdvertisementFeed
         switch(dongleMessage.type)
         {
             case 0:
-                type = BleAdvertisementType.Connectable;
+                type = BleAdvertisementType.UndirectedConnectable;
                 break;
             case 1:
-                type = BleAdvertisementType.ScannableUndirected;
+                type = BleAdvertisementType.UndirectedScannable;
                 break;
             case 2:
                 type = BleAdvertisementType.ScanResponse;
                 break;
             case 3:
-                type = BleAdvertisementType.NonConnectable;
+                type = BleAdvertisementType.UndirectedNonConnectable;
                 break;
             case 4:
-                type = BleAdvertisementType.ScannableDirected;
+                // Directed advertising is always the connectable kind.
+                type = BleAdvertisementType.DirectedConnectable;
                 break;
             default:
                 return null;
@@ -695,6 +703,10 @@ public class DongleApi : IDisposable, IAdvertisementFeed
 
         lock(CommandProcessorLock)
         {
+            // The scan is stopped here, as in Connect, so ResumeAdvertisementsIfNeeded below starts
+            // it again.
+            StopAdvertisements();
+
             // Cleared before disconnecting, so ConnectedDeviceChanged reports null even if the
             // disconnect fails.
             DiscoveryState = null;
