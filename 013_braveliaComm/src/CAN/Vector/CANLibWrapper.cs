@@ -252,18 +252,18 @@ namespace bravelia.Comm.CAN.Vector
             }
 
             /// <summary>
-            /// Here the first field receives the nominal Brp value, not a rate, so the meaning
-            /// depends on the configuration source.
+            /// The driver takes bit rates, so each phase's rate is computed from the clock (MHz) and
+            /// its timing: Clock / (Brp * (1 + TSeg1 + TSeg2)).
             /// </summary>
             internal CANFdConf(CANConfiguration.BitRateConfig cfg)
             {
                 reserved2 = reserved1 = reserved = 0;
-                arbitrationBitRate = (uint)cfg.Nominal.Brp;
+                arbitrationBitRate = (uint)(cfg.Clock * 1_000_000L / (cfg.Nominal.Brp * (1 + cfg.Nominal.TSeg1 + cfg.Nominal.TSeg2)));
                 tseg1Abr = (uint)cfg.Nominal.TSeg1;
                 tseg2Abr = (uint)cfg.Nominal.TSeg2;
                 sjwAbr = (uint)cfg.Nominal.Sjw;
 
-                dataBitRate = (uint)cfg.Data.Brp;
+                dataBitRate = (uint)(cfg.Clock * 1_000_000L / (cfg.Data.Brp * (1 + cfg.Data.TSeg1 + cfg.Data.TSeg2)));
                 tseg1Dbr = (uint)cfg.Data.TSeg1;
                 tseg2Dbr = (uint)cfg.Data.TSeg2;
                 sjwDbr = (uint)cfg.Data.Sjw;
