@@ -185,16 +185,20 @@ namespace bravelia.Comm.XCP
             return setMta(ext, addr) && upload(size, out data);
         }
 
-        protected override bool writeSync(byte ext, uint addr, byte[] data)
+        protected override bool writeSync(byte ext, uint addr, byte[] data) =>
+            setMta(ext, addr) && sendPackets(0xF0, T(0), mMaxCto, data);
+
+        /// <summary>DOWNLOAD or PROGRAM packets of up to maxCto - 2 bytes; after gets the count done and may stop (false).</summary>
+        private bool sendPackets(byte pid, int timeout, int maxCto, byte[] data, Func<int, bool>? after = null)
         {
-            if (!setMta(ext, addr))
-                return false;
             for (var done = 0; done < data.Length;)
             {
-                var n = Math.Min(data.Length - done, mMaxCto - 2);
-                if (command(out _, T(0), [0xF0, (byte)n, .. data.AsSpan(done, n)]) != CmdResult.OK)
+                var n = Math.Min(data.Length - done, maxCto - 2);
+                if (command(out _, timeout, [pid, (byte)n, .. data.AsSpan(done, n)]) != CmdResult.OK)
                     return false;
                 done += n;
+                if (after != null && !after(done))
+                    return false;
             }
             return true;
         }
@@ -208,20 +212,15 @@ namespace bravelia.Comm.XCP
             if (command(out var r, T(2), 0xD2) != CmdResult.OK)
                 return false;
             var maxCto = r.Length > 3 && r[3] > 0 ? r[3] : mMaxCto;
-            if (!setMta(ext, addr) || command(out _, T(3), [0xD1, 0, 0, 0, .. dword((uint)data.Length)]) != CmdResult.OK ||
-                !setMta(ext, addr))
-                return false;
-            for (var done = 0; done < data.Length;)
+            bool report(int done)
             {
-                var n = Math.Min(data.Length - done, maxCto - 2);
-                if (command(out _, T(4), [0xD0, (byte)n, .. data.AsSpan(done, n)]) != CmdResult.OK)
-                    return false;
-                done += n;
                 var args = new ProgressArgs(done * 100 / data.Length);
                 progress?.Invoke(this, args);
-                if (args.Cancel)
-                    return false;
+                return !args.Cancel;
             }
+            if (!setMta(ext, addr) || command(out _, T(3), [0xD1, 0, 0, 0, .. dword((uint)data.Length)]) != CmdResult.OK ||
+                !setMta(ext, addr) || !sendPackets(0xD0, T(4), maxCto, data, report))
+                return false;
             return command(out _, T(4), 0xD0, 0) == CmdResult.OK;
         }
     }
