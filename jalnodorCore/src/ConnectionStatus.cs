@@ -1,0 +1,8 @@
+namespace jalnodor.Core;
+
+public enum ConnectionStatus
+{
+    Offline,
+    Online,
+    Connected
+}

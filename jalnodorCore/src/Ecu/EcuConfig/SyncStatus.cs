@@ -1,0 +1,8 @@
+namespace jalnodor.Core.Ecu.EcuConfig;
+
+public enum SyncStatus
+{
+    InSync,
+    OutOfSync,
+    Offline
+}

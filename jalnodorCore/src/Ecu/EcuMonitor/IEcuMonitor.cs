@@ -1,0 +1,9 @@
+namespace jalnodor.Core.Ecu.EcuMonitor;
+
+public interface IEcuMonitor
+{
+    /// <summary>
+    /// The state of every ECU known, the latest on subscribe and then on each change.
+    /// </summary>
+    IObservable<IEnumerable<EcuMonitor.EcuState>> EcuStates { get; }
+}
