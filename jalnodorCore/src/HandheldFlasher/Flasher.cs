@@ -62,7 +62,7 @@ public class Flasher
             ? Directory.EnumerateFiles(Options.FirmwareFolder, "*.bin")
                 .Select(f => (file: Path.GetFileName(f), version: Version.TryParse(Path.GetFileNameWithoutExtension(f), out var v) ? v : null))
                 .Where(x => x.version is not null)
-                .MaxBy(x => x.version)
+                .OrderBy(x => x.version).LastOrDefault()
             : default;
         if (newest.version is null)
             return Result<(FirmwareRecord, string), string>.Error("No firmware for the handheld tool is available.");
