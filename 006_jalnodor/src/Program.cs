@@ -139,6 +139,15 @@ class Program
 
             return new CanUsbAdapterStateService(can);
         });
+        services.AddSingleton<CanConfigurationService>(provider =>
+        {
+            var can = provider.GetService<CanListener>()!;
+
+            return new CanConfigurationService(can);
+        });
+
+        var infoService = new InfoService(btCommunicationFacade);
+        services.AddSingleton(infoService);
 
         services.AddHostedService<WSvcWorker>();
 
@@ -163,6 +172,7 @@ class Program
         serviceProvider.GetService<EcuUpdateService>();
         serviceProvider.GetService<BlueGeckoOtaUpdateService>();
         serviceProvider.GetService<CanUsbAdapterStateService>();
+        serviceProvider.GetService<CanConfigurationService>();
 
         app.UseRouting();
         app.UseEndpoints(endpoints =>

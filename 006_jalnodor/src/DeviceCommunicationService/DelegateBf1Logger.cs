@@ -31,8 +31,7 @@ public class DelegateBf1Logger : ILogger
 
     public void Trace(string format, params object[] args)
     {
-        // Trace is mapped to the Verbose level.
-        LogDelegate(LogLevel.Verbose, format, args);
+        LogDelegate(LogLevel.Trace, format, args);
     }
 
     public void Debug(string format, params object[] args)

@@ -146,8 +146,8 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth
                                 Message = updateStatus.State switch
                                 {
                                     UpdateState.Uploading => "Uploading firmware...",
-                                    UpdateState.Complete => "Upload complete",
-                                    UpdateState.Failed => "Upload failed",
+                                    UpdateState.UploadComplete => "Upload complete",
+                                    UpdateState.UploadFailed => "Upload failed",
                                     _ => updateStatus.State.ToString()
                                 },
                             }
@@ -169,7 +169,7 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth
                         }
                     });
 
-                    await updater.Update(TokenToFile[request.FileToken]);
+                    await updater.Update(TokenToFile[request.FileToken], context.CancellationToken);
                     return Unit.Default;
                 },
                 async (exception) =>

@@ -103,7 +103,7 @@ public class BluetoothCommunicationFacade
 
     private Services GetDongleServices()
     {
-        if (DongleServices is Services S)
+        if (this.DongleServices is Services S)
         {
             return S;
         }
@@ -205,11 +205,11 @@ public class BluetoothCommunicationFacade
 
                         Advertisement.Types.AdvertisementType? Type = Ad.Type switch
                         {
-                            BleAdvertisementType.ActiveConnectableScan => Advertisement.Types.AdvertisementType.AdvConnInd,
-                            BleAdvertisementType.ActiveScannableScan => Advertisement.Types.AdvertisementType.AdvInd,
-                            BleAdvertisementType.ActiveNonConnectableScan => Advertisement.Types.AdvertisementType.AdvNonconnInd,
-                            BleAdvertisementType.ActiveDirectedConnPassiveScan => Advertisement.Types.AdvertisementType.AdvDirectInd,
-                            BleAdvertisementType.ActiveDirectedConnActiveScan => Advertisement.Types.AdvertisementType.ScanRsp,
+                            BleAdvertisementType.UndirectedConnectable => Advertisement.Types.AdvertisementType.AdvConnInd,
+                            BleAdvertisementType.UndirectedScannable => Advertisement.Types.AdvertisementType.AdvInd,
+                            BleAdvertisementType.UndirectedNonConnectable => Advertisement.Types.AdvertisementType.AdvNonconnInd,
+                            BleAdvertisementType.DirectedConnectable => Advertisement.Types.AdvertisementType.AdvDirectInd,
+                            BleAdvertisementType.ScanResponse => Advertisement.Types.AdvertisementType.ScanRsp,
                             _ => null
                         };
 
@@ -222,7 +222,7 @@ public class BluetoothCommunicationFacade
                             return;
                         }
 
-                        var Advertisement = new Advertisement
+                        var ProtoAdvertisement = new Advertisement
                         {
                             Timestamp = Google.Protobuf.WellKnownTypes.Timestamp.FromDateTimeOffset(Ad.Timestamp),
                             BluetoothAddress = Ad.Id,
@@ -233,10 +233,10 @@ public class BluetoothCommunicationFacade
 
                         if (ManufacturerData is not null)
                         {
-                            Advertisement.ManufacturerData.AddRange(ManufacturerData);
+                            ProtoAdvertisement.ManufacturerData.AddRange(ManufacturerData);
                         }
 
-                        observer.OnNext(Advertisement);
+                        observer.OnNext(ProtoAdvertisement);
                     },
                     observer.OnError,
                     observer.OnCompleted

@@ -1,4 +1,3 @@
-using ASAP2;
 using jalnodor.Core.Ecu;
 using jalnodor.DeviceCommunicationService.Can.Interface;
 using jalnodor.DeviceCommunicationService.Xcp;

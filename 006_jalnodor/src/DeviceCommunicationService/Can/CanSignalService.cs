@@ -1,3 +1,6 @@
+using jalnodor.Core.Utilities;
+using jalnodor.DeviceCommunicationService.Can.Interface;
+
 namespace jalnodor.DeviceCommunicationService.Can;
 
 /// <summary>

@@ -1,3 +1,5 @@
+using jalnodor.DeviceCommunicationService.Can.Interface;
+
 namespace jalnodor.DeviceCommunicationService.Can;
 
 /// <summary>

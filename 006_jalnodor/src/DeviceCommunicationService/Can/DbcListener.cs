@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.IO;
 using jalnodor.Core.Ecu;
-using jalnodor.Core.Types;
 using jalnodor.Core.Utilities;
 using jalnodor.DeviceCommunicationService.Can.Interface;
 using jalnodor.DeviceCommunicationService.Xcp;

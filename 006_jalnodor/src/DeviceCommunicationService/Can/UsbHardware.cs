@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
-using jalnodor.DeviceCommunicationService.Can.Interface.CanConfiguration.Types;
+using static jalnodor.DeviceCommunicationService.Can.Interface.CanConfiguration.Types;
 
 namespace jalnodor.DeviceCommunicationService.Can
 {

@@ -4,8 +4,6 @@ using bravelia.ASAP2.XCP;
 using bravelia.Comm.CAN;
 using bravelia.Comm.XCP;
 using bravelia.Helpers;
-using static jalnodor.DeviceCommunicationService.Xcp.Interface.UploadSRecordRequest.Types.FileType;
-using static jalnodor.DeviceCommunicationService.Xcp.Xcp;
 using static jalnodor.DeviceCommunicationService.Xcp.XcpUtilities;
 
 namespace jalnodor.DeviceCommunicationService.Xcp;

@@ -66,7 +66,7 @@ public class EcuUpdateService : Interface.EcuUpdateService.EcuUpdateServiceBase
 
         await flashResult.Either(Task.FromResult, async error =>
         {
-            updateProgress.Error = new ErrorData { ErrorType = error.FromXcpError() };
+            updateProgress.Error = new ErrorData { ErrorType = FromXcpError(error) };
             await responseStream.WriteAsync(updateProgress);
 
             return new();

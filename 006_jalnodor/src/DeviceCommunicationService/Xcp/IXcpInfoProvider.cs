@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using XcpUtilities;
 
 namespace jalnodor.DeviceCommunicationService.Xcp
 {

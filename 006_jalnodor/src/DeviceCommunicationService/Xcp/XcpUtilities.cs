@@ -51,6 +51,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
                 XcpError.FailedToReadCharacteristics => ErrorType.FailedToReadCharacteristics,
                 XcpError.NotAllCharacteristicsWasRead => ErrorType.NotAllCharacteristicsWasRead,
                 XcpError.FailedToWriteCharacteristics => ErrorType.FailedToWriteCharacteristics,
+                XcpError.PartiallyFailedToWriteCharacteristics => ErrorType.PartiallyFailedToWriteCharacteristics,
                 XcpError.NotAllCharacteristicsWasWritten => ErrorType.NotAllCharacteristicsWasWritten,
                 XcpError.FailedToReadSRecFileOrFlashSector => ErrorType.FailedToReadSRecFileOrFlashSector,
                 XcpError.FailedToProgramFlashBytes => ErrorType.FailedToProgramFlashBytes,
@@ -219,6 +220,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
             FailedToReadCharacteristics,
             NotAllCharacteristicsWasRead,
             FailedToWriteCharacteristics,
+            PartiallyFailedToWriteCharacteristics,
             NotAllCharacteristicsWasWritten,
             FailedToReadSRecFileOrFlashSector,
             FailedToProgramFlashBytes
