@@ -226,7 +226,7 @@ public class BluetoothCommunicationFacade
                         {
                             Timestamp = Google.Protobuf.WellKnownTypes.Timestamp.FromDateTimeOffset(Ad.Timestamp),
                             BluetoothAddress = Ad.Id,
-                            LocalName = Ad.Name,
+                            LocalName = Ad.Name ?? "",
                             SignalStrengthInDBm = Ad.SignalStrength,
                             Type = Type.Value
                         };

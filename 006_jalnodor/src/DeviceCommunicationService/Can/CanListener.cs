@@ -212,7 +212,7 @@ public partial class CanListener : IDisposable
                                         Cfg.HardwareType != Convert.ToInt32(configuration.AdapterType));
             // A manufacturer switch discards the provider, its configuration and the hot-plug Id,
             // because providers are vendor-specific.
-            var managerChanged = Manufacturer != configuration.AdapterManufacturer;
+            var managerChanged = Manufacturer != configuration.AdapterManufacturer || Provider is null;
             if (managerChanged)
             {
                 Id = null;

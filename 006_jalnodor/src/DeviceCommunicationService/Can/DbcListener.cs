@@ -93,7 +93,7 @@ public class DbcListener
     {
         try
         {
-            DbcFile = DBCFile.open(new MemoryStream(dbcFileBytes));
+            var dbcFile = DbcFile = DBCFile.open(new MemoryStream(dbcFileBytes));
             // A file without sources is treated as invalid through the catch below.
             if (DbcFile.Sources.Count == 0)
                 throw new Exception();
@@ -103,7 +103,7 @@ public class DbcListener
                                   // Taken before decoding, so the signals this frame updates carry
                                   // a LastUpdate at or after it.
                                   var now = DateTime.Now;
-                                  if (DbcFile.onCANReceived(frame, out var msg))
+                                  if (dbcFile.onCANReceived(frame, out var msg))
                                   {
                                       var list = BuildSignals(msg, now);
                                       // Frames the file does not describe, or that update no
@@ -163,7 +163,7 @@ public class DbcListener
             var ecuCanIdText = dbcMsg.Name.Substring(source.Name.Length + 1);
             if (DbcCanIdMap.Instance.TryGetValue(ecuCanIdText, out var a2lName))
             {
-                var val = values.FirstOrDefault(x => x.Characteristic.Name.StartsWith("config.can.can_adaptor_configs.can_" + a2lName));
+                var val = values.FirstOrDefault(x => x.Characteristic.Name == DbcCanIdMap.CANIdPrefix + a2lName + "_id");
                 if (val is not null)
                 {
                     // The characteristic holds one ID per location, indexed by the location's

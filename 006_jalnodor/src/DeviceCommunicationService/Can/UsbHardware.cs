@@ -25,9 +25,9 @@ namespace jalnodor.DeviceCommunicationService.Can
             // contains it.
             Devices = new Dictionary<CanAdapterId, UsbDevice>
             {
-                { new CanAdapterId(CanAdapterManufacturer.Peak, 0x37), new UsbDevice{ DeviceId = @"USB\\\\VID_1248&PID_1050"} },
-                { new CanAdapterId(CanAdapterManufacturer.Peak, 0x15), new UsbDevice{ DeviceId = @"USB\\\\VID_1248&PID_1001"} },
-                { new CanAdapterId(CanAdapterManufacturer.Vector, 0x51), new UsbDevice{ DeviceId = @"USB\\\\VID_0C72&PID_000"} },
+                { new CanAdapterId(CanAdapterManufacturer.Vector, 0x37), new UsbDevice{ DeviceId = @"USB\\\\VID_1248&PID_1050"} },
+                { new CanAdapterId(CanAdapterManufacturer.Vector, 0x15), new UsbDevice{ DeviceId = @"USB\\\\VID_1248&PID_1001"} },
+                { new CanAdapterId(CanAdapterManufacturer.Peak, 0x51), new UsbDevice{ DeviceId = @"USB\\\\VID_0C72&PID_000"} },
                 { new CanAdapterId(CanAdapterManufacturer.Kvaser), new UsbDevice{ DeviceId = @"USB\\\\VID_0BFD&PID_000"} },
             };
 
