@@ -1,4 +1,3 @@
-using ASAP2;
 using jalnodor.Core.Ecu;
 using jalnodor.DeviceCommunicationService.Can.Interface;
 using jalnodor.DeviceCommunicationService.Xcp;
@@ -213,7 +212,7 @@ public partial class CanListener : IDisposable
                                         Cfg.HardwareType != Convert.ToInt32(configuration.AdapterType));
             // A manufacturer switch discards the provider, its configuration and the hot-plug Id,
             // because providers are vendor-specific.
-            var managerChanged = Manufacturer != configuration.AdapterManufacturer;
+            var managerChanged = Manufacturer != configuration.AdapterManufacturer || Provider is null;
             if (managerChanged)
             {
                 Id = null;
