@@ -136,7 +136,7 @@ public class AdvertisementsController : ControllerBase
                 // claimedSensors null, so the claim check is skipped for this connection.
                 try
                 {
-                    string serialized = File.ReadAllText(claimsFilePath);
+                    string serialized = System.IO.File.ReadAllText(claimsFilePath);
                     string decrypted = ClaimingHelperLocal.Decrypt(serialized);
                     ApplicationClaimsRepositoryJson? localClaimsRepo = ApplicationClaimsRepositoryJson.FromJson(decrypted);
                     if (localClaimsRepo is null)
@@ -304,9 +304,9 @@ public class AdvertisementsController : ControllerBase
                     {
                         firmwareVersion = $"{oemTpmsPayload.Version.Major}.{oemTpmsPayload.Version.Minor}";
                     }
-                    else if (payload is TpmsPayload tpmsPayload)
+                    else if (payload is TpmsPayload tpmsFirmwarePayload)
                     {
-                        var tpmsFirmware = SensorMonitor.ParseTpmsFirmware(tpmsPayload);
+                        var tpmsFirmware = SensorMonitor.ParseTpmsFirmware(tpmsFirmwarePayload);
                         firmwareVersion = $"{tpmsFirmware.Major}.{tpmsFirmware.Minor}";
                     }
                 }
@@ -542,7 +542,7 @@ public class AdvertisementsController : ControllerBase
         Response.Headers.Add("Content-Type", "text/event-stream");
 
         // Holds the request open for the life of the stream. It completes or faults together with
-        // the observable.
+        // the observable, and completes when the client leaves.
         var tcs = new TaskCompletionSource();
 
         // Build the observable and subscribe to stream advertisements to client
@@ -565,10 +565,11 @@ public class AdvertisementsController : ControllerBase
             {
                 tcs.SetResult();
             },
-            cancellationToken: HttpContext.RequestAborted
+            token: HttpContext.RequestAborted
         );
+        HttpContext.RequestAborted.Register(() => tcs.TrySetResult());
         await tcs.Task;
 
-        return Ok();
+        return new EmptyResult();
     }
 }

@@ -77,11 +77,12 @@ namespace jalnodor.AdvertisementApi
                 e => tcs.SetException(e),
                 () => tcs.SetResult(),
                 HttpContext.RequestAborted);
+            HttpContext.RequestAborted.Register(() => tcs.TrySetResult());
 
-            // The request stays open until the update stream completes or fails. RequestAborted is
-            // passed so a client disconnect ends the subscription.
+            // The request stays open until the update stream completes or fails, or the client
+            // leaves. RequestAborted is passed so a client disconnect ends the subscription.
             await tcs.Task;
-            return Ok();
+            return new EmptyResult();
         }
 
         private record ConnectionStatusDto(DateTimeOffset timestamp, List<ReceiverDto> receivers);

@@ -3,7 +3,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using jalnodor.Core.Data;
 using jalnodor.Core.Sensor;
-using jalnodor.Core.Utilities.Logging;
+using static jalnodor.Core.Utilities.Logging;
 using jalnodor.DeviceCommunicationService.Bluetooth.Interface;
 using jalnodor.DeviceCommunicationService.Info.Interface;
 using Grpc.Net.Client;

@@ -73,7 +73,7 @@ namespace jalnodor.AdvertisementApi
         {
             public bool CanRead(InputFormatterContext context)
             {
-                string contentType = context.HttpContext.Request.ContentType;
+                string contentType = context.HttpContext.Request.ContentType?.Split(';')[0];
                 if (contentType == "application/octet-stream" || contentType == "text/plain")
                     return true;
                 return false;
@@ -81,7 +81,7 @@ namespace jalnodor.AdvertisementApi
 
             public async Task<InputFormatterResult> ReadAsync(InputFormatterContext context)
             {
-                string contentType = context.HttpContext.Request.ContentType;
+                string contentType = context.HttpContext.Request.ContentType?.Split(';')[0];
                 switch (contentType)
                 {
                     case "application/octet-stream":

@@ -41,7 +41,7 @@ namespace jalnodor.Controllers
             var ipAddresses =
                 NetworkInterface.GetAllNetworkInterfaces()
                     .SelectMany(networkInterface => networkInterface.GetIPProperties().UnicastAddresses
-                        .Where(ip => ip.IsDnsEligible)
+                        .Where(ip => !OperatingSystem.IsWindows() || ip.IsDnsEligible) // known on Windows only
                         .Select(ip => ip.Address.ToString()))
                     .ToList();
 

@@ -1,0 +1,6 @@
+namespace jalnodor.Core.Data;
+
+public interface IApplicationClaimsRepository
+{
+    IEnumerable<ApplicationClaim> GetAllClaims();
+}

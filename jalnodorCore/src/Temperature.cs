@@ -1,0 +1,3 @@
+namespace jalnodor.Core;
+
+public record Temperature(double InCelsius);
