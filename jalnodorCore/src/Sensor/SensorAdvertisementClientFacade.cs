@@ -1,5 +1,4 @@
 using System.Reactive.Linq;
-using caldatix.Common.IO.Bluetooth.Ble;
 using Grpc.Core;
 using jalnodor.Core.Data;
 using jalnodor.DeviceCommunicationService.Bluetooth.Interface;
@@ -7,6 +6,9 @@ using jalnodor.DeviceCommunicationService.Info.Interface;
 using Serilog;
 
 namespace jalnodor.Core.Sensor;
+
+// The Bluetooth link's status: Disconnected or Connected.
+using ConnectionStatus = caldatix.Common.IO.Bluetooth.Ble.ConnectionStatus;
 
 /// <summary>
 /// The advertisements of one DCS, as one stream shared by all subscribers. The DCS is asked for a

@@ -1,4 +1,3 @@
-using caldatix.OneSystem.Common.Tpms;
 using caldatix.OneSystem.Common.Tpms.Payload;
 using Google.Protobuf.Collections;
 using jalnodor.DeviceCommunicationService.Bluetooth.Interface;
@@ -27,7 +26,7 @@ public static class SensorMonitor
     /// <summary>
     /// A TPMS payload's first byte is its protocol version: major in the high nibble, minor in the low one.
     /// </summary>
-    public static FirmwareVersion ParseTpmsFirmware(TpmsPayload payload) =>
+    public static caldatix.OneSystem.Common.Tpms.FirmwareVersion ParseTpmsFirmware(TpmsPayload payload) =>
         new((byte)(payload.PayloadTypeId >> 4), (byte)(payload.PayloadTypeId & 0x0F));
 
     /// <summary>
