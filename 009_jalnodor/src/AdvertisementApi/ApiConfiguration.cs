@@ -27,11 +27,13 @@ public class ApiConfiguration
     /// </summary>
     public double? SampleTime { get; set; }
 
-    /// <param name="address">host:port of the DCS, without a scheme.</param>
     public class Receiver
     {
         public required string title { get; set; }
 
+        /// <summary>
+        /// host:port of the DCS, without a scheme.
+        /// </summary>
         public required string address { get; set; }
     }
 }
