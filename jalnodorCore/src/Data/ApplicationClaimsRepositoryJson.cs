@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace jalnodor.Core.Data;
 
 /// <summary>
-/// The claims of a claims file, as JSON: {"claims":[{"mac":"AA-BB-CC-DD-EE-FF"}, ...]}.
+/// The claims of a claims file, as JSON: {"claims":[{"mac":"AA-BB-CC-DD-EE-FF","memo":"..."}, ...]}.
 /// </summary>
 public class ApplicationClaimsRepositoryJson : IApplicationClaimsRepository
 {
@@ -20,7 +20,7 @@ public class ApplicationClaimsRepositoryJson : IApplicationClaimsRepository
         try
         {
             var file = JsonSerializer.Deserialize<ClaimsFile>(json);
-            return file?.claims is null ? null : new(file.claims.Select(c => new ApplicationClaim(PhysicalAddress.Parse(c.mac))).ToList());
+            return file?.claims is null ? null : new(file.claims.Select(c => new ApplicationClaim(PhysicalAddress.Parse(c.mac), c.memo ?? "")).ToList());
         }
         catch (Exception e) when (e is JsonException or FormatException or ArgumentNullException)
         {
@@ -30,7 +30,10 @@ public class ApplicationClaimsRepositoryJson : IApplicationClaimsRepository
 
     public IEnumerable<ApplicationClaim> GetAllClaims() => Claims;
 
+    public static string ToJson(IEnumerable<ApplicationClaim> claims) =>
+        JsonSerializer.Serialize(new ClaimsFile(claims.Select(c => new ClaimEntry(BitConverter.ToString(c.Mac.GetAddressBytes()), c.Memo)).ToList()));
+
     private record ClaimsFile(List<ClaimEntry>? claims);
 
-    private record ClaimEntry(string mac);
+    private record ClaimEntry(string mac, string? memo);
 }

@@ -18,6 +18,12 @@ public static class ClaimingHelperLocal
 
     private const int NonceLength = 24;
 
+    public static string Encrypt(string text)
+    {
+        var nonce = SecretBox.GenerateNonce();
+        return Convert.ToBase64String([.. nonce, .. SecretBox.Create(Encoding.UTF8.GetBytes(text), nonce, ClaimsKey)]);
+    }
+
     /// <summary>
     /// Throws when the content is not base64 or was not made with the claims key.
     /// </summary>
