@@ -134,7 +134,7 @@ public class ProjectRepository
 
     public class TyreSet
     {
-        public string? Name { get; set; }
+        public string Name { get; set; } = "";
         public ConfigurationLayer CommonSensorConfigurationLayer { get; set; } = new();
         public ConfigurationLayer TPMSSpecificConfigurationLayer { get; set; } = new();
         public ConfigurationLayer IRSpecificConfigurationLayer { get; set; } = new();
@@ -154,7 +154,7 @@ public class ProjectRepository
         /// The values for this sensor, from the project's layers over the tyre set's to its own: the
         /// common layer, then the one of its type, at each level; a value set lower down wins.
         /// </summary>
-        public SensorConfig ToSensorConfig(TyreSet tyreSet)
+        public SensorConfig? ToSensorConfig(TyreSet tyreSet)
         {
             var project = tyreSet.Project!;
             var layers = SensorType == SensorType.IR

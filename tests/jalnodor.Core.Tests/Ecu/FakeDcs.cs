@@ -30,7 +30,7 @@ namespace jalnodor.Core.Tests.Ecu;
 /// file the read names), an XCP error, the flash progress. The data pack holds the profile below at
 /// version 1.0, with "A2L FL" and so on as A2L files.
 /// </summary>
-internal sealed class FakeDcs : IAsyncDisposable
+internal sealed partial class FakeDcs : IAsyncDisposable
 {
     public const string Profile = """
         {"major_version": "1", "minor_version": "0", "characteristics": [
@@ -86,6 +86,10 @@ internal sealed class FakeDcs : IAsyncDisposable
         dcs.App.MapGrpcService<FileUpload>();
         dcs.App.MapGrpcService<Xcp>();
         dcs.App.MapGrpcService<Flash>();
+        dcs.App.MapGrpcService<Info>();
+        dcs.App.MapGrpcService<Adverts>();
+        dcs.App.MapGrpcService<Characteristics>();
+        dcs.App.MapGrpcService<Ota>();
         await dcs.App.StartAsync();
         var address = dcs.App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         dcs.Channel = GrpcChannel.ForAddress(address);
