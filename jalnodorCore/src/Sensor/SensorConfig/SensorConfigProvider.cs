@@ -114,6 +114,7 @@ public class SensorConfigProvider(
         }
 
         var gattFile = pack.Force().GattFile;
+        var heldValues = held.Force().ToDictionary(x => x.Key, x => x.Value.Value);
         var changes = new List<RawValue>();
         foreach (var value in values)
         {
@@ -126,7 +127,7 @@ public class SensorConfigProvider(
             {
                 return Result<Unit, SetSensorConfigError>.Error(new SetSensorConfigError.WriteConfigError(ErrorType.InvalidCharacteristicFormat));
             }
-            if (Holds(held.Force().ToDictionary(x => x.Key, x => x.Value.Value), definition, encoded.Force()))
+            if (Holds(heldValues, definition, encoded.Force()))
             {
                 continue;
             }
