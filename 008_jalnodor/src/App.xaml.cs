@@ -50,7 +50,7 @@ public partial class App : System.Windows.Application
                 {
                     // Runs during Build, so the file logger is in place before the startup message
                     // below.
-                    Log.Logger = Logging.MakeDefaultLogger(context.Configuration, logName: "jalnodor.log");
+                    Log.Logger = Logging.MakeDefaultLogger(context.Configuration, logFileName: "jalnodor.log");
                 })
                 .Build();
 

@@ -2,6 +2,7 @@ using jalnodor.Core.Data.BulkUpdate;
 using jalnodor.Core.Data.ConfigurationBackup;
 using jalnodor.Core.Sensor.SensorFirmwareUpdate;
 using LiteDB;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using static jalnodor.Controllers.ProjectsController;
 

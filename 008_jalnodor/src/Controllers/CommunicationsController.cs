@@ -50,7 +50,7 @@ namespace jalnodor.Controllers
             var detailedResult = new StringBuilder(discoverResponse.Result.ToString());
             switch (discoverResponse.Result)
             {
-                case DeviceCommunicationService.Xcp.Interface.DiscoverResponse.Types.DiscoverResult.Succeeded:
+                case DeviceCommunicationService.Xcp.Interface.DiscoverResponse.Types.DiscoverResult.Success:
                     detailedResult.Append(", Discovered: [");
                     // Counts entries written so the separator goes only between entries: three
                     // control units give two ", ".
@@ -59,7 +59,7 @@ namespace jalnodor.Controllers
                     {
                         // Location values 0 to 3 print as FL, FR, RL, RR; any other value prints
                         // as its number. The XCP command and response ids are printed in hex.
-                        detailedResult.Append($"{(Location)ecu.Location} (XCP IDs:{ecu.CmdID:X}/{ecu.RspID:X} Major={ecu.Major} Minor={ecu.Minor} Build={ecu.Build}");
+                        detailedResult.Append($"{(Location)ecu.Location} (XCP IDs:{ecu.CmdID:X}/{ecu.RspID:X} Major={ecu.Major} Minor={ecu.Minor} Build={ecu.Build})");
                         idx++;
                         if (idx < discoverResponse.EcuResults.Count)
                         {
@@ -67,12 +67,12 @@ namespace jalnodor.Controllers
                         }
                     }
                     detailedResult.Append(']');
-                    // The detailed text starts with the result name, e.g. "Succeeded, Discovered:
+                    // The detailed text starts with the result name, e.g. "Success, Discovered:
                     // [...]".
                     return new($"Discovered {discoverResponse.EcuResults.Count} ECU(s)", detailedResult.ToString());
-                case DeviceCommunicationService.Xcp.Interface.DiscoverResponse.Types.DiscoverResult.NoResponse:
+                case DeviceCommunicationService.Xcp.Interface.DiscoverResponse.Types.DiscoverResult.ProviderMissing:
                     return new("CAN not found!");
-                case DeviceCommunicationService.Xcp.Interface.DiscoverResponse.Types.DiscoverResult.Failed:
+                case DeviceCommunicationService.Xcp.Interface.DiscoverResponse.Types.DiscoverResult.NoResponse:
                     return new("Broadcast failed!");
                 // Any other result is passed through by its name.
                 default:

@@ -1,5 +1,4 @@
 using jalnodor.Configs.Sensor;
-using jalnodor.DeviceCommunicationService.Bluetooth.Interface;
 using jalnodor.Core.Sensor.SensorConfig;
 using Microsoft.AspNetCore.Mvc;
 using static jalnodor.Core.Sensor.SensorConfig.SensorConfigProvider;

@@ -8,10 +8,9 @@ using jalnodor.Core.Ecu.EcuFirmwareUpdate;
 using jalnodor.Core.Ecu.EcuMonitor;
 using jalnodor.Core.FirmwareDataPack.Ecu;
 using jalnodor.Core.License;
-using jalnodor.DeviceCommunicationService.Xcp.Interface;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
-using ProjectsController;
+using static jalnodor.Controllers.ProjectsController;
 
 namespace jalnodor.Controllers;
 
@@ -70,21 +69,19 @@ public class EcuConfigsController : ControllerBase
 
                                 responseDto = new EcuConfigsDto(responseDto.configs.Prepend(new EcuConfigDto(
                                     name: "Full version",
-                                    factoryReset: true,
-                                    channels: null,
-                                    selectedValue: $"{firmwareVersion.CurValue}.{patchVersion}",
+                                    readOnly: true,
+                                    ascii: $"{firmwareVersion.CurValue}.{patchVersion}",
                                     description: "Full version",
-                                    type: "Firmware")));
+                                    category: "Firmware")));
 
                                 // Prepended after "Full version", so "Variant" ends up first in
                                 // the list, then "Full version", then the data pack's configs.
                                 responseDto = new EcuConfigsDto(responseDto.configs.Prepend(new EcuConfigDto(
                                     name: "Variant",
-                                    factoryReset: true,
-                                    channels: null,
-                                    selectedValue: variant?.Value ?? "Unknown Variant",
+                                    readOnly: true,
+                                    enumValue: variant?.Value ?? "Unknown Variant",
                                     description: "Factory configuration",
-                                    type: "Firmware")));
+                                    category: "Firmware")));
 
                                 return responseDto;
                             }

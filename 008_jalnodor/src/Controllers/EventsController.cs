@@ -5,7 +5,6 @@ using jalnodor.Core.Ecu.EcuConfig;
 using jalnodor.Core.Ecu.EcuFirmwareUpdate;
 using jalnodor.Core.Ecu.EcuMonitor;
 using jalnodor.Core.License;
-using jalnodor.Core.Network;
 using jalnodor.Core.Sensor;
 using jalnodor.Core.Sensor.Claiming;
 using jalnodor.Core.Sensor.SensorConfig;

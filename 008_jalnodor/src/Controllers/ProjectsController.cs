@@ -307,6 +307,10 @@ public class ProjectsController : ControllerBase
         {
             newProject.Id = new ObjectId(project.id);
         }
+        // Put keeps the firmware versions and variants of the project it changes.
+        (newProject.EcuFirmwareVersion, newProject.EcuVariant) = (project.ecuFirmwareVersion, project.ecuVariant);
+        (newProject.TpmsFirmwareVersion, newProject.TpmsVariant) = (project.tpmsFirmwareVersion, project.tpmsVariant);
+        (newProject.IrFirmwareVersion, newProject.IrVariant) = (project.irFirmwareVersion, project.irVariant);
         ImmutableInterlocked.TryAdd(ref State.LoadedProjects, newProject.Id, newProject);
 
         // Put only accepts ids already in LoadedProjects, so the TryAdd above must run first. Put
@@ -602,7 +606,7 @@ public class ProjectsController : ControllerBase
         {
             // Throw turns a parse error into an exception. The surrounding try blocks return it as
             // BadRequest.
-            var configDtoParsed = configDto.CreateEcuConfig(LicenseCheck).MapError(e => ErrorDto.FromErrorType(e).description).Throw();
+            var configDtoParsed = configDto.CreateEcuConfig(LicenseCheck).MapError(e => Configs.Ecu.ErrorDto.FromErrorType(e).description).Throw();
             layer.SetValuesFromEcuConfig(configDtoParsed);
         }
         void fillLayer2(ConfigurationLayer layer, SensorConfigDto configDto)
@@ -659,11 +663,11 @@ public class ProjectsController : ControllerBase
 
             // TYRE_SET carries the tyre set's position in the request, for example 2 for the third
             // set. TYRE_TYPE is fixed at 0.
-            var tyreSetCharacteristic = new CharacteristicDto("TYRE_SET", default, default, default, default, default, default, tsi, default, default, default, default, default, default, default, default, default, default, default, default);
-            var tyreTypeCharacteristic = new CharacteristicDto("TYRE_TYPE", default, default, default, default, default, default, 0, default, default, default, default, default, default, default, default, default, default, default, default);
+            var tyreSetCharacteristic = new CharacteristicDto("TYRE_SET", default, default, default, default, default, Configs.Sensor.Type.Number, tsi, default, default, default, default, default, default, default, default, default, default, default, default);
+            var tyreTypeCharacteristic = new CharacteristicDto("TYRE_TYPE", default, default, default, default, default, Configs.Sensor.Type.Number, 0, default, default, default, default, default, default, default, default, default, default, default, default);
             var commonCharacteristics = tyreSetDto.commonSensorConfiguration is null
                 ? new SensorConfigDto(new[] { tyreSetCharacteristic, tyreTypeCharacteristic })
-                : new SensorConfigDto(tyreSetDto.commonSensorConfiguration?.characteristics ?? Enumerable.Empty<CharacteristicDto>().Append(tyreSetCharacteristic).Append(tyreTypeCharacteristic));
+                : new SensorConfigDto((tyreSetDto.commonSensorConfiguration?.characteristics ?? Enumerable.Empty<CharacteristicDto>()).Append(tyreSetCharacteristic).Append(tyreTypeCharacteristic));
             fillLayer2(tyreSet.CommonSensorConfigurationLayer, commonCharacteristics);
             fillLayer2(tyreSet.TPMSSpecificConfigurationLayer, tyreSetDto.tpmsSpecificSensorConfiguration!);
             fillLayer2(tyreSet.IRSpecificConfigurationLayer, tyreSetDto.irSpecificSensorConfiguration!);
@@ -752,7 +756,10 @@ public class ProjectsController : ControllerBase
         }
 
         var loadedID = State.CurrentProjectId;
-        var loaded = State.LoadedProjects[loadedID];
+        if (TryGetProject(loadedID) is not { } loaded)
+        {
+            return BadRequest("No project is loaded");
+        }
         var updatedProject = loaded.ShallowCloneAndAssignNewId();
         updatedProject.Id = loaded.Id;
 
@@ -1037,7 +1044,7 @@ public class ProjectsController : ControllerBase
         var bytes = ProjectExporter.ExportProject(loaded);
 
         // Cancelling the save dialog returns 204 and writes nothing.
-        var rslt = await DialogsController.WriteFile("1SYSTEM project file|*.bf1project", "Save project file", loaded.Name!+".bf1project", () =>
+        var rslt = await DialogsController.WriteFile<Task<IActionResult>>("1SYSTEM project file|*.bf1project", "Save project file", loaded.Name!+".bf1project", () =>
         {
             return Task.FromResult<IActionResult>(NoContent());
         }, async filePath =>

@@ -1,5 +1,6 @@
 using System.Reflection;
 using jalnodor.Core.Ecu;
+using jalnodor.Core.Ecu.EcuMonitor;
 using jalnodor.Core.Utilities;
 
 namespace jalnodor.Events {

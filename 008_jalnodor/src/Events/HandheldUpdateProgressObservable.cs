@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using jalnodor.Core.IProgress;
+using static jalnodor.Core.IProgress;
 
 namespace jalnodor.Events;
 

@@ -150,18 +150,19 @@ public class
 
         public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Text definition)
         {
-            return (CharacteristicDto)new CharacteristicDto(
-                name: definition.Name,
-                title: definition.Title,
-                description: definition.Description,
-                category: definition.Category,
-                canRead: definition.CanRead,
-                canWrite: definition.CanWrite,
-                type: Type.Text,
-                textValue: Text.Value,
-                minLength: definition.MinLength,
-                maxLength: definition.MaxLength
-            );
+            return new CharacteristicDto
+            {
+                name = definition.Name,
+                title = definition.Title,
+                description = definition.Description,
+                category = definition.Category,
+                canRead = definition.CanRead,
+                canWrite = definition.CanWrite,
+                type = Type.Text,
+                textValue = Text.Value,
+                textMinLen = definition.MinLength,
+                textMaxLen = definition.MaxLength
+            };
         }
     }
 
@@ -182,16 +183,18 @@ public class
         /// </summary>
         public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Enum definition)
         {
-            return (CharacteristicDto)new CharacteristicDto(
-                name: definition.Name,
-                title: definition.Title,
-                description: definition.Description,
-                category: definition.Category,
-                canRead: definition.CanRead,
-                canWrite: definition.CanWrite,
-                type: Type.Enum,
-                enumValue: Enum.Value,
-                enumElementNames: definition.Values.Select(t => t.Item1.Value).ToArray());
+            return new CharacteristicDto
+            {
+                name = definition.Name,
+                title = definition.Title,
+                description = definition.Description,
+                category = definition.Category,
+                canRead = definition.CanRead,
+                canWrite = definition.CanWrite,
+                type = Type.Enum,
+                enumValue = Enum.Value,
+                enumOptions = definition.Values.Select(t => t.Item1.Value).ToArray()
+            };
         }
 
         public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Array b)

@@ -1,5 +1,4 @@
-using jalnodor.Core.Sensor;
-using jalnodor.DeviceCommunicationService.Bluetooth.Interface;
+using jalnodor.Core.Sensor.SensorConfig;
 
 namespace jalnodor.Configs.Sensor;
 
@@ -32,22 +31,22 @@ public record ErrorDto(
         return new ErrorDto(description);
     }
 
-    public static ErrorDto FromErrorType(SensorConfig.SetSensorConfigError errorType)
+    public static ErrorDto FromErrorType(SetSensorConfigError errorType)
     {
         // Unlisted cases throw ArgumentOutOfRangeException, so every new SetSensorConfigError
         // needs an arm here. A write error carries a Bluetooth ErrorType, and its text from the
         // other overload is appended after the prefix.
         var description = errorType switch
         {
-            SensorConfig.SetSensorConfigError.CannotWriteToOfflineSensor =>
+            SetSensorConfigError.CannotWriteToOfflineSensor =>
                 "Cannot change sensor configuration while sensor is offline.",
-            SensorConfig.SetSensorConfigError.ChangingManufacturerIdAndSeriesIdIsNotAllowed =>
+            SetSensorConfigError.ChangingManufacturerIdAndSeriesIdIsNotAllowed =>
                 "Changing manufacturer ID and series ID is not allowed.",
-            SensorConfig.SetSensorConfigError.SensorIsNotClaimed =>
+            SetSensorConfigError.SensorIsNotClaimed =>
                 "Sensor is not claimed.",
-            SensorConfig.SetSensorConfigError.SensorConfigIsNotAllowedToWrite =>
+            SetSensorConfigError.SensorConfigIsNotAllowedToWrite =>
                 "Sensor config is not allowed to write.",
-            SensorConfig.SetSensorConfigError.WriteConfigError error =>
+            SetSensorConfigError.WriteConfigError error =>
                 "The following error occurred while writing sensor config: " +
                 FromErrorType(error.Error).description,
             _ => throw new ArgumentOutOfRangeException(nameof(errorType))
