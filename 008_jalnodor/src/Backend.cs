@@ -1,7 +1,10 @@
 using Grpc.Core;
 using Grpc.Net.Client;
 using jalnodor.Controllers;
+using jalnodor.Core;
 using jalnodor.Core.Data;
+using jalnodor.Core.Data.BulkUpdate;
+using jalnodor.Core.Data.ConfigurationBackup;
 using jalnodor.Core.Ecu;
 using jalnodor.Core.Ecu.EcuConfig;
 using jalnodor.Core.Ecu.EcuFirmwareUpdate;
@@ -12,6 +15,10 @@ using jalnodor.Core.FirmwareDataPack.Sensor;
 using jalnodor.Core.HandheldFlasher;
 using jalnodor.Core.License;
 using jalnodor.Core.Sensor;
+using jalnodor.Core.Sensor.Claiming;
+using jalnodor.Core.Sensor.SensorConfig;
+using jalnodor.Core.Sensor.SensorFirmwareUpdate;
+using jalnodor.Core.Sensor.SensorMonitor;
 using jalnodor.Core.UpdateChecker;
 using jalnodor.Core.Utilities;
 using jalnodor.DeviceCommunicationService.Bluetooth.Interface;
@@ -73,6 +80,10 @@ public class Backend(MainWindow mainWindow)
         Also<ISensorFirmwareDataPackRepository, DataPackRepositoryLite>();
         Also<IEcuFirmwareDataPackRepository, DataPackRepositoryLite>();
         services.AddSingleton<ProjectsController.ProjectControllerState>();
+        services.AddSingleton<ProjectRepository>();
+        services.AddSingleton<BulkUpdateRepository>();
+        services.AddSingleton<ConfigurationBackupRepository>();
+        services.AddSingleton<ClaimsRepository>();
         services.AddSingleton(typeof(SetDiffer<,>));
         services.AddSingleton<SensorUpdateObservable>();
         services.AddSingleton<SensorBulkUpdateObservable>();
@@ -88,10 +99,28 @@ public class Backend(MainWindow mainWindow)
         services.AddSingleton<EcuCharacteristicService.EcuCharacteristicServiceClient>();
         services.AddSingleton<EcuFileUploadService.EcuFileUploadServiceClient>();
         services.AddSingleton<EcuUpdateService.EcuUpdateServiceClient>();
+        services.AddSingleton<BluetoothCharacteristicService.BluetoothCharacteristicServiceClient>();
+        services.AddSingleton<BlueGeckoOtaUpdateService.BlueGeckoOtaUpdateServiceClient>();
+        services.AddSingleton<IDcsServiceProvider, DcsServiceProvider>();
 
         services.AddSingleton(sp => new SensorAdvertisementClientFacade(
             sp.GetRequiredService<BluetoothAdvertisementService.BluetoothAdvertisementServiceClient>(),
             sp.GetRequiredService<InfoService.InfoServiceClient>(), sp.GetRequiredService<IMetadataStorage>(), DcsAddress(sp)));
+        services.AddSingleton<SensorStateMonitor>();
+        Also<ISensorMonitor, SensorStateMonitor>();
+        Also<ILastReadingRetriever, SensorStateMonitor>();
+        services.AddSingleton<ClaimingService>();
+        services.AddSingleton<IBluetoothClientWrapper, BluetoothClientWrapper>();
+        services.AddSingleton<SensorConfigProvider>();
+        Also<ISensorConfigurationSyncMonitor, SensorConfigProvider>();
+        services.AddSingleton(sp =>
+        {
+            // The updates' progress reaches the event stream through the observables it reads.
+            var update = ActivatorUtilities.CreateInstance<BlueGeckoOtaUpdate>(sp);
+            update.SingleUpdateProgress.Subscribe(sp.GetRequiredService<SensorUpdateObservable>().ProgressInfoSubject);
+            update.BulkUpdateProgress.Subscribe(sp.GetRequiredService<SensorBulkUpdateObservable>().ProgressInfoSubject);
+            return update;
+        });
         services.AddSingleton<EcuClientFacade>();
         services.AddSingleton<IEcuMonitor, EcuMonitor>();
         services.AddSingleton<EcuCharacteristicProvider>();

@@ -1,5 +1,9 @@
+using System.Reactive.Linq;
 using System.Reflection;
-using System.Text.Json.Nodes;
+using jalnodor.Core.FirmwareDataPack;
+using jalnodor.Core.Sensor.SensorMonitor;
+using jalnodor.Core.Tests.Ecu;
+using jalnodor.Core.Utilities;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -14,12 +18,14 @@ using Microsoft.Extensions.Logging;
 namespace jalnodor.Tests;
 
 /// <summary>
-/// 1System's backend in process, with the services Backend registers, without the window: over a
-/// DCS double and the update server's stand-in, with the handheld tool as a folder.
+/// 1System's backend in process, with the services Backend registers, without the window: over the
+/// DCS test double, whose data packs are imported as a user imports packs, and the update server's
+/// stand-in, with the handheld tool as a folder.
 /// </summary>
 public sealed class BackendFixture : IAsyncLifetime
 {
-    public DcsDouble Dcs { get; private set; } = null!;
+    public const ulong Sensor = 0xA1B2C3D4E5F6;
+    internal FakeDcs Dcs { get; private set; } = null!;
     public IHost Host { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
     public string Folder { get; } = Directory.CreateTempSubdirectory().FullName;
@@ -29,7 +35,7 @@ public sealed class BackendFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Dcs = await DcsDouble.Start();
+        Dcs = await FakeDcs.Start();
         UpdateServer = UpdateServerStandIn.UpdateServer.Create(["--urls", "http://127.0.0.1:0", "--LatestVersion", "99.1"]);
         await UpdateServer.StartAsync();
         var updateServer = UpdateServer.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
@@ -54,6 +60,21 @@ public sealed class BackendFixture : IAsyncLifetime
                 .Configure(app => Backend.UseRoutes(app)))
             .StartAsync();
         Client = Host.GetTestClient();
+        var packs = Get<DataPackRepositoryLite>();
+        packs.ImportDataPackWithoutCheckpoint((DataPackRepositoryLite)Dcs.DataPacks, force: true, setCustomFlag: true);
+        packs.ImportDataPackWithoutCheckpoint((DataPackRepositoryLite)Dcs.SensorPacks, force: true, setCustomFlag: true);
+    }
+
+    /// <summary>
+    /// The sensor advertises now, with the Standard variant's characteristics.
+    /// </summary>
+    public async Task SensorSeen(int rssi = -50)
+    {
+        Dcs.AddSensor(Sensor);
+        await Dcs.Advertise(Sensor, DateTimeOffset.Now, rssi);
+        var mac = MacConverter.ToPhysicalAddress(Sensor);
+        await Get<SensorStateMonitor>().Readings.FirstAsync(r => r.Any(x => x.Address.Equals(mac) && x.SignalStrength?.Rssi == rssi))
+            .Timeout(TimeSpan.FromSeconds(10));
     }
 
     public async Task DisposeAsync()

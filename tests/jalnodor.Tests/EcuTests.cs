@@ -11,7 +11,7 @@ namespace jalnodor.Tests;
 
 /// <summary>
 /// The ECU jobs over the DCS double, which reports one ECU at FL with firmware 1.0.7, the version
-/// of the shipped ECU data pack.
+/// of its ECU data pack.
 /// </summary>
 [Collection(nameof(BackendFixture))]
 public class EcuTests(BackendFixture fixture)
@@ -19,7 +19,7 @@ public class EcuTests(BackendFixture fixture)
     private readonly HttpClient Client = fixture.Client;
 
     [Theory]
-    [InlineData(DiscoverResult.Success, """{"result":"Discovered 1 ECU(s)","detailedResult":"Success, Discovered: [FL (XCP IDs:708/70C Major=1 Minor=0 Build=7)]"}""")]
+    [InlineData(DiscoverResult.Success, """{"result":"Discovered 1 ECU(s)","detailedResult":"Success, Discovered: [FL (XCP IDs:0/0 Major=1 Minor=0 Build=7)]"}""")]
     [InlineData(DiscoverResult.NoResponse, """{"result":"Broadcast failed!","detailedResult":null}""")]
     [InlineData(DiscoverResult.ProviderMissing, """{"result":"CAN not found!","detailedResult":null}""")]
     public async Task DiscoverCan_TellsTheEcusFound_OrWhyNone(DiscoverResult result, string expected)
@@ -68,7 +68,7 @@ public class EcuTests(BackendFixture fixture)
         var refused = await Client.PostAsJsonAsync("/EcuConfigs?location=FL", Config("config.license.manu_id", 2));
 
         Assert.Equal(HttpStatusCode.OK, written.StatusCode);
-        Assert.Equal(5, Assert.Single(Assert.Single(fixture.Dcs.Writes).Characteristics).Number);
+        Assert.Equal(5, Assert.Single(Assert.Single(fixture.Dcs.Writes).Request.Characteristics).Number);
         Assert.Equal((HttpStatusCode.InternalServerError, """{"description":"Changing manufacturer ID and series ID is not allowed."}"""),
             (refused.StatusCode, await refused.Content.ReadAsStringAsync()));
         Assert.Single(fixture.Dcs.Writes);
@@ -83,8 +83,8 @@ public class EcuTests(BackendFixture fixture)
         var reset = await Client.PostAsync("/EcuConfigs/factoryReset?location=FL", null);
 
         Assert.Equal(HttpStatusCode.OK, reset.StatusCode);
-        Assert.Equal(["config.license.manu_id=1", "config.license.series_id=1", "config.license.team_id=1"],
-            Assert.Single(fixture.Dcs.Writes).Characteristics.Select(c => $"{c.Name}={c.Number}").Order());
+        Assert.Equal(["config.license.manu_id=1", "config.license.series_id=1", "config.license.team_id=1", "config.mode=0"],
+            Assert.Single(fixture.Dcs.Writes).Request.Characteristics.Select(c => $"{c.Name}={c.Number}").Order());
     }
 
     [Fact]
@@ -105,5 +105,6 @@ public class EcuTests(BackendFixture fixture)
             steps.Select(s => (s.percentage, s.status)));
         Assert.All(steps, s => Assert.Equal("FR", s.location));
         Assert.Equal(HttpStatusCode.InternalServerError, unknown.StatusCode);
+        fixture.Dcs.FlashAnswers.Clear();
     }
 }

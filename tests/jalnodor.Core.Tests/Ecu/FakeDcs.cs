@@ -26,9 +26,9 @@ namespace jalnodor.Core.Tests.Ecu;
 
 /// <summary>
 /// A test double of the DCS's CAN, XCP and file services, served over gRPC on a loopback port. It
-/// answers from what a test sets: the ECUs found, each ECU's characteristics (told apart by the A2L
-/// file the read names), an XCP error, the flash progress. The data pack holds the profile below at
-/// version 1.0, with "A2L FL" and so on as A2L files.
+/// answers from what a test sets: the discovery's result and the ECUs found, each ECU's
+/// characteristics (told apart by the A2L file the read names), an XCP error, the flash progress.
+/// The data pack holds the profile below at version 1.0, with "A2L FL" and so on as A2L files.
 /// </summary>
 internal sealed partial class FakeDcs : IAsyncDisposable
 {
@@ -50,6 +50,8 @@ internal sealed partial class FakeDcs : IAsyncDisposable
     private WebApplication App = null!;
     private GrpcChannel Channel = null!;
 
+    public string Address { get; private set; } = "";
+
     public readonly List<DiscoverResponse.Types.ECUResult> Ecus = [new() { Location = 0, Major = 1, Minor = 0, Build = 7 }];
     public readonly Dictionary<string, List<Characteristic>> Values = new() { ["FL"] = Ecu(1, 1, 1, 0, "S-1") };
     public readonly Dictionary<string, string> Files = new();
@@ -58,6 +60,7 @@ internal sealed partial class FakeDcs : IAsyncDisposable
     public readonly Channel<CanUsbAdapterState.Types.UsbState> AdapterStates = System.Threading.Channels.Channel.CreateUnbounded<CanUsbAdapterState.Types.UsbState>();
     public readonly Channel<SignalUpdate> Signals = System.Threading.Channels.Channel.CreateUnbounded<SignalUpdate>();
     public SetConfigurationResponse.Types.Result ConfigurationResult = SetConfigurationResponse.Types.Result.Success;
+    public DiscoverResponse.Types.DiscoverResult DiscoverResult = DiscoverResponse.Types.DiscoverResult.Success;
     public XcpErrorType? ReadError, WriteError;
     public int Uploads;
 
@@ -92,6 +95,7 @@ internal sealed partial class FakeDcs : IAsyncDisposable
         dcs.App.MapGrpcService<Ota>();
         await dcs.App.StartAsync();
         var address = dcs.App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        dcs.Address = address;
         dcs.Channel = GrpcChannel.ForAddress(address);
         return dcs;
     }
@@ -176,7 +180,7 @@ internal sealed partial class FakeDcs : IAsyncDisposable
     private sealed class Xcp(FakeDcs dcs) : EcuCharacteristicService.EcuCharacteristicServiceBase
     {
         public override Task<DiscoverResponse> Discover(DiscoverRequest request, ServerCallContext context) =>
-            Task.FromResult(new DiscoverResponse { EcuResults = { dcs.Ecus } });
+            Task.FromResult(new DiscoverResponse { Result = dcs.DiscoverResult, EcuResults = { dcs.Ecus } });
 
         public override Task<ReadCharacteristicsResponse> ReadCharacteristics(ReadCharacteristicsRequest request, ServerCallContext context) =>
             Task.FromResult(dcs.ReadError is { } error
