@@ -1,4 +1,3 @@
-using jalnodor.Core.Utilities;
 using LiteDB;
 
 namespace jalnodor.Core.Data;
@@ -15,7 +14,7 @@ public class MetadataStorageLite : IMetadataStorage, IDisposable
 
     public MetadataStorageLite()
     {
-        Database = new LiteDatabase($"Filename={Path.Combine(ApplicationPaths.ProgramData, "Metadata.lite")};Connection=shared");
+        Database = LiteDatabases.Open("Metadata.lite");
         SettingsCollection = Database.GetCollection<Settings>("Settings");
     }
 
