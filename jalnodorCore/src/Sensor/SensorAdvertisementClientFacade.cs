@@ -74,7 +74,7 @@ public class SensorAdvertisementClientFacade
                 var request = new SubscriptionRequest
                 {
                     UpdateFrequencyInMilliseconds = UpdateFrequencyInMilliseconds,
-                    BluetoothOptions = new BluetoothRequestOptions { UseDongle = MetadataStorage.Settings.BluetoothSettings.BluetoothMode == BluetoothMode.Dongle }
+                    BluetoothOptions = SensorConfig.BluetoothClientWrapper.Options(MetadataStorage)
                 };
                 using var subscription = AdvertisementClient.Subscribe(request, cancellationToken: call.Token);
                 while (await subscription.ResponseStream.MoveNext(call.Token))
