@@ -127,7 +127,8 @@ public class SensorConfigProvider(
             {
                 return Result<Unit, SetSensorConfigError>.Error(new SetSensorConfigError.WriteConfigError(ErrorType.InvalidCharacteristicFormat));
             }
-            if (Holds(heldValues, definition, encoded.Force()))
+            var raw = new RawValue(definition.Uuid, encoded.Force());
+            if (Holds(heldValues, raw))
             {
                 continue;
             }
@@ -139,7 +140,7 @@ public class SensorConfigProvider(
             {
                 return Result<Unit, SetSensorConfigError>.Error(new SetSensorConfigError.ChangingManufacturerIdAndSeriesIdIsNotAllowed());
             }
-            changes.Add(new RawValue(definition.Uuid, encoded.Force()));
+            changes.Add(raw);
         }
         return (await BluetoothClientWrapper.SetRawValues(address, changes, cancellationToken))
             .MapError(e => (SetSensorConfigError)new SetSensorConfigError.WriteConfigError(e));
@@ -162,16 +163,11 @@ public class SensorConfigProvider(
 
     /// <summary>
     /// Writes every value the pack lets write, whether the sensor holds it or not, as after a
-    /// firmware update; values the pack does not define or that do not fit it are left out.
+    /// firmware update.
     /// </summary>
     internal Task<Result<Unit, ErrorType>> WriteValues(ulong address, SensorDataPack pack, IEnumerable<CharacteristicValue> values,
         CancellationToken cancellationToken) =>
-        BluetoothClientWrapper.SetRawValues(address, values
-            .Select(v => pack.GattFile.CharacteristicsByName.GetValueOrDefault(v.Name) is { CanWrite: true } d && CharacteristicCodec.Encode(d, v) is { IsSuccess: true } raw
-                ? new RawValue(d.Uuid, raw.Force())
-                : null)
-            .OfType<RawValue>()
-            .ToList(), cancellationToken);
+        BluetoothClientWrapper.SetRawValues(address, Writable(pack, values).ToList(), cancellationToken);
 
     public IObservable<IEnumerable<(PhysicalAddress address, SyncStatus status)>> SyncStatusChanges => SyncStatusSubject.AsObservable();
 
@@ -201,10 +197,7 @@ public class SensorConfigProvider(
         var statuses = addresses.Where(LocalConfigurations.ContainsKey)
             .Select(address => (address, Held[address] is not { } held
                 ? SyncStatus.Offline
-                : LocalConfigurations[address].Characteristics.All(v =>
-                    held.Pack.GattFile.CharacteristicsByName.GetValueOrDefault(v.Name) is not { CanWrite: true } d
-                    || CharacteristicCodec.Encode(d, v) is not { IsSuccess: true } raw
-                    || Holds(held.Values, d, raw.Force()))
+                : Writable(held.Pack, LocalConfigurations[address].Characteristics).All(raw => Holds(held.Values, raw))
                     ? SyncStatus.InSync
                     : SyncStatus.OutOfSync))
             .ToList();
@@ -214,8 +207,18 @@ public class SensorConfigProvider(
         }
     }
 
-    private static bool Holds(IReadOnlyDictionary<Guid, byte[]> values, CharacteristicDefinition definition, byte[] raw) =>
-        values.TryGetValue(definition.Uuid, out var held) && held.SequenceEqual(raw);
+    /// <summary>
+    /// The values the pack lets write, as the sensor holds them; values the pack does not define or
+    /// that do not fit it are left out.
+    /// </summary>
+    private static IEnumerable<RawValue> Writable(SensorDataPack pack, IEnumerable<CharacteristicValue> values) =>
+        values.Select(v => pack.GattFile.CharacteristicsByName.GetValueOrDefault(v.Name) is { CanWrite: true } d && CharacteristicCodec.Encode(d, v) is { IsSuccess: true } raw
+                ? new RawValue(d.Uuid, raw.Force())
+                : null)
+            .OfType<RawValue>();
+
+    private static bool Holds(IReadOnlyDictionary<Guid, byte[]> values, RawValue raw) =>
+        values.TryGetValue(raw.Guid, out var held) && held.SequenceEqual(raw.Value);
 
     /// <summary>
     /// The first variant whose defaults of the classifying characteristics the sensor holds.
