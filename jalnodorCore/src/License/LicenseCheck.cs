@@ -32,7 +32,7 @@ public class LicenseCheck
     /// <summary>
     /// The licence while it is unexpired; checked on every read.
     /// </summary>
-    private LicensePayload? Valid => Payload is { } p && !(p.expirationDate <= DateTimeOffset.UtcNow) ? p : null;
+    private LicensePayload? Valid => Unexpired(Payload);
 
     public LicenseMode LicenseMode => Valid?.mode ?? LicenseMode.None;
 
@@ -78,8 +78,7 @@ public class LicenseCheck
     /// </summary>
     public bool CheckAndStoreLicenseFileContent(string content)
     {
-        var payload = Read(content);
-        if (payload is null || payload.expirationDate <= DateTimeOffset.UtcNow)
+        if (Unexpired(Read(content)) is not { } payload)
         {
             return false;
         }
@@ -88,6 +87,9 @@ public class LicenseCheck
         Payload = payload;
         return true;
     }
+
+    private static LicensePayload? Unexpired(LicensePayload? payload) =>
+        payload is not null && !(payload.expirationDate <= DateTimeOffset.UtcNow) ? payload : null;
 
     private LicensePayload? Read(string content)
     {
