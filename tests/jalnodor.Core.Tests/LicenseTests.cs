@@ -104,7 +104,6 @@ public class LicenseTests
     {
         public byte[] Fingerprint { get; } = RandomNumberGenerator.GetBytes(32);
         public byte[] PublicFingerprint => PublicKeyBox.GenerateKeyPair(Fingerprint).PublicKey;
-        public string FingerprintAsString => Convert.ToBase64String(Fingerprint);
         public string PublicFingerprintAsString => Convert.ToBase64String(PublicFingerprint);
     }
 }

@@ -9,7 +9,5 @@ public interface IFingerprintTools
 
     byte[] PublicFingerprint { get; }
 
-    string FingerprintAsString { get; }
-
     string PublicFingerprintAsString { get; }
 }
