@@ -29,15 +29,15 @@ public class ClaimingTests
     public void AManualClaim_NeedsTheCodeDerivedFromTheAddress()
     {
         var service = Service();
-        var added = new List<PhysicalAddress>();
-        service.ClaimsAdded += (_, e) => added.AddRange(e.Macs);
+        var added = 0;
+        service.ClaimsAdded += (_, _) => added++;
 
         Assert.False(service.AddManualClaim(A, Code(B), "memo"));
         Assert.False(service.IsClaimed(A));
         Assert.True(service.AddManualClaim(A, Code(A), "memo"));
 
         Assert.True(service.IsClaimed(A));
-        Assert.Equal([A], added);
+        Assert.Equal(1, added);
         Assert.Equal(new ApplicationClaim(A, "memo"), Assert.Single(service.ClaimsRepository.GetAllClaims()));
     }
 
@@ -59,11 +59,11 @@ public class ClaimingTests
         var service = Service();
         service.AddManualClaim(A, Code(A), "a");
         service.AddManualClaim(B, Code(B), "b");
-        var removed = new List<PhysicalAddress>();
-        service.ClaimsRemoved += (_, e) => removed.AddRange(e.Macs);
+        var removed = 0;
+        service.ClaimsRemoved += (_, _) => removed++;
 
         service.RemoveClaims([A.ToString(), C.ToString()]);
-        Assert.Equal([A], removed);
+        Assert.Equal(1, removed);
         Assert.False(service.IsClaimed(A));
 
         Assert.Throws<FormatException>(() => service.ClaimsRepository.ModifyMemos(new[] { "0A-00-00-00-00-02", "not an address" }.Select(PhysicalAddress.Parse), "new"));

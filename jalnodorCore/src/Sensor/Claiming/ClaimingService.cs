@@ -12,15 +12,9 @@ namespace jalnodor.Core.Sensor.Claiming;
 /// </summary>
 public class ClaimingService(ClaimsRepository claimsRepository, ILastReadingRetriever lastReadingRetriever, LicenseCheck licenseCheck)
 {
-    public class ClaimsAddedEventArgs(IReadOnlyList<PhysicalAddress> macs) : EventArgs
-    {
-        public IReadOnlyList<PhysicalAddress> Macs { get; } = macs;
-    }
+    public class ClaimsAddedEventArgs : EventArgs;
 
-    public class ClaimsRemovedEventArgs(IReadOnlyList<PhysicalAddress> macs) : EventArgs
-    {
-        public IReadOnlyList<PhysicalAddress> Macs { get; } = macs;
-    }
+    public class ClaimsRemovedEventArgs : EventArgs;
 
     public event EventHandler<ClaimsAddedEventArgs>? ClaimsAdded;
 
@@ -58,8 +52,11 @@ public class ClaimingService(ClaimsRepository claimsRepository, ILastReadingRetr
 
     public void RemoveClaims(List<string> macs)
     {
-        var removed = macs.Select(PhysicalAddress.Parse).Where(ClaimsRepository.Remove).ToList();
-        ClaimsRemoved?.Invoke(this, new ClaimsRemovedEventArgs(removed));
+        foreach (var mac in macs)
+        {
+            ClaimsRepository.Remove(PhysicalAddress.Parse(mac));
+        }
+        ClaimsRemoved?.Invoke(this, new ClaimsRemovedEventArgs());
     }
 
     /// <summary>
@@ -102,6 +99,6 @@ public class ClaimingService(ClaimsRepository claimsRepository, ILastReadingRetr
         {
             ClaimsRepository.Set(claim.Mac, claim.Memo);
         }
-        ClaimsAdded?.Invoke(this, new ClaimsAddedEventArgs(claims.Select(c => c.Mac).ToList()));
+        ClaimsAdded?.Invoke(this, new ClaimsAddedEventArgs());
     }
 }
