@@ -150,19 +150,19 @@ public class
 
         public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Text definition)
         {
-            return new CharacteristicDto
-            {
-                name = definition.Name,
-                title = definition.Title,
-                description = definition.Description,
-                category = definition.Category,
-                canRead = definition.CanRead,
-                canWrite = definition.CanWrite,
-                type = Type.Text,
-                textValue = Text.Value,
-                textMinLen = definition.MinLength,
-                textMaxLen = definition.MaxLength
-            };
+            return (CharacteristicDto)new CharacteristicDto(
+                name: definition.Name,
+                title: definition.Title,
+                description: definition.Description,
+                category: definition.Category,
+                canRead: definition.CanRead,
+                canWrite: definition.CanWrite,
+                type: Type.Text,
+                textValue: Text.Value,
+                textMinLen: definition.MinLength,
+                textMaxLen: definition.MaxLength,
+                numberValue: null, hexValue: null, pointMapValue: null, enumValue: null, securityCodeValue: null, numberUnit: null, numberMin: null, numberMax: null, hexSize: null, enumOptions: null
+            );
         }
     }
 
@@ -183,18 +183,17 @@ public class
         /// </summary>
         public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Enum definition)
         {
-            return new CharacteristicDto
-            {
-                name = definition.Name,
-                title = definition.Title,
-                description = definition.Description,
-                category = definition.Category,
-                canRead = definition.CanRead,
-                canWrite = definition.CanWrite,
-                type = Type.Enum,
-                enumValue = Enum.Value,
-                enumOptions = definition.Values.Select(t => t.Item1.Value).ToArray()
-            };
+            return (CharacteristicDto)new CharacteristicDto(
+                name: definition.Name,
+                title: definition.Title,
+                description: definition.Description,
+                category: definition.Category,
+                canRead: definition.CanRead,
+                canWrite: definition.CanWrite,
+                type: Type.Enum,
+                enumValue: Enum.Value,
+                enumOptions: definition.Values.Select(t => t.Item1.Value).ToArray(),
+                numberValue: null, hexValue: null, pointMapValue: null, securityCodeValue: null, numberUnit: null, numberMin: null, numberMax: null, hexSize: null, textValue: null, textMinLen: null, textMaxLen: null);
         }
 
         public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Array b)

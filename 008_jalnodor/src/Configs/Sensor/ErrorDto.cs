@@ -1,3 +1,4 @@
+using SensorConfig = jalnodor.Core.Sensor.SensorConfig;
 using jalnodor.Core.Sensor.SensorConfig;
 
 namespace jalnodor.Configs.Sensor;
@@ -31,22 +32,22 @@ public record ErrorDto(
         return new ErrorDto(description);
     }
 
-    public static ErrorDto FromErrorType(SetSensorConfigError errorType)
+    public static ErrorDto FromErrorType(SensorConfig.SetSensorConfigError errorType)
     {
         // Unlisted cases throw ArgumentOutOfRangeException, so every new SetSensorConfigError
         // needs an arm here. A write error carries a Bluetooth ErrorType, and its text from the
         // other overload is appended after the prefix.
         var description = errorType switch
         {
-            SetSensorConfigError.CannotWriteToOfflineSensor =>
+            SensorConfig.SetSensorConfigError.CannotWriteToOfflineSensor =>
                 "Cannot change sensor configuration while sensor is offline.",
-            SetSensorConfigError.ChangingManufacturerIdAndSeriesIdIsNotAllowed =>
+            SensorConfig.SetSensorConfigError.ChangingManufacturerIdAndSeriesIdIsNotAllowed =>
                 "Changing manufacturer ID and series ID is not allowed.",
-            SetSensorConfigError.SensorIsNotClaimed =>
+            SensorConfig.SetSensorConfigError.SensorIsNotClaimed =>
                 "Sensor is not claimed.",
-            SetSensorConfigError.SensorConfigIsNotAllowedToWrite =>
+            SensorConfig.SetSensorConfigError.SensorConfigIsNotAllowedToWrite =>
                 "Sensor config is not allowed to write.",
-            SetSensorConfigError.WriteConfigError error =>
+            SensorConfig.SetSensorConfigError.WriteConfigError error =>
                 "The following error occurred while writing sensor config: " +
                 FromErrorType(error.Error).description,
             _ => throw new ArgumentOutOfRangeException(nameof(errorType))
