@@ -9,7 +9,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp;
 
 internal static class EcuDiscover
 {
-    private static readonly Regex IdMatcher = new Regex(@"(\d+)_(\d+)_(\d+)_(FL|FR|RL|RR|[0-3])\b");
+    private static readonly Regex IdMatcher = new Regex(@"(\d+)_(\d+)_(\d+)_(FL|FR|RL|RR|[0-3])(?!\d)");
 
     private static readonly A2LXCP_PROTOCOL_LAYER protocol = new A2LXCP_PROTOCOL_LAYER
     {
