@@ -1,5 +1,3 @@
-using System.Net.NetworkInformation;
-using caldatix.OneSystem.Common.Tpms.BleAdvertisements;
 using caldatix.OneSystem.Common.Tpms.Claiming;
 using caldatix.OneSystem.Common.Tpms.Encryption;
 
@@ -28,14 +26,6 @@ public class CipherClaimingAndAddressTests
         Assert.Matches("^[0-9]{3}$", code);
         Assert.Equal(code, SvcGenerator.GenerateCode(new byte[] { 0xAA, 0xBB, 0xCC, 0xDD, 0xEE, 0xFF }));
         Assert.NotEqual(code, SvcGenerator.GenerateCode("AA-BB-CC-DD-EE-FE"));
-    }
-
-    [Fact]
-    public void AdvertisementAddressComesFromTheLow48BitsMostSignificantFirst()
-    {
-        var advertisement = new BleSensorAdvertisement(DateTimeOffset.UnixEpoch, 0x1234_AABB_CCDD_EEFFUL, "sensor", -60, null);
-
-        Assert.Equal(PhysicalAddress.Parse("AA-BB-CC-DD-EE-FF"), advertisement.Address);
     }
 
     [Fact]

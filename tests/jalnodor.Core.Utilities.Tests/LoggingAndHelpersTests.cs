@@ -41,7 +41,7 @@ public class LoggingAndHelpersTests
         var address = PhysicalAddress.Parse("AA-BB-CC-DD-EE-FF");
 
         Assert.Equal(0xAABB_CCDD_EEFFUL, MacConverter.ToUInt64Address(address));
-        Assert.Equal(address, MacConverter.ToPhysicalAddress(0xAABB_CCDD_EEFFUL));
+        Assert.Equal(address, MacConverter.ToPhysicalAddress(0x1234_AABB_CCDD_EEFFUL));
         Assert.Equal(0UL, MacConverter.ToUInt64Address(PhysicalAddress.Parse("AA-BB-CC")));
     }
 }
