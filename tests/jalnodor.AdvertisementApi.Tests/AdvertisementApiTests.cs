@@ -1,7 +1,9 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Text;
+using jalnodor.Core.Tests.Ecu;
 using jalnodor.Core.Utilities;
 using jalnodor.License;
 using Microsoft.AspNetCore.Http;
@@ -126,13 +128,13 @@ public class AdvertisementApiTests(ApiFixture fixture) : IClassFixture<ApiFixtur
     [Fact]
     public async Task Connections_ReceiverNotThere_ThenConnectedWhenTheDcsAnswers()
     {
-        var port = DcsDouble.FreePort();
+        var port = FreePort();
         await Configuration(IPAddress.Loopback, Receivers(("Bench", port)));
         using var events = new StreamReader(await Client.GetStreamAsync("/Connections"));
 
         Assert.Contains("""{"name":"Bench","status":"Disconnected"}""", await events.ReadLineAsync());
 
-        await using var dcs = await DcsDouble.Start(port);
+        await using var dcs = await FakeDcs.Start(port);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         string? line;
         do
@@ -165,9 +167,9 @@ public class AdvertisementApiTests(ApiFixture fixture) : IClassFixture<ApiFixtur
     [Fact]
     public async Task LoggingPackage_HoldsTheAppInfoAndThePackageOfEachReceiverThatAnswers()
     {
-        var port = DcsDouble.FreePort();
-        await using var dcs = await DcsDouble.Start(port);
-        await Configuration(IPAddress.Loopback, Receivers(("Bench", port), ("Gone", DcsDouble.FreePort())));
+        var port = FreePort();
+        await using var dcs = await FakeDcs.Start(port);
+        await Configuration(IPAddress.Loopback, Receivers(("Bench", port), ("Gone", FreePort())));
 
         using var zip = new ZipArchive(await Client.GetStreamAsync("/Info/loggingPackage"));
 
@@ -175,7 +177,16 @@ public class AdvertisementApiTests(ApiFixture fixture) : IClassFixture<ApiFixtur
         Assert.Contains(names, n => n.EndsWith("Info.txt"));
         Assert.DoesNotContain("Gone.zip", names);
         using var package = new StreamReader(zip.GetEntry("Bench.zip")!.Open());
-        Assert.Equal(DcsDouble.InfoPackage, await package.ReadToEndAsync());
+        Assert.Equal("package", await package.ReadToEndAsync());
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     private static string Receivers(params (string title, int port)[] receivers) =>

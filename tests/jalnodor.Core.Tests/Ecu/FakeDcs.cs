@@ -74,12 +74,12 @@ internal sealed partial class FakeDcs : IAsyncDisposable
         new() { Name = "info.serial", Ascii = serial, Readonly = true }
     ];
 
-    public static async Task<FakeDcs> Start()
+    public static async Task<FakeDcs> Start(int port = 0)
     {
         var dcs = new FakeDcs();
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, o => o.Protocols = HttpProtocols.Http2));
+        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, o => o.Protocols = HttpProtocols.Http2));
         builder.Services.AddGrpc();
         builder.Services.AddSingleton(dcs);
         dcs.App = builder.Build();
