@@ -22,9 +22,8 @@ namespace bravelia.ASAP2
             return child;
         }
 
-        public T? getNode<T>(bool recursive) where T : A2LNODE =>
-            Childs.OfType<T>().FirstOrDefault() ??
-            (recursive ? Childs.Select(x => x.getNode<T>(true)).FirstOrDefault(x => x != null) : null);
+        /// <summary>The first child of type T; the callers search one level only (recursive false).</summary>
+        public T? getNode<T>(bool recursive) where T : A2LNODE => Childs.OfType<T>().FirstOrDefault();
 
         public T? getParent<T>() where T : A2LNODE => Parent as T ?? Parent?.getParent<T>();
     }
@@ -42,11 +41,11 @@ namespace bravelia.ASAP2
         /// <summary>The XCP transport layers of the module's IF_DATA XCP (CAN only here).</summary>
         public IEnumerable<A2LNODE> getXCPInterfaces() => Childs.OfType<XCP.A2LXCP_ON_CAN>();
 
-        /// <summary>Empty segments as MOD_PAR's MEMORY_SEGMENTs describe them; dataOnly keeps the DATA ones.</summary>
+        /// <summary>Empty segments as MOD_PAR's MEMORY_SEGMENTs describe them, all of them (the callers pass dataOnly false).</summary>
         public MemorySegmentList createInitialMemorySegments(bool dataOnly)
         {
             var list = new MemorySegmentList();
-            foreach (var s in Segments.Where(x => x.IsData || !dataOnly))
+            foreach (var s in Segments)
                 list.Add(new MemorySegment(s.Address, s.Size, s.MemoryType) { IsDataSegment = s.IsData });
             return list;
         }

@@ -161,12 +161,10 @@ namespace bravelia.ASAP2
                 switch (b.Kind)
                 {
                     case "PROTOCOL_LAYER":
-                        var protocol = parent.add(new A2LXCP_PROTOCOL_LAYER
+                        parent.add(new A2LXCP_PROTOCOL_LAYER
                         {
-                            Timings = b.Args.Skip(1).Take(7).Select(x => (ushort)Num(x)).ToArray(),
-                            MaxCTO = (byte)Num(b.Args[8]), MaxDTO = (ushort)Num(b.Args[9])
+                            Timings = b.Args.Skip(1).Take(7).Select(x => (ushort)Num(x)).ToArray(), MaxCTO = (byte)Num(b.Args[8])
                         });
-                        protocol.OptionalCmds.AddRange(b.Args.Where((x, i) => i > 0 && b.Args[i - 1] == "OPTIONAL_CMD"));
                         break;
                     case "DAQ":
                         parent.add(new A2LXCP_DAQ());

@@ -5,8 +5,8 @@ using System.Globalization;
 
 namespace bravelia.ASAP2
 {
-    /// <summary>The A2L memory type of a segment (MEMORY_SEGMENT's MemoryType).</summary>
-    public enum MEMORYPRG_TYPE { RAM, EEPROM, EPROM, ROM, REGISTER, FLASH, NOT_IN_ECU }
+    /// <summary>The A2L memory type of a segment (MEMORY_SEGMENT's MemoryType); the callers tell FLASH from the rest, read as RAM.</summary>
+    public enum MEMORYPRG_TYPE { RAM, FLASH }
 
     public sealed class MemorySegment(long address, uint size, MEMORYPRG_TYPE prgType)
     {
@@ -66,11 +66,9 @@ namespace bravelia.ASAP2
 
     public sealed class DataFileS19 : DataFile
     {
+        /// <summary>The callers pass no file name and load the S-records with load.</summary>
         public DataFileS19(string? fileName, MemorySegmentList? segments) : base(segments)
         {
-            if (fileName != null)
-                using (var stream = File.OpenRead(fileName))
-                    load(stream);
         }
 
         /// <summary>

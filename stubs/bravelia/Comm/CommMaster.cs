@@ -7,7 +7,7 @@ namespace bravelia.Comm
     public abstract class CommMaster
     {
         /// <summary>The calibration page in use; this stand-in works on one page, 0.</summary>
-        public byte ActivePage { get; protected set; }
+        public byte ActivePage { get; }
 
         /// <summary>Reads size bytes of ECU memory.</summary>
         public abstract bool readSync(int size, byte ext, uint addr, out byte[] data);

@@ -8,19 +8,17 @@ namespace bravelia.Helpers
         public enum SKType
         {
             None = 0,
-            CCP = 1,
             XCP = 2
         }
 
         private delegate uint ComputeKeyFunc(byte privilege, byte seedLength, byte[] seed, ref byte keyLength, byte[] key);
         private readonly ComputeKeyFunc? mComputeKey;
 
-        /// <summary>Loads the library at path; Type tells which protocols it computes keys for.</summary>
+        /// <summary>Loads the library at path; Type tells whether it computes XCP keys.</summary>
         public NativeSKDLL(string path) : base(path)
         {
             mComputeKey = createDelegate<ComputeKeyFunc>("XCP_ComputeKeyFromSeed");
-            Type = (mComputeKey != null ? SKType.XCP : SKType.None) |
-                   (GetProcAddress(mHandle, "ASAP1A_CCP_ComputeKeyFromSeed") != IntPtr.Zero ? SKType.CCP : SKType.None);
+            Type = mComputeKey != null ? SKType.XCP : SKType.None;
         }
 
         public SKType Type { get; }
