@@ -38,13 +38,8 @@ namespace bravelia.Comm.XCP
         public ResourceType ResourceProtectionState { get; set; }
     }
 
-    public sealed class RespGetCommModeInfo
-    {
-        public byte CommModeOptional { get; init; }
-        public byte MaxBS { get; init; }
-        public byte MinST { get; init; }
-        public byte QueueSize { get; init; }
-    }
+    /// <summary>The callers read nothing of the answer.</summary>
+    public sealed class RespGetCommModeInfo;
 
     public abstract class XCPMasterBase(A2LXCP_PROTOCOL_LAYER protocol) : CommMaster
     {
@@ -52,7 +47,7 @@ namespace bravelia.Comm.XCP
         private bool mBigEndian;
         protected bool mConnected;
 
-        /// <summary>False lets Connect ask for the comm mode info when the slave offers it.</summary>
+        /// <summary>The callers set it; this stand-in's Connect makes no default requests either way.</summary>
         public bool PreventDefaultRequests { get; set; }
 
         /// <summary>Sends one command packet and returns the response packet (PID 0xFF or 0xFE), or a transport error.</summary>
@@ -84,8 +79,6 @@ namespace bravelia.Comm.XCP
             mConnected = true;
             mBigEndian = (response[2] & 0x01) != 0;
             mMaxCto = response[3];
-            if (!PreventDefaultRequests && (response[2] & 0x80) != 0)
-                GetCommModeInfo(out _);
             return result;
         }
 
@@ -98,11 +91,8 @@ namespace bravelia.Comm.XCP
 
         public CmdResult GetCommModeInfo(out RespGetCommModeInfo info)
         {
-            var result = command(out var r, T(0), 0xFB);
-            info = result == CmdResult.OK && r.Length >= 7
-                ? new RespGetCommModeInfo { CommModeOptional = r[2], MaxBS = r[4], MinST = r[5], QueueSize = r[6] }
-                : new RespGetCommModeInfo();
-            return result;
+            info = new RespGetCommModeInfo();
+            return command(out _, T(0), 0xFB);
         }
 
         /// <summary>PROGRAM_RESET; a slave that resets without answering counts as done.</summary>
@@ -132,7 +122,7 @@ namespace bravelia.Comm.XCP
         /// <summary>GET_SEED and UNLOCK for each resource bit that is both requested and protected in status.</summary>
         public CmdResult unlockECU(RespGetStatus status, NativeSKDLL seedKey, ResourceType resource)
         {
-            foreach (byte bit in new byte[] { 0x01, 0x04, 0x08, 0x10 })
+            foreach (byte bit in new byte[] { 0x01, 0x04, 0x10 })
             {
                 if (((byte)resource & (byte)status.ResourceProtectionState & bit) == 0)
                     continue;
