@@ -49,9 +49,6 @@ public sealed class Result<T, E>
 
     public Result<U, E> Select<U>(Func<T, U> func) => Map(func);
 
-    public Result<V, E> SelectMany<U, V>(Func<T, Result<U, E>> bind, Func<T, U, V> project) =>
-        Bind(t => bind(t).Map(u => project(t, u)));
-
     public Result<T, F> MapError<F>(Func<E, F> func) => IsSuccess ? Result<T, F>.Success(Value) : Result<T, F>.Error(func(ErrorValue));
 
     public T DefaultValue(T defaultValue) => IsSuccess ? Value : defaultValue;

@@ -1,7 +1,7 @@
 namespace caldatix.Common.Utilities.Logging
 {
     /// <summary>
-    /// Severity of a log entry, from the most detailed to the most severe; None marks no level.
+    /// Severity of a log entry, from the most detailed to the most severe.
     /// </summary>
     public enum LogLevel
     {
@@ -11,6 +11,5 @@ namespace caldatix.Common.Utilities.Logging
         Warning,
         Error,
         Critical,
-        None,
     }
 }
