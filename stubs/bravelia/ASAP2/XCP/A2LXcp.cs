@@ -32,13 +32,9 @@ namespace bravelia.ASAP2.XCP
 
     public sealed class A2LXCP_ON_CAN() : A2LNODE(A2LType.XCP_ON_CAN)
     {
-        /// <summary>Copies the IDs and the settings of another transport layer.</summary>
-        public A2LXCP_ON_CAN(A2LXCP_ON_CAN other) : this()
-        {
-            (CANIDCmd, CANIDResp, CANIDBroadcast, Name, Parent) =
-                (other.CANIDCmd, other.CANIDResp, other.CANIDBroadcast, other.Name, other.Parent);
-            Childs.AddRange(other.Childs);
-        }
+        /// <summary>Copies the IDs of another transport layer (the callers read no settings from the copy).</summary>
+        public A2LXCP_ON_CAN(A2LXCP_ON_CAN other) : this() =>
+            (CANIDCmd, CANIDResp, CANIDBroadcast) = (other.CANIDCmd, other.CANIDResp, other.CANIDBroadcast);
 
         /// <summary>CAN_ID_MASTER; bit 31 set for an extended identifier, as in all CAN IDs here.</summary>
         public uint CANIDCmd { get; set; }

@@ -41,13 +41,12 @@ namespace bravelia.Comm.CAN
         {
         }
 
+        /// <summary>The callers read no frame's bus or type; only ID, data and direction are kept.</summary>
         public CANFrame(ref string busId, uint id, byte[] data, byte len, bool isTx, FrameType type)
         {
-            BusId = busId;
             ID = id;
             Data = data[..Math.Min(len, data.Length)];
             IsTx = isTx;
-            Type = type;
         }
 
         public CANFrame(ref string busId, uint id, ulong data, byte len, bool isTx)
@@ -55,12 +54,10 @@ namespace bravelia.Comm.CAN
         {
         }
 
-        public string BusId { get; }
         /// <summary>Identifier; bit 31 set for an extended (29-bit) identifier.</summary>
         public uint ID { get; }
         public byte[] Data { get; }
         public bool IsTx { get; }
-        public FrameType Type { get; }
     }
 
     public class CANConfiguration(int channel, CANBaudrate baudrate, CANFDBaudrate baudrateFD)
