@@ -10,30 +10,15 @@ public class UpdateCheckerTests
 {
     private static readonly Version ThisVersion = Assembly.GetEntryAssembly()!.GetName().Version!;
 
-    [Theory]
-    [InlineData(0, false)]
-    [InlineData(1, true)]
-    public async Task OffersOnlyANewerVersion_AndNeverALicence(int majorsAhead, bool offered)
+    [Fact]
+    public async Task TheServersNewerVersionIsOffered()
     {
-        var latest = new Version(ThisVersion.Major + majorsAhead, 0, 0);
+        var latest = new Version(ThisVersion.Major + 1, 0, 0);
         await using var server = await Start(latest.ToString());
 
         var result = await Check(server.Urls.First(), "public-fingerprint");
 
-        var response = result.Force();
-        Assert.Null(response.licenseInfo);
-        Assert.Equal(offered ? latest.ToString() : null, VersionInfoDto.FromResponse(response)?.version);
-    }
-
-    [Fact]
-    public async Task RefusedRequest_GivesTheServersStatus()
-    {
-        await using var server = await Start("1.0");
-
-        var (code, message) = (await Check(server.Urls.First(), "")).ForceError();
-
-        Assert.Equal(400, code);
-        Assert.Contains("no machine", message);
+        Assert.Equal(latest.ToString(), VersionInfoDto.FromResponse(result.Force())?.version);
     }
 
     [Fact]

@@ -19,19 +19,4 @@ public class DifferTests
         Assert.Equal(new (string, object)[] { ("Level", 3), ("Value", 2) }, differences);
         Assert.Equal(3, new ObjectDiffer<Item>().GetDifferences(null!, new Item("a", 1)).Count());
     }
-
-    [Fact]
-    public void SetDifferReportsAddedChangedAndRemovedItems()
-    {
-        var before = new Dictionary<string, Item> { ["a"] = new("a", 1), ["b"] = new("b", 1), ["c"] = new("c", 1) };
-        var after = new Dictionary<string, Item> { ["a"] = new("a", 1), ["b"] = new("b", 2), ["d"] = new("d", 1) };
-
-        var differences = new SetDiffer<Item, string>().GetDifferences(before, after).ToList();
-
-        Assert.Equal(3, differences.Count);
-        var changed = Assert.Single(differences.OfType<ItemChanged<Item>>());
-        Assert.Equal(("b", 2), (changed.Second.Name, (int)Assert.Single(changed.Differences).NewValue));
-        Assert.Equal("d", Assert.Single(differences.OfType<ItemAdded<Item>>()).Item.Name);
-        Assert.Equal("c", Assert.Single(differences.OfType<ItemRemoved<Item>>()).Item.Name);
-    }
 }

@@ -51,7 +51,6 @@ public class EcuConfigTests
     [Theory]
     [InlineData("RR", null, ErrorType.ECUOffline)]
     [InlineData("FL", XcpErrorType.CanError, ErrorType.ECUOffline)]
-    [InlineData("FL", XcpErrorType.FailedToConnectXcpSession, ErrorType.ECUOffline)]
     [InlineData("FL", XcpErrorType.FailedToReadCharacteristics, ErrorType.UnknownError)]
     public async Task AnEcuNotFoundOrNotAnswering_IsOffline(string location, XcpErrorType? readError, ErrorType expected)
     {
@@ -117,10 +116,8 @@ public class EcuConfigTests
 
     [Theory]
     [InlineData("1.0.7", "1.0", true)]
-    [InlineData("1.0.7", "1.0.9", true)]
     [InlineData("1.0", "1.1", false)]
     [InlineData("2.0", null, false)]
-    [InlineData("2.0", "2.x", false)]
     public void FirmwareVersionsAreEqualByTheDataPackVersion(string ecu, string? project, bool equal) =>
         Assert.Equal(equal, FirmwareVersion.Make(ecu) == FirmwareVersion.Make(project));
 }

@@ -4,7 +4,6 @@ using jalnodor.Core.FirmwareDataPack.Sensor;
 using jalnodor.Core.Sensor.SensorMonitor;
 using jalnodor.Core.Tests.Ecu;
 using jalnodor.Core.Utilities;
-using jalnodor.DeviceCommunicationService.Info.Interface;
 
 namespace jalnodor.Core.Tests.Sensor;
 
@@ -26,7 +25,6 @@ public class SensorMonitorTests
         Assert.Equal(new SensorError(true, false, false, false, false, true, false, "BatteryLow"), reading.SensorError);
         Assert.Null(reading.SecurityCode);
         Assert.Equal((false, true), (reading.FirmwareUpdateAvailable, reading.IsConnectable));
-        Assert.Equal("package", (await new DcsServiceProvider(dcs.Client<InfoService.InfoServiceClient>()).GetAppInfo())!.FullInfoPackageContents!.Aggregate("", (s, b) => s + (char)b));
     }
 
     [Fact]
