@@ -29,7 +29,6 @@ services.AddSingleton<IMetadataStorage, MetadataStorageLite>();
 services.AddSingleton<ReceiverClients>();
 services.AddSingleton(_ => ApiDatabase.GetDatabase(Path.Combine(ApplicationPaths.ProgramData, "AdvertisementApi.lite")));
 services.AddSingleton<ITagRepository, TagRepositoryLite>();
-services.AddSingleton(provider => provider.GetRequiredService<ApiDatabase>().ClaimsRepository);
 
 var app = builder.Build();
 app.MapControllers();

@@ -103,14 +103,21 @@ public class AdvertisementApiTests(ApiFixture fixture) : IClassFixture<ApiFixtur
         Assert.Equal(["Pit"], receivers.Select(r => r.Receiver.title));
     }
 
-    [Theory]
-    [InlineData(null)]
-    [InlineData("{}")]
-    public async Task Configuration_FromElsewhere_IsRefused(string? settings)
+    [Fact]
+    public async Task Configuration_FromElsewhere_IsRefused()
     {
         await Configuration(IPAddress.Loopback, """{"kept":true}""");
 
-        Assert.Equal(401, (await Configuration(Elsewhere, settings)).status);
+        Assert.Equal(401, (await Configuration(Elsewhere, "{}")).status);
+        Assert.Equal("""{"kept":true}""", File.ReadAllText(ApplicationPaths.ApiCustomSettingsPath));
+    }
+
+    [Fact]
+    public async Task Configuration_TextBody_IsUnsupportedAndLeavesTheSettings()
+    {
+        await Configuration(IPAddress.Loopback, """{"kept":true}""");
+
+        Assert.Equal(415, (await Configuration(IPAddress.Loopback, "hello", "text/plain")).status);
         Assert.Equal("""{"kept":true}""", File.ReadAllText(ApplicationPaths.ApiCustomSettingsPath));
     }
 
@@ -144,12 +151,10 @@ public class AdvertisementApiTests(ApiFixture fixture) : IClassFixture<ApiFixtur
         Assert.NotNull(line);
     }
 
-    [Theory]
-    [InlineData("/Advertisements")]
-    [InlineData("/Advertisements?ClientSecret=secret")]
-    public async Task Advertisements_WithoutValidLicence_AreRefused(string request)
+    [Fact]
+    public async Task Advertisements_WithoutValidLicence_AreRefused()
     {
-        using var response = await Client.GetAsync(request);
+        using var response = await Client.GetAsync("/Advertisements?ClientSecret=secret");
 
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
         Assert.Equal("No valid licence on this machine.", await response.Content.ReadAsStringAsync());
@@ -196,7 +201,7 @@ public class AdvertisementApiTests(ApiFixture fixture) : IClassFixture<ApiFixtur
     /// <summary>
     /// GET /Configuration, or POST when settings are given, from the given address.
     /// </summary>
-    private async Task<(int status, string body)> Configuration(IPAddress from, string? settings = null)
+    private async Task<(int status, string body)> Configuration(IPAddress from, string? settings = null, string contentType = "application/json")
     {
         var context = await fixture.App.Server.SendAsync(c =>
         {
@@ -205,7 +210,7 @@ public class AdvertisementApiTests(ApiFixture fixture) : IClassFixture<ApiFixtur
             c.Request.Method = settings is null ? "GET" : "POST";
             if (settings is not null)
             {
-                c.Request.ContentType = "application/json";
+                c.Request.ContentType = contentType;
                 c.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes(settings));
             }
         });

@@ -74,7 +74,7 @@ namespace jalnodor.AdvertisementApi
             public bool CanRead(InputFormatterContext context)
             {
                 string contentType = context.HttpContext.Request.ContentType?.Split(';')[0];
-                if (contentType == "application/octet-stream" || contentType == "text/plain")
+                if (context.ModelType == typeof(TagValue) && (contentType == "application/octet-stream" || contentType == "text/plain"))
                     return true;
                 return false;
             }

@@ -1,3 +1,5 @@
+// Stand-in for the handheld tool's protocol, which is not in this code: the tool is modelled as a
+// USB drive with HANDHELD.TXT at its root, onto which the firmware is copied as FIRMWARE.BIN.
 using jalnodor.Core.Utilities;
 using Microsoft.Extensions.Options;
 
