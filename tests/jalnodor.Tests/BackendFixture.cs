@@ -41,6 +41,7 @@ public sealed class BackendFixture : IAsyncLifetime
         var updateServer = UpdateServer.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         Directory.CreateDirectory(Path.Combine(Folder, "firmware"));
         Directory.CreateDirectory(Path.Combine(Folder, "tool"));
+        File.WriteAllText(Path.Combine(Folder, "ecu.dbc"), "");
 
         Host = await new HostBuilder()
             .ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string?>
@@ -48,7 +49,8 @@ public sealed class BackendFixture : IAsyncLifetime
                 ["DcsAddress"] = Dcs.Address,
                 ["VersionCheckOptions:Url"] = updateServer,
                 ["FlasherOptions:FirmwareFolder"] = Path.Combine(Folder, "firmware"),
-                ["FlasherOptions:ToolRoots:0"] = Path.Combine(Folder, "tool")
+                ["FlasherOptions:ToolRoots:0"] = Path.Combine(Folder, "tool"),
+                ["EcuFileOptions:DbcFile"] = Path.Combine(Folder, "ecu.dbc")
             }))
             .ConfigureLogging(l => l.ClearProviders())
             .ConfigureWebHost(web => web.UseTestServer()

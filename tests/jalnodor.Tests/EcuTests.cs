@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Google.Protobuf.WellKnownTypes;
 using jalnodor.Core.Ecu.EcuFirmwareUpdate;
+using jalnodor.DeviceCommunicationService.Can.Interface;
 using jalnodor.DeviceCommunicationService.Xcp.Interface;
 using jalnodor.Events;
 using static jalnodor.Core.IProgress;
@@ -85,6 +87,26 @@ public class EcuTests(BackendFixture fixture)
         Assert.Equal(HttpStatusCode.OK, reset.StatusCode);
         Assert.Equal(["config.license.manu_id=1", "config.license.series_id=1", "config.license.team_id=1", "config.mode=0"],
             Assert.Single(fixture.Dcs.Writes).Request.Characteristics.Select(c => $"{c.Name}={c.Number}").Order());
+    }
+
+    [Fact]
+    public async Task Events_TellTheTyreSensorAnEcuReports()
+    {
+        using var response = await Client.GetAsync("/Events", HttpCompletionOption.ResponseHeadersRead);
+        using var events = new StreamReader(await response.Content.ReadAsStreamAsync());
+        await events.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
+
+        Signal Sent(string name, double value) =>
+            new() { DeviceName = "ECU_FL", MessageName = "ECU_FL_WS_DATA", SignalName = name, CurrentValue = value, LastUpdate = Timestamp.FromDateTime(DateTime.UtcNow) };
+        fixture.Dcs.Signals.Writer.TryWrite(new SignalUpdate { Success = new() { Signals = { Sent("PRESSURE", 2400), Sent("Temperature", 31), Sent("GAS_LOSS", 1) } } });
+
+        string? line;
+        do
+        {
+            line = await events.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        } while (!line!.Contains("ecuSensor"));
+        Assert.Equal("""data:[{"eventName":"ecuSensorAdded","value":{"location":"FL","pressure":2400.0,"temperature":31.0,"warningFlags":""" +
+            """{"warning":false,"highTemp":false,"underPressureHard":false,"underPressureSoft":false,"gasLoss":true,"runFlat":false}}}]""", line);
     }
 
     [Fact]

@@ -8,13 +8,17 @@ namespace jalnodor.Core.Ecu.EcuMonitor;
 
 /// <summary>
 /// Follows the ECUs through the CAN facade: discovery tells which are connected and their firmware,
-/// the decoded CAN signals tell when each was last heard and its error flags.
+/// the decoded CAN signals tell when each was last heard, its error flags and the tyre sensor it reports.
 /// </summary>
 public class EcuMonitor : IEcuMonitor
 {
     public record CanError(bool Error, bool CfgcntlRxTimeout, bool TimestampRxTimeout, bool AtmPressRxTimeout, bool VehSpeedRxTimeout);
 
     public record EcuError(bool Error, bool HighTemperature, bool HighVoltage, bool LowVoltage);
+
+    public record WarningFlags(bool Warning, bool HighTemp, bool UnderPressureHard, bool UnderPressureSoft, bool GasLoss, bool RunFlat);
+
+    public record EcuSensor(double? Pressure, double? Temperature, WarningFlags WarningFlags);
 
     public record EcuState(
         Location Location,
@@ -23,7 +27,8 @@ public class EcuMonitor : IEcuMonitor
         ConnectionStatus ConnectionStatus,
         CanError CanError,
         EcuError EcuError,
-        bool? FirmwareUpdateAvailable);
+        bool? FirmwareUpdateAvailable,
+        EcuSensor? Sensor = null);
 
     private readonly IEcuFirmwareDataPackRepository DataPackRepository;
     private readonly BehaviorSubject<IEnumerable<EcuState>> States = new([]);
@@ -58,6 +63,8 @@ public class EcuMonitor : IEcuMonitor
     /// A signal belongs to the ECU whose DBC node name ends with its location, as the DCS files them.
     /// It sets the flag of the same name, case and underscores aside: CAN_ERROR and ECU_ERROR the
     /// groups' Error, CFGCNTL_RX_TIMEOUT CanError.CfgcntlRxTimeout, HIGH_VOLTAGE EcuError.HighVoltage.
+    /// The signals of its WS_DATA message ("&lt;node&gt;_WS_DATA", as the DCS names it) tell its tyre
+    /// sensor the same way: PRESSURE, TEMPERATURE and the warning flags, GAS_LOSS WarningFlags.GasLoss.
     /// </summary>
     private void OnSignals(IEnumerable<Signal> signals)
     {
@@ -76,7 +83,10 @@ public class EcuMonitor : IEcuMonitor
     {
         var on = signal.CurrentValue != 0;
         var (can, ecu) = (state.CanError, state.EcuError);
-        return signal.SignalName.Replace("_", "").ToUpperInvariant() switch
+        var name = signal.SignalName.Replace("_", "").ToUpperInvariant();
+        if (signal.MessageName == signal.DeviceName + "_WS_DATA")
+            return state with { Sensor = Apply(state.Sensor ?? new EcuSensor(null, null, new(false, false, false, false, false, false)), name, signal.CurrentValue) };
+        return name switch
         {
             "CANERROR" => state with { CanError = can with { Error = on } },
             "CFGCNTLRXTIMEOUT" => state with { CanError = can with { CfgcntlRxTimeout = on } },
@@ -88,6 +98,23 @@ public class EcuMonitor : IEcuMonitor
             "HIGHVOLTAGE" => state with { EcuError = ecu with { HighVoltage = on } },
             "LOWVOLTAGE" => state with { EcuError = ecu with { LowVoltage = on } },
             _ => state
+        };
+    }
+
+    private static EcuSensor Apply(EcuSensor sensor, string name, double value)
+    {
+        var (on, flags) = (value != 0, sensor.WarningFlags);
+        return name switch
+        {
+            "PRESSURE" => sensor with { Pressure = value },
+            "TEMPERATURE" => sensor with { Temperature = value },
+            "WARNING" => sensor with { WarningFlags = flags with { Warning = on } },
+            "HIGHTEMP" => sensor with { WarningFlags = flags with { HighTemp = on } },
+            "UNDERPRESSUREHARD" => sensor with { WarningFlags = flags with { UnderPressureHard = on } },
+            "UNDERPRESSURESOFT" => sensor with { WarningFlags = flags with { UnderPressureSoft = on } },
+            "GASLOSS" => sensor with { WarningFlags = flags with { GasLoss = on } },
+            "RUNFLAT" => sensor with { WarningFlags = flags with { RunFlat = on } },
+            _ => sensor
         };
     }
 
