@@ -59,9 +59,12 @@ namespace caldatix.Common.IO.Bluetooth.BlueGecko
                 await _device.OtaBegin();
                 chunksUploaded = await Upload(token);
 
-                // OtaEnd and OtaClose still run after a mid-upload cancellation, so UploadComplete
-                // is then withheld by the count check below.
-                await _device.OtaEnd();
+                // OtaEnd tells the device the image is whole, so a mid-upload cancellation sends
+                // only OtaClose, and UploadComplete is withheld by the same count check below.
+                if (chunksUploaded == _fileLoader.ChunkCount)
+                {
+                    await _device.OtaEnd();
+                }
                 try
                 {
                     // The OTA Close command may throw an exception, as the Blue Gecko device resets as soon as it receives

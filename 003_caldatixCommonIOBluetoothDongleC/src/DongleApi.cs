@@ -594,8 +594,9 @@ public class DongleApi : IDisposable, IAdvertisementFeed
     /// </summary>
     private void ResumeAdvertisementsIfNeeded()
     {
-        // Connecting the multicast reruns the scan setup above.
-        if(AdvertisementSubscribersCount > 0)
+        // Connecting the multicast reruns the scan setup above. No scan runs while a device is
+        // connected.
+        if(AdvertisementSubscribersCount > 0 && ConnectedDevice is null)
         {
             AdvertisementSubscription = AdvertisementsInternal.Connect();
         }

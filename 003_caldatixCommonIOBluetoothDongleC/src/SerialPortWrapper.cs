@@ -56,19 +56,26 @@ namespace caldatix.Common.IO.Bluetooth.Dongle.Core
                         .Subscribe(_ =>
                         {
                             // Drains every buffered line per event; read errors such as timeouts
-                            // are swallowed and the loop retries while bytes remain.
-                            while (Port?.BytesToRead > 0)
+                            // are swallowed and the loop retries while bytes remain. A port that
+                            // Close disposes meanwhile ends the loop.
+                            try
                             {
-                                try
+                                while (Port?.BytesToRead > 0)
                                 {
-                                    var line = Port?.ReadLine();
-                                    if (line == null) continue;
-                                    DebugSubject.OnNext(line);
-                                    observer.OnNext(line);
+                                    try
+                                    {
+                                        var line = Port?.ReadLine();
+                                        if (line == null) continue;
+                                        DebugSubject.OnNext(line);
+                                        observer.OnNext(line);
+                                    }
+                                    catch
+                                    {
+                                    }
                                 }
-                                catch
-                                {
-                                }
+                            }
+                            catch (InvalidOperationException)
+                            {
                             }
                         });
                 }
@@ -103,10 +110,10 @@ namespace caldatix.Common.IO.Bluetooth.Dongle.Core
             var options = OptionsRetriever();
             var port = new SerialPort(options.PortName, options.BaudRate, options.Parity, options.DataBits, options.StopBits)
             {
-                Encoding = options.Encoding,
+                Encoding = options.Encoding ?? Encoding.ASCII,
                 RtsEnable = options.RtsEnable,
                 DtrEnable = options.DtrEnable,
-                NewLine = options.NewLine,
+                NewLine = options.NewLine ?? "\n",
                 ReadTimeout = ReadTimeoutMs,
             };
             // Port is only published after Open succeeds, so a failed open leaves the previous
@@ -140,7 +147,7 @@ namespace caldatix.Common.IO.Bluetooth.Dongle.Core
         }
 
         /// <summary>
-        /// A null Encoding or NewLine is passed straight to SerialPort as given.
+        /// A null Encoding or NewLine leaves SerialPort's own default (ASCII, "\n").
         /// </summary>
         internal record PortOptions(string PortName, int BaudRate = 9600, Parity Parity = Parity.None, int DataBits = 8, StopBits StopBits = StopBits.One, Encoding Encoding = null!, bool RtsEnable = false, bool DtrEnable = true, string? NewLine = null);
     }

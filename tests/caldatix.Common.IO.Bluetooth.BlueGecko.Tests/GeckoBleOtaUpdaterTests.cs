@@ -58,6 +58,20 @@ public class GeckoBleOtaUpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task A_cancelled_upload_closes_without_ending_the_partial_image()
+    {
+        var (updater, states) = await Updater();
+        using var cancel = new CancellationTokenSource();
+        Data.Fail = _ => { if (Data.Writes.Count == 2) cancel.Cancel(); return null; };
+
+        await updater.Update(Firmware, cancel.Token);
+
+        Assert.Equal(new byte[] { 0x00, 0x04 }, Control.Writes.Select(Assert.Single));
+        Assert.Equal(2, Data.Writes.Count);
+        Assert.Equal(UpdateState.UploadCancelled, states[^1].State);
+    }
+
+    [Fact]
     public async Task Initialise_needs_the_OTA_service()
     {
         var device = new GeckoBleDevice(new FakeRemoteDevice(new FakeService("0000180A-0000-1000-8000-00805F9B34FB", Control)), new NullLogger());

@@ -92,6 +92,27 @@ public class DongleApiTests
     }
 
     [Fact]
+    public void Reading_the_firmware_version_while_connected_starts_no_scan()
+    {
+        using var dongle = new FakeDongle
+        {
+            After = c => c.StartsWith("AT+GAPCONNECT") ? ["""{268:"0000"}"""]
+                : c.StartsWith("AT+ENTERPASSKEY") ? ["""{769:"0000"}"""]
+                : c == "ATI" ? ["""{"fwVer":"2.7.9"}"""]
+                : [],
+        };
+        using var api = dongle.Start();
+        Assert.True(api.Connect("AA:BB:CC:DD:EE:FF", "123456").IsSuccess);
+        using var scan = new Scan(api);
+
+        Assert.Equal("2.7.9", api.GetDongleFirmwareVersion().Force());
+        api.SetScanFilter(0x8BD);
+
+        dongle.WaitFor("AT+SCANFILTER", 2);
+        Assert.Equal(0, dongle.Count("AT+FINDSCANDATA="));
+    }
+
+    [Fact]
     public void An_error_reply_fails_the_command_with_its_code_and_message()
     {
         using var dongle = new FakeDongle();

@@ -309,6 +309,7 @@ namespace bravelia.Comm.Vector
         protected internal ManualResetEvent mCancelEvent;
         protected internal NativeWaitHandle mNativeHandle;
         private Task mReceiveTask;
+        private bool mDisposed;
 
         public HWType[] AvailableHardwareTypes
         {
@@ -346,8 +347,12 @@ namespace bravelia.Comm.Vector
             // The config is read per instance, after the driver is known to be open.
             mDriverConfig = default;
             if ((result = GetDriverConfig(ref mDriverConfig)) != Status.SUCCESS)
+            {
+                // No instance is left to dispose, so this one is uncounted here.
+                if (--mInstanceCounter == 0) CloseDriver();
                 throw new CAN.CANConfigException("Vector Driver", 
                     $"Failed to get driver config, result={result}");
+            }
         }
 
         protected internal void initializeApp(HWType hwType, int channel, BusType busType)
@@ -393,9 +398,10 @@ namespace bravelia.Comm.Vector
             if (mPortHandle < 0) return;
             if (mCancelEvent != null)
             {
-                // Signals the receive loop to stop before the wait handles are disposed. The
-                // running task is not awaited.
+                // Signals the receive loop to stop and waits for it to end, so the wait handles
+                // and the port are not released under it.
                 mCancelEvent.Set();
+                mReceiveTask?.Wait();
                 mReceiveTask = null;
                 mNativeHandle?.Dispose();
                 mNativeHandle = null;
@@ -411,10 +417,13 @@ namespace bravelia.Comm.Vector
 
         public override void Dispose()
         {
+            // Each instance is counted off once, so a repeated Dispose cannot close the driver
+            // under another live instance.
+            if (mDisposed) return;
+            mDisposed = true;
             close();
             mCancelEvent?.Dispose();
-            // Floors the counter at 0 so that repeated Dispose calls cannot drive it negative. The
-            // driver is closed when the count reaches 0.
+            // Floors the counter at 0. The driver is closed when the count reaches 0.
             mInstanceCounter = Math.Max(mInstanceCounter -= 1, 0);
             if (mInstanceCounter == 0) CloseDriver();
             base.Dispose();

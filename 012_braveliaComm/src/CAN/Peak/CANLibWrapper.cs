@@ -616,7 +616,10 @@ namespace bravelia.Comm.CAN.Peak
                 Task.Factory.StartNew(() => receiveThread());
             }
             else
+            {
+                unInitialize(canHandle);
                 throw new CANConfigException(mConfig.BusId, $"Failed to set receive event, result:{result}");
+            }
 
             mCANHandle = canHandle;
             return true;
@@ -637,6 +640,7 @@ namespace bravelia.Comm.CAN.Peak
             lock (mReceiveBuffer)
                 mReceiveBuffer.Clear();
             mCANHandle = 0xFFFF;
+            UseCANFD = false;
             return true;
         }
 

@@ -204,7 +204,7 @@ namespace bravelia.Comm.LIN.Peak
             if ((Status)RegisterClient("Master", 0, ref mLINHandle) != Status.OK)
             { mLINHandle = 0; throw new CANConfigException(mConfig.BusId, $"Failed to register client"); }
             if ((Status)ConnectClient(mLINHandle, (HardwareType)(ushort)config.HardwareType) != Status.OK)
-            { mLINHandle = 0; throw new CANConfigException(mConfig.BusId, $"Failed to connect client on {(HardwareType)(ushort)config.HardwareType}"); }
+            { close(); throw new CANConfigException(mConfig.BusId, $"Failed to connect client on {(HardwareType)(ushort)config.HardwareType}"); }
             // Stored only after a successful connect, so close disconnects only hardware that was
             // actually connected.
             mHardware = (HardwareType)((ushort)config.HardwareType);

@@ -330,8 +330,8 @@ namespace bravelia.Comm.CAN.Vector
             mAccessMask = mChannelConfig.channelMask;
             var permMask = mAccessMask;
 
-            // FD mode is chosen only by the configuration, so FD settings against a library
-            // without the V4 exports leave FdSetConfiguration null at the invoke below.
+            // FD mode is chosen only by the configuration; against a library without the V4
+            // exports FdSetConfiguration is null, and the FD configuration below fails.
             mIfVersion = config.BaudrateFD != 0 || config.FDBitRateConfig != null ? InterfaceVersion.V4 : InterfaceVersion.V3;
             UseCANFD = mIfVersion == InterfaceVersion.V4;
             Status res;
@@ -358,7 +358,7 @@ namespace bravelia.Comm.CAN.Vector
                 }
 
                 var fdConfig = config.FDBitRateConfig == null ? new CANFdConf((uint)config.Baudrate, (uint)config.BaudrateFD) : new CANFdConf(config.FDBitRateConfig);
-                if ((res = FdSetConfiguration.Invoke(portHandle, mAccessMask, ref fdConfig)) != Status.SUCCESS)
+                if ((res = FdSetConfiguration?.Invoke(portHandle, mAccessMask, ref fdConfig) ?? Status.ERR_NOT_SUPPORTED) != Status.SUCCESS)
                 {
                     close();
                     throw new CANConfigException(config.BusId, $"Failed to set CAN FD configuration for Bitrate: {rate}, result={res}");
@@ -421,6 +421,8 @@ namespace bravelia.Comm.CAN.Vector
 
             Status res;
             uint messageCount;
+            // A confirmation left over from an earlier frame must not confirm this one.
+            mTxEvent?.Reset();
             // A full transmit queue triggers a channel reset and a retry with no limit, so a queue
             // that never drains keeps this loop running.
             while (true)
@@ -447,8 +449,7 @@ namespace bravelia.Comm.CAN.Vector
 
             var success = res == Status.SUCCESS && messageCount == 1;
             // With TxTimeout set, success also needs a TX_OK or TX_COMPLETED event from the
-            // receive thread within the timeout; a timeout resets the channel. The event is
-            // auto-reset, so a confirmation left over from an earlier frame can satisfy this wait.
+            // receive thread within the timeout; a timeout resets the channel.
             if (success && mConfig.TxTimeout > 0)
             {
                 // After Dispose mTxEvent is null, signaled is null instead of false, and the send
@@ -495,28 +496,24 @@ namespace bravelia.Comm.CAN.Vector
                                 if (result == Status.SUCCESS)
                                 {
                                     byte length = msg.getLength();
-                                    // Events whose DLC gives length 0 are skipped before the tag
-                                    // check, so empty data frames are not queued.
-                                    if (length > 0)
+                                    // Zero-length frames are data too, and their TX_OK confirms a send.
+                                    switch (msg.Tag)
                                     {
-                                        switch (msg.Tag)
-                                        {
-                                            case FDEventTag.RX_OK:
-                                                amount++;
-                                                FrameType type = FrameType.CC;
-                                                if ((msg.Flags & FDRxFlags.EDL) > 0) type |= FrameType.EDL;
-                                                if ((msg.Flags & FDRxFlags.BRS) > 0) type |= FrameType.BRS;
-                                                lock (mReceiveBuffer)
-                                                {
-                                                    mReceiveBuffer.Enqueue(new CANFrame(ref mConfig.BusId, msg.Id, msg.Data, length, false, type));
-                                                }
-                                                break;
-                                            case FDEventTag.TX_OK:
-                                                mTxEvent?.Set();
-                                                break;
-                                            default:
-                                                break;
-                                        }
+                                        case FDEventTag.RX_OK:
+                                            amount++;
+                                            FrameType type = FrameType.CC;
+                                            if ((msg.Flags & FDRxFlags.EDL) > 0) type |= FrameType.EDL;
+                                            if ((msg.Flags & FDRxFlags.BRS) > 0) type |= FrameType.BRS;
+                                            lock (mReceiveBuffer)
+                                            {
+                                                mReceiveBuffer.Enqueue(new CANFrame(ref mConfig.BusId, msg.Id, msg.Data, length, false, type));
+                                            }
+                                            break;
+                                        case FDEventTag.TX_OK:
+                                            mTxEvent?.Set();
+                                            break;
+                                        default:
+                                            break;
                                     }
                                 }
                             }
@@ -524,7 +521,7 @@ namespace bravelia.Comm.CAN.Vector
                             {
                                 var messageCount = 1u;
                                 result = Receive(mPortHandle, ref messageCount, ref canMsg);
-                                if (result == Status.SUCCESS && messageCount > 0 && canMsg.Len > 0 && canMsg.Tag == EventTag.RECEIVE_MSG)
+                                if (result == Status.SUCCESS && messageCount > 0 && canMsg.Tag == EventTag.RECEIVE_MSG)
                                 {
                                     // Transmit confirmations arrive as receive events flagged
                                     // TX_COMPLETED; they wake the sender and are not queued.

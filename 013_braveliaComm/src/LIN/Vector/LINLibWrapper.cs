@@ -77,11 +77,6 @@ namespace bravelia.Comm.LIN.Vector
         private sealed class XLEventAll : XLEvent
         {
             /// <summary>
-		    /// XL_LIN_XLDRIVER_EVENT:ID_LIN_MSG,XL_LIN_XLDRIVER_EVENT:ID_LIN_ERRMSG
-		    /// </summary>
-		    public XLEvent xlEvent;
-
-            /// <summary>
             /// XL_LIN_XLDRIVER_EVENT:ID_LIN_MSG
             /// XL_LIN_XLDRIVER_EVENT:ID_LIN_ERRMSG
             /// XL_LIN_XLDRIVER_EVENT:ID_LIN_WAKEUP
