@@ -101,7 +101,7 @@ public class ImmutableOrderedDictionary<TKey, TValue> : IImmutableDictionary<TKe
 
     protected bool Equals(ImmutableOrderedDictionary<TKey, TValue> other)
     {
-        return SortedKVPs.Equals(other.SortedKVPs);
+        return SortedKVPs.SequenceEqual(other.SortedKVPs);
     }
 
     public override bool Equals(object obj)
@@ -114,7 +114,7 @@ public class ImmutableOrderedDictionary<TKey, TValue> : IImmutableDictionary<TKe
 
     public override int GetHashCode()
     {
-        return SortedKVPs.GetHashCode();
+        return SortedKVPs.Aggregate(0, (hash, kvp) => HashCode.Combine(hash, kvp));
     }
 
     public static bool operator ==(ImmutableOrderedDictionary<TKey, TValue> left, ImmutableOrderedDictionary<TKey, TValue> right)

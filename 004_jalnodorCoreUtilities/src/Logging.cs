@@ -100,7 +100,7 @@ public static class Logging
 
             var infoEntry = zip.CreateEntry(proc.ProcessName + "Info.txt", CompressionLevel.Optimal);
             var buffer = Encoding.UTF8.GetBytes(info.ToString());
-            infoEntry.Open().Write(buffer, 0, buffer.Length);
+            using (var infoStream = infoEntry.Open()) infoStream.Write(buffer, 0, buffer.Length);
 
             // .lite files are always bundled regardless of age. .log files follow, newest first.
             var allFiles = Directory.GetFiles(logDir, "*.lite").Select(x => new FileInfo(x)).ToList();
@@ -111,7 +111,7 @@ public static class Logging
                 var filePath = file.FullName;
                 var zipEntry = zip.CreateEntry(Path.GetFileName(filePath), CompressionLevel.Optimal);
                 zipEntry.LastWriteTime = File.GetLastWriteTime(filePath);
-                var zipStream = zipEntry.Open();
+                using var zipStream = zipEntry.Open();
                 // ReadWrite sharing lets the current log be copied while Serilog still holds it
                 // open for writing.
                 using var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);

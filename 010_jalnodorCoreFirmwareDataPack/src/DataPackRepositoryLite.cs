@@ -484,8 +484,7 @@ namespace jalnodor.Core.FirmwareDataPack
                         var sensorDataPack = MakeSensorDataPack(dp);
                         if (sensorDataPack == null)
                         {
-                            // A pack that fails to parse gives a null entry in the returned list
-                            // instead of being dropped.
+                            // A pack that fails to parse gives a null entry, dropped below.
                             return null!;
                         }
 
@@ -511,6 +510,7 @@ namespace jalnodor.Core.FirmwareDataPack
                     // makes GetSensorDataPackType throw.
                     return new ISensorFirmwareDataPackRepository.SensorDataPackInfo(GetSensorDataPackType(dp.DataPackType), new Version(dp.Version!), dp.VariantInfos);
                 })
+                .Where(x => x != null)
                 .ToList();
 
             // Update data packs without variant infos.
@@ -541,7 +541,7 @@ namespace jalnodor.Core.FirmwareDataPack
                         var ecuDataPack = MakeEcuDataPack(dp);
                         if (ecuDataPack == null)
                         {
-                            // An unparsable ECU pack gives a null entry in the result.
+                            // An unparsable ECU pack gives a null entry, dropped below.
                             return null!;
                         }
 
@@ -565,6 +565,7 @@ namespace jalnodor.Core.FirmwareDataPack
 
                     return new IEcuFirmwareDataPackRepository.EcuDataPackInfo(new Version(dp.Version!), dp.VariantInfos);
                 })
+                .Where(x => x != null)
                 .ToList();
 
             // Update data packs without variant infos.

@@ -86,5 +86,6 @@ public class CharacteristicValidatorTests
 
         Assert.Equal(["Off", "On", "Auto"], block.Values.Keys.Select(k => k.Value));
         Assert.Equal(2, block.Values[new EnumElementName("Auto")]);
+        Assert.Equal(block, new Ecu.CharacteristicValidator(json, 0).Validate().Force());
     }
 }

@@ -24,7 +24,7 @@ public class DefaultsAndVariantsTests
     [InlineData("{size:1,type:{ARRAY:{}}}", "{ARRAY:['0x012']}", "0x012 is not a valid hex string. Hex strings must have an even number of characters")]
     [InlineData("{size:1,type:{ARRAY:{}}}", "{ARRAY:['0xZZ']}", "0xZZ is not a valid hex string. 'ZZ' is not a valid hex byte")]
     [InlineData("{size:1,type:{ARRAY:{}}}", "{}", "The characteristic is of type ARRAY so the default must be specified as an array of hex bytes in the ARRAY json property")]
-    [InlineData("{size:9,type:{TEXT:{min_length:3}}}", "{TEXT:'ab'}", "The default value ab is too short (min length: 3) for the characteristic")]
+    [InlineData("{size:9,type:{TEXT:{min_length:3}}}", "{TEXT:'a}'}", "The default value a} is too short (min length: 3) for the characteristic")]
     [InlineData("{size:2,type:{TEXT:{}}}", "{TEXT:'abc'}", "The default value abc is too long (max length: 2) for the characteristic")]
     [InlineData("{size:9,type:{TEXT:{max_length:2}}}", "{TEXT:'abc'}", "The default value abc is too long (max length: 2) for the characteristic")]
     [InlineData("{size:1,type:{NUMBER:{min:0,max:1000,signed:false,bigendian:true}}}", "{NUMBER:256}", "Default value must be within range")]
@@ -91,8 +91,10 @@ public class DefaultsAndVariantsTests
         Assert.Empty(file.Variants[1].VisibilityOverrides);
     }
 
-    [Fact]
-    public void EcuVariantsRefuseMalformedJson() =>
-        Assert.Equal("Provided variants file contains invalid JSON",
-            Errors(new Ecu.VariantsFileSerializer(ImmutableDictionary<CharacteristicName, Ecu.CharacteristicDefinition>.Empty).Deserialize("{variants:[")).Single());
+    [Theory]
+    [InlineData("{variants:[", "Provided variants file contains invalid JSON")]
+    [InlineData("{variants:[{title:'V',defaults:[{NUMBER:1}]}]}", "No variant classifiers have been defined")] // a default without a symbol
+    public void EcuVariantsRefuseMalformedJson(string variants, string expected) =>
+        Assert.Equal(expected,
+            Errors(new Ecu.VariantsFileSerializer(ImmutableDictionary<CharacteristicName, Ecu.CharacteristicDefinition>.Empty).Deserialize(variants)).Single());
 }

@@ -65,6 +65,10 @@ public class SerializerTests
         Assert.StartsWith(expected, Errors(EcuProfileSerializer.Deserialize(Merge(Resource("ecu.json"), patch).ToString())).Single());
 
     [Fact]
+    public void EcuProfileRefusesMalformedJson() =>
+        Assert.Equal("Provided ECU profile contains invalid JSON", Errors(EcuProfileSerializer.Deserialize("{characteristics:[")).Single());
+
+    [Fact]
     public void EcuProfileSymbolsMustBeUnique()
     {
         var text = Merge(Characteristic, "{symbol:'A',type:{TEXT:{}}}").ToString();

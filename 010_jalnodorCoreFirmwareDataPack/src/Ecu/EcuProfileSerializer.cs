@@ -16,9 +16,17 @@ public static class EcuProfileSerializer
 {
     public static ValidationResult<EcuProfile, ValidationError> Deserialize(string json)
     {
-        // Newtonsoft returns null for input such as the JSON literal null; malformed text throws
-        // instead of reaching the check below.
-        EcuProfileJson? profile = JsonConvert.DeserializeObject<EcuProfileJson>(json);
+        // Newtonsoft returns null for input such as the JSON literal null; malformed text is
+        // treated the same.
+        EcuProfileJson? profile;
+        try
+        {
+            profile = JsonConvert.DeserializeObject<EcuProfileJson>(json);
+        }
+        catch (JsonException)
+        {
+            profile = null;
+        }
 
         if (profile is null)
         {

@@ -60,7 +60,7 @@ namespace jalnodor.Core.FirmwareDataPack.Ecu
         {
             var checkedVariants = ValidationResult.Traverse(variants, v =>
             {
-                if (String.IsNullOrEmpty(v.title))
+                if (String.IsNullOrWhiteSpace(v.title))
                 {
                     return ValidationResult<Unit, ValidationError>.Error(new ValidationError($"Variant title cannot be empty"));
                 }
@@ -79,7 +79,7 @@ namespace jalnodor.Core.FirmwareDataPack.Ecu
             });
 
             var uniqueNames = ValidationResult.Bind(checkedVariants, _ =>
-                variants.Select(v => v.title).Distinct().Count() == variants.Count
+                variants.Select(v => v.title.Trim()).Distinct().Count() == variants.Count
                     ? (ValidationResult<Unit, ValidationError>)new Unit()
                     : ValidationResult<Unit, ValidationError>.Error(new ValidationError("Variant names must be unique")));
 
@@ -89,12 +89,12 @@ namespace jalnodor.Core.FirmwareDataPack.Ecu
                 ValidationResult.Select(
                     ValidationResult.Traverse(variants, v =>
                     {
-                        // The title is trimmed only here. The emptiness and uniqueness checks
-                        // above compared the raw title.
+                        // The emptiness and uniqueness checks above judged the trimmed title too.
                         var variantName = new VariantName(v.title.Trim());
                         // Keys here are unique because duplicate symbols were rejected earlier.
-                        // Symbols that name no defined characteristic are kept but never read.
-                        var defaults = v.defaults.ToDictionary(d => d.symbol);
+                        // Symbols that name no defined characteristic are kept but never read, and
+                        // a default without a symbol is left out.
+                        var defaults = v.defaults.Where(d => d.symbol != null).ToDictionary(d => d.symbol);
                         return ValidateVariantDefaults(variantName, defaults);
                     }),
                     vs => new VariantsFile<CharacteristicValue>(vs.ToImmutableList())));

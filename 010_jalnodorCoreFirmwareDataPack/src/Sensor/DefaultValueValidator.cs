@@ -37,18 +37,18 @@ public class DefaultValueValidator : ICharacteristicDefinitionVisitor<Validation
         if (string.IsNullOrEmpty(all))
             return ErrorResult.Error(new ValidationError(errorPrefix + "The characteristic is of type TEXT so the default must be specified as a string in the TEXT json property"));
 
-        // The doubled braces survive interpolation as {0}, {1} and {2} for string.Format, giving
-        // text such as "too short (min length: 3)".
-        var minMaxErrorMessage = $"The default value {all} is too {{0}} ({{1}} length: {{2}}) for the characteristic";
+        // The doubled braces survive interpolation as {0} to {3} for string.Format, giving text
+        // such as "too short (min length: 3)"; the default itself is an argument, not template.
+        var minMaxErrorMessage = $"The default value {{3}} is too {{0}} ({{1}} length: {{2}}) for the characteristic";
 
         // Limits are checked in order: minimum, then the characteristic size, then the optional
         // maximum, so only the first one exceeded is reported.
         if (definition.MinLength is not null && all.Length < definition.MinLength)
-            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "short", "min", definition.MinLength)));
+            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "short", "min", definition.MinLength, all)));
         if (all.Length > (byte)definition.Size)
-            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "long", "max", definition.Size)));
+            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "long", "max", definition.Size, all)));
         if (definition.MaxLength is not null && all.Length > definition.MaxLength)
-            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "long", "max", definition.MaxLength)));
+            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "long", "max", definition.MaxLength, all)));
 
         return new CharacteristicValue.Text(CharacteristicName, all);
     }

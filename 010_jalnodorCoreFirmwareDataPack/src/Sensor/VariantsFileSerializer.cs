@@ -29,9 +29,17 @@ public class VariantsFileSerializer
 
     public ValidationResult<VariantsFile<CharacteristicValue>, ValidationError> Deserialize(string json)
     {
-        var jsonObject = JsonConvert.DeserializeObject<VariantsFileJson>(json);
+        VariantsFileJson jsonObject;
+        try
+        {
+            jsonObject = JsonConvert.DeserializeObject<VariantsFileJson>(json);
+        }
+        catch (JsonException)
+        {
+            jsonObject = null;
+        }
 
-        // A JSON document that is just null deserializes to null.
+        // Malformed JSON, or a JSON document that is just null.
         if (jsonObject == null)
         {
             var parsingError
@@ -68,7 +76,7 @@ public class VariantsFileSerializer
             .Traverse(variants, v =>
             {
                 // The title is checked first so that the later messages can include it.
-                if (string.IsNullOrEmpty(v.title))
+                if (string.IsNullOrWhiteSpace(v.title))
                 {
                     var emptyNameError = new ValidationError("Variant title cannot be empty");
 
@@ -110,7 +118,7 @@ public class VariantsFileSerializer
                 }
             }).Bind(_ =>
             {
-                var variantNames = variants.Select(v => v.title);
+                var variantNames = variants.Select(v => v.title.Trim());
 
                 // True when every title is distinct. For titles [A, B, A], Distinct gives 2
                 // against a count of 3, which is an error.
@@ -132,9 +140,10 @@ public class VariantsFileSerializer
                         var variantName = new VariantName(v.title.Trim());
 
                         // Repeated symbols were rejected in the first pass, so ToDictionary meets
-                        // no repeated key here.
+                        // no repeated key here. A default without a symbol names no characteristic
+                        // and is never read.
                         var defaults
-                            = v.defaults.ToDictionary(d => d.symbol);
+                            = v.defaults.Where(d => d.symbol != null).ToDictionary(d => d.symbol);
 
                         return ValidateVariantDefaults(variantName, defaults);
                     }).Select(vs =>

@@ -193,10 +193,15 @@ public class TagRepositoryLite : ITagRepository
 
     public void DeleteAllTagsOfSensor(ulong sensorId)
     {
-        WithTransaction(() =>
+        var deleted = WithTransaction(() =>
         {
             var prefix = $"{sensorId}/";
             var fileInfos = TagStorage.Find(Query.StartsWith("_id", prefix)).ToList();
+            // A sensor without tags is left as it is, as DeleteTag leaves a missing key.
+            if (fileInfos.Count == 0)
+            {
+                return false;
+            }
             foreach (var fileInfo in fileInfos)
             {
                 TagStorage.Delete(fileInfo.Id);
@@ -210,10 +215,14 @@ public class TagRepositoryLite : ITagRepository
             };
             SensorsCollection.Upsert(sensor);
             ImmutableInterlocked.AddOrUpdate(ref LastModifiedTimeCache, sensorId, sensor.LastModifiedTime, (_, _) => sensor.LastModifiedTime);
+            return true;
         });
 
         // Notify subscribers of the change
-        TagChangesSubject.OnNext(sensorId);
+        if (deleted)
+        {
+            TagChangesSubject.OnNext(sensorId);
+        }
     }
 
     public bool DeleteTag(ulong sensorId, string key)
