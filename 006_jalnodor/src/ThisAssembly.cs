@@ -10,7 +10,7 @@ class ThisAssembly
     /// <summary>
     /// Ends with the short commit, matching Git.Commit, so a log line identifies the exact build.
     /// </summary>
-    public static string VersionExtended { get; } = "Version+98761493";
+    public static string VersionExtended { get; } = "1.13.1+98761493";
     public class Git
     {
         /// <summary>

@@ -11,7 +11,7 @@ internal class ThisAssembly
         get {
             // Carries the short commit after a plus sign, and is the version string written to the
             // log at startup.
-            return "Version+98761493";
+            return "1.13.1+98761493";
         }
     }
 

@@ -24,11 +24,16 @@ public class BluetoothTests
     private readonly TestCharacteristic Writable = new(ReadWrite, CharacteristicProperties.Read | CharacteristicProperties.Write, [3]);
     private readonly BluetoothCommunicationFacade Facade = new(new BluetoothOptions());
     private readonly BluetoothCharacteristicService Service;
+    private int ConnectDelay;
 
     public BluetoothTests()
     {
         Device.ServiceList.Add(new TestService(ServiceUuid, Readable, Writable));
-        var manager = new BluetoothConnectionManager((_, _) => Task.FromResult<IAsyncDisposableRemoteDevice>(Device));
+        var manager = new BluetoothConnectionManager(async (_, _) =>
+        {
+            await Task.Delay(ConnectDelay);
+            return Device;
+        });
         typeof(BluetoothCommunicationFacade).GetField("WindowsServices", BindingFlags.NonPublic | BindingFlags.Instance)!
             .SetValue(Facade, new BluetoothCommunicationFacade.Services(System.Reactive.Linq.Observable.Never<Advertisement>(), manager));
         Service = new BluetoothCharacteristicService(Facade);
@@ -50,6 +55,19 @@ public class BluetoothTests
             response.Success.Values.Select(x => (x.CharacteristicUuid, x.AccessType, Convert.ToHexString(x.Value.ToByteArray()))));
         Assert.Equal(1, Device.PairCalls);
         Assert.True(Device.Disposed);
+    }
+
+    [Fact]
+    public void Two_calls_for_one_address_at_once_run_one_after_the_other()
+    {
+        ConnectDelay = 100;
+        var request = new GetRawValuesRequest { BluetoothAddress = 1, Pin = "123456", BluetoothOptions = new BluetoothRequestOptions() };
+        request.CharacteristicUuid.Add(ReadOnly.ToString());
+
+        var responses = Task.WhenAll(Service.GetRawValues(request, new TestCallContext()), Service.GetRawValues(request, new TestCallContext())).Result;
+
+        Assert.All(responses, r => Assert.Null(r.Error));
+        Assert.Equal(2, Device.PairCalls);
     }
 
     [Theory]

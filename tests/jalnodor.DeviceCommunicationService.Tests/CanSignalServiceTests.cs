@@ -103,6 +103,7 @@ public class CanSignalServiceTests
     public void Ids_read_from_the_ecu_move_each_message_to_its_own_characteristic()
     {
         var token = Upload(Dbc);
+        Service.UploadDbcFile(new UploadDbcFileRequest { Contents = ByteString.CopyFromUtf8("VERSION \"\"") }, new TestCallContext()).Wait(); // refused
         var options = XcpUtilities.GetA2LOptions(Encoding.ASCII.GetBytes(XcpTests.A2l)).Force();
         ICharValue Ids(string name, double id)
         {

@@ -170,13 +170,10 @@ public static class AdvertisementObservable
                     watcher.Stopped += stopped;
                     watcher.Start();
                 }
-                catch (COMException)
-                {
-                }
                 catch (Exception e)
                 {
-                    // Any other failure to start ends the sequence with that exception. A
-                    // COMException is caught without ending it, so the subscriber gets no signal.
+                    // Any failure to start, a COMException such as a radio that is off included,
+                    // ends the sequence with that exception.
                     observer.OnError(e);
                 }
 

@@ -198,6 +198,8 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth
                 {
                     try
                     {
+                        // Waited on, as the progress writes above are, so writes do not overlap
+                        // and a failure reaches the catch.
                         responseStream.WriteAsync(
                             new UpdateProgress
                             {
@@ -206,7 +208,7 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth
                                     Message = message
                                 }
                             }
-                        );
+                        ).Wait();
                     }
                     catch
                     {

@@ -170,9 +170,9 @@ public class BluetoothAdvertisementService: Interface.BluetoothAdvertisementServ
                         // The loop ends when the writer is completed and the channel is empty.
                         // Cancellation surfaces as OperationCanceledException and is treated as a
                         // normal end, not an error.
-                        while (channel.Reader.WaitToReadAsync(context.CancellationToken).AsTask().Result)
+                        while (channel.Reader.WaitToReadAsync(context.CancellationToken).AsTask().GetAwaiter().GetResult())
                         {
-                            var advertisementsUpdate = channel.Reader.ReadAsync(context.CancellationToken).AsTask().Result;
+                            var advertisementsUpdate = channel.Reader.ReadAsync(context.CancellationToken).AsTask().GetAwaiter().GetResult();
                             var earliest = advertisementsUpdate.Advertisements.MinBy(a => a.Timestamp);
                             Log.Verbose("[Thread: {ThreadId}] Sending packet with {Count} advertisements. Earliest: {Timestamp}. Request ID: {RequestId}",
                                                  Environment.CurrentManagedThreadId,
@@ -224,9 +224,9 @@ public class BluetoothAdvertisementService: Interface.BluetoothAdvertisementServ
                 {
                     try
                     {
-                        while (channel.Reader.WaitToReadAsync(context.CancellationToken).AsTask().Result)
+                        while (channel.Reader.WaitToReadAsync(context.CancellationToken).AsTask().GetAwaiter().GetResult())
                         {
-                            var advertisementsUpdate = channel.Reader.ReadAsync(context.CancellationToken).AsTask().Result;
+                            var advertisementsUpdate = channel.Reader.ReadAsync(context.CancellationToken).AsTask().GetAwaiter().GetResult();
                             
                             responseStream.WriteAsync(advertisementsUpdate, context.CancellationToken).Wait(context.CancellationToken);
                         }

@@ -29,6 +29,7 @@ public class BluetoothConnectionManager
     /// </summary>
     private ImmutableDictionary<ulong, Connection> Connections = ImmutableDictionary<ulong, Connection>.Empty;
     private ImmutableDictionary<ulong, DateTimeOffset> KeepAliveTimes = ImmutableDictionary<ulong, DateTimeOffset>.Empty;
+    private ImmutableDictionary<ulong, SemaphoreSlim> AddressLocks = ImmutableDictionary<ulong, SemaphoreSlim>.Empty;
 
     public BluetoothConnectionManager(Func<ulong, caldatix.Common.Utilities.Logging.ILogger, Task<Ble.IAsyncDisposableRemoteDevice>> remoteDeviceFactory)
     {
@@ -57,11 +58,17 @@ public class BluetoothConnectionManager
             ReportResult(message);
         }
 
-        // The maximum deadline stops the background loop from disposing the link while this
-        // operation runs.
-        this.KeepAlive(address, DateTimeOffset.MaxValue);
+        // Calls for one address run one at a time, so a second call neither builds a second link
+        // nor uses one that the first is closing.
+        var addressLock = ImmutableInterlocked.GetOrAdd(ref this.AddressLocks, address, _ => new SemaphoreSlim(1, 1));
+        var locked = false;
         try
         {
+            await addressLock.WaitAsync(cancellationToken);
+            locked = true;
+            // The maximum deadline stops the background loop from disposing the link while this
+            // operation runs.
+            this.KeepAlive(address, DateTimeOffset.MaxValue);
             Connection connection;
             if (!this.Connections.TryGetValue(address, out connection!))
             {
@@ -123,10 +130,11 @@ public class BluetoothConnectionManager
                         }
                     }
                     await device.DisposeAsync();
-                    // Set only after disposal, so waiters resume once the device is released.
-                    disconnectedEvent.Set();
                     ImmutableInterlocked.Update(ref this.Connections, d => d.Remove(address));
                     ImmutableInterlocked.Update(ref this.KeepAliveTimes, d => d.Remove(address));
+                    // Set only after disposal and removal, so waiters resume once the device is
+                    // released and a next call builds a new link.
+                    disconnectedEvent.Set();
                 });
             }
             
@@ -154,6 +162,13 @@ public class BluetoothConnectionManager
             // Every failure, including cancellation and errors from onSuccess, becomes an onError
             // result instead of being thrown.
             return await onError(ex);
+        }
+        finally
+        {
+            if (locked)
+            {
+                addressLock.Release();
+            }
         }
     }
     

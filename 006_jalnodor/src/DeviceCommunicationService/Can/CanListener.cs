@@ -113,21 +113,25 @@ public partial class CanListener : IDisposable
     private void CanUsbAdapterChanged(object? sender, UsbHardware.UsbEventArgs e)
     {
         // Id is set only by a successful Create for a known manufacturer. Until then, and for
-        // other adapters, hot-plug events are ignored.
-        if (Adapter.Id == e.CanAdapterId)
-            switch (e.State)
-            {
-                case UsbHardware.UsbState.Attached:
-                    // Reopens with the stored configuration so a replugged adapter resumes without
-                    // a new SetCanConfiguration call.
-                    Adapter.Open();
-                    CanUsbAdapterStates.OnNext(CanUsbAdapterState.Types.UsbState.Attached);
-                    break;
-                case UsbHardware.UsbState.Removed:
-                    Adapter.Close();
-                    CanUsbAdapterStates.OnNext(CanUsbAdapterState.Types.UsbState.Removed);
-                    break;
-            }
+        // other adapters, hot-plug events are ignored. The lock keeps SetCanConfiguration from
+        // replacing the provider meanwhile.
+        lock (SyncLock)
+        {
+            if (Adapter.Id == e.CanAdapterId)
+                switch (e.State)
+                {
+                    case UsbHardware.UsbState.Attached:
+                        // Reopens with the stored configuration so a replugged adapter resumes
+                        // without a new SetCanConfiguration call.
+                        Adapter.Open();
+                        CanUsbAdapterStates.OnNext(CanUsbAdapterState.Types.UsbState.Attached);
+                        break;
+                    case UsbHardware.UsbState.Removed:
+                        Adapter.Close();
+                        CanUsbAdapterStates.OnNext(CanUsbAdapterState.Types.UsbState.Removed);
+                        break;
+                }
+        }
     }
 
     /// <summary>
@@ -155,6 +159,8 @@ public partial class CanListener : IDisposable
             return;
         try
         {
+            // The static event would keep this listener alive and calling its disposed subject.
+            UsbHardware.HardwareChanged -= CanUsbAdapterChanged;
             ReleaseUnmanagedResources();
 
             // The subject is managed, so it is disposed only on explicit Dispose and not from the

@@ -31,10 +31,19 @@ public class CanUsbAdapterStateService : Interface.CanUsbAdapterStateService.Can
         IServerStreamWriter<CanUsbAdapterState> responseStream,
         ServerCallContext context)
     {
-        // The returned task is never completed here, so the stream stays open. Subject does not
-        // replay, so only states raised after subscribing are sent.
+        // The returned task completes when the client leaves, so the stream stays open until then.
+        // Subject does not replay, so only states raised after subscribing are sent, one write at
+        // a time; a failed write ends the call.
         var tcs = new TaskCompletionSource();
-        CanListener.CanUsbAdapterStates.Subscribe(state => responseStream.WriteAsync(new CanUsbAdapterState { State = state }));
+        var subscription = CanListener.CanUsbAdapterStates
+            .Select(state => Observable.FromAsync(() => responseStream.WriteAsync(new CanUsbAdapterState { State = state })))
+            .Concat()
+            .Subscribe(_ => { }, e => tcs.TrySetException(e));
+        context.CancellationToken.Register(() =>
+        {
+            subscription.Dispose();
+            tcs.TrySetResult();
+        });
         return tcs.Task;
     }
 }

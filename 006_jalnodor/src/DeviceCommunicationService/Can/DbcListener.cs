@@ -93,10 +93,12 @@ public class DbcListener
     {
         try
         {
-            var dbcFile = DbcFile = DBCFile.open(new MemoryStream(dbcFileBytes));
-            // A file without sources is treated as invalid through the catch below.
-            if (DbcFile.Sources.Count == 0)
+            var dbcFile = DBCFile.open(new MemoryStream(dbcFileBytes));
+            // A file without sources is treated as invalid through the catch below, and does not
+            // replace the file the characteristic sync uses.
+            if (dbcFile.Sources.Count == 0)
                 throw new Exception();
+            DbcFile = dbcFile;
             var frameResultObservable =
                 Frames.Select(frame =>
                               {

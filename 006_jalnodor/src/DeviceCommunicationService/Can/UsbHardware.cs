@@ -69,7 +69,7 @@ namespace jalnodor.DeviceCommunicationService.Can
             public readonly CanAdapterId CanAdapterId;
             public readonly UsbState State;
             
-            private readonly bool IsSystemPowerMode;
+            public readonly bool IsSystemPowerMode;
 
             internal UsbEventArgs(CanAdapterId canAdapterId, UsbState state, bool isSystemPowerMode)
             {
@@ -88,6 +88,11 @@ namespace jalnodor.DeviceCommunicationService.Can
             lock (Sync)
             {
                 var devicesPaths = GetDevicePaths();
+                // A failed enumeration tells nothing, so no adapter is taken for removed.
+                if (devicesPaths == null)
+                {
+                    return;
+                }
 
                 foreach (var device in Devices)
                 {
@@ -137,6 +142,7 @@ namespace jalnodor.DeviceCommunicationService.Can
             catch (Exception e)
             {
                 Serilog.Log.Error(e, "Enumerating USB devices");
+                return null;
             }
             
             return devicePaths;
@@ -157,6 +163,8 @@ namespace jalnodor.DeviceCommunicationService.Can
                 // Marks every adapter Removed without enumerating. The rescan on Resume therefore
                 // raises Attached again for each adapter still plugged in.
                 case Microsoft.Win32.PowerModes.Suspend:
+                    // Under the rescan's lock, so the two never change a State at once.
+                    lock (Sync)
                     {
                         foreach (var device in Devices)
                         {

@@ -44,7 +44,7 @@ public class EcuUpdateService : Interface.EcuUpdateService.EcuUpdateServiceBase
 
         ResponseStream = responseStream;
 
-        var flashResult = EcuFlash.Flash(a2lOptions, seedKeyDll, canProvider, request.SRecordFile.ToByteArray(), async (sender, progressArgs) =>
+        var flashResult = EcuFlash.Flash(a2lOptions, seedKeyDll, canProvider, request.SRecordFile.ToByteArray(), (sender, progressArgs) =>
         {
             progressArgs.Cancel = context.CancellationToken.IsCancellationRequested;
             try
@@ -52,7 +52,9 @@ public class EcuUpdateService : Interface.EcuUpdateService.EcuUpdateServiceBase
                 var progressData = new UpdateProgress { Success = new SuccessData { Percentage = (uint)progressArgs.Percent } };
                 if (ResponseStream != null)
                 {
-                    await ResponseStream.WriteAsync(progressData);
+                    // Waited on, so progress writes do not overlap and a failure reaches the catch
+                    // below rather than an async void handler.
+                    ResponseStream.WriteAsync(progressData).Wait();
                 }
             }
             catch
