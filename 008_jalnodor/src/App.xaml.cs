@@ -68,11 +68,13 @@ public partial class App : System.Windows.Application
         }
         catch (Exception e)
         {
-            Application.Current.Dispatcher
+            // Without an App yet, as when the window or the backend fails to construct, the dialog
+            // runs on this thread's own dispatcher.
+            (Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher)
                 .Invoke(() => {
                     splash_screen.Close(new TimeSpan(0));
                     MessageBox.Show(
-                        owner: Application.Current.MainWindow,
+                        owner: Application.Current?.MainWindow,
                         messageBoxText: $"Host terminated unexpectedly\n\nDetails:\n{e.Message}!",
                         caption: "1System",
                         button: MessageBoxButton.OK,
@@ -84,8 +86,8 @@ public partial class App : System.Windows.Application
         }
         finally
         {
-            Log.CloseAndFlush();
             lifetime?.StopApplication();
+            Log.CloseAndFlush();
         }
     }
 }

@@ -21,10 +21,11 @@ namespace jalnodor {
         }
 
         /// <summary>
-        /// Activated is raised every time the window gains focus, so this setup runs again on each
-        /// activation and not just once.
+        /// Activated is raised every time the window gains focus; the web view takes its
+        /// environment once, so this setup runs on the first activation only.
         /// </summary>
         private async void OnActivated(object? sender, EventArgs e) {
+            Activated -= OnActivated;
             var webView2Environment = await CoreWebView2Environment.CreateAsync();
             await webView.EnsureCoreWebView2Async(webView2Environment);
             // The controller is read from a non-public property because zoom and window-position

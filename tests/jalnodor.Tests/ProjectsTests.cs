@@ -23,7 +23,7 @@ public class ProjectsTests(BackendFixture fixture)
         name, positioningMode = 0, ecuFirmwareVersion = "1.0", ecuVariant = "Standard", tpmsFirmwareVersion = "4.0", tpmsVariant = "Standard",
         irFirmwareVersion = "1.0", irVariant = "Standard",
         commonSensorConfiguration = Layer(), tpmsSpecificSensorConfiguration = Layer(), irSpecificSensorConfiguration = Layer(),
-        tyreSets = new[] { new { name = "Set A", sensors = new[] { new { address = "A1-B2-C3-D4-E5-F6", sensorType = 0 } } } },
+        tyreSets = new[] { new { name = "Set A", commonSensorConfiguration = Layer(), sensors = new[] { new { address = "A1-B2-C3-D4-E5-F6", sensorType = 0 } } } },
         vehicles = new[] { new { name = "Car", ecus = new[] { new { location = "FL", ecuConfiguration = new { configs = Array.Empty<object>() }, disabled = false },
             new { location = "FR", ecuConfiguration = new { configs = Array.Empty<object>() }, disabled = false } } } }
     };
@@ -41,11 +41,14 @@ public class ProjectsTests(BackendFixture fixture)
         var id = await Create("Fleet");
 
         var renamed = await Client.PutAsJsonAsync($"/Projects/{id}", Project("Fleet 2"));
+        var withoutSensors = System.Text.Json.JsonSerializer.SerializeToNode(Project("Fleet 3"))!;
+        withoutSensors["tyreSets"]![0]!.AsObject().Remove("sensors");
+        var refused = await Client.PutAsJsonAsync($"/Projects/{id}", withoutSensors);
         var saved = await Client.PutAsync($"/Projects/{id}/save", null);
         var project = await Client.GetFromJsonAsync<JsonNode>($"/Projects/{id}");
         var list = await Client.GetFromJsonAsync<JsonArray>("/Projects");
 
-        Assert.Equal((HttpStatusCode.OK, HttpStatusCode.OK), (renamed.StatusCode, saved.StatusCode));
+        Assert.Equal((HttpStatusCode.OK, HttpStatusCode.OK, HttpStatusCode.BadRequest), (renamed.StatusCode, saved.StatusCode, refused.StatusCode));
         Assert.Equal(("Fleet 2", "4.0", "A1-B2-C3-D4-E5-F6"), ((string?)project!["name"], (string?)project["tpmsFirmwareVersion"],
             (string?)project["tyreSets"]![0]!["sensors"]![0]!["address"]));
         Assert.Contains(list!, p => (string?)p!["id"] == id);
@@ -125,12 +128,14 @@ public class ProjectsTests(BackendFixture fixture)
         await Client.PutAsync($"/Projects/setCurrentProject/{id}", null);
 
         var queued = await (await Client.PostAsync("/Bulk/updateTyreSet?tyreSetIndex=-1", null)).Content.ReadFromJsonAsync<JsonNode>();
+        var again = await (await Client.PostAsync("/Bulk/updateTyreSet?tyreSetIndex=-1", null)).Content.ReadFromJsonAsync<JsonNode>();
         await Client.PostAsync("/Bulk/start", null);
         var run = await Client.GetFromJsonAsync<JsonNode>("/Bulk");
         var cleared = await (await Client.PostAsync("/Bulk/deleteDone", null)).Content.ReadAsStringAsync();
 
         Assert.Equal(HttpStatusCode.Gone, withoutProject.StatusCode);
         Assert.Equal(("A1-B2-C3-D4-E5-F6", true), ((string?)queued!["info"]!["tasks"]![0]!["sensorAddress"], (bool)queued["info"]!["tasks"]![0]!["pending"]!));
+        Assert.Equal(("A1-B2-C3-D4-E5-F6", 1), ((string?)again!["skippedSensors"]![0], again["info"]!["tasks"]!.AsArray().Count));
         Assert.Equal((true, false), ((bool)run!["tasks"]![0]!["done"]!, (bool)run["tasks"]![0]!["failed"]!));
         Assert.Equal("""{"currentTaskId":null,"tasks":[]}""", cleared);
         await Client.DeleteAsync($"/Projects/{id}");

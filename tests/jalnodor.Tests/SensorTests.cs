@@ -1,11 +1,22 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.NetworkInformation;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using caldatix.OneSystem.Common.Tpms.Claiming;
+using caldatix.OneSystem.Common.Tpms.Models;
+using jalnodor.Controllers;
+using jalnodor.Core.Data;
+using jalnodor.Core.License;
+using jalnodor.Core.Sensor.Claiming;
 using jalnodor.Core.Sensor.SensorMonitor;
 using jalnodor.Core.Utilities;
 using jalnodor.Events;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using BluetoothErrorType = jalnodor.DeviceCommunicationService.Bluetooth.Interface.ErrorType;
 
 namespace jalnodor.Tests;
@@ -87,12 +98,16 @@ public class SensorTests(BackendFixture fixture)
         await Client.PostAsJsonAsync("/Claim/add", new { mac = Mac, code = Code, memo = "" });
         var written = await Client.PostAsJsonAsync($"/Configs?address={BackendFixture.Sensor}", vehicle);
         var vehicleId = VehicleId();
+        var unknownCode = await Client.PostAsJsonAsync($"/Configs?address={BackendFixture.Sensor}", new { characteristics = new object[] {
+            vehicle.characteristics[0] with { numberValue = 9 },
+            new { name = "SECURITY_CODE", title = "", description = "", category = "", canRead = true, canWrite = true, type = 5, securityCodeValue = "Unknown" } } });
         var reset = await Client.PostAsync($"/Configs/factoryReset?address={BackendFixture.Sensor}", null);
 
         Assert.Equal(["Variant:Standard", "SECURITY_CODE:Unknown"],
             config!["characteristics"]!.AsArray().Select(c => $"{c!["name"]}:{c["enumValue"] ?? c["securityCodeValue"]}"));
         Assert.Equal((HttpStatusCode.InternalServerError, """{"description":"Sensor is not claimed."}"""), (unclaimed.StatusCode, await unclaimed.Content.ReadAsStringAsync()));
         Assert.Equal((HttpStatusCode.OK, HttpStatusCode.OK), (written.StatusCode, reset.StatusCode));
+        Assert.Equal(HttpStatusCode.InternalServerError, unknownCode.StatusCode);
         Assert.Equal(("00000007", "00000000"), (vehicleId, VehicleId()));
     }
 
@@ -144,5 +159,54 @@ public class SensorTests(BackendFixture fixture)
         Assert.Equal("text/event-stream", response.Content.Headers.ContentType!.MediaType);
         Assert.StartsWith("""data:[{"eventName":"bluetoothCommunicationStatusChanged","value":{"syncState":""", first);
         Assert.StartsWith("""data:[{"eventName":"canCommunicationStatusChanged","value":{"syncState":""", second);
+    }
+
+    private sealed class Monitor(IObservable<IEnumerable<SensorReading>> readings) : ISensorMonitor
+    {
+        public IObservable<IEnumerable<SensorReading>> Readings => readings;
+    }
+
+    [Fact]
+    public void SensorEvents_TellASensorSeenNowConnected_AndAReadingThatCannotBeShownEndsThem()
+    {
+        var readings = new Subject<IEnumerable<SensorReading>>();
+        var received = new List<EventDto>();
+        Exception? error = null;
+        using var _ = SensorEventsObservable.Make(new Monitor(readings), fixture.Get<ClaimingService>(), fixture.Get<IMetadataStorage>(),
+            new SetDiffer<SensorDto, string>(), fixture.Get<LicenseCheck>()).Subscribe(received.AddRange, e => error = e);
+        var address = PhysicalAddress.Parse("010203040506");
+
+        readings.OnNext([new SensorReading(address) { LastSeenTimestamp = DateTimeOffset.Now }]);
+        readings.OnNext([new SensorReading(address) { LastSeenTimestamp = DateTimeOffset.Now, WheelPosition = (WheelPosition)9 }]);
+
+        Assert.True(((SensorDto)Assert.Single(received).value).connected);
+        Assert.IsType<ArgumentOutOfRangeException>(error);
+    }
+
+    private sealed class SlowStream : MemoryStream
+    {
+        public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            await Task.Delay(50, cancellationToken);
+            await base.WriteAsync(buffer, cancellationToken);
+        }
+    }
+
+    [Fact]
+    public async Task Events_AreWrittenOneBatchAfterAnother_AndEndWhenTheClientLeaves()
+    {
+        EventsController Events(IObservable<IEnumerable<EventDto>> events, HttpContext context) =>
+            new(events) { ControllerContext = new ControllerContext { HttpContext = context } };
+        var body = new SlowStream();
+        var written = new DefaultHttpContext();
+        written.Response.Body = body;
+        using var leaving = new CancellationTokenSource();
+
+        await Events(new[] { new[] { new EventDto("a", 1) }, new[] { new EventDto("b", 2) } }.ToObservable(), written).Get().WaitAsync(TimeSpan.FromSeconds(5));
+        var left = Events(Observable.Never<IEnumerable<EventDto>>(), new DefaultHttpContext { RequestAborted = leaving.Token }).Get();
+        leaving.Cancel();
+
+        Assert.Equal("data:[{\"eventName\":\"a\",\"value\":1}]\n\ndata:[{\"eventName\":\"b\",\"value\":2}]\n\n", Encoding.UTF8.GetString(body.ToArray()));
+        await left.WaitAsync(TimeSpan.FromSeconds(5));
     }
 }

@@ -87,10 +87,10 @@ namespace jalnodor.Controllers
             var currentProjectTpmsVersion = currentProject.TpmsFirmwareVersion;
             var currentProjectIrVersion = currentProject.IrFirmwareVersion;
 
-            // Only sensors with a failed task are skipped; sensors with pending or done tasks are
-            // queued again. Collected before the loop so tasks added in this call never cause a
-            // later sensor to be skipped.
-            var existingSensorAddresses = BulkUpdateRepository.GetTasks().Where(x => x.Failed).Select(x => x.SensorAddress).ToHashSet();
+            // Sensors with a task that is not done (pending, suspended or failed) are skipped;
+            // sensors with done tasks are queued again. Collected before the loop so tasks added in
+            // this call never cause a later sensor to be skipped.
+            var existingSensorAddresses = BulkUpdateRepository.GetTasks().Where(x => !x.Done).Select(x => x.SensorAddress).ToHashSet();
 
             // This query is lazy and runs only once, in the foreach below, so the configuration
             // conversion is done per sensor at that point.

@@ -144,9 +144,9 @@ namespace jalnodor.Controllers
                 {
                     try
                     {
-                        // Move and delete errors are swallowed, and the response is the same
-                        // whether or not they succeed.
-                        System.IO.File.Move(filePath, dialog.FileName);
+                        // The dialog has asked before replacing a file. Move and delete errors are
+                        // swallowed, and the response is the same whether or not they succeed.
+                        System.IO.File.Move(filePath, dialog.FileName, overwrite: true);
                     }
                     catch { }
                 }

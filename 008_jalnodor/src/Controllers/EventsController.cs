@@ -95,7 +95,8 @@ public class EventsController : ControllerBase
     {
         Response.Headers.Add("Content-Type", "text/event-stream");
         
-        // The returned task keeps the response open until the event stream completes or fails.
+        // The returned task keeps the response open until the event stream completes or fails, or
+        // the client leaves.
         var tcs = new TaskCompletionSource();
 
         EventsObservable.SubscribeSafe(events =>
@@ -110,23 +111,26 @@ public class EventsController : ControllerBase
              // This is server-sent event framing. Default JSON formatting is one line, so a batch
              // becomes "data:[{...}]\n\n", and the blank line ends the event.
              string payload = "data:" + data + "\n\n";
-             // Cancellation from a disconnecting client is swallowed here and does not surface
-             // from the callback.
+             // Each batch is written and flushed before the next, and any other failure ends the
+             // stream through the error callback. Cancellation from a disconnecting client is
+             // swallowed here and does not surface from the callback.
              try
              {
-                 Response.WriteAsync(payload, HttpContext.RequestAborted);
-                 Response.Body.FlushAsync();
+                 Response.WriteAsync(payload, HttpContext.RequestAborted).GetAwaiter().GetResult();
+                 Response.Body.FlushAsync().GetAwaiter().GetResult();
              }
              catch (Exception e) when (e is TaskCanceledException or OperationCanceledException)
              {
              }
         }, e =>
         {
-            tcs.SetException(e);
+            tcs.TrySetException(e);
         }, () =>
         {
-            tcs.SetResult();
+            tcs.TrySetResult();
         }, HttpContext.RequestAborted);
+        // A client that leaves ends the subscription without a callback, so the response ends here.
+        HttpContext.RequestAborted.Register(() => tcs.TrySetResult());
 
         return tcs.Task;
     }

@@ -105,7 +105,7 @@ public class ProjectVariantsController(
         return DialogsController.ReadFile("FENTERIX data pack file|*.bf1sdpk", "Select data pack file", () => Task.FromResult<ActionResult<ProjectVariantsDto>>(NoContent()), async filePath =>
         {
             var rawData = await System.IO.File.ReadAllBytesAsync(filePath);
-            var db = new LiteDB.LiteDatabase(IDataPackRepositoryLite.DecryptDataPackDatabase(rawData));
+            using var db = new LiteDB.LiteDatabase(IDataPackRepositoryLite.DecryptDataPackDatabase(rawData));
             var m = DataPackRepository.ImportDataPack(db, true);
 
             if (m.IsSuccess)

@@ -654,33 +654,42 @@ public class ProjectsController : ControllerBase
         }
 
         var tyreSetDtos = project.tyreSets?.ToArray() ?? Array.Empty<TyreSetDto>();
-        for (int tsi = 0; tsi < tyreSetDtos.Length; tsi++)
+        // An invalid tyre set or sensor configuration, or a tyre set without sensors, is a
+        // BadRequest as well.
+        try
         {
-            var tyreSetDto = tyreSetDtos[tsi];
-
-            var tyreSet = CreateNewTyreSet(updatedProject);
-            tyreSet.Name = tyreSetDto.name ?? "";
-
-            // TYRE_SET carries the tyre set's position in the request, for example 2 for the third
-            // set. TYRE_TYPE is fixed at 0.
-            var tyreSetCharacteristic = new CharacteristicDto("TYRE_SET", default, default, default, default, default, Configs.Sensor.Type.Number, tsi, default, default, default, default, default, default, default, default, default, default, default, default);
-            var tyreTypeCharacteristic = new CharacteristicDto("TYRE_TYPE", default, default, default, default, default, Configs.Sensor.Type.Number, 0, default, default, default, default, default, default, default, default, default, default, default, default);
-            var commonCharacteristics = tyreSetDto.commonSensorConfiguration is null
-                ? new SensorConfigDto(new[] { tyreSetCharacteristic, tyreTypeCharacteristic })
-                : new SensorConfigDto((tyreSetDto.commonSensorConfiguration?.characteristics ?? Enumerable.Empty<CharacteristicDto>()).Append(tyreSetCharacteristic).Append(tyreTypeCharacteristic));
-            fillLayer2(tyreSet.CommonSensorConfigurationLayer, commonCharacteristics);
-            fillLayer2(tyreSet.TPMSSpecificConfigurationLayer, tyreSetDto.tpmsSpecificSensorConfiguration!);
-            fillLayer2(tyreSet.IRSpecificConfigurationLayer, tyreSetDto.irSpecificSensorConfiguration!);
-
-            foreach (var sensorDto in tyreSetDto.sensors)
+            for (int tsi = 0; tsi < tyreSetDtos.Length; tsi++)
             {
-                // An address that does not parse becomes PhysicalAddress.None. A missing sensor
-                // type defaults to TPMS.
-                var address = PhysicalAddress.TryParse(sensorDto.address, out var parsed) ? parsed : PhysicalAddress.None;
-                var sensor = CreateNewSensor(tyreSet, address!, sensorDto.sensorType ?? SensorType.TPMS);
-                fillLayer2(sensor.CommonSensorConfigurationLayer, sensorDto.commonSensorConfiguration!);
-                fillLayer2(sensor.SensorSpecificConfigurationLayer, sensorDto.sensorSpecificConfigurationLayer!);
+                var tyreSetDto = tyreSetDtos[tsi];
+
+                var tyreSet = CreateNewTyreSet(updatedProject);
+                tyreSet.Name = tyreSetDto.name ?? "";
+
+                // TYRE_SET carries the tyre set's position in the request, for example 2 for the third
+                // set. TYRE_TYPE is fixed at 0.
+                var tyreSetCharacteristic = new CharacteristicDto("TYRE_SET", default, default, default, default, default, Configs.Sensor.Type.Number, tsi, default, default, default, default, default, default, default, default, default, default, default, default);
+                var tyreTypeCharacteristic = new CharacteristicDto("TYRE_TYPE", default, default, default, default, default, Configs.Sensor.Type.Number, 0, default, default, default, default, default, default, default, default, default, default, default, default);
+                var commonCharacteristics = tyreSetDto.commonSensorConfiguration is null
+                    ? new SensorConfigDto(new[] { tyreSetCharacteristic, tyreTypeCharacteristic })
+                    : new SensorConfigDto((tyreSetDto.commonSensorConfiguration?.characteristics ?? Enumerable.Empty<CharacteristicDto>()).Append(tyreSetCharacteristic).Append(tyreTypeCharacteristic));
+                fillLayer2(tyreSet.CommonSensorConfigurationLayer, commonCharacteristics);
+                fillLayer2(tyreSet.TPMSSpecificConfigurationLayer, tyreSetDto.tpmsSpecificSensorConfiguration!);
+                fillLayer2(tyreSet.IRSpecificConfigurationLayer, tyreSetDto.irSpecificSensorConfiguration!);
+
+                foreach (var sensorDto in tyreSetDto.sensors)
+                {
+                    // An address that does not parse becomes PhysicalAddress.None. A missing sensor
+                    // type defaults to TPMS.
+                    var address = PhysicalAddress.TryParse(sensorDto.address, out var parsed) ? parsed : PhysicalAddress.None;
+                    var sensor = CreateNewSensor(tyreSet, address!, sensorDto.sensorType ?? SensorType.TPMS);
+                    fillLayer2(sensor.CommonSensorConfigurationLayer, sensorDto.commonSensorConfiguration!);
+                    fillLayer2(sensor.SensorSpecificConfigurationLayer, sensorDto.sensorSpecificConfigurationLayer!);
+                }
             }
+        }
+        catch (Exception e)
+        {
+            return BadRequest(e.Message);
         }
 
         // The whole entry is replaced. Device sync messages are sent only when this is the current
@@ -850,7 +859,7 @@ public class ProjectsController : ControllerBase
                     {
                         newCommonLayer.Values[characteristicName] = value;
                     }
-                    if (tpmsDefinitions.ContainsKey(new(characteristicName)))
+                    else if (tpmsDefinitions.ContainsKey(new(characteristicName)))
                     {
                         newTpmsSpecificLayer.Values[characteristicName] = new(value);
                     }

@@ -58,7 +58,8 @@ public class SettingsController : ControllerBase
         var newCanAdapterSettings = settings.CanAdapterSettings;
         var newSensorMonitorSettings = settings.SensorMonitorSettings;
         var newUserInterfaceSettings = settings.UserInterfaceSettings;
-        var newBluetoothSettings = new BluetoothSettings();
+        // A copy, so the reconnect check below compares the stored settings with the new ones.
+        var newBluetoothSettings = settings.BluetoothSettings with { };
 
         // Can adapter settings
         newCanAdapterSettings.Channel = limitedSettingsDto.canChannel ?? newCanAdapterSettings.Channel;

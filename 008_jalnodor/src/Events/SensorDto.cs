@@ -100,7 +100,7 @@ public record SensorDto(
             irSensorError: r.IrSensorError != null
                 ? new IrSensorErrorDto(r.IrSensorError.Error, r.IrSensorError.IrError)
                 : null,
-            connected: (connectionStatus == ConnectionStatus.Connected),
+            connected: (connectionStatus != ConnectionStatus.Offline),
             firmwareUpdateAvailable: licenseMode == LicenseMode.Random ? null : r.FirmwareUpdateAvailable,
             sensorClaimedStatus,
             faultCode: r.FaultCode,

@@ -171,7 +171,7 @@ public static class SensorEventsObservable
                             new EventDto("sensorRemoved", new SensorRemovedDto(removed.address)),
                         _ => throw new ArgumentOutOfRangeException(nameof(d))
                     });
-            }).Subscribe(observer.OnNext, _ => { }, observer.OnCompleted);
+            }).Subscribe(observer.OnNext, observer.OnError, observer.OnCompleted);
         });
     }
 

@@ -241,9 +241,9 @@ public class
             var uint64Value = PointMap.GetBytes(CharacteristicValue.PointMap.PointMapOutputType.Iot);
             var uint64ValueInt = new BigInteger(uint64Value, true, true);
             
-            // The explicit conversion to uint throws OverflowException when the value exceeds
-            // uint.MaxValue, that is, more than four significant bytes. The arguments are
-            // positional, so they must keep the order of the DTO's constructor parameters.
+            // The value goes out as a double, so more than four significant bytes are kept too. The
+            // arguments are positional, so they must keep the order of the DTO's constructor
+            // parameters.
             return new CharacteristicDto(
                 definition.Name,
                 definition.Title,
@@ -254,7 +254,7 @@ public class
                 Type.PointMap,
                 null,
                 null,
-                (uint)uint64ValueInt,
+                (double)uint64ValueInt,
                 null,
                 null,
                 null,

@@ -31,7 +31,12 @@ public record SensorConfigDto(IEnumerable<CharacteristicDto> characteristics)
                         // in the input.
                         if (characteristic.type == Type.SecurityCode && characteristic.securityCodeValue != null)
                         {
-                            ApplySecurityCodeAlias(characteristic.securityCodeValue, result, licenseCheck);
+                            // A code that is no known alias fails the whole conversion.
+                            var alias = ApplySecurityCodeAlias(characteristic.securityCodeValue, result, licenseCheck);
+                            if (!alias.IsSuccess)
+                            {
+                                return alias;
+                            }
                         }
 
                         // SecurityCode has no arm here, so v is null and the code itself is never
