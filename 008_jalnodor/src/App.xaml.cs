@@ -25,6 +25,9 @@ public partial class App : System.Windows.Application
         var splash_screen = new SplashScreen("splash_screen.png");
         splash_screen.Show(autoClose: true, topMost: true);
         IHostApplicationLifetime? lifetime = null;
+        // Declared here, not with using in the try, so that the finally block still has the host
+        // to stop before it is disposed.
+        IHost? host = null;
         try
         {
             MainWindow mainWindow = new();
@@ -35,7 +38,7 @@ public partial class App : System.Windows.Application
             {
                 MainWindow = mainWindow,
             };
-            using var host = Host
+            host = Host
                 .CreateDefaultBuilder(args)
                 .UseSerilog()
                 .ConfigureWebHostDefaults(webBuilder =>
@@ -73,12 +76,21 @@ public partial class App : System.Windows.Application
             (Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher)
                 .Invoke(() => {
                     splash_screen.Close(new TimeSpan(0));
-                    MessageBox.Show(
-                        owner: Application.Current?.MainWindow,
-                        messageBoxText: $"Host terminated unexpectedly\n\nDetails:\n{e.Message}!",
-                        caption: "1System",
-                        button: MessageBoxButton.OK,
-                        icon: MessageBoxImage.Error);
+                    var messageBoxText = $"Host terminated unexpectedly\n\nDetails:\n{e.Message}!";
+                    // MessageBox refuses a null owner, so without a main window the dialog has none.
+                    if (Application.Current?.MainWindow is { } owner)
+                        MessageBox.Show(
+                            owner: owner,
+                            messageBoxText: messageBoxText,
+                            caption: "1System",
+                            button: MessageBoxButton.OK,
+                            icon: MessageBoxImage.Error);
+                    else
+                        MessageBox.Show(
+                            messageBoxText: messageBoxText,
+                            caption: "1System",
+                            button: MessageBoxButton.OK,
+                            icon: MessageBoxImage.Error);
                     return 1;
                 });
 
@@ -87,6 +99,9 @@ public partial class App : System.Windows.Application
         finally
         {
             lifetime?.StopApplication();
+            // Stops the web server in order, while the log is still open for its shutdown messages.
+            host?.StopAsync().GetAwaiter().GetResult();
+            host?.Dispose();
             Log.CloseAndFlush();
         }
     }
