@@ -3,5 +3,5 @@
 /// </summary>
 internal class ThisAssembly
 {
-    public static string VersionExtended { get; } = "Version+98761493";
+    public static string VersionExtended { get; } = "1.13.1+98761493";
 }
