@@ -1,4 +1,4 @@
-// Stand-in for the third-party bravelia library: the ASAP2 (A2L) model, holding only what 006's
+// Stand-in for the third-party bravelia library: the ASAP2 (A2L) model, holding only what the DCS's
 // XcpUtilities, EcuCharacteristic and EcuCharacteristicService read. Written from those callers only.
 namespace bravelia.ASAP2
 {

@@ -1,6 +1,6 @@
 // Stand-in for the third-party bravelia library: the ASAP2 (A2L) parser. It reads only PROJECT, MODULE,
 // MOD_COMMON byte order, MOD_PAR memory segments, CHARACTERISTIC (VALUE, VAL_BLK, ASCII) with their
-// RECORD_LAYOUT and COMPU_METHOD, and IF_DATA XCP; that is what 006's XcpUtilities, EcuCharacteristic and
+// RECORD_LAYOUT and COMPU_METHOD, and IF_DATA XCP; that is what the DCS's XcpUtilities, EcuCharacteristic and
 // EcuCharacteristicService read. Written from those callers only.
 using System.Globalization;
 using System.Text;

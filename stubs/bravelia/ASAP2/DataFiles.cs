@@ -1,5 +1,5 @@
 // Stand-in for the third-party bravelia library: memory images (S19 and hex data files) made of memory
-// segments, as 006's XcpUtilities and EcuCharacteristic use them. Only S-records are read from text.
+// segments, as the DCS's XcpUtilities and EcuCharacteristic use them. Only S-records are read from text.
 // Written from those callers only.
 using System.Globalization;
 

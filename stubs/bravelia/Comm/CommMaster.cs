@@ -1,5 +1,5 @@
 // Stand-in for the third-party bravelia library: the protocol-independent part of a measurement and
-// calibration master (memory reads and characteristic transfers). Written from 006's callers only.
+// calibration master (memory reads and characteristic transfers). Written from the DCS's callers only.
 using bravelia.ASAP2;
 
 namespace bravelia.Comm

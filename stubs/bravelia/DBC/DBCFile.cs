@@ -1,5 +1,5 @@
 // Stand-in for the third-party bravelia library: DBC file parsing (BU_, BO_, SG_ with multiplexing, VAL_)
-// and signal decoding of received CAN frames, as 006's DbcListener reads them. Written from that caller only.
+// and signal decoding of received CAN frames, as the DCS's DbcListener reads them. Written from that caller only.
 using System.Globalization;
 using System.Text.RegularExpressions;
 using bravelia.Comm.CAN;

@@ -1,5 +1,5 @@
 // Stand-in for the third-party bravelia library: the native library loader (DLLWrapper), the byte-buffer
-// to struct helper and the progress event arguments. Written from the callers in 012, 013 and 006 only.
+// to struct helper and the progress event arguments. Written from the callers in the Peak and Vector providers and the DCS only.
 using System.Runtime.InteropServices;
 
 namespace bravelia.Helpers

@@ -1,5 +1,5 @@
 // Stand-in for the third-party bravelia library: the loader of a vendor seed-and-key library (the ASAM
-// XCP_ComputeKeyFromSeed export). Written from the callers in 006 only.
+// XCP_ComputeKeyFromSeed export). Written from the DCS's callers only.
 namespace bravelia.Helpers
 {
     public sealed class NativeSKDLL : DLLWrapper

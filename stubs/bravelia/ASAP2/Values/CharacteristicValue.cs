@@ -1,5 +1,5 @@
 // Stand-in for the third-party bravelia library: characteristic values (ICharValue) decoded from and
-// encoded into a memory image, for VALUE, VAL_BLK and ASCII characteristics. Written from 006's callers only.
+// encoded into a memory image, for VALUE, VAL_BLK and ASCII characteristics. Written from the DCS's callers only.
 using System.Text;
 
 namespace bravelia.ASAP2

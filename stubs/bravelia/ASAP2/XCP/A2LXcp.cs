@@ -1,5 +1,5 @@
 // Stand-in for the third-party bravelia library: the A2L IF_DATA XCP blocks (PROTOCOL_LAYER, DAQ, PGM with
-// its SECTORs, XCP_ON_CAN) as 006's XcpUtilities and EcuDiscover read them. Written from those callers only.
+// its SECTORs, XCP_ON_CAN) as the DCS's XcpUtilities and EcuDiscover read them. Written from those callers only.
 namespace bravelia.ASAP2.XCP
 {
     public enum XCP_BLOCK_MODE { INTERLEAVED = 1 }

@@ -1,5 +1,5 @@
 // Stand-in for the third-party bravelia library: CAN frames, their type flags and the bus configuration
-// with its baud-rate enums. Written from the callers in 012, 013 and 006 only.
+// with its baud-rate enums. Written from the callers in the Peak and Vector providers and the DCS only.
 namespace bravelia.Comm.CAN
 {
     /// <summary>

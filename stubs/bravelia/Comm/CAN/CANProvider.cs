@@ -1,5 +1,5 @@
 // Stand-in for the third-party bravelia library: the CAN provider base (ICANProvider, CANProvider) with its
-// receive loop and client callbacks. Written from the callers in 012, 013 and 006 only.
+// receive loop and client callbacks. Written from the callers in the Peak and Vector providers and the DCS only.
 namespace bravelia.Comm.CAN
 {
     public interface ICANProvider : IDisposable

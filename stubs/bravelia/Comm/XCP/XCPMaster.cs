@@ -1,5 +1,5 @@
 // Stand-in for the third-party bravelia library: the XCP master on CAN (ASAM XCP on CAN transport layer)
-// over an ICANProvider, with the GET_SLAVE_ID broadcast. Written from 006's callers only.
+// over an ICANProvider, with the GET_SLAVE_ID broadcast. Written from the DCS's callers only.
 using System.Collections.Concurrent;
 using bravelia.ASAP2;
 using bravelia.ASAP2.XCP;

@@ -1,6 +1,6 @@
 // Stand-in for the third-party bravelia library: the XCP master's commands (ASAM XCP protocol layer) for
-// the calls 006 makes: connect, comm mode info, get ID, seed and key unlock, upload, download, program
-// and program reset. Written from 006's callers only.
+// the calls the DCS makes: connect, comm mode info, get ID, seed and key unlock, upload, download, program
+// and program reset. Written from the DCS's callers only.
 using System.Buffers.Binary;
 using bravelia.ASAP2.XCP;
 using bravelia.Helpers;

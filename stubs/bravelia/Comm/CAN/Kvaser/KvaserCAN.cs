@@ -1,5 +1,5 @@
 // Stand-in for the third-party bravelia library: the Kvaser CAN provider, a wrapper over Kvaser's CANlib
-// driver (canlib32.dll) like the Peak and Vector ones, with the members 006's CanListener and the XCP
+// driver (canlib32.dll) like the Peak and Vector ones, with the members the DCS's CanListener and the XCP
 // master call. Written from those callers only.
 using System.Runtime.InteropServices;
 using bravelia.Helpers;
