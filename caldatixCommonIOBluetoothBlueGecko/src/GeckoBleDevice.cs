@@ -18,7 +18,7 @@ namespace caldatix.Common.IO.Bluetooth.BlueGecko
     {
         private const string OtaServiceUuid = "1D14D6EE-FD63-4FA1-BFA4-8F47B42119F0";
         private const string OtaControlAttributeUuid = "F7BF3564-FB6D-4E53-88A4-5E37E0326063";
-        private const string OtaDataAttributeUUid = "984227F3-34FC-4045-A5D0-2C581F81A153";
+        private const string OtaDataAttributeUuid = "984227F3-34FC-4045-A5D0-2C581F81A153";
 
         /// <summary>
         /// Command bytes written to the OTA control characteristic.
@@ -81,7 +81,7 @@ namespace caldatix.Common.IO.Bluetooth.BlueGecko
             // A missing data characteristic is not an error here; only the control one is
             // required.
             _otaControlAttributeCharacteristic = otaService.Characteristics.SingleOrDefault(x => x.Uuid == Guid.Parse(OtaControlAttributeUuid));
-            _otaDataAttributeCharacteristic = otaService.Characteristics.SingleOrDefault(x => x.Uuid == Guid.Parse(OtaDataAttributeUUid));
+            _otaDataAttributeCharacteristic = otaService.Characteristics.SingleOrDefault(x => x.Uuid == Guid.Parse(OtaDataAttributeUuid));
 
             _logger.Trace("OTA mode " + (IsOtaModeActive ? "active" : "not active"));
 
