@@ -495,7 +495,7 @@ public class DongleApi : IDisposable, IAdvertisementFeed
 
         var scheduler = TaskPoolScheduler.Default;
 
-        using var token0 = scheduler.Schedule(scheduler.Now + timeout, () =>
+        using var timeoutToken = scheduler.Schedule(scheduler.Now + timeout, () =>
         {
             timedOut = true;
             done.Set();
@@ -838,16 +838,16 @@ public class DongleApi : IDisposable, IAdvertisementFeed
             string? messageThatCausedFormatError = null;
 
             {
-                // stateExtra is 0 while discovery runs. It becomes 1 on E769, 2 on disconnect, and
+                // outcome is 0 while discovery runs. It becomes 1 on E769, 2 on disconnect, and
                 // 3 on a value without a preceding char event. The wait ends at the first non-zero
                 // value, and without E769 discovery fails with a Timeout. Each char event sets
                 // format and service, and the next charValue event consumes them.
                 var result = WaitWithTimeoutAndToken(DiscoveryTimeout,
                     cancellationToken,
                     messages
-                        .Scan((state: new DiscoveryState(address), stateExtra: 0), (x, message) =>
+                        .Scan((state: new DiscoveryState(address), outcome: 0), (x, message) =>
                         {
-                            (DiscoveryState state, var stateExtra) = x;
+                            (DiscoveryState state, var outcome) = x;
 
                             if(message.E258 != null)
                             {
@@ -883,13 +883,13 @@ public class DongleApi : IDisposable, IAdvertisementFeed
                             // Disregard unless it's a characteristic value event
                             if(message is
                                {
-                                   E768: not null, evt: { type: "charValue", handle: { } handle, uuid: { } uuid1 }
+                                   E768: not null, evt: { type: "charValue", handle: { } handle, uuid: { } valueUuid }
                                })
                             {
                                 if(
-                                    Guid.TryParse(uuid1, out var uuidGuid) ||
+                                    Guid.TryParse(valueUuid, out var uuidGuid) ||
                                     (genericAccessProfileService &&
-                                     Guid.TryParse("0000" + uuid1.Substring(2) + "-0000-1000-8000-00805f9b34fb",
+                                     Guid.TryParse("0000" + valueUuid.Substring(2) + "-0000-1000-8000-00805f9b34fb",
                                          out uuidGuid)))
                                 {
                                     // ('Generic Access Profile' seems to report some attribute as just a number that we report in 128-bit format)
@@ -922,7 +922,7 @@ public class DongleApi : IDisposable, IAdvertisementFeed
 
                             return x;
                         })
-                        .TakeUntil(s => s.stateExtra != 0));
+                        .TakeUntil(s => s.outcome != 0));
 
                 if(!result.IsSuccess)
                 {
@@ -933,7 +933,7 @@ public class DongleApi : IDisposable, IAdvertisementFeed
 
                 // Case 0 is reached only if the stream ended without a final state. The default
                 // tuple then has a null state, which is treated as a failed connection.
-                switch(success.stateExtra)
+                switch(success.outcome)
                 {
                     case 0:
                     case 2:
