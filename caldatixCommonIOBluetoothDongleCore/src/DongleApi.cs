@@ -949,7 +949,7 @@ public class DongleApi : IDisposable, IAdvertisementFeed
                     {
                         // This is the only place a connection is published, so
                         // ConnectedDeviceChanged emits the address here.
-                        DiscoveryState = success.Item1;
+                        DiscoveryState = success.state;
 
                         return new Unit();
                     }
