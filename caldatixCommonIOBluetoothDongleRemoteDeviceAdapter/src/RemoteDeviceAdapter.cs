@@ -79,8 +79,7 @@ internal class RemoteDeviceAdapter : IRemoteDevice, IAsyncDisposableRemoteDevice
             Services = characteristics.GroupBy(kvp => kvp.Value.ServiceUuid)
                                       .Select(g =>
                                               {
-                                                  var service = new ServiceAdapter(g.Key, g.Select(kvp => new CharacteristicAdapter(Api, this, kvp.Key, kvp.Value)).ToList());
-                                                  return service;
+                                                  return new ServiceAdapter(g.Key, g.Select(kvp => new CharacteristicAdapter(Api, this, kvp.Key, kvp.Value)).ToList());
                                               })
                                       .Cast<IService>()
                                       .ToList();
