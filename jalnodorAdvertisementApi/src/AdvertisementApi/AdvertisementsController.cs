@@ -471,7 +471,7 @@ public class AdvertisementsController : ControllerBase
                 // Sample emits the newest merged DTO for this sensor on each timer tick or tag
                 // change, but only if a new DTO arrived since the previous sample. A tag change
                 // with no new reading sends nothing, and each sensor's group runs its own timer.
-                return (IObservable<AdvertisementDto>)x.Sample(Observable.Merge(timer, changeForSensor));
+                return x.Sample(Observable.Merge(timer, changeForSensor));
             })
             .Merge()
             // Serialize to json string for later transmission with server-sent-events.

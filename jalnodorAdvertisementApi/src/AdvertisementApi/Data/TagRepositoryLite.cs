@@ -144,10 +144,10 @@ public class TagRepositoryLite : ITagRepository
         using var stream = new MemoryStream();
 
         // Download returns the stored file info, which carries the tag metadata.
-        var fileInfo2 = (LiteFileInfo<string>) TagStorage.Download(fileInfo!.Id, stream);
+        var storedFileInfo = TagStorage.Download(fileInfo.Id, stream);
         var data = stream.ToArray();
 
-        var metadata = LiteDB.BsonMapper.Global.Deserialize<TagMetadata>(fileInfo2.Metadata);
+        var metadata = LiteDB.BsonMapper.Global.Deserialize<TagMetadata>(storedFileInfo.Metadata);
 
         // Any stored type other than these two throws.
         TagValue result = metadata.TagType switch
