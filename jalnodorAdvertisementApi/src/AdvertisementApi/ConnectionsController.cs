@@ -22,7 +22,7 @@ namespace jalnodor.AdvertisementApi
                 // Switch drops the previous receivers' streams whenever the receiver list is
                 // replaced.
                 var advertisementsSubscription =
-                    receiverClients.Receivers.Select(receivers => Observable.Merge(receivers.Select(x => x.Item1.Advertisements)))
+                    receiverClients.Receivers.Select(receivers => Observable.Merge(receivers.Select(x => x.Client.Advertisements)))
                                              .Switch()
                                              .Subscribe();
 

@@ -89,7 +89,7 @@ namespace jalnodor.Controllers
                 receiverRequests.Add((receiver, Task.Run(() => facade.InfoServiceClient.GetInfoAsync(request).ResponseAsync)));
             }
 
-            List<(ApiConfiguration.Receiver reciever, GetInfoResponse info)> dcsResponses = [];
+            List<(ApiConfiguration.Receiver receiver, GetInfoResponse info)> dcsResponses = [];
             foreach ((ApiConfiguration.Receiver receiver, Task<GetInfoResponse> dcsTask) in receiverRequests)
             {
                 // Faults from a receiver's request only surface here, on await. Catching them per

@@ -174,8 +174,8 @@ public class TagRepositoryLite : ITagRepository
             // Update sensor's LastModifiedTime
             var now = DateTimeOffset.UtcNow;
             // Every sensor row gets the same timestamp, including sensors that had no tags.
-            var sensorsWithTag = SensorsCollection.FindAll().ToList();
-            foreach (var sensor in sensorsWithTag)
+            var sensors = SensorsCollection.FindAll().ToList();
+            foreach (var sensor in sensors)
             {
                 sensor.LastModifiedTime = now;
                 SensorsCollection.Upsert(sensor);
