@@ -59,7 +59,7 @@ namespace jalnodor.Controllers
             var updateInfo = await UpdateChecker.GetUpdateInfo(HttpClient, Options, [], [], fingerprint, licenseCheck.LicenseMemo);
 
             return new InfoDto(
-                updateInfo.IsSuccess ? VersionInfoDto.FromResponse(updateInfo!.Force()) : null,
+                updateInfo.IsSuccess ? VersionInfoDto.FromResponse(updateInfo.Force()) : null,
                 apiVersion: ThisAssembly.Version,
                 licenseCheck.LicenseExpirationDate,
                 ipAddresses,
@@ -128,14 +128,14 @@ namespace jalnodor.Controllers
                     byte[] contents = info.FullInfoPackageContents.ToByteArray();
                     // The payload is stored unchanged as its own .zip entry, named after the
                     // receiver's title.
-                    archive.CreateEntry(receiver.title ! + ".zip", System.IO.Compression.CompressionLevel.NoCompression)
+                    archive.CreateEntry(receiver.title + ".zip", System.IO.Compression.CompressionLevel.NoCompression)
                         .Open().Write(contents);
                 }
 
                 if (!info.DongleTrace.IsEmpty)
                 {
                     byte[] dongleTrace = info.DongleTrace.ToByteArray();
-                    archive.CreateEntry(receiver.title ! + "_DongleTrace.zip", System.IO.Compression.CompressionLevel.NoCompression)
+                    archive.CreateEntry(receiver.title + "_DongleTrace.zip", System.IO.Compression.CompressionLevel.NoCompression)
                         .Open().Write(dongleTrace);
                 }
             }
