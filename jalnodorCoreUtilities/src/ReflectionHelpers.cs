@@ -89,20 +89,20 @@ public static class ReflectionHelpers
             });
         }
         // A property overridden in a derived type is listed once for each type that declares it.
-        var ownFields = type.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        var ownProperties = type.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         var baseType = type.BaseType;
         if (baseType == null)
         {
             return Trampoline.Continue(() =>
             {
-                return continuation(ImmutableInterlocked.GetOrAdd(ref AllPropertyInfos, type, ownFields));
+                return continuation(ImmutableInterlocked.GetOrAdd(ref AllPropertyInfos, type, ownProperties));
             });
         }
         return Trampoline.Continue(() =>
         {
-            return GetAllPropertiesDeep(baseType, fieldsFromBaseType =>
+            return GetAllPropertiesDeep(baseType, propertiesFromBaseType =>
             {
-                var allPropertiesOrdered = fieldsFromBaseType.Concat(ownFields).ToArray();
+                var allPropertiesOrdered = propertiesFromBaseType.Concat(ownProperties).ToArray();
                 return continuation(ImmutableInterlocked.GetOrAdd(ref AllPropertyInfos, type, allPropertiesOrdered));
             });
         });
