@@ -22,22 +22,22 @@ public record ArgumentDefinition(string Argument, bool IsRequired = false, strin
     /// <summary>
     /// Determines if the argument is set in the given argument set.
     /// </summary>
-    /// <param name="a">The argument set.</param>
+    /// <param name="arguments">The argument set.</param>
     /// <returns>True if the argument is set, otherwise false.</returns>
-    protected virtual bool IsSet(object a)
+    protected virtual bool IsSet(object arguments)
     {
         // Only null counts as unset, so an empty string counts as set.
-        return PropertyInfo.GetValue(a) != null;
+        return PropertyInfo.GetValue(arguments) != null;
     }
 
     /// <summary>
     /// Sets the value of the argument in the given argument set.
     /// </summary>
-    /// <param name="a">The argument set.</param>
+    /// <param name="arguments">The argument set.</param>
     /// <param name="value">The value to set.</param>
-    public virtual void Set(object a, string value)
+    public virtual void Set(object arguments, string value)
     {
-        PropertyInfo.SetValue(a, value);
+        PropertyInfo.SetValue(arguments, value);
     }
 
     /// <summary>
@@ -57,17 +57,17 @@ public record ArgumentDefinition(string Argument, bool IsRequired = false, strin
     /// <summary>
     /// Checks and sets the default value if the argument is not set.
     /// </summary>
-    /// <param name="a">The argument set.</param>
+    /// <param name="arguments">The argument set.</param>
     /// <returns>A result indicating success or failure.</returns>
-    public Result<Unit, string> CheckAndSetDefaultValueIfUnset(object? a)
+    public Result<Unit, string> CheckAndSetDefaultValueIfUnset(object? arguments)
     {
-        var isSet = IsSet(a!);
+        var isSet = IsSet(arguments!);
 
         // The default is applied before any requirement check and returns at once, so an argument
         // with a default never reports as missing, even when IsRequired or RequiredIf is set.
         if (DefaultValue != null && !isSet)
         {
-            Set(a!, DefaultValue);
+            Set(arguments!, DefaultValue);
             return new Unit();
         }
 
@@ -78,7 +78,7 @@ public record ArgumentDefinition(string Argument, bool IsRequired = false, strin
 
         if (RequiredIf is not null)
         {
-            if (RequiredIf.IsSet(a!) && !isSet)
+            if (RequiredIf.IsSet(arguments!) && !isSet)
             {
                 // A null RequiredIfValue means any value of the other argument makes this one
                 // required.
@@ -89,7 +89,7 @@ public record ArgumentDefinition(string Argument, bool IsRequired = false, strin
 
                 // This is reached only when the other argument is non-null. The match uses the
                 // current culture and ignores case.
-                if (string.Equals(RequiredIfValue, RequiredIf.PropertyInfo.GetValue(a!)?.ToString(),
+                if (string.Equals(RequiredIfValue, RequiredIf.PropertyInfo.GetValue(arguments!)?.ToString(),
                         StringComparison.CurrentCultureIgnoreCase))
                 {
                     return Result<Unit, string>.Error($"Argument {Argument} was not set");

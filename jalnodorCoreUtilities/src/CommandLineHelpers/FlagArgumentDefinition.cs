@@ -23,9 +23,9 @@ namespace jalnodor.Core.Utilities.CommandLineHelpers
         /// <summary>
         /// A flag takes no value; its presence alone sets the property to true.
         /// </summary>
-        public virtual void Set(object a)
+        public virtual void Set(object arguments)
         {
-            this.PropertyInfo.SetValue(a, true, null);
+            this.PropertyInfo.SetValue(arguments, true, null);
         }
     }
 }

@@ -16,21 +16,21 @@ namespace jalnodor.Core.Utilities.CommandLineHelpers
         /// Counts as set only when the property holds a non-empty collection; null or empty leaves
         /// it unset so required and default checks still run.
         /// </summary>
-        protected override bool IsSet(object a)
+        protected override bool IsSet(object arguments)
         {
-            object? value = this.PropertyInfo.GetValue(a, null);
+            object? value = this.PropertyInfo.GetValue(arguments, null);
             return value is not null && ((ICollection<T>) value).Any();
         }
 
-        public override void Set(object a, string value)
+        public override void Set(object arguments, string value)
         {
             // When the property is null, a new list is created and assigned, so repeated values
             // accumulate in one list across calls.
-            var collection = (ICollection<string>?) this.PropertyInfo.GetValue(a, null);
+            var collection = (ICollection<string>?) this.PropertyInfo.GetValue(arguments, null);
             if (collection is null)
             {
                 collection = new List<string>();
-                this.PropertyInfo.SetValue(a, collection, null);
+                this.PropertyInfo.SetValue(arguments, collection, null);
             }
 
             collection.Add(value);
