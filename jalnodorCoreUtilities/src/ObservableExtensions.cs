@@ -95,9 +95,9 @@ namespace jalnodor.Core.Utilities
                 if (done) return;
                 try {
                     onNext(x);
-                } catch (Exception d){
+                } catch (Exception ex){
                     done = true;
-                    onError(d);
+                    onError(ex);
                 }
             }, e => {
                 if (done) return;
