@@ -150,14 +150,12 @@ public class TagRepositoryLite : ITagRepository
         var metadata = LiteDB.BsonMapper.Global.Deserialize<TagMetadata>(storedFileInfo.Metadata);
 
         // Any stored type other than these two throws.
-        TagValue result = metadata.TagType switch
+        return metadata.TagType switch
         {
             TagType.Binary => new BytesTag(data),
             TagType.UTF8 => new StringTag(Encoding.UTF8.GetString(data)),
             _ => throw new NotImplementedException(),
         };
-
-        return result;
     }
 
     public void DeleteAllTags()
