@@ -17,23 +17,23 @@ public class ImmutableOrderedDictionary<TKey, TValue> : IImmutableDictionary<TKe
     private readonly IImmutableDictionary<TKey, TValue> InnerDictionary;
 
     [NotNull]
-    private readonly IImmutableList<KeyValuePair<TKey, TValue>> SortedKVPs;
+    private readonly IImmutableList<KeyValuePair<TKey, TValue>> OrderedKVPs;
 
     /// <summary>
     /// AddRange throws if a key repeats with a different value. An identical repeated pair is
     /// accepted, but the list keeps both, so enumeration can then yield more entries than Count.
     /// </summary>
-    public ImmutableOrderedDictionary(IImmutableList<KeyValuePair<TKey, TValue>> sortedKVPs)
+    public ImmutableOrderedDictionary(IImmutableList<KeyValuePair<TKey, TValue>> orderedKVPs)
     {
-        SortedKVPs = sortedKVPs;
-        InnerDictionary = ImmutableDictionary<TKey, TValue>.Empty.AddRange(sortedKVPs);
+        OrderedKVPs = orderedKVPs;
+        InnerDictionary = ImmutableDictionary<TKey, TValue>.Empty.AddRange(orderedKVPs);
     }
 
-    public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => SortedKVPs.GetEnumerator();
+    public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => OrderedKVPs.GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator()
     {
-        return ((IEnumerable)SortedKVPs).GetEnumerator();
+        return ((IEnumerable)OrderedKVPs).GetEnumerator();
     }
 
     #region Part of IReadOnlyDictionary<TKey, TValue>
@@ -41,8 +41,8 @@ public class ImmutableOrderedDictionary<TKey, TValue> : IImmutableDictionary<TKe
     public bool ContainsKey(TKey key) => InnerDictionary.ContainsKey(key);
     public bool TryGetValue(TKey key, out TValue value) => InnerDictionary.TryGetValue(key, out value);
     public TValue this[TKey key] => InnerDictionary[key];
-    public IEnumerable<TKey> Keys => SortedKVPs.Select(kvp => kvp.Key);
-    public IEnumerable<TValue> Values => SortedKVPs.Select(kvp => kvp.Value);
+    public IEnumerable<TKey> Keys => OrderedKVPs.Select(kvp => kvp.Key);
+    public IEnumerable<TValue> Values => OrderedKVPs.Select(kvp => kvp.Value);
     #endregion
 
     #region Derived from IImmutableDictionary<TKey, TValue>
@@ -50,37 +50,37 @@ public class ImmutableOrderedDictionary<TKey, TValue> : IImmutableDictionary<TKe
     {
         // New keys are appended at the end. Re-adding an existing key with a different value
         // throws in the constructor.
-        return new ImmutableOrderedDictionary<TKey, TValue>(SortedKVPs.Add(new KeyValuePair<TKey, TValue>(key, value)));
+        return new ImmutableOrderedDictionary<TKey, TValue>(OrderedKVPs.Add(new KeyValuePair<TKey, TValue>(key, value)));
     }
 
     public IImmutableDictionary<TKey, TValue> AddRange(IEnumerable<KeyValuePair<TKey, TValue>> pairs)
     {
-        return new ImmutableOrderedDictionary<TKey, TValue>(SortedKVPs.AddRange(pairs));
+        return new ImmutableOrderedDictionary<TKey, TValue>(OrderedKVPs.AddRange(pairs));
     }
 
     public IImmutableDictionary<TKey, TValue> Clear()
     {
-        return new ImmutableOrderedDictionary<TKey, TValue>(SortedKVPs.Clear());
+        return new ImmutableOrderedDictionary<TKey, TValue>(OrderedKVPs.Clear());
     }
 
     public bool Contains(KeyValuePair<TKey, TValue> pair) => InnerDictionary.Contains(pair);
 
     public IImmutableDictionary<TKey, TValue> Remove(TKey key)
     {
-        return new ImmutableOrderedDictionary<TKey, TValue>(SortedKVPs.RemoveAll(kvp => kvp.Key.Equals(key)));
+        return new ImmutableOrderedDictionary<TKey, TValue>(OrderedKVPs.RemoveAll(kvp => kvp.Key.Equals(key)));
     }
 
     public IImmutableDictionary<TKey, TValue> RemoveRange(IEnumerable<TKey> keys)
     {
         // keys is scanned once per entry, so a lazy sequence is re-enumerated many times.
-        return new ImmutableOrderedDictionary<TKey, TValue>(SortedKVPs.RemoveAll(kvp => keys.Contains(kvp.Key)));
+        return new ImmutableOrderedDictionary<TKey, TValue>(OrderedKVPs.RemoveAll(kvp => keys.Contains(kvp.Key)));
     }
 
     public IImmutableDictionary<TKey, TValue> SetItem(TKey key, TValue value)
     {
         // Replacing a value moves its key to the end of the order.
         return new ImmutableOrderedDictionary<TKey, TValue>(
-            SortedKVPs.RemoveAll(kvp => kvp.Key.Equals(key)).Add(new KeyValuePair<TKey, TValue>(key, value))
+            OrderedKVPs.RemoveAll(kvp => kvp.Key.Equals(key)).Add(new KeyValuePair<TKey, TValue>(key, value))
         );
     }
 
@@ -89,7 +89,7 @@ public class ImmutableOrderedDictionary<TKey, TValue> : IImmutableDictionary<TKe
         // Every key in items ends up after the untouched entries, in items order. items is
         // enumerated repeatedly.
         return new ImmutableOrderedDictionary<TKey, TValue>(
-            SortedKVPs.RemoveAll(kvp => items.Any(i => i.Key.Equals(kvp.Key))).AddRange(items)
+            OrderedKVPs.RemoveAll(kvp => items.Any(i => i.Key.Equals(kvp.Key))).AddRange(items)
         );
     }
 
@@ -101,7 +101,7 @@ public class ImmutableOrderedDictionary<TKey, TValue> : IImmutableDictionary<TKe
 
     protected bool Equals(ImmutableOrderedDictionary<TKey, TValue> other)
     {
-        return SortedKVPs.SequenceEqual(other.SortedKVPs);
+        return OrderedKVPs.SequenceEqual(other.OrderedKVPs);
     }
 
     public override bool Equals(object obj)
@@ -114,7 +114,7 @@ public class ImmutableOrderedDictionary<TKey, TValue> : IImmutableDictionary<TKe
 
     public override int GetHashCode()
     {
-        return SortedKVPs.Aggregate(0, (hash, kvp) => HashCode.Combine(hash, kvp));
+        return OrderedKVPs.Aggregate(0, (hash, kvp) => HashCode.Combine(hash, kvp));
     }
 
     public static bool operator ==(ImmutableOrderedDictionary<TKey, TValue> left, ImmutableOrderedDictionary<TKey, TValue> right)
