@@ -41,8 +41,8 @@ class Program
                 });
         });
 
-        var hb = builder.Host;
-        hb.UseSerilog();
+        var hostBuilder = builder.Host;
+        hostBuilder.UseSerilog();
 
         Log.Information("Starting DCS version {Version}", ThisAssembly.VersionExtended);
 
@@ -151,12 +151,12 @@ class Program
 
         services.AddHostedService<WSvcWorker>();
 
-        hb.UseWindowsService(config =>
+        hostBuilder.UseWindowsService(config =>
         {
             config.ServiceName = @"jalnodor.dcs";
         });
 
-        hb.UseWindowsService();
+        hostBuilder.UseWindowsService();
 
         var app = builder.Build();
 

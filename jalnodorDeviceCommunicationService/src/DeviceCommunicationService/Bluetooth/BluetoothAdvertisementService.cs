@@ -14,11 +14,11 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth;
 
 public class BluetoothAdvertisementService: Interface.BluetoothAdvertisementService.BluetoothAdvertisementServiceBase
 {
-    private BluetoothCommunicationFacade df;
+    private BluetoothCommunicationFacade communicationFacade;
     private static uint RequestId;
     public BluetoothAdvertisementService(BluetoothCommunicationFacade CommunicationFacade)
     {
-        df = CommunicationFacade;
+        communicationFacade = CommunicationFacade;
     }
 
 
@@ -31,7 +31,7 @@ public class BluetoothAdvertisementService: Interface.BluetoothAdvertisementServ
         var requestId = Interlocked.Increment(ref RequestId);
         var extraLogging = Log.IsEnabled(Serilog.Events.LogEventLevel.Verbose);
 
-        var allAdvItems = df.GetServices(request.BluetoothOptions)
+        var allAdvItems = communicationFacade.GetServices(request.BluetoothOptions)
                .AdvertisementObservable;
 
         if (extraLogging)
@@ -47,7 +47,7 @@ public class BluetoothAdvertisementService: Interface.BluetoothAdvertisementServ
         // A positive interval batches advertisements per time window, and empty windows are
         // dropped so no blank updates are sent. Zero or a negative value sends each advertisement
         // alone as a one-element batch. For example, 500 gives at most one update every 500 ms.
-        var replacedAdvIterms = request.UpdateFrequencyInMilliseconds > 0 ? allAdvItems
+        var advertisementBatches = request.UpdateFrequencyInMilliseconds > 0 ? allAdvItems
                                         .Buffer(TimeSpan.FromMilliseconds(request.UpdateFrequencyInMilliseconds))
                                         .Where(ads => ads.Count > 0) : allAdvItems.Select(ad => new[] { ad });
 
@@ -70,7 +70,7 @@ public class BluetoothAdvertisementService: Interface.BluetoothAdvertisementServ
             advertisementsUpdate.Advertisements.AddRange(advertisements.Where(a => a.BluetoothAddress != 0));
             return advertisementsUpdate;
         };
-        var final = replacedAdvIterms.Select(groupAsAdvertisementsUpdate);
+        var updates = advertisementBatches.Select(groupAsAdvertisementsUpdate);
 
 
         var process = Process.GetCurrentProcess();
@@ -150,7 +150,7 @@ public class BluetoothAdvertisementService: Interface.BluetoothAdvertisementServ
 
             // The cancellation token passed here ends the subscription when the client disconnects
             // or the call is cancelled.
-            final
+            updates
                 .ObserveOn(new DispatcherScheduler(dispatcher))
                 .SubscribeSafe(externalSubscriber,
                                 OnError,

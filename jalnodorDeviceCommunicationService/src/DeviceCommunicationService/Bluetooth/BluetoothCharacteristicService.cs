@@ -46,27 +46,27 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth
                     {
                         Success = new GetRawValuesResponse.Types.SuccessData()
                     };
-                    var resulValues = new List<RawValueResult>();
+                    var resultValues = new List<RawValueResult>();
                     // Values are gathered service by service, in request order. An empty
                     // ServiceUuids list gives a success response with no values.
                     foreach (var s in request.ServiceUuids)
                     {
                         await foreach (var value in profile.GetAllValues(s, context.CancellationToken))
                         {
-                            var dt = new RawValueResult
+                            var rawValue = new RawValueResult
                             {
                                 CharacteristicUuid = value.Guid.ToString(),
                                 Value = Google.Protobuf.ByteString.CopyFrom(value.Value),
                                 AccessType = GetAccessType(value.Properties)
                             };
 
-                            resulValues.Add(dt);
+                            resultValues.Add(rawValue);
                         }
                     }
                     // The response is filled only after every read has finished. An exception
                     // partway through discards the values read so far, and the caller gets only
                     // the error response.
-                    response.Success.Values.AddRange(resulValues);
+                    response.Success.Values.AddRange(resultValues);
                     return response;
                 },
                 OnError);
@@ -100,7 +100,7 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth
                     };
 
 
-                    var resulValues = new List<RawValueResult>();
+                    var resultValues = new List<RawValueResult>();
                     // Results keep the order of the requested UUIDs. Each read checks cancellation
                     // first, so a cancelled call stops before the next device round trip.
                     foreach (var s in request.CharacteristicUuid)
@@ -108,24 +108,24 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth
                       
                         context.CancellationToken.ThrowIfCancellationRequested();
                         
-                        var dt = await profile.TryGetRawValue(s);
+                        var characteristic = await profile.TryGetRawValue(s);
                         // A null result from TryGetRawValue is left out of the response. The
                         // response can therefore hold fewer entries than were requested, and the
                         // caller must match results by CharacteristicUuid, not by position.
-                        if (dt != null)
+                        if (characteristic != null)
                         {
 
                             var data = new RawValueResult
                             {
-                                CharacteristicUuid = dt.Guid.ToString(),
-                                Value = Google.Protobuf.ByteString.CopyFrom(dt.Value),
-                                AccessType = GetAccessType(dt.Properties)
+                                CharacteristicUuid = characteristic.Guid.ToString(),
+                                Value = Google.Protobuf.ByteString.CopyFrom(characteristic.Value),
+                                AccessType = GetAccessType(characteristic.Properties)
                             };
 
-                            resulValues.Add(data);
+                            resultValues.Add(data);
                         }
                     }
-                    response.Success.Values.AddRange(resulValues);
+                    response.Success.Values.AddRange(resultValues);
                     return response;
                 }, OnError);
 

@@ -218,8 +218,8 @@ public partial class CanListener : IDisposable
                                         Cfg.HardwareType != Convert.ToInt32(configuration.AdapterType));
             // A manufacturer switch discards the provider, its configuration and the hot-plug Id,
             // because providers are vendor-specific.
-            var managerChanged = Manufacturer != configuration.AdapterManufacturer || Provider is null;
-            if (managerChanged)
+            var manufacturerChanged = Manufacturer != configuration.AdapterManufacturer || Provider is null;
+            if (manufacturerChanged)
             {
                 Id = null;
                 Provider?.Dispose();
@@ -235,7 +235,7 @@ public partial class CanListener : IDisposable
             // Unknown means "release only", and identical settings keep the open connection
             // untouched.
             if (Manufacturer == CanConfiguration.Types.CanAdapterManufacturer.Unknown ||
-                (!managerChanged && !configurationChanged))
+                (!manufacturerChanged && !configurationChanged))
                 return SetConfigurationResponse.Types.Result.Success;
 
             // Closed before the new configuration is applied, so the same provider can be reopened
@@ -243,7 +243,7 @@ public partial class CanListener : IDisposable
             Provider?.close();
             Manufacturer = configuration.AdapterManufacturer;
 
-            if (managerChanged)
+            if (manufacturerChanged)
             {
                 // A provider is created only on a manufacturer switch; otherwise the existing one
                 // is reused with the new configuration.

@@ -81,7 +81,7 @@ namespace jalnodor.DeviceCommunicationService.Can
 
         public static event EventHandler<UsbEventArgs> HardwareChanged;
 
-        private static void UpdateDeviceStates(bool doEvents = false, bool isSystemPowerMode = false)
+        private static void UpdateDeviceStates(bool raiseEvents = false, bool isSystemPowerMode = false)
         {
             // The two watchers can fire on separate WMI threads. The lock keeps each
             // compare-and-set of State atomic, and handlers run while it is held.
@@ -96,7 +96,7 @@ namespace jalnodor.DeviceCommunicationService.Can
 
                 foreach (var device in Devices)
                 {
-                    var currentEvents = doEvents;
+                    var raiseEvent = raiseEvents;
 
                     UsbState deviceState = devicesPaths.FirstOrDefault(x => x.Contains(device.Value.DeviceId)) == null ? UsbState.Removed : UsbState.Attached;
 
@@ -104,12 +104,12 @@ namespace jalnodor.DeviceCommunicationService.Can
                     // for adapters whose state did not change.
                     if (deviceState == device.Value.State)
                     {
-                        currentEvents = false;
+                        raiseEvent = false;
                     }
 
                     device.Value.State = deviceState;
 
-                    if (currentEvents)
+                    if (raiseEvent)
                     {
                         HardwareChanged?.Invoke(null, new UsbEventArgs(device.Key, device.Value.State, isSystemPowerMode));
                     }

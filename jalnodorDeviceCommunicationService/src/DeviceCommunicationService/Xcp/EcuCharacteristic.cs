@@ -63,9 +63,9 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       {
         return XcpUtilities.GetXcpMaster(a2LOptions, canProvider, media, default (ResourceType), (NativeSKDLL) null).Either<Result<IList<ICharValue>, XcpUtilities.XcpError>>((Func<XCPMaster, Result<IList<ICharValue>, XcpUtilities.XcpError>>) (master =>
         {
-          bool flag = false;
+          bool readFailed = false;
           List<ICharValue> charValueList = new List<ICharValue>();
-          List<ICharValue> values = new List<ICharValue>();
+          List<ICharValue> canIdValues = new List<ICharValue>();
           using (XCPMaster xcpMaster = master)
           {
             foreach (MemorySegment memorySegment in a2LOptions.DataFile.SegmentList.Where<MemorySegment>((Func<MemorySegment, bool>) (x => x.IsDataSegment)))
@@ -75,14 +75,14 @@ namespace jalnodor.DeviceCommunicationService.Xcp
               // the data file even though an error is returned.
               if (!((CommMaster) xcpMaster).readSync(memorySegment.Size, (byte) 0, (uint) memorySegment.Address, out bytes))
               {
-                flag = true;
+                readFailed = true;
                 break;
               }
               memorySegment.setDataBytes(bytes, 0U);
             }
             ((CommMaster) xcpMaster).Disconnect(-1);
           }
-          if (flag)
+          if (readFailed)
             return Result<IList<ICharValue>, XcpUtilities.XcpError>.Error(XcpUtilities.XcpError.FailedToReadCharacteristics);
           foreach (A2LRECORD_LAYOUT_REF a2lrecordLayoutRef in (IEnumerable<A2LRECORD_LAYOUT_REF>) a2LOptions.Project.CharDict.Values)
           {
@@ -97,7 +97,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
               case CHAR_TYPE.VALBLK:
                 if (((A2LNODE) charValue.Characteristic).Name.StartsWith("config.can.can_adaptor_configs.can_"))
                 {
-                  values.Add(charValue);
+                  canIdValues.Add(charValue);
                   break;
                 }
                 break;
@@ -106,8 +106,8 @@ namespace jalnodor.DeviceCommunicationService.Xcp
           }
           // The DBC is synced from the raw stored IDs before they are masked below. Masking
           // changes the same objects that are in charValueList, so clients receive the masked IDs.
-          dbcListener.SyncDbcFromCharacteristics(a2LOptions.Location, (IEnumerable<ICharValue>) values);
-          foreach (ICharValue charValue in values)
+          dbcListener.SyncDbcFromCharacteristics(a2LOptions.Location, (IEnumerable<ICharValue>) canIdValues);
+          foreach (ICharValue charValue in canIdValues)
             AdjustCANIdValue(charValue, false);
           return Result<IList<ICharValue>, XcpUtilities.XcpError>.Success((IList<ICharValue>) charValueList);
         }), Result<IList<ICharValue>, XcpUtilities.XcpError>.Error);
@@ -162,9 +162,9 @@ namespace jalnodor.DeviceCommunicationService.Xcp
         return XcpUtilities.GetXcpMaster(a2LOptions, canProvider, media, ResourceType.Calibration_Paging_DAQ, seedKeyDll).Either<Result<Unit, XcpUtilities.XcpError>>((Func<XCPMaster, Result<Unit, XcpUtilities.XcpError>>) (master =>
         {
           ((XCPMasterBase) master).GetCommModeInfo(out RespGetCommModeInfo _);
-          bool flag = false;
-          List<ICharValue> list = values.Where<ICharValue>((Func<ICharValue, bool>) (x => !x.Characteristic.ReadOnly)).ToList<ICharValue>();
-          List<ICharValue> values1 = new List<ICharValue>();
+          bool writeFailed = false;
+          List<ICharValue> writableValues = values.Where<ICharValue>((Func<ICharValue, bool>) (x => !x.Characteristic.ReadOnly)).ToList<ICharValue>();
+          List<ICharValue> writtenValues = new List<ICharValue>();
           MemorySegmentList memSegList = new MemorySegmentList();
           // The readback goes into a separate image made of empty copies of the non-FLASH
           // segments, so DataFile keeps the written bytes for comparison.
@@ -173,7 +173,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
           DataFileHex dataFileHex = new DataFileHex((string) null, memSegList);
           using (XCPMaster xcpMaster = master)
           {
-            foreach (ICharValue charValue in list)
+            foreach (ICharValue charValue in writableValues)
             {
               A2LRECORD_LAYOUT_REF characteristic = charValue.Characteristic;
               if (charValue.CharType == CHAR_TYPE.VALBLK && ((A2LNODE) characteristic).Name.StartsWith("config.can.can_adaptor_configs.can_"))
@@ -183,35 +183,35 @@ namespace jalnodor.DeviceCommunicationService.Xcp
               {
                 uint address = ((A2LADDRESS) characteristic).Address;
                 uint length = (uint) characteristic.getSize();
-                MemorySegment memorySegment1 = a2LOptions.DataFile.findMemSeg(address);
+                MemorySegment writtenSegment = a2LOptions.DataFile.findMemSeg(address);
                 // The comparison is skipped when the address is not in a segment of either image.
                 // Such a value is still counted as written.
-                if (memorySegment1 != null)
+                if (writtenSegment != null)
                 {
-                  MemorySegment memorySegment2 = dataFileHex.findMemSeg(address);
-                  if (memorySegment2 != null)
+                  MemorySegment readbackSegment = dataFileHex.findMemSeg(address);
+                  if (readbackSegment != null)
                   {
-                    byte[] dataBytes1 = memorySegment1.getDataBytes((long) address, length);
-                    byte[] dataBytes2 = memorySegment2.getDataBytes((long) address, length);
-                    if (!((IEnumerable<byte>) dataBytes1).SequenceEqual<byte>((IEnumerable<byte>) dataBytes2))
+                    byte[] writtenBytes = writtenSegment.getDataBytes((long) address, length);
+                    byte[] readbackBytes = readbackSegment.getDataBytes((long) address, length);
+                    if (!((IEnumerable<byte>) writtenBytes).SequenceEqual<byte>((IEnumerable<byte>) readbackBytes))
                     {
-                      ICharValue charValue1 = CharacteristicValue.createValue((IDataFile) dataFileHex, charValue.Characteristic);
-                      Log.Error($"Written and Readback characateristic {((A2LNODE) characteristic).Name} value differs:\n" + $"- Wriiten: {(object) charValue} (raw: {BitConverter.ToString(dataBytes1)})\n" + $"- ReadBack: {(object) charValue1}  (raw: {BitConverter.ToString(dataBytes2)})");
+                      ICharValue readbackValue = CharacteristicValue.createValue((IDataFile) dataFileHex, charValue.Characteristic);
+                      Log.Error($"Written and Readback characateristic {((A2LNODE) characteristic).Name} value differs:\n" + $"- Wriiten: {(object) charValue} (raw: {BitConverter.ToString(writtenBytes)})\n" + $"- ReadBack: {(object) readbackValue}  (raw: {BitConverter.ToString(readbackBytes)})");
                     }
                   }
                 }
-                values1.Add(charValue);
+                writtenValues.Add(charValue);
               }
               else
-                flag = true;
+                writeFailed = true;
             }
             ((CommMaster) xcpMaster).Disconnect(-1);
           }
           // Partial means at least one characteristic was written and read back. In both cases the
           // stored XCP IDs are left unchanged.
-          if (flag)
-            return Result<Unit, XcpUtilities.XcpError>.Error(values1.Count > 0 ? XcpUtilities.XcpError.PartiallyFailedToWriteCharacteristics : XcpUtilities.XcpError.FailedToWriteCharacteristics);
-          UpdateXcpIDs(a2LOptions.Location, (IEnumerable<ICharValue>) values1);
+          if (writeFailed)
+            return Result<Unit, XcpUtilities.XcpError>.Error(writtenValues.Count > 0 ? XcpUtilities.XcpError.PartiallyFailedToWriteCharacteristics : XcpUtilities.XcpError.FailedToWriteCharacteristics);
+          UpdateXcpIDs(a2LOptions.Location, (IEnumerable<ICharValue>) writtenValues);
           if (!callProgramReset)
             return (Result<Unit, XcpUtilities.XcpError>) new Unit();
           // Waits 200 ms after the write session has been disconnected before opening a new

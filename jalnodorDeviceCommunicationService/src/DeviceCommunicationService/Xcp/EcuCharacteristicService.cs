@@ -189,41 +189,41 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       // ToDictionary throws if two characteristics share a name. Cast throws if an entry is not an
       // A2LCHARACTERISTIC.
       Dictionary<string, A2LCHARACTERISTIC> dictionary = a2lOptions.Project.CharDict.Values.Cast<A2LCHARACTERISTIC>().ToDictionary<A2LCHARACTERISTIC, string>((Func<A2LCHARACTERISTIC, string>) (x => ((A2LNODE) x).Name));
-      foreach (Characteristic characteristic1 in characteristics)
+      foreach (Characteristic requested in characteristics)
       {
-        A2LCHARACTERISTIC characteristic2;
-        if (dictionary.TryGetValue(characteristic1.Name, out characteristic2))
+        A2LCHARACTERISTIC a2lCharacteristic;
+        if (dictionary.TryGetValue(requested.Name, out a2lCharacteristic))
         {
           // Removing the name means a repeated name in the request is ignored the second time,
           // which causes a count mismatch.
-          dictionary.Remove(characteristic1.Name);
-          switch (characteristic1.ValueCase)
+          dictionary.Remove(requested.Name);
+          switch (requested.ValueCase)
           {
             case Characteristic.ValueOneofCase.Number:
               // Both limits are inclusive.
-              if (characteristic2.CharType != CHAR_TYPE.VAL || characteristic1.Number < characteristic2.LowerLimitEx || characteristic1.Number > characteristic2.UpperLimitEx)
+              if (a2lCharacteristic.CharType != CHAR_TYPE.VAL || requested.Number < a2lCharacteristic.LowerLimitEx || requested.Number > a2lCharacteristic.UpperLimitEx)
                 continue;
-              ICharValue charValue1 = CharacteristicValue.createValue(a2lOptions.DataFile, (A2LRECORD_LAYOUT_REF) characteristic2);
-              charValue1.Value = (object) characteristic1.Number;
-              ((ICollection<ICharValue>) writtenValues).Add(charValue1);
+              ICharValue numberValue = CharacteristicValue.createValue(a2lOptions.DataFile, (A2LRECORD_LAYOUT_REF) a2lCharacteristic);
+              numberValue.Value = (object) requested.Number;
+              ((ICollection<ICharValue>) writtenValues).Add(numberValue);
               continue;
             case Characteristic.ValueOneofCase.ValBlk:
-              if (characteristic2.CharType != CHAR_TYPE.VALBLK)
+              if (a2lCharacteristic.CharType != CHAR_TYPE.VALBLK)
                 continue;
-              ICharValue charValue2 = CharacteristicValue.createValue(a2lOptions.DataFile, (A2LRECORD_LAYOUT_REF) characteristic2);
-              double[] blkValues = characteristic1.ValBlk.Value.ToArray<double>();
+              ICharValue blockValue = CharacteristicValue.createValue(a2lOptions.DataFile, (A2LRECORD_LAYOUT_REF) a2lCharacteristic);
+              double[] blkValues = requested.ValBlk.Value.ToArray<double>();
               // The block length must equal the length currently decoded from the data file.
-              if (!(charValue2.Value is double[] currentBlk) || blkValues.Length != currentBlk.Length || blkValues.Any<double>((Func<double, bool>) (v => v < characteristic2.LowerLimitEx || v > characteristic2.UpperLimitEx)))
+              if (!(blockValue.Value is double[] currentBlk) || blkValues.Length != currentBlk.Length || blkValues.Any<double>((Func<double, bool>) (v => v < a2lCharacteristic.LowerLimitEx || v > a2lCharacteristic.UpperLimitEx)))
                 continue;
-              charValue2.Value = (object) blkValues;
-              ((ICollection<ICharValue>) writtenValues).Add(charValue2);
+              blockValue.Value = (object) blkValues;
+              ((ICollection<ICharValue>) writtenValues).Add(blockValue);
               continue;
             case Characteristic.ValueOneofCase.Ascii:
-              if (characteristic2.CharType != CHAR_TYPE.ASCII || characteristic1.Ascii.Length > ((A2LRECORD_LAYOUT_REF) characteristic2).getSize())
+              if (a2lCharacteristic.CharType != CHAR_TYPE.ASCII || requested.Ascii.Length > ((A2LRECORD_LAYOUT_REF) a2lCharacteristic).getSize())
                 continue;
-              ICharValue charValue3 = CharacteristicValue.createValue(a2lOptions.DataFile, (A2LRECORD_LAYOUT_REF) characteristic2);
-              charValue3.Value = (object) characteristic1.Ascii;
-              ((ICollection<ICharValue>) writtenValues).Add(charValue3);
+              ICharValue asciiValue = CharacteristicValue.createValue(a2lOptions.DataFile, (A2LRECORD_LAYOUT_REF) a2lCharacteristic);
+              asciiValue.Value = (object) requested.Ascii;
+              ((ICollection<ICharValue>) writtenValues).Add(asciiValue);
               continue;
             default:
               continue;
