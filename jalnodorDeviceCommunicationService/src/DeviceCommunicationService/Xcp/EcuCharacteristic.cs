@@ -41,9 +41,9 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       lock (XcpUtilities.A2LOptions.XcpIDs)
       {
         Tuple<uint, uint> xcpId = XcpUtilities.A2LOptions.XcpIDs[location];
-        if (values.FirstOrDefault<ICharValue>((Func<ICharValue, bool>) (x => ((A2LNODE) x.Characteristic).Name == "config.can.can_adaptor_configs.can_xcp_cmd_id"))?.Value is double[] rxId)
+        if (values.FirstOrDefault(x => x.Characteristic.Name == "config.can.can_adaptor_configs.can_xcp_cmd_id")?.Value is double[] rxId)
           xcpId = XcpUtilities.A2LOptions.XcpIDs[location] = new Tuple<uint, uint>((uint) rxId[(int) location], xcpId.Item2);
-        if (values.FirstOrDefault<ICharValue>((Func<ICharValue, bool>) (x => ((A2LNODE) x.Characteristic).Name == "config.can.can_adaptor_configs.can_xcp_res_id"))?.Value is double[] txId)
+        if (values.FirstOrDefault(x => x.Characteristic.Name == "config.can.can_adaptor_configs.can_xcp_res_id")?.Value is double[] txId)
           XcpUtilities.A2LOptions.XcpIDs[location] = new Tuple<uint, uint>(xcpId.Item1, (uint) txId[(int) location]);
       }
     }
@@ -61,30 +61,30 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       A2LXCP_ON_CAN media = XcpUtilities.GetMedia(a2LOptions);
       lock (XcpUtilities.GetSyncObject(media.CANIDCmd))
       {
-        return XcpUtilities.GetXcpMaster(a2LOptions, canProvider, media, default (ResourceType), (NativeSKDLL) null).Either<Result<IList<ICharValue>, XcpUtilities.XcpError>>((Func<XCPMaster, Result<IList<ICharValue>, XcpUtilities.XcpError>>) (master =>
+        return XcpUtilities.GetXcpMaster(a2LOptions, canProvider, media, default (ResourceType), null).Either<Result<IList<ICharValue>, XcpUtilities.XcpError>>(master =>
         {
           bool readFailed = false;
           List<ICharValue> charValueList = new List<ICharValue>();
           List<ICharValue> canIdValues = new List<ICharValue>();
           using (XCPMaster xcpMaster = master)
           {
-            foreach (MemorySegment memorySegment in a2LOptions.DataFile.SegmentList.Where<MemorySegment>((Func<MemorySegment, bool>) (x => x.IsDataSegment)))
+            foreach (MemorySegment memorySegment in a2LOptions.DataFile.SegmentList.Where(x => x.IsDataSegment))
             {
               byte[] bytes;
               // The first failed segment stops the loop. Segments read before it stay updated in
               // the data file even though an error is returned.
-              if (!((CommMaster) xcpMaster).readSync(memorySegment.Size, (byte) 0, (uint) memorySegment.Address, out bytes))
+              if (!xcpMaster.readSync(memorySegment.Size, 0, (uint) memorySegment.Address, out bytes))
               {
                 readFailed = true;
                 break;
               }
               memorySegment.setDataBytes(bytes, 0U);
             }
-            ((CommMaster) xcpMaster).Disconnect(-1);
+            xcpMaster.Disconnect(-1);
           }
           if (readFailed)
             return Result<IList<ICharValue>, XcpUtilities.XcpError>.Error(XcpUtilities.XcpError.FailedToReadCharacteristics);
-          foreach (A2LRECORD_LAYOUT_REF a2lrecordLayoutRef in (IEnumerable<A2LRECORD_LAYOUT_REF>) a2LOptions.Project.CharDict.Values)
+          foreach (A2LRECORD_LAYOUT_REF a2lrecordLayoutRef in a2LOptions.Project.CharDict.Values)
           {
             ICharValue charValue = CharacteristicValue.createValue(a2LOptions.DataFile, a2lrecordLayoutRef);
             switch (charValue.CharType)
@@ -92,10 +92,10 @@ namespace jalnodor.DeviceCommunicationService.Xcp
               case CHAR_TYPE.ASCII:
                 // Trailing whitespace is removed so that clients do not get the padding of the
                 // fixed-size field.
-                charValue.Value = (object) ((string) charValue.Value).TrimEnd();
+                charValue.Value = ((string) charValue.Value).TrimEnd();
                 break;
               case CHAR_TYPE.VALBLK:
-                if (((A2LNODE) charValue.Characteristic).Name.StartsWith("config.can.can_adaptor_configs.can_"))
+                if (charValue.Characteristic.Name.StartsWith("config.can.can_adaptor_configs.can_"))
                 {
                   canIdValues.Add(charValue);
                   break;
@@ -106,11 +106,11 @@ namespace jalnodor.DeviceCommunicationService.Xcp
           }
           // The DBC is synced from the raw stored IDs before they are masked below. Masking
           // changes the same objects that are in charValueList, so clients receive the masked IDs.
-          dbcListener.SyncDbcFromCharacteristics(a2LOptions.Location, (IEnumerable<ICharValue>) canIdValues);
+          dbcListener.SyncDbcFromCharacteristics(a2LOptions.Location, canIdValues);
           foreach (ICharValue charValue in canIdValues)
             AdjustCANIdValue(charValue, false);
-          return Result<IList<ICharValue>, XcpUtilities.XcpError>.Success((IList<ICharValue>) charValueList);
-        }), Result<IList<ICharValue>, XcpUtilities.XcpError>.Error);
+          return Result<IList<ICharValue>, XcpUtilities.XcpError>.Success(charValueList);
+        }, Result<IList<ICharValue>, XcpUtilities.XcpError>.Error);
       }
     }
 
@@ -123,25 +123,25 @@ namespace jalnodor.DeviceCommunicationService.Xcp
     internal static IList<ICharValue> GetInitialCharacteristics(XcpUtilities.A2LOptions a2LOptions)
     {
       List<ICharValue> initialCharacteristics = new List<ICharValue>();
-      foreach (A2LRECORD_LAYOUT_REF a2lrecordLayoutRef in (IEnumerable<A2LRECORD_LAYOUT_REF>) a2LOptions.Project.CharDict.Values)
+      foreach (A2LRECORD_LAYOUT_REF a2lrecordLayoutRef in a2LOptions.Project.CharDict.Values)
       {
         ICharValue charValue = CharacteristicValue.createValue(a2LOptions.DataFile, a2lrecordLayoutRef);
         double lowerLimitEx = charValue.Characteristic.LowerLimitEx;
         switch (charValue.CharType)
         {
           case CHAR_TYPE.VAL:
-            charValue.Value = (object) lowerLimitEx;
+            charValue.Value = lowerLimitEx;
             break;
           case CHAR_TYPE.ASCII:
-            charValue.Value = (object) string.Empty;
+            charValue.Value = string.Empty;
             break;
           case CHAR_TYPE.VALBLK:
-            charValue.Value = (object) ((IEnumerable<double>) Enumerable.Repeat<double>(lowerLimitEx, ((double[]) charValue.Value).Length)).ToArray<double>();
+            charValue.Value = Enumerable.Repeat(lowerLimitEx, ((double[]) charValue.Value).Length).ToArray();
             break;
         }
         initialCharacteristics.Add(charValue);
       }
-      return (IList<ICharValue>) initialCharacteristics;
+      return initialCharacteristics;
     }
 
     /// <summary>
@@ -159,29 +159,29 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       A2LXCP_ON_CAN media = XcpUtilities.GetMedia(a2LOptions);
       lock (XcpUtilities.GetSyncObject(media.CANIDCmd))
       {
-        return XcpUtilities.GetXcpMaster(a2LOptions, canProvider, media, ResourceType.Calibration_Paging_DAQ, seedKeyDll).Either<Result<Unit, XcpUtilities.XcpError>>((Func<XCPMaster, Result<Unit, XcpUtilities.XcpError>>) (master =>
+        return XcpUtilities.GetXcpMaster(a2LOptions, canProvider, media, ResourceType.Calibration_Paging_DAQ, seedKeyDll).Either<Result<Unit, XcpUtilities.XcpError>>(master =>
         {
-          ((XCPMasterBase) master).GetCommModeInfo(out RespGetCommModeInfo _);
+          master.GetCommModeInfo(out RespGetCommModeInfo _);
           bool writeFailed = false;
-          List<ICharValue> writableValues = values.Where<ICharValue>((Func<ICharValue, bool>) (x => !x.Characteristic.ReadOnly)).ToList<ICharValue>();
+          List<ICharValue> writableValues = values.Where(x => !x.Characteristic.ReadOnly).ToList();
           List<ICharValue> writtenValues = new List<ICharValue>();
           MemorySegmentList memSegList = new MemorySegmentList();
           // The readback goes into a separate image made of empty copies of the non-FLASH
           // segments, so DataFile keeps the written bytes for comparison.
-          foreach (MemorySegment memorySegment in a2LOptions.DataFile.SegmentList.Where<MemorySegment>((Func<MemorySegment, bool>) (x => x.PrgType != MEMORYPRG_TYPE.FLASH)).Select<MemorySegment, MemorySegment>((Func<MemorySegment, MemorySegment>) (x => new MemorySegment(x.Address, (uint) x.Size, x.PrgType))))
+          foreach (MemorySegment memorySegment in a2LOptions.DataFile.SegmentList.Where(x => x.PrgType != MEMORYPRG_TYPE.FLASH).Select(x => new MemorySegment(x.Address, (uint) x.Size, x.PrgType)))
             memSegList.Add(memorySegment);
-          DataFileHex dataFileHex = new DataFileHex((string) null, memSegList);
+          DataFileHex dataFileHex = new DataFileHex(null, memSegList);
           using (XCPMaster xcpMaster = master)
           {
             foreach (ICharValue charValue in writableValues)
             {
               A2LRECORD_LAYOUT_REF characteristic = charValue.Characteristic;
-              if (charValue.CharType == CHAR_TYPE.VALBLK && ((A2LNODE) characteristic).Name.StartsWith("config.can.can_adaptor_configs.can_"))
+              if (charValue.CharType == CHAR_TYPE.VALBLK && characteristic.Name.StartsWith("config.can.can_adaptor_configs.can_"))
                 AdjustCANIdValue(charValue, true);
               CharacteristicValue.setValue(a2LOptions.DataFile, charValue);
-              if (((CommMaster) xcpMaster).writeCharacteristic(a2LOptions.DataFile, characteristic, true) && ((CommMaster) xcpMaster).readCharacteristic(((CommMaster) xcpMaster).ActivePage, (IDataFile) dataFileHex, characteristic, true))
+              if (xcpMaster.writeCharacteristic(a2LOptions.DataFile, characteristic, true) && xcpMaster.readCharacteristic(xcpMaster.ActivePage, dataFileHex, characteristic, true))
               {
-                uint address = ((A2LADDRESS) characteristic).Address;
+                uint address = characteristic.Address;
                 uint length = (uint) characteristic.getSize();
                 MemorySegment writtenSegment = a2LOptions.DataFile.findMemSeg(address);
                 // The comparison is skipped when the address is not in a segment of either image.
@@ -191,12 +191,12 @@ namespace jalnodor.DeviceCommunicationService.Xcp
                   MemorySegment readbackSegment = dataFileHex.findMemSeg(address);
                   if (readbackSegment != null)
                   {
-                    byte[] writtenBytes = writtenSegment.getDataBytes((long) address, length);
-                    byte[] readbackBytes = readbackSegment.getDataBytes((long) address, length);
-                    if (!((IEnumerable<byte>) writtenBytes).SequenceEqual<byte>((IEnumerable<byte>) readbackBytes))
+                    byte[] writtenBytes = writtenSegment.getDataBytes(address, length);
+                    byte[] readbackBytes = readbackSegment.getDataBytes(address, length);
+                    if (!writtenBytes.SequenceEqual(readbackBytes))
                     {
-                      ICharValue readbackValue = CharacteristicValue.createValue((IDataFile) dataFileHex, charValue.Characteristic);
-                      Log.Error($"Written and Readback characateristic {((A2LNODE) characteristic).Name} value differs:\n" + $"- Wriiten: {(object) charValue} (raw: {BitConverter.ToString(writtenBytes)})\n" + $"- ReadBack: {(object) readbackValue}  (raw: {BitConverter.ToString(readbackBytes)})");
+                      ICharValue readbackValue = CharacteristicValue.createValue(dataFileHex, charValue.Characteristic);
+                      Log.Error($"Written and Readback characateristic {characteristic.Name} value differs:\n" + $"- Wriiten: {charValue} (raw: {BitConverter.ToString(writtenBytes)})\n" + $"- ReadBack: {readbackValue}  (raw: {BitConverter.ToString(readbackBytes)})");
                     }
                   }
                 }
@@ -205,28 +205,28 @@ namespace jalnodor.DeviceCommunicationService.Xcp
               else
                 writeFailed = true;
             }
-            ((CommMaster) xcpMaster).Disconnect(-1);
+            xcpMaster.Disconnect(-1);
           }
           // Partial means at least one characteristic was written and read back. In both cases the
           // stored XCP IDs are left unchanged.
           if (writeFailed)
             return Result<Unit, XcpUtilities.XcpError>.Error(writtenValues.Count > 0 ? XcpUtilities.XcpError.PartiallyFailedToWriteCharacteristics : XcpUtilities.XcpError.FailedToWriteCharacteristics);
-          UpdateXcpIDs(a2LOptions.Location, (IEnumerable<ICharValue>) writtenValues);
+          UpdateXcpIDs(a2LOptions.Location, writtenValues);
           if (!callProgramReset)
-            return (Result<Unit, XcpUtilities.XcpError>) new Unit();
+            return new Unit();
           // Waits 200 ms after the write session has been disconnected before opening a new
           // session for the reset. The lock is still held, so other calls on the same command ID
           // wait as well.
           Thread.Sleep(200);
           // If the reset session cannot be opened, an error is returned even though the values
           // were already written.
-          return XcpUtilities.GetXcpMaster(a2LOptions, canProvider, media, ResourceType.Flash_ProgramMode_Function, seedKeyDll).Either<Result<Unit, XcpUtilities.XcpError>>((Func<XCPMaster, Result<Unit, XcpUtilities.XcpError>>) (resetMaster =>
+          return XcpUtilities.GetXcpMaster(a2LOptions, canProvider, media, ResourceType.Flash_ProgramMode_Function, seedKeyDll).Either<Result<Unit, XcpUtilities.XcpError>>(resetMaster =>
           {
             using (XCPMaster xcpMaster = resetMaster)
-              ((XCPMasterBase) xcpMaster).ProgramReset();
-            return (Result<Unit, XcpUtilities.XcpError>) new Unit();
-          }), Result<Unit, XcpUtilities.XcpError>.Error);
-        }), Result<Unit, XcpUtilities.XcpError>.Error);
+              xcpMaster.ProgramReset();
+            return new Unit();
+          }, Result<Unit, XcpUtilities.XcpError>.Error);
+        }, Result<Unit, XcpUtilities.XcpError>.Error);
       }
     }
   }

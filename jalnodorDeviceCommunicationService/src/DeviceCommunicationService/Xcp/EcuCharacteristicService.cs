@@ -51,7 +51,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       if (request.RequestType == ReadCharacteristicsRequest.Types.RequestType.Default)
       {
         response.Success = new ReadCharacteristicsResponse.Types.SuccessData();
-        response.Success.Characteristics.AddRange((IEnumerable<Characteristic>) EcuCharacteristicService.BuildCharacteristics((IEnumerable<ICharValue>) EcuCharacteristic.GetInitialCharacteristics(a2LOptions)));
+        response.Success.Characteristics.AddRange(EcuCharacteristicService.BuildCharacteristics(EcuCharacteristic.GetInitialCharacteristics(a2LOptions)));
         return Task.FromResult<ReadCharacteristicsResponse>(response);
       }
       ICANProvider provider = this.CanListener?.Provider;
@@ -63,19 +63,19 @@ namespace jalnodor.DeviceCommunicationService.Xcp
         };
         return Task.FromResult<ReadCharacteristicsResponse>(response);
       }
-      EcuCharacteristic.ReadCharacteristics(a2LOptions, provider, this.DbcListener).Either<Unit>((Func<IList<ICharValue>, Unit>) (chars =>
+      EcuCharacteristic.ReadCharacteristics(a2LOptions, provider, this.DbcListener).Either<Unit>(chars =>
       {
         response.Success = new ReadCharacteristicsResponse.Types.SuccessData();
-        response.Success.Characteristics.AddRange((IEnumerable<Characteristic>) EcuCharacteristicService.BuildCharacteristics((IEnumerable<ICharValue>) chars));
+        response.Success.Characteristics.AddRange(EcuCharacteristicService.BuildCharacteristics(chars));
         return new Unit();
-      }), (Func<XcpUtilities.XcpError, Unit>) (error =>
+      }, error =>
       {
         response.Error = new ReadCharacteristicsResponse.Types.ErrorData()
         {
           ErrorType = XcpUtilities.FromXcpError(error)
         };
         return new Unit();
-      }));
+      });
       return Task.FromResult<ReadCharacteristicsResponse>(response);
     }
 
@@ -112,7 +112,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       bool allWritten = WriteCharacteristicValuesToCharValues(request.Characteristics, a2LOptions, out writtenValues);
       // If the field is absent, the unit is reset.
       bool callProgramReset = !request.HasCallProgramReset || request.CallProgramReset;
-      EcuCharacteristic.WriteCharacteristics(a2LOptions, seedKeyDll, provider, writtenValues, callProgramReset).Either<Unit>((Func<Unit, Unit>) (_ =>
+      EcuCharacteristic.WriteCharacteristics(a2LOptions, seedKeyDll, provider, writtenValues, callProgramReset).Either<Unit>(_ =>
       {
         if (allWritten)
           response.Success = new WriteCharacteristicsResponse.Types.SuccessData();
@@ -122,14 +122,14 @@ namespace jalnodor.DeviceCommunicationService.Xcp
             ErrorType = ErrorType.CharactersticsWriteCountMismatch
           };
         return new Unit();
-      }), (Func<XcpUtilities.XcpError, Unit>) (error =>
+      }, error =>
       {
         response.Error = new WriteCharacteristicsResponse.Types.ErrorData()
         {
           ErrorType = XcpUtilities.FromXcpError(error)
         };
         return new Unit();
-      }));
+      });
       return Task.FromResult<WriteCharacteristicsResponse>(response);
     }
 
@@ -158,21 +158,21 @@ namespace jalnodor.DeviceCommunicationService.Xcp
             {
               ValBlk = new Characteristic.Types.ValBlkType()
             };
-            characteristic.ValBlk.Value.AddRange((IEnumerable<double>) (double[]) charValue.Value);
+            characteristic.ValBlk.Value.AddRange((double[]) charValue.Value);
             break;
           // Types other than VAL, ASCII and VALBLK are left out of the response.
           default:
             continue;
         }
-        characteristic.Name = ((A2LNODE) charValue.Characteristic).Name;
-        characteristic.Description = ((A2LADDRESS) charValue.Characteristic).Description;
+        characteristic.Name = charValue.Characteristic.Name;
+        characteristic.Description = charValue.Characteristic.Description;
         characteristic.Unit = charValue.Unit;
         characteristic.Min = charValue.Characteristic.LowerLimitEx;
         characteristic.Max = charValue.Characteristic.UpperLimitEx;
         characteristic.Readonly = charValue.Characteristic.ReadOnly;
         characteristics.Add(characteristic);
       }
-      return (IEnumerable<Characteristic>) characteristics;
+      return characteristics;
     }
 
     /// <summary>
@@ -185,10 +185,10 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       XcpUtilities.A2LOptions a2lOptions,
       out IList<ICharValue> writtenValues)
     {
-      writtenValues = (IList<ICharValue>) new List<ICharValue>();
+      writtenValues = new List<ICharValue>();
       // ToDictionary throws if two characteristics share a name. Cast throws if an entry is not an
       // A2LCHARACTERISTIC.
-      Dictionary<string, A2LCHARACTERISTIC> dictionary = a2lOptions.Project.CharDict.Values.Cast<A2LCHARACTERISTIC>().ToDictionary<A2LCHARACTERISTIC, string>((Func<A2LCHARACTERISTIC, string>) (x => ((A2LNODE) x).Name));
+      Dictionary<string, A2LCHARACTERISTIC> dictionary = a2lOptions.Project.CharDict.Values.Cast<A2LCHARACTERISTIC>().ToDictionary(x => x.Name);
       foreach (Characteristic requested in characteristics)
       {
         A2LCHARACTERISTIC a2lCharacteristic;
@@ -203,34 +203,34 @@ namespace jalnodor.DeviceCommunicationService.Xcp
               // Both limits are inclusive.
               if (a2lCharacteristic.CharType != CHAR_TYPE.VAL || requested.Number < a2lCharacteristic.LowerLimitEx || requested.Number > a2lCharacteristic.UpperLimitEx)
                 continue;
-              ICharValue numberValue = CharacteristicValue.createValue(a2lOptions.DataFile, (A2LRECORD_LAYOUT_REF) a2lCharacteristic);
-              numberValue.Value = (object) requested.Number;
-              ((ICollection<ICharValue>) writtenValues).Add(numberValue);
+              ICharValue numberValue = CharacteristicValue.createValue(a2lOptions.DataFile, a2lCharacteristic);
+              numberValue.Value = requested.Number;
+              writtenValues.Add(numberValue);
               continue;
             case Characteristic.ValueOneofCase.ValBlk:
               if (a2lCharacteristic.CharType != CHAR_TYPE.VALBLK)
                 continue;
-              ICharValue blockValue = CharacteristicValue.createValue(a2lOptions.DataFile, (A2LRECORD_LAYOUT_REF) a2lCharacteristic);
+              ICharValue blockValue = CharacteristicValue.createValue(a2lOptions.DataFile, a2lCharacteristic);
               double[] blkValues = requested.ValBlk.Value.ToArray<double>();
               // The block length must equal the length currently decoded from the data file.
-              if (!(blockValue.Value is double[] currentBlk) || blkValues.Length != currentBlk.Length || blkValues.Any<double>((Func<double, bool>) (v => v < a2lCharacteristic.LowerLimitEx || v > a2lCharacteristic.UpperLimitEx)))
+              if (!(blockValue.Value is double[] currentBlk) || blkValues.Length != currentBlk.Length || blkValues.Any(v => v < a2lCharacteristic.LowerLimitEx || v > a2lCharacteristic.UpperLimitEx))
                 continue;
-              blockValue.Value = (object) blkValues;
-              ((ICollection<ICharValue>) writtenValues).Add(blockValue);
+              blockValue.Value = blkValues;
+              writtenValues.Add(blockValue);
               continue;
             case Characteristic.ValueOneofCase.Ascii:
-              if (a2lCharacteristic.CharType != CHAR_TYPE.ASCII || requested.Ascii.Length > ((A2LRECORD_LAYOUT_REF) a2lCharacteristic).getSize())
+              if (a2lCharacteristic.CharType != CHAR_TYPE.ASCII || requested.Ascii.Length > a2lCharacteristic.getSize())
                 continue;
-              ICharValue asciiValue = CharacteristicValue.createValue(a2lOptions.DataFile, (A2LRECORD_LAYOUT_REF) a2lCharacteristic);
-              asciiValue.Value = (object) requested.Ascii;
-              ((ICollection<ICharValue>) writtenValues).Add(asciiValue);
+              ICharValue asciiValue = CharacteristicValue.createValue(a2lOptions.DataFile, a2lCharacteristic);
+              asciiValue.Value = requested.Ascii;
+              writtenValues.Add(asciiValue);
               continue;
             default:
               continue;
           }
         }
       }
-      return ((IEnumerable<ICharValue>) writtenValues).Count<ICharValue>() == characteristics.Count<Characteristic>();
+      return writtenValues.Count<ICharValue>() == characteristics.Count<Characteristic>();
     }
 
     public override Task<DiscoverResponse> Discover(
@@ -243,7 +243,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       {
         Result = discoverResult
       };
-      response.EcuResults.AddRange((IEnumerable<DiscoverResponse.Types.ECUResult>) ecuResults);
+      response.EcuResults.AddRange(ecuResults);
       return Task.FromResult<DiscoverResponse>(response);
     }
   }
