@@ -163,7 +163,7 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth
             
             var manager = communicationFacade.GetServices(request.BluetoothOptions).BluetoothConnectionManager;
 
-            var result = await manager.RunWithProfile(request.BluetoothAddress,
+            return await manager.RunWithProfile(request.BluetoothAddress,
                 request.Pin, request.KeepAlive,
                 context.CancellationToken,
                 async profile =>
@@ -213,7 +213,6 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth
                     }
                     return response;
                 }, OnError);
-            return result;
 
             // This handler is static and captures no request state, so the error response holds
             // only the mapped error type.

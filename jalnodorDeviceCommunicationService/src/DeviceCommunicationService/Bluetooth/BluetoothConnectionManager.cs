@@ -180,22 +180,18 @@ public class BluetoothConnectionManager
 
     public async Task<T> RunWithProfile<T>(ulong address, string pin, bool keepAlive, CancellationToken cancellationToken, Func<Gatt.GeneralProfile, Task<T>> onSuccess, Func<Exception, T> onError)
     {
-        var result = await RunWithConnection(address, pin, keepAlive, cancellationToken, async (connection) =>
+        return await RunWithConnection(address, pin, keepAlive, cancellationToken, async (connection) =>
             {
-                var result = await onSuccess(connection.Profile);
-                return result;
+                return await onSuccess(connection.Profile);
             }, onError, _ => { });
-        return result;
     }
 
     public async Task<T> RunWithDevice<T>(ulong address, string pin, bool keepAlive, CancellationToken cancellationToken, Func<Ble.IRemoteDevice, Task<T>> onSuccess, Func<Exception, Task<T>> onError, Action<string> statusReporter)
     {
-        var result = await RunWithConnection(address, pin, keepAlive, cancellationToken, async (connection) =>
+        return await RunWithConnection(address, pin, keepAlive, cancellationToken, async (connection) =>
             {
-                var result = await onSuccess(connection.Device);
-                return result;
+                return await onSuccess(connection.Device);
             }, onError, statusReporter);
-        return result;
     }
 
     public async Task DisconnectFromSensor(ulong address)

@@ -91,8 +91,7 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth.Gatt
             if (characteristic == null)
                 return null;
 
-            var characterisitcValue = await Read(characteristic);
-            return characterisitcValue;
+            return await Read(characteristic);
         }
 
         public async IAsyncEnumerable<Characteristic> GetAllValues(string serviceUuid, [EnumeratorCancellation] CancellationToken cancellationToken)

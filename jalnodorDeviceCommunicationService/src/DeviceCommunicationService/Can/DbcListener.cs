@@ -147,7 +147,6 @@ public class DbcListener
         if (DbcFile is null)
             return;
         // find correct source
-        var locString = location.ToString();
         // The first source whose name ends with the location text is used. Without a match,
         // nothing changes.
         var source = DbcFile.Sources.Values.FirstOrDefault(x => x.Name.EndsWith(location.ToString()));

@@ -36,14 +36,13 @@ internal static class EcuDiscover
                     if (match.Success
                          && Enum.TryParse<XcpUtilities.Location>(match.Groups[4].Value, out var location))
                     {
-                        var ecuInfo = new DiscoverResponse.Types.ECUResult
+                        return new DiscoverResponse.Types.ECUResult
                         {
                             Location = ((int)location),
                             Major = uint.Parse(match.Groups[1].Value),
                             Minor = uint.Parse(match.Groups[2].Value),
                             Build = uint.Parse(match.Groups[3].Value),
                         };
-                        return ecuInfo;
                     }
                 }
                 xcp.Disconnect();

@@ -27,7 +27,7 @@ internal static class EcuFlash
 
             var xcpMasterResult = GetXcpMaster(a2LOptions, canProvider, media, ResourceType.PGM, seedKeyDll);
 
-            var programResult = xcpMasterResult.Either(
+            return xcpMasterResult.Either(
                 master =>
                 {
                     using (master)
@@ -40,7 +40,6 @@ internal static class EcuFlash
                     }
                 },
                 Result<Unit, XcpError>.Error);
-            return programResult;
         }
     }
 }

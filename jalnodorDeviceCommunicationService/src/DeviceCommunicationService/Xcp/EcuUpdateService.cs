@@ -79,8 +79,7 @@ public class EcuUpdateService : Interface.EcuUpdateService.EcuUpdateServiceBase
     {
         try
         {
-            var provider = CanListener.Provider;
-            return provider;
+            return CanListener.Provider;
         }
         catch
         {
