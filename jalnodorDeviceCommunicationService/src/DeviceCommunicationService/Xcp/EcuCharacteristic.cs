@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using jalnodor.Core.Ecu;
 using jalnodor.Core.Utilities;
 using jalnodor.DeviceCommunicationService.Can;
 using bravelia.ASAP2;
@@ -41,9 +42,9 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       lock (XcpUtilities.A2LOptions.XcpIDs)
       {
         Tuple<uint, uint> xcpId = XcpUtilities.A2LOptions.XcpIDs[location];
-        if (values.FirstOrDefault(x => x.Characteristic.Name == "config.can.can_adaptor_configs.can_xcp_cmd_id")?.Value is double[] rxId)
+        if (values.FirstOrDefault(x => x.Characteristic.Name == DbcCanIdMap.XcpCmdIdName)?.Value is double[] rxId)
           xcpId = XcpUtilities.A2LOptions.XcpIDs[location] = new Tuple<uint, uint>((uint) rxId[(int) location], xcpId.Item2);
-        if (values.FirstOrDefault(x => x.Characteristic.Name == "config.can.can_adaptor_configs.can_xcp_res_id")?.Value is double[] txId)
+        if (values.FirstOrDefault(x => x.Characteristic.Name == DbcCanIdMap.XcpRspIdName)?.Value is double[] txId)
           XcpUtilities.A2LOptions.XcpIDs[location] = new Tuple<uint, uint>(xcpId.Item1, (uint) txId[(int) location]);
       }
     }
@@ -95,7 +96,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
                 charValue.Value = ((string) charValue.Value).TrimEnd();
                 break;
               case CHAR_TYPE.VALBLK:
-                if (charValue.Characteristic.Name.StartsWith("config.can.can_adaptor_configs.can_"))
+                if (charValue.Characteristic.Name.StartsWith(DbcCanIdMap.CANIdPrefix))
                 {
                   canIdValues.Add(charValue);
                   break;
@@ -176,7 +177,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
             foreach (ICharValue charValue in writableValues)
             {
               A2LRECORD_LAYOUT_REF characteristic = charValue.Characteristic;
-              if (charValue.CharType == CHAR_TYPE.VALBLK && characteristic.Name.StartsWith("config.can.can_adaptor_configs.can_"))
+              if (charValue.CharType == CHAR_TYPE.VALBLK && characteristic.Name.StartsWith(DbcCanIdMap.CANIdPrefix))
                 AdjustCANIdValue(charValue, true);
               CharacteristicValue.setValue(a2LOptions.DataFile, charValue);
               if (xcpMaster.writeCharacteristic(a2LOptions.DataFile, characteristic, true) && xcpMaster.readCharacteristic(xcpMaster.ActivePage, dataFileHex, characteristic, true))

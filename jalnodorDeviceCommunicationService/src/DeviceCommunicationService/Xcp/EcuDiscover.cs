@@ -89,7 +89,7 @@ internal static class EcuDiscover
         {
             if (!ecuResults.Any(x => x.Location == location))
             {
-                cmdIdRspIdMapping.Add((uint)(1800 + location), (uint)(1804 + location));
+                cmdIdRspIdMapping.Add(XcpUtilities.CanIDCmdFL + (uint)location, XcpUtilities.CanIDRspFL + (uint)location);
             }
         }
 
