@@ -49,9 +49,9 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth
                     var resultValues = new List<RawValueResult>();
                     // Values are gathered service by service, in request order. An empty
                     // ServiceUuids list gives a success response with no values.
-                    foreach (var s in request.ServiceUuids)
+                    foreach (var serviceUuid in request.ServiceUuids)
                     {
-                        await foreach (var value in profile.GetAllValues(s, context.CancellationToken))
+                        await foreach (var value in profile.GetAllValues(serviceUuid, context.CancellationToken))
                         {
                             var rawValue = new RawValueResult
                             {
@@ -103,12 +103,12 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth
                     var resultValues = new List<RawValueResult>();
                     // Results keep the order of the requested UUIDs. Each read checks cancellation
                     // first, so a cancelled call stops before the next device round trip.
-                    foreach (var s in request.CharacteristicUuid)
+                    foreach (var characteristicUuid in request.CharacteristicUuid)
                     {
                       
                         context.CancellationToken.ThrowIfCancellationRequested();
                         
-                        var characteristic = await profile.TryGetRawValue(s);
+                        var characteristic = await profile.TryGetRawValue(characteristicUuid);
                         // A null result from TryGetRawValue is left out of the response. The
                         // response can therefore hold fewer entries than were requested, and the
                         // caller must match results by CharacteristicUuid, not by position.

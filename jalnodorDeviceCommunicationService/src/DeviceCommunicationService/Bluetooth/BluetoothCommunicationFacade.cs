@@ -103,9 +103,9 @@ public class BluetoothCommunicationFacade
 
     private Services GetDongleServices()
     {
-        if (this.DongleServices is Services S)
+        if (this.DongleServices is Services services)
         {
-            return S;
+            return services;
         }
 
         // The port lookup is passed as a callback, so it runs when DongleApi calls it, not here.

@@ -188,15 +188,15 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       writtenValues = new List<ICharValue>();
       // ToDictionary throws if two characteristics share a name. Cast throws if an entry is not an
       // A2LCHARACTERISTIC.
-      Dictionary<string, A2LCHARACTERISTIC> dictionary = a2lOptions.Project.CharDict.Values.Cast<A2LCHARACTERISTIC>().ToDictionary(x => x.Name);
+      Dictionary<string, A2LCHARACTERISTIC> characteristicsByName = a2lOptions.Project.CharDict.Values.Cast<A2LCHARACTERISTIC>().ToDictionary(x => x.Name);
       foreach (Characteristic requested in characteristics)
       {
         A2LCHARACTERISTIC a2lCharacteristic;
-        if (dictionary.TryGetValue(requested.Name, out a2lCharacteristic))
+        if (characteristicsByName.TryGetValue(requested.Name, out a2lCharacteristic))
         {
           // Removing the name means a repeated name in the request is ignored the second time,
           // which causes a count mismatch.
-          dictionary.Remove(requested.Name);
+          characteristicsByName.Remove(requested.Name);
           switch (requested.ValueCase)
           {
             case Characteristic.ValueOneofCase.Number:
