@@ -747,13 +747,13 @@ namespace bravelia.Comm.CAN.Peak
             {
                 if (readFD(mCANHandle, out var frameFD, out var timestamp) == CANResult.OK && frameFD.DLC > 0 && isDataFrame(frameFD.MsgType))
                 {
-                    if (((byte)frameFD.MsgType & 0x02) > 0)
+                    if ((frameFD.MsgType & CANMsgType.EXTENDED) > 0)
                         frameFD.Id = (uint)(frameFD.Id | 0x80000000);
 
                     FrameType fdType = 0;
-                    if (((byte)frameFD.MsgType & 0x04) > 0)
+                    if ((frameFD.MsgType & CANMsgType.FD) > 0)
                         fdType |= FrameType.FD;
-                    if (((byte)frameFD.MsgType & 0x08) > 0)
+                    if ((frameFD.MsgType & CANMsgType.BRS) > 0)
                         fdType |= FrameType.BRS;
 
                     frame = new CANFrame(ref mConfig.BusId, frameFD.Id, frameFD.Data, CANProvider.dlcToLength(frameFD.DLC), false, fdType);
@@ -765,7 +765,7 @@ namespace bravelia.Comm.CAN.Peak
             {
                 if (read(mCANHandle, out var msg, out var timestamp) == CANResult.OK &&  msg.Len > 0 && isDataFrame(msg.MsgType)) 
                 {
-                    if (((byte)msg.MsgType & 0x02) > 0)
+                    if ((msg.MsgType & CANMsgType.EXTENDED) > 0)
                         msg.Id = (uint)(msg.Id | 0x80000000);
 
                     frame = new CANFrame(ref mConfig.BusId, msg.Id, msg.Data, msg.Len, false);
