@@ -603,7 +603,7 @@ namespace bravelia.Comm.CAN.Peak
 
             // Lets the driver recover from bus-off by itself, so the channel does not need a
             // manual reset.
-            val = (uint)1;
+            val = 1;
             setValue(canHandle, CANParam.BUSOFF_AUTORESET, ref val, sizeof(UInt32));
 
             // The driver signals this native event handle when frames arrive. The receive task
@@ -748,7 +748,7 @@ namespace bravelia.Comm.CAN.Peak
                 if (readFD(mCANHandle, out var frameFD, out var timestamp) == CANResult.OK && frameFD.DLC > 0 && isDataFrame(frameFD.MsgType))
                 {
                     if ((frameFD.MsgType & CANMsgType.EXTENDED) > 0)
-                        frameFD.Id = (uint)(frameFD.Id | 0x80000000);
+                        frameFD.Id = frameFD.Id | 0x80000000;
 
                     FrameType fdType = 0;
                     if ((frameFD.MsgType & CANMsgType.FD) > 0)
@@ -766,7 +766,7 @@ namespace bravelia.Comm.CAN.Peak
                 if (read(mCANHandle, out var msg, out var timestamp) == CANResult.OK &&  msg.Len > 0 && isDataFrame(msg.MsgType)) 
                 {
                     if ((msg.MsgType & CANMsgType.EXTENDED) > 0)
-                        msg.Id = (uint)(msg.Id | 0x80000000);
+                        msg.Id = msg.Id | 0x80000000;
 
                     frame = new CANFrame(ref mConfig.BusId, msg.Id, msg.Data, msg.Len, false);
                 }

@@ -201,15 +201,15 @@ namespace bravelia.Comm.LIN.Peak
 
             // The handle is passed by ref and may be partly written on failure, so it is reset to
             // 0 to keep close a no-op.
-            if ((Status)RegisterClient("Master", 0, ref mLINHandle) != Status.OK)
+            if (RegisterClient("Master", 0, ref mLINHandle) != Status.OK)
             { mLINHandle = 0; throw new CANConfigException(mConfig.BusId, $"Failed to register client"); }
-            if ((Status)ConnectClient(mLINHandle, (HardwareType)(ushort)config.HardwareType) != Status.OK)
+            if (ConnectClient(mLINHandle, (HardwareType)(ushort)config.HardwareType) != Status.OK)
             { close(); throw new CANConfigException(mConfig.BusId, $"Failed to connect client on {(HardwareType)(ushort)config.HardwareType}"); }
             // Stored only after a successful connect, so close disconnects only hardware that was
             // actually connected.
             mHardware = (HardwareType)((ushort)config.HardwareType);
             // Initialise hardware baudrate
-            if ((Status)InitializeHardware(mLINHandle, mHardware, HardwareMode.Master, config.Baudrate) != Status.OK)
+            if (InitializeHardware(mLINHandle, mHardware, HardwareMode.Master, config.Baudrate) != Status.OK)
             { close(); throw new CANConfigException(mConfig.BusId, $"Failed to initialise hardware with Baudrate={config.Baudrate}"); }
 
             return true;
@@ -259,7 +259,7 @@ namespace bravelia.Comm.LIN.Peak
 
             // Must run before Write so the computed checksum is in the message that is sent.
             CalculateChecksum(mLINHandle, ref lin_msg); // calc
-            if ((Status)Write(mLINHandle, mHardware, ref lin_msg) != Status.OK) // write
+            if (Write(mLINHandle, mHardware, ref lin_msg) != Status.OK) // write
                 return 0;
 
             // Returns the byte count on success and 0 on failure; callers compare it with the data
