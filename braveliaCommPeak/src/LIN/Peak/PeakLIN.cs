@@ -20,9 +20,9 @@ namespace bravelia.Comm.LIN.Peak
         public override bool open(LINConfiguration config)
         {
             base.open(config);
-            PeakHWType p = (PeakHWType)config.HardwareType;
+            PeakHWType hwType = (PeakHWType)config.HardwareType;
             // Channel is shown 1-based, so Channel 0 yields a suffix of 1.
-            mConfig.BusId = $"{this.GetType().Assembly.GetName()?.Name}/{p}/{mType}{config.Channel + 1}";
+            mConfig.BusId = $"{this.GetType().Assembly.GetName()?.Name}/{hwType}/{mType}{config.Channel + 1}";
             bool available = isAvailable();
             if (available)
                 base.start();
