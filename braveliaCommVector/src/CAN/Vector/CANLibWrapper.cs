@@ -480,9 +480,9 @@ namespace bravelia.Comm.CAN.Vector
             {
                 // Index 0 is the cancel event, so the loop ends on cancel and runs only while the
                 // native handle is signalled.
-                while ((nWait = WaitHandle.WaitAny(phEvent)) is int waitResult && waitResult > 0)
+                while ((nWait = WaitHandle.WaitAny(phEvent)) > 0)
                 {
-                    if (waitResult == 1)
+                    if (nWait == 1)
                     {
                         Status result = Status.SUCCESS;
                         var amount = 0;
