@@ -324,8 +324,8 @@ namespace bravelia.Comm.CAN.Vector
 
             var busType = BusType.CAN;
 
-            var hWType = (HWType)(byte)config.HardwareType;
-            initializeApp(hWType, config.Channel, busType);
+            var hwType = (HWType)(byte)config.HardwareType;
+            initializeApp(hwType, config.Channel, busType);
 
             mAccessMask = mChannelConfig.channelMask;
             var permMask = mAccessMask;
@@ -471,18 +471,18 @@ namespace bravelia.Comm.CAN.Vector
         protected internal override void receiveThread() {
             var msg = new CANRxEvt();
             var canMsg = new CANMsg();
-            var phEvent = new WaitHandle[] {
+            var waitHandles = new WaitHandle[] {
                     mCancelEvent!,
                     mNativeHandle!
                 };
-            int nWait;
+            int index;
             try
             {
                 // Index 0 is the cancel event, so the loop ends on cancel and runs only while the
                 // native handle is signalled.
-                while ((nWait = WaitHandle.WaitAny(phEvent)) > 0)
+                while ((index = WaitHandle.WaitAny(waitHandles)) > 0)
                 {
-                    if (nWait == 1)
+                    if (index == 1)
                     {
                         Status result = Status.SUCCESS;
                         var amount = 0;

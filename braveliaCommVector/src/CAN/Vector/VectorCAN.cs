@@ -37,9 +37,9 @@ namespace bravelia.Comm.CAN.Vector
             Comm.Vector.HWType hwType = (Comm.Vector.HWType)(byte)mConfig.HardwareType;
             // The channel is shown 1-based. For example, channel 0 appears as suffix 1.
             mConfig.BusId = $"{GetType().Assembly.GetName()?.Name}/{hwType}/{mType}{(mConfig.Channel + 1)}";
-            var r = isAvailable();
-            if (r) base.start();
-            return r;
+            var available = isAvailable();
+            if (available) base.start();
+            return available;
         }
 
         public override void close()

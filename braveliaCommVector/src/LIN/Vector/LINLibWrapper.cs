@@ -333,10 +333,10 @@ namespace bravelia.Comm.LIN.Vector
                         // success, so one signal can deliver several events.
                         while (res == Status.SUCCESS)
                         {
-                            uint num = 1;
+                            uint messageCount = 1;
                             XLEventAll linEvent = new XLEventAll();
 
-                            res = Receive(mPortHandle, ref num, ref linEvent);
+                            res = Receive(mPortHandle, ref messageCount, ref linEvent);
                             if (res == Status.SUCCESS)
                             {
                                 switch (linEvent.Tag)

@@ -37,9 +37,9 @@ namespace bravelia.Comm.LIN.Vector
             // The bus id is built from assembly name, hardware type and a one-based channel
             // number. For example, channel 0 becomes channel 1.
             mConfig.BusId = $"{GetType().Assembly.GetName()?.Name}/{(HWType)config.HardwareType}/{mType}{config.Channel+1}";
-            bool suc = isAvailable();
-            if (suc) start();
-            return suc;
+            bool available = isAvailable();
+            if (available) start();
+            return available;
         }
 
         /// <summary>
