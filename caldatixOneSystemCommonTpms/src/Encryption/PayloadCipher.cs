@@ -53,11 +53,11 @@ public static class PayloadCipher
 
     private static byte Xor(IEnumerable<byte> buffer)
     {
-        return buffer.Aggregate<byte, byte>(0, (current, b) => (byte)(current ^ (uint)b));
+        return buffer.Aggregate<byte, byte>(0, (current, b) => (byte)(current ^ b));
     }
  
     private static byte Hash8(byte x, byte[] key)
     {
-        return (byte)((uint)key[(int)x & 15] ^ (uint)key[16 + (x >> 4)]);
+        return (byte)(key[x & 15] ^ key[16 + (x >> 4)]);
     }
 }

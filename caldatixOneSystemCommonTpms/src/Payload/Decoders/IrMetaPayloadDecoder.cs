@@ -40,12 +40,12 @@ public static class IrMetaPayloadDecoder
         // Temperatures are transmitted with a 40 C offset.
         var irCoreTemperature1 = (short)(decodedData[1] + IrTemperatureOffset);
         var irCoreTemperature2 = (short)(decodedData[2] + IrTemperatureOffset);
-        uint minorVersion = (byte)(decodedData[3] >> 4);
-        uint patchVersion = (byte)(decodedData[3] & 0xF);
+        byte minorVersion = (byte)(decodedData[3] >> 4);
+        byte patchVersion = (byte)(decodedData[3] & 0xF);
 
         var build = (uint)(decodedData[4] << 24 | decodedData[5] << 16 | decodedData[6] << 8 | decodedData[7]);
 
-        var firmwareVersion = new FirmwareVersion((byte)minorVersion, (byte)patchVersion, build);
+        var firmwareVersion = new FirmwareVersion(minorVersion, patchVersion, build);
 
         var faultCode = payload.Length >= MinSupportedPacketLengthV1_1 
             ? (ushort)(decodedData[8] << 8 | decodedData[9])
