@@ -16,13 +16,13 @@ public static class PayloadCipher
         var n = buffer.Length;
         var data = new byte[n];
 
-        var param = Xor(buffer);
+        var chain = Xor(buffer);
 
         for (var index = 0; index != n; ++index)
         {
-            param ^= buffer[index];
-            data[index] = (byte)(buffer[index] ^ Hash8((byte)(param ^ index), key));
-            param ^= data[index];
+            chain ^= buffer[index];
+            data[index] = (byte)(buffer[index] ^ Hash8((byte)(chain ^ index), key));
+            chain ^= data[index];
         }
 
         return data;
@@ -38,14 +38,14 @@ public static class PayloadCipher
         var n = buffer.Length;
         var data = new byte[n];
 
-        var param = Xor(buffer);
+        var chain = Xor(buffer);
 
-        for (var index1 = 0; index1 != n; ++index1)
+        for (var step = 0; step != n; ++step)
         {
-            var index2 = n - 1 - index1;
-            param ^= buffer[index2];
-            data[index2] = (byte)(buffer[index2] ^ Hash8((byte)(param ^ index2), key));
-            param ^= data[index2];
+            var index = n - 1 - step;
+            chain ^= buffer[index];
+            data[index] = (byte)(buffer[index] ^ Hash8((byte)(chain ^ index), key));
+            chain ^= data[index];
         }
 
         return data;

@@ -70,11 +70,11 @@ public static class IrPayloadDecoder
         return true;
     }
 
-    private static void AddPixel(byte pn, double pt, IDictionary<byte, double> pixelDictionary)
+    private static void AddPixel(byte pixelNumber, double pixelTemperature, IDictionary<byte, double> pixelDictionary)
     {
-        if (pn != EmptyPixel)
+        if (pixelNumber != EmptyPixel)
         {
-            pixelDictionary[pn] = pt;
+            pixelDictionary[pixelNumber] = pixelTemperature;
         }
     }
 }

@@ -41,9 +41,9 @@ public static class OemTpmsPayloadDecoder
         var pressure = (ushort)((decodedData[6] & 3) << 9 | decodedData[7] << 1 | decodedData[8] >> 7) * 5.0;
 
         var state = (SensorState)((byte)(decodedData[8] & 112) >> 4);
-        var build = (byte)(decodedData[8] & 15);
+        var majorVersion = (byte)(decodedData[8] & 15);
         var minorVersion = (byte)((decodedData[9] & 240) >> 4);
-        var firmwareVersion = new FirmwareVersion(build, minorVersion);
+        var firmwareVersion = new FirmwareVersion(majorVersion, minorVersion);
 
         sensorPayload = new OemTpmsPayload(sequence, packetIdentifier, errorFlags, 
             batteryVoltage, coreTemperature, batteryCurrent, temperature, acceleration, pressure, 
