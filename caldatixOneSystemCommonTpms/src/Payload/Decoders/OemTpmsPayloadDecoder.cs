@@ -38,7 +38,7 @@ public static class OemTpmsPayloadDecoder
         var temperature = (short)((byte)(decodedData[4] << 6 | decodedData[5] >> 2) - 40);
         var acceleration = (short)((byte)(decodedData[5] << 6 | decodedData[6] >> 2) * 2 - 10);
         // Pressure value in KPa. PressureValue[KPa]*{PressureFactor=5}
-        var pressure = (ushort)((decodedData[6] & 3) << 9 | decodedData[7] << 1 | decodedData[8] >> 7) * 5.0;
+        var pressure = (ushort)((decodedData[6] & 3) << 9 | decodedData[7] << 1 | decodedData[8] >> 7) * PressureFactor.ExtendedRange;
 
         var state = (SensorState)((byte)(decodedData[8] & 112) >> 4);
         var majorVersion = (byte)(decodedData[8] & 15);

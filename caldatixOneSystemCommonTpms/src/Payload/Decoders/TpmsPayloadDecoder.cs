@@ -38,7 +38,7 @@ public static class TpmsPayloadDecoder
         var temperature = (short)((byte)(decodedData[4] << 6 | decodedData[5] >> 2) - 40);
         var acceleration = (short)((byte)(decodedData[5] << 6 | decodedData[6] >> 2) * 2 - 10);
         // Pressure value in KPa. PressureValue[KPa]*{PressureFactor=2.5}
-        var pressure = (ushort)((decodedData[6] & 3) << 9 | decodedData[7] << 1 | decodedData[8] >> 7) * 2.5;
+        var pressure = (ushort)((decodedData[6] & 3) << 9 | decodedData[7] << 1 | decodedData[8] >> 7) * PressureFactor.NormalRange;
 
         var manufacturerId = (byte)((decodedData[8] >> 2) & 0x1F);
         var seriesId = (byte)(((decodedData[8] & 0x3) << 4) | ((decodedData[9] >> 4) & 0x0F));
