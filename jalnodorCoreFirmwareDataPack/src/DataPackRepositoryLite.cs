@@ -238,9 +238,9 @@ namespace jalnodor.Core.FirmwareDataPack
         /// <summary>
         /// Each call stores one blob under a new ObjectId and returns that id for the pack record.
         /// </summary>
-        private ObjectId UploadFile(byte[] srecFile, string fileName)
+        private ObjectId UploadFile(byte[] file, string fileName)
         {
-            using var mem = new MemoryStream(srecFile);
+            using var mem = new MemoryStream(file);
 
             var fileId = ObjectId.NewObjectId();
             DataPackFileStorage.Upload(fileId, fileName, mem);
@@ -286,12 +286,12 @@ namespace jalnodor.Core.FirmwareDataPack
                 {
                     // The ObjectId timestamp is the id's creation time, in whole seconds, not the
                     // firmware version. "Newer" here means created later.
-                    var newVersion = newDataPack.Id.Timestamp;
-                    var oldVersion = existingDataPack.Id.Timestamp;
+                    var newTimestamp = newDataPack.Id.Timestamp;
+                    var oldTimestamp = existingDataPack.Id.Timestamp;
 
                     // Force replaces any conflict, custom or not. Without force, a custom pack is
                     // never replaced, and other packs are replaced only by a pack with a later id.
-                    if (force || (!existingDataPack.IsCustomDataPack && newVersion > oldVersion))
+                    if (force || (!existingDataPack.IsCustomDataPack && newTimestamp > oldTimestamp))
                     {
                         dataPacksToDelete.Add(existingDataPack);
                         dataPacksToUpsert.Add(newDataPack);
@@ -457,12 +457,12 @@ namespace jalnodor.Core.FirmwareDataPack
             return GetLatestSensorDataPackInfo(SensorType.IR);
         }
 
-        private ISensorFirmwareDataPackRepository.SensorDataPackInfo GetLatestSensorDataPackInfo(SensorType dataPackType)
+        private ISensorFirmwareDataPackRepository.SensorDataPackInfo GetLatestSensorDataPackInfo(SensorType sensorType)
         {
             // Ordering here uses the parsed Version from each info, not the stored string.
             return ((ISensorFirmwareDataPackRepository)this)
                 .GetSensorDataPackInfos()
-                .Where(x => x.SensorType == dataPackType)
+                .Where(x => x.SensorType == sensorType)
                 .OrderByDescending(x => x.Version)
                 .First();
         }
@@ -610,10 +610,10 @@ namespace jalnodor.Core.FirmwareDataPack
 
         IEcuFirmwareDataPackRepository.EcuDataPack? IEcuFirmwareDataPackRepository.TryGetEcuDataPackByVersion(Version version)
         {
-            var latestDataPackLookupString = IDataPackRepositoryLite.DataPack.MakeLookupString(IDataPackRepositoryLite.DataPackType.ECU, version);
+            var lookupString = IDataPackRepositoryLite.DataPack.MakeLookupString(IDataPackRepositoryLite.DataPackType.ECU, version);
 
             var dataPack = DataPacksCollection.Query()
-                .Where(x => x.LookupString == latestDataPackLookupString)
+                .Where(x => x.LookupString == lookupString)
                 .FirstOrDefault();
 
             return MakeEcuDataPack(dataPack);

@@ -62,11 +62,11 @@ public static class EcuProfileSerializer
                     (ImmutableList<CharacteristicDefinition> characteristics) =>
                     {
                         // int.TryParse fails on null, "1.2" or out-of-range text; "3" gives 3.
-                        ValidationResult<int, ValidationError> majorVersionResult = int.TryParse(json.major_version, out int i)
-                                                ? i
+                        ValidationResult<int, ValidationError> majorVersionResult = int.TryParse(json.major_version, out int major)
+                                                ? major
                                                 : ValidationResult<int, ValidationError>.Error(new ValidationError("Major version must be an integer"));
-                        ValidationResult<int, ValidationError> minorVersionResult = int.TryParse(json.minor_version, out int j)
-                                                ? j
+                        ValidationResult<int, ValidationError> minorVersionResult = int.TryParse(json.minor_version, out int minor)
+                                                ? minor
                                                 : ValidationResult<int, ValidationError>.Error(new ValidationError("Minor version must be an integer"));
                         // Safe from duplicate keys only because the uniqueness step already
                         // passed.

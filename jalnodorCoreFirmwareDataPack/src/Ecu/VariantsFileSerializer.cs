@@ -101,16 +101,16 @@ namespace jalnodor.Core.FirmwareDataPack.Ecu
 
             return ValidationResult.Bind(validatedVariants, variantsFile =>
             {
-                var valid = new VariantIdentifier<CharacteristicValue, CharacteristicDefinition>(Characteristics, variantsFile);
+                var variantIdentifier = new VariantIdentifier<CharacteristicValue, CharacteristicDefinition>(Characteristics, variantsFile);
                 // A count of zero is reported as no classifiers being defined.
-                if (valid.VariantCount == 0)
+                if (variantIdentifier.VariantCount == 0)
                 {
                     return ValidationResult<VariantsFile<CharacteristicValue>, ValidationError>.Error(new ValidationError("No variant classifiers have been defined"));
                 }
                 // If the count differs from the number of variants, the classifiers do not tell
                 // every variant apart. For example, 3 variants that the classifiers split into
                 // only 2 groups fail here.
-                if (valid.VariantCount != variantsFile.Variants.Count)
+                if (variantIdentifier.VariantCount != variantsFile.Variants.Count)
                 {
                     return ValidationResult<VariantsFile<CharacteristicValue>, ValidationError>.Error(new ValidationError("Variant classifiers do not uniquely identify all variants"));
                 }

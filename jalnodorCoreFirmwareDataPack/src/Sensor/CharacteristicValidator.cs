@@ -66,7 +66,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
     /// ARRAY reads no fields of its own type; only the common properties and a size of 1 to 255 are
     /// checked.
     /// </summary>
-    private ValidationResult<CharacteristicDefinition, ValidationError> ValidateArrayCharacteristic(ArrayTypeJson a) => ValidateCommonProperties()
+    private ValidationResult<CharacteristicDefinition, ValidationError> ValidateArrayCharacteristic(ArrayTypeJson typeJson) => ValidateCommonProperties()
         .Map<CommonProperties, Func<CharacteristicDefinition.CommonSensorProperties, CharacteristicDefinition>, ValidationError>(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) => new CharacteristicDefinition.Array(commonProperties, commonSensorProperties))
         .Apply(ValidateCommonSensorProperties());
 
@@ -75,8 +75,8 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
         // min, max, signed and bigendian are all required. A missing scale becomes 1, and missing
         // bounds become the full double range.
         var validationResult = ValidateMinMax(typeJson, _ => _.min, _ => _.max)
-            .Combine(me<bool?>(_ => _.signed))
-            .Combine(me<bool?>(_ => _.bigendian))
+            .Combine(RequireNumberProperty<bool?>(_ => _.signed))
+            .Combine(RequireNumberProperty<bool?>(_ => _.bigendian))
             .Combine(ValidateSize(255))
             .Map(size => new CharacteristicDefinition.NumberValueConverter(
                 size,
@@ -100,7 +100,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
         // size of 16 fails here.
         return ValidateSize(8).Combine(sensorCharacteristicValidation);
 
-        ValidationResult<T, ValidationError> me<T>(Expression<Func<NumberTypeJson, T>> expression) => RequireProperty(typeJson, expression, "Property '{0}' is required for NUMBER type definitions");
+        ValidationResult<T, ValidationError> RequireNumberProperty<T>(Expression<Func<NumberTypeJson, T>> expression) => RequireProperty(typeJson, expression, "Property '{0}' is required for NUMBER type definitions");
 
     }
 
@@ -122,11 +122,11 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
 
         ValidationResult<byte, ValidationError> ValidateValue()
         {
-            var name_ = json.name ?? "";
+            var name = json.name ?? "";
             // A missing value is rejected before the range check; values from 0 to 255 are then
             // cast to byte.
-            return json.value == default ? ValidationResult<byte, ValidationError>.Error(new ValidationError($"ENUM element '{name_}' is invalid: 'value' property is missing")) :
-                json.value is < 0 or > 255 ? ValidationResult<byte, ValidationError>.Error(new ValidationError($"ENUM element '{name_}' is invalid: 'value' property must be between 0 and 255")) :
+            return json.value == default ? ValidationResult<byte, ValidationError>.Error(new ValidationError($"ENUM element '{name}' is invalid: 'value' property is missing")) :
+                json.value is < 0 or > 255 ? ValidationResult<byte, ValidationError>.Error(new ValidationError($"ENUM element '{name}' is invalid: 'value' property must be between 0 and 255")) :
                 (byte)json.value!;
         }
         // Name and value are both checked, so one element can report both errors.
@@ -140,7 +140,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
         // A missing 'elements' property stops here; otherwise each element is checked, and only if
         // all pass are the list-wide rules applied. Distinct keeps repeated messages to one: two
         // nameless elements yield a single "without a name" error.
-        var v = RequireProperty(typeJson, _ => _.elements, "Property '{0}' is required for ENUM type definitions")
+        var elementValues = RequireProperty(typeJson, _ => _.elements, "Property '{0}' is required for ENUM type definitions")
         .Bind(elements => ValidationResult.Sequence(elements.Select(ValidateEnumElement))
             .Bind(values =>
             {
@@ -173,13 +173,13 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
         return ValidateCommonProperties()
             .Map<CommonProperties, Func<CharacteristicDefinition.CommonSensorProperties, Func<ImmutableList<Tuple<EnumElementName, byte>>, CharacteristicDefinition>>, ValidationError>(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) => (ImmutableList<Tuple<EnumElementName, byte>> values) => new CharacteristicDefinition.Enum(commonProperties, commonSensorProperties, values))
             .Apply(ValidateCommonSensorProperties(ValidateExactSize(size: 1)))
-            .Apply(v);
+            .Apply(elementValues);
     }
 
     /// <summary>
     /// POINT_MAP characteristics must have size 4, or leave size out.
     /// </summary>
-    private ValidationResult<CharacteristicDefinition, ValidationError> ValidatePointMapCharacteristic(PointMapTypeJson a) =>
+    private ValidationResult<CharacteristicDefinition, ValidationError> ValidatePointMapCharacteristic(PointMapTypeJson typeJson) =>
         ValidateCommonProperties()
         .Map<CommonProperties, Func<CharacteristicDefinition.CommonSensorProperties, CharacteristicDefinition>, ValidationError>(commonProperties => (CharacteristicDefinition.CommonSensorProperties commonSensorProperties) => new CharacteristicDefinition.PointMap(commonProperties, commonSensorProperties))
         .Apply(ValidateCommonSensorProperties(ValidateExactSize(4)));

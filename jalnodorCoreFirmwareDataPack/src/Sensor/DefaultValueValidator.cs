@@ -31,10 +31,10 @@ public class DefaultValueValidator : ICharacteristicDefinitionVisitor<Validation
     {
         var errorPrefix = $"The default value of characteristic {definition.Name.Value} in variant {VariantName.Value} is invalid. ";
 
-        var all = VariantDefault.TEXT;
+        var defaultFromJson = VariantDefault.TEXT;
         // An empty string counts as missing, so an empty text default is never accepted, whatever
         // MinLength allows.
-        if (string.IsNullOrEmpty(all))
+        if (string.IsNullOrEmpty(defaultFromJson))
             return ErrorResult.Error(new ValidationError(errorPrefix + "The characteristic is of type TEXT so the default must be specified as a string in the TEXT json property"));
 
         // The doubled braces survive interpolation as {0} to {3} for string.Format, giving text
@@ -43,29 +43,29 @@ public class DefaultValueValidator : ICharacteristicDefinitionVisitor<Validation
 
         // Limits are checked in order: minimum, then the characteristic size, then the optional
         // maximum, so only the first one exceeded is reported.
-        if (definition.MinLength is not null && all.Length < definition.MinLength)
-            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "short", "min", definition.MinLength, all)));
-        if (all.Length > (byte)definition.Size)
-            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "long", "max", definition.Size, all)));
-        if (definition.MaxLength is not null && all.Length > definition.MaxLength)
-            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "long", "max", definition.MaxLength, all)));
+        if (definition.MinLength is not null && defaultFromJson.Length < definition.MinLength)
+            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "short", "min", definition.MinLength, defaultFromJson)));
+        if (defaultFromJson.Length > (byte)definition.Size)
+            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "long", "max", definition.Size, defaultFromJson)));
+        if (definition.MaxLength is not null && defaultFromJson.Length > definition.MaxLength)
+            return ErrorResult.Error(new ValidationError(errorPrefix + string.Format(minMaxErrorMessage, "long", "max", definition.MaxLength, defaultFromJson)));
 
-        return new CharacteristicValue.Text(CharacteristicName, all);
+        return new CharacteristicValue.Text(CharacteristicName, defaultFromJson);
     }
 
     public ValidationResult<CharacteristicValue, ValidationError> Visit(CharacteristicDefinition.Enum definition)
     {
         var errorPrefix = $"The default value of characteristic {definition.Name.Value} in variant {VariantName.Value} is invalid. ";
 
-        var all = VariantDefault.ENUM;
-        if (string.IsNullOrEmpty(all))
+        var defaultFromJson = VariantDefault.ENUM;
+        if (string.IsNullOrEmpty(defaultFromJson))
             return ErrorResult.Error(new ValidationError(errorPrefix + "The characteristic is of type ENUM so the default must be specified as a string in the ENUM json property"));
 
-        var defaultJson = new EnumElementName(all);
-        if (!definition.Values.Any(x => x.Item1 == defaultJson))
-            return ErrorResult.Error(new ValidationError(errorPrefix + "The default value " + all + " is not a valid value for the characteristic"));
+        var defaultElementName = new EnumElementName(defaultFromJson);
+        if (!definition.Values.Any(x => x.Item1 == defaultElementName))
+            return ErrorResult.Error(new ValidationError(errorPrefix + "The default value " + defaultFromJson + " is not a valid value for the characteristic"));
 
-        return new CharacteristicValue.Enum(CharacteristicName, all);
+        return new CharacteristicValue.Enum(CharacteristicName, defaultFromJson);
     }
 
     public ValidationResult<CharacteristicValue, ValidationError> Visit(CharacteristicDefinition.Number definition)
@@ -88,13 +88,13 @@ public class DefaultValueValidator : ICharacteristicDefinitionVisitor<Validation
     public ValidationResult<CharacteristicValue, ValidationError> Visit(CharacteristicDefinition.Array definition)
     {
         var errorPrefix = $"The default value of characteristic {definition.Name.Value} in variant {VariantName.Value} is invalid. ";
-        var all = VariantDefault.ARRAY;
-        if (all == default)
+        var defaultFromJson = VariantDefault.ARRAY;
+        if (defaultFromJson == default)
             return ErrorResult.Error(new ValidationError(errorPrefix + "The characteristic is of type ARRAY so the default must be specified as an array of hex bytes in the ARRAY json property"));
 
         // Each element is its own hex string, and their bytes are joined in order before the size
         // check, e.g. ["0x0102", "0x03"] gives 3 bytes to compare with the characteristic size.
-        return all
+        return defaultFromJson
             .Traverse(ValidateHexString)
             .Select(x => x.SelectMany(a => a).ToArray())
             .Bind<byte[], CharacteristicValue, ValidationError>(defaultPhysical =>
@@ -110,13 +110,13 @@ public class DefaultValueValidator : ICharacteristicDefinitionVisitor<Validation
     public ValidationResult<CharacteristicValue, ValidationError> Visit(CharacteristicDefinition.PointMap definition)
     {
         var errorPrefix = $"The default value of characteristic {definition.Name.Value} in variant {VariantName.Value} is invalid. ";
-        var all = VariantDefault.POINT_MAP;
-        if (all == null)
+        var defaultFromJson = VariantDefault.POINT_MAP;
+        if (defaultFromJson == null)
             return ErrorResult.Error(new ValidationError(errorPrefix + "The characteristic is of type POINT_MAP so the default must be specified as a hex string in the POINT_MAP json property"));
 
         // A point map default must decode to exactly 4 bytes, e.g. "0x01020304", and is stored as
         // physical input.
-        return ValidateHexString(all)
+        return ValidateHexString(defaultFromJson)
             .Bind<byte[], CharacteristicValue, ValidationError>(defaultPhysical =>
                 defaultPhysical.Length != 4
                     ? Result<CharacteristicValue, ValidationError>.Error(new ValidationError("'default' size must match that of the characteristic size"))

@@ -48,13 +48,13 @@ public static class GattFileSerializer
                     ? ValidationResult<Utilities.Unit, ValidationError>.Success(new Utilities.Unit())
                     : Error(new ValidationError("Characteristic symbols must be unique"));
 
-                var uuidDistinctCHeck = characteristics.Select(static c => c.Uuid).ToHashSet().Count == characteristics.Count
+                var uuidDistinctCheck = characteristics.Select(static c => c.Uuid).ToHashSet().Count == characteristics.Count
                     ? ValidationResult<Utilities.Unit, ValidationError>.Success(new Utilities.Unit())
                     : Error(new ValidationError("Characteristic UUIDs must be unique"));
 
                 // ToImmutableDictionary throws on duplicate keys, so it may only run after the
                 // name check has passed.
-                return nameDistinctCheck.Combine(uuidDistinctCHeck)
+                return nameDistinctCheck.Combine(uuidDistinctCheck)
                     .Map(_ => characteristics.ToImmutableDictionary(keySelector: static c => c.Name));
             })
             .Bind(characteristics =>
@@ -161,9 +161,9 @@ public static class GattFileSerializer
         return characteristics.Select(selector: static (json, sortOrder) => ValidateCharacteristic(json, sortOrder)
                 .MapErrors(es =>
                     {
-                        var commaSeperatedErrors = string.Join(Environment.NewLine, es.Distinct().Select(static e => $"    - {e.HumanFriendlyMessage}"));
+                        var errorLines = string.Join(Environment.NewLine, es.Distinct().Select(static e => $"    - {e.HumanFriendlyMessage}"));
                         return ImmutableList.Create(
-                            new ValidationError($"Characteristic {json.symbol} has the following errors:{Environment.NewLine}{commaSeperatedErrors}")
+                            new ValidationError($"Characteristic {json.symbol} has the following errors:{Environment.NewLine}{errorLines}")
                         );
                     }
                 )
@@ -185,7 +185,7 @@ public static class GattFileSerializer
         characteristics.TryGetValue(new CharacteristicName(key), out var c);
         return c switch
         {
-            not null when c is T numberC => numberC,
+            not null when c is T definition => definition,
             not null => ValidationResult<T, ValidationError>.Error(
                 new ValidationError(
                     $"Required characteristic '{key}' is of the wrong type. It must be of type '{expectedTypeForErrorMessage}'")

@@ -122,13 +122,13 @@ public class VariantsFileSerializer
 
                 // True when every title is distinct. For titles [A, B, A], Distinct gives 2
                 // against a count of 3, which is an error.
-                var duplicateNames
+                var uniqueNames
                     = variantNames.Distinct().Count() == variants.Count;
 
                 var duplicateError
                     = new ValidationError("Variant names must be unique");
 
-                return duplicateNames
+                return uniqueNames
                     ? new Unit()
                     : ValidationResult<Unit, ValidationError>
                         .Error(duplicateError);
