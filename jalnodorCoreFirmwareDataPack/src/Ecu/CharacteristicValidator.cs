@@ -55,7 +55,7 @@ public class CharacteristicValidator : CharacteristicValidatorBase<Characteristi
             ValidationResult.Map<CommonProperties, Func<(double min, double max), CharacteristicDefinition>, ValidationError>(ValidateCommonProperties(), (CommonProperties commonProperties) =>
             {
                 return ((double min, double max) minAndMax) =>
-                    (CharacteristicDefinition) new CharacteristicDefinition.NumberArray(commonProperties, minAndMax.min, minAndMax.max, NumberFormatParser.Parse(typeJson.format));
+                    new CharacteristicDefinition.NumberArray(commonProperties, minAndMax.min, minAndMax.max, NumberFormatParser.Parse(typeJson.format));
             }),
             ValidationHelpers.ValidateMinMax(typeJson, x => x.min, x => x.max));
     }
@@ -75,7 +75,7 @@ public class CharacteristicValidator : CharacteristicValidatorBase<Characteristi
             ValidationResult.Map<CommonProperties, Func<(double min, double max), CharacteristicDefinition>, ValidationError>(ValidateCommonProperties(), (CommonProperties commonProperties) =>
             {
                 return ((double min, double max) minAndMax) =>
-                    (CharacteristicDefinition) new CharacteristicDefinition.Number(commonProperties, minAndMax.min, minAndMax.max, new CharacteristicUnit(typeJson.unit ?? ""), NumberFormatParser.Parse(typeJson.format));
+                    new CharacteristicDefinition.Number(commonProperties, minAndMax.min, minAndMax.max, new CharacteristicUnit(typeJson.unit ?? ""), NumberFormatParser.Parse(typeJson.format));
             }),
             ValidationHelpers.ValidateMinMax(typeJson, x => x.min, x => x.max));
     }
@@ -155,7 +155,7 @@ public class CharacteristicValidator : CharacteristicValidatorBase<Characteristi
             ValidationResult.Map<CommonProperties, Func<ImmutableOrderedDictionary<EnumElementName, double>, CharacteristicDefinition>, ValidationError>(ValidateCommonProperties(), (CommonProperties commonProperties) =>
             {
                 return (ImmutableOrderedDictionary<EnumElementName, double> values) =>
-                    (CharacteristicDefinition) new CharacteristicDefinition.Enum(commonProperties, values);
+                    new CharacteristicDefinition.Enum(commonProperties, values);
             }),
             ValidationResult.Bind(RequireProperty(x => x.elements), ValidateValues));
     }
