@@ -140,8 +140,8 @@ namespace jalnodor.Core.FirmwareDataPack.Ecu
                 }),
                 x => new Variant<CharacteristicValue>(
                     variantName,
-                    ImmutableDictionary.ToImmutableDictionary(x, t => t.Item1.Name, t => t.Item1),
-                    ImmutableDictionary.ToImmutableDictionary(x.Where(t => t.Item2 != null), t => t.Item1.Name, t => t.Item2.Value)));
+                    x.ToImmutableDictionary(t => t.Item1.Name, t => t.Item1),
+                    x.Where(t => t.Item2 != null).ToImmutableDictionary(t => t.Item1.Name, t => t.Item2.Value)));
         }
 
         internal static ValidationResult<CharacteristicVisibility?, ValidationError> ParseCharacteristicVisibility(VariantDefaultJson json)
@@ -197,7 +197,7 @@ namespace jalnodor.Core.FirmwareDataPack.Ecu
             // A missing VALUE_BLOCK is rejected. An empty array is accepted.
             if (VariantDefault.VALUE_BLOCK is double[] result)
             {
-                return new CharacteristicValue.NumberArray(definition.Name, ImmutableArray.ToImmutableArray(result));
+                return new CharacteristicValue.NumberArray(definition.Name, result.ToImmutableArray());
             }
             else
             {
@@ -263,7 +263,7 @@ namespace jalnodor.Core.FirmwareDataPack.Ecu
 
                     return (ValidationResult<string, ValidationError>)value;
                 })),
-                values => (CharacteristicValue)new CharacteristicValue.EnumArray(CharacteristicName, ImmutableArray.ToImmutableArray(values)));
+                values => (CharacteristicValue)new CharacteristicValue.EnumArray(CharacteristicName, values.ToImmutableArray()));
         }
     }
 }

@@ -165,9 +165,9 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
                     .Combine(uniqueValues)
                     .Combine(nonEmpty)
                     .Combine(hasMoreThanOneElement)
-                    .Map(_ => ImmutableList.ToImmutableList(values));
+                    .Map(_ => values.ToImmutableList());
             })
-            .MapErrors(es => ImmutableList.ToImmutableList(es.Distinct())));
+            .MapErrors(es => es.Distinct().ToImmutableList()));
 
         // ENUM characteristics must have size 1, or leave size out.
         return ValidateCommonProperties()

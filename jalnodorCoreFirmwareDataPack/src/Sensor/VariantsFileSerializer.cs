@@ -149,7 +149,7 @@ public class VariantsFileSerializer
                     }).Select(vs =>
                     {
                         var variantsList
-                            = ImmutableList.ToImmutableList(vs);
+                            = vs.ToImmutableList();
 
                         return new VariantsFile<CharacteristicValue>(variantsList);
                     });
