@@ -113,9 +113,7 @@ namespace jalnodor.Core.FirmwareDataPack
                         .Map(v => (gatt, v)))
                 .Map(gattAndVariants =>
                 {
-                    var dp = gattAndVariants;
-                    var gatt = dp.gatt;
-                    var variants = dp.v;
+                    var (gatt, variants) = gattAndVariants;
 
                     using var mem = new MemoryStream(gblFile);
 
