@@ -56,15 +56,15 @@ public abstract record CharacteristicDefinition(CommonProperties Common, Charact
 
     /// <summary>
     /// Turns a number into the bytes the sensor holds: divided by the scale, rounded, and written
-    /// in Size bytes, two's complement when signed, big-endian when endianess is set.
+    /// in Size bytes, two's complement when signed, big-endian when bigEndian is set.
     /// </summary>
     public record NumberValueConverter
     {
-        public NumberValueConverter(CharacteristicSize size, bool signed, bool endianess, double scale, double minValue, double maxValue)
+        public NumberValueConverter(CharacteristicSize size, bool signed, bool bigEndian, double scale, double minValue, double maxValue)
         {
             Size = size;
             Signed = signed;
-            BigEndian = endianess;
+            BigEndian = bigEndian;
             Scale = scale;
             MinValue = minValue;
             MaxValue = maxValue;

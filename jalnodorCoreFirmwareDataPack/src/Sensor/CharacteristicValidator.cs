@@ -81,7 +81,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
             .Map(size => new CharacteristicDefinition.NumberValueConverter(
                 size,
                 signed: typeJson.signed ?? default,
-                endianess: typeJson.bigendian ?? default,
+                bigEndian: typeJson.bigendian ?? default,
                 scale: typeJson.scale??1d,
                 minValue: typeJson.min ?? double.MinValue,
                 maxValue: typeJson.max ?? double.MaxValue));
