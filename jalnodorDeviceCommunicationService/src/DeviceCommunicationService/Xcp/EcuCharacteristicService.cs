@@ -211,7 +211,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
               if (a2lCharacteristic.CharType != CHAR_TYPE.VALBLK)
                 continue;
               ICharValue blockValue = CharacteristicValue.createValue(a2lOptions.DataFile, a2lCharacteristic);
-              double[] blkValues = requested.ValBlk.Value.ToArray<double>();
+              double[] blkValues = requested.ValBlk.Value.ToArray();
               // The block length must equal the length currently decoded from the data file.
               if (!(blockValue.Value is double[] currentBlk) || blkValues.Length != currentBlk.Length || blkValues.Any(v => v < a2lCharacteristic.LowerLimitEx || v > a2lCharacteristic.UpperLimitEx))
                 continue;
@@ -230,7 +230,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
           }
         }
       }
-      return writtenValues.Count<ICharValue>() == characteristics.Count<Characteristic>();
+      return writtenValues.Count == characteristics.Count();
     }
 
     public override Task<DiscoverResponse> Discover(
