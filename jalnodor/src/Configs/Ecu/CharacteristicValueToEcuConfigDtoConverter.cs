@@ -169,11 +169,11 @@ namespace jalnodor.Configs.Ecu
                 Value = value;
             }
 
-            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.Text b)
+            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.Text definition)
             {
                 return Result<EcuConfigDto, string>.Error("Cannot convert a value block characteristic to a text characteristic.");
             }
-            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.Number b)
+            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.Number definition)
             {
                 return Result<EcuConfigDto, string>.Error("Cannot convert a value block characteristic to a number characteristic.");
             }
@@ -196,7 +196,7 @@ namespace jalnodor.Configs.Ecu
                     numberFormat = definition.NumberFormat.ToString()
                 };
             }
-            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.Enum b)
+            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.Enum definition)
             {
                 return Result<EcuConfigDto, string>.Error("Cannot convert a value block characteristic to an enum characteristic.");
             }
@@ -236,11 +236,11 @@ namespace jalnodor.Configs.Ecu
             {
                 Value = value;
             }
-            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.Number b)
+            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.Number definition)
             {
                 return Result<EcuConfigDto, string>.Error("Cannot convert a text characteristic to a number characteristic.");
             }
-            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.NumberArray b)
+            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.NumberArray definition)
             {
                 return Result<EcuConfigDto, string>.Error("Cannot convert a text characteristic to a value block characteristic.");
             }
@@ -303,11 +303,11 @@ namespace jalnodor.Configs.Ecu
             {
                 Value = value;
             }
-            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.Number b)
+            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.Number definition)
             {
                 return Result<EcuConfigDto, string>.Error("Cannot convert an enum characteristic to a number characteristic.");
             }
-            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.NumberArray b)
+            public Result<EcuConfigDto, string> Visit(CharacteristicDefinition.NumberArray definition)
             {
                 return Result<EcuConfigDto, string>.Error("Cannot convert an enum characteristic to a value block characteristic.");
             }

@@ -68,25 +68,25 @@ public class
             Number = number;
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Enum b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Enum definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a number characteristic to an enum characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Text b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Text definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a number characteristic to an text characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Array b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Array definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a number characteristic to an array characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.PointMap b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.PointMap definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a number characteristic to a point map characteristic.");
@@ -124,25 +124,25 @@ public class
             Text = text;
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Enum b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Enum definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a text characteristic to an enum characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Number b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Number definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a text characteristic to an number characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Array b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Array definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a text characteristic to an array characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.PointMap b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.PointMap definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a text characteristic to a point map characteristic.");
@@ -196,25 +196,25 @@ public class
                 numberValue: null, hexValue: null, pointMapValue: null, securityCodeValue: null, numberUnit: null, numberMin: null, numberMax: null, hexSize: null, textValue: null, textMinLen: null, textMaxLen: null);
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Array b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Array definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert an enum characteristic to an array characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.PointMap b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.PointMap definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert an enum characteristic to a point map characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Number b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Number definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert an enum characteristic to a number characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Text b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Text definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert an enum characteristic to a text characteristic.");
@@ -268,25 +268,25 @@ public class
             );
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Enum b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Enum definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a point map characteristic to an enum characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Array b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Array definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a point map characteristic to an array characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Number b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Number definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a point map characteristic to a number characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Text b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Text definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert a point map characteristic to a text characteristic.");
@@ -341,25 +341,25 @@ public class
             );
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Enum b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Enum definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert an array characteristic to an enum characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.PointMap b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.PointMap definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert an array characteristic to a point map characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Number b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Number definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert an array characteristic to a number characteristic.");
         }
 
-        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Text b)
+        public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Text definition)
         {
             return Result<CharacteristicDto, string>
                 .Error("Cannot convert an array characteristic to a text characteristic.");
