@@ -332,7 +332,7 @@ public class ProjectsController : ControllerBase
                 .OrderBy(x => x.dpi.Version)
                 .Last();
             var fd = EcuDataPackRepository.TryGetEcuDataPackByVersion(dataPack.Version);
-            var variantValues = fd.VariantsFile.Variants.First(x => (string)x.Name == variant.Name);
+            var variantValues = fd.VariantsFile.Variants.First(x => x.Name == variant.Name);
             return (fd, variantValues);
         }
         catch
@@ -355,7 +355,7 @@ public class ProjectsController : ControllerBase
                 .OrderBy(x => x.dpi.Version)
                 .Last();
             var fd = SensorDataPackRepository.TryGetSensorDataPackByVersion(type, dataPack.Version);
-            var variantValues = fd.VariantsFile.Variants.First(x => (string)x.Name == variant.Name);
+            var variantValues = fd.VariantsFile.Variants.First(x => x.Name == variant.Name);
             return (fd, variantValues);
         }
         catch
@@ -457,11 +457,11 @@ public class ProjectsController : ControllerBase
             // The versions and variants must be set before Get, because FromProject rejects a
             // project whose firmware versions are null.
             project.EcuFirmwareVersion = MakeVersionString(fd.Version);
-            project.EcuVariant = (string)ecuVariantValues.Name;
+            project.EcuVariant = ecuVariantValues.Name;
             project.TpmsFirmwareVersion = MakeVersionString(dataPack.Version);
-            project.TpmsVariant = (string)tpmsVariantValues.Name;
+            project.TpmsVariant = tpmsVariantValues.Name;
             project.IrFirmwareVersion = MakeVersionString(irDataPack.Version);
-            project.IrVariant = (string)irVariant.Name;
+            project.IrVariant = irVariant.Name;
 
             return Get(project.Id.ToString());
         }
@@ -712,7 +712,7 @@ public class ProjectsController : ControllerBase
         {
             return BadRequest("ECU firmware version not found");
         }
-        var newEcuVariant = ecuDataPack.VariantsFile.Variants.FirstOrDefault(x => (string)x.Name == variantChangeDto.ecuVariant);
+        var newEcuVariant = ecuDataPack.VariantsFile.Variants.FirstOrDefault(x => x.Name == variantChangeDto.ecuVariant);
         if (newEcuVariant == null)
         {
             return BadRequest("ECU variant not found");
@@ -722,7 +722,7 @@ public class ProjectsController : ControllerBase
         {
             return BadRequest("TPMS firmware version not found");
         }
-        var newTpmsVariant = newTpmsDataPack.VariantsFile.Variants.FirstOrDefault(x => (string)x.Name == variantChangeDto.tpmsVariant);
+        var newTpmsVariant = newTpmsDataPack.VariantsFile.Variants.FirstOrDefault(x => x.Name == variantChangeDto.tpmsVariant);
         if (newTpmsVariant == null)
         {
             return BadRequest("TPMS variant not found");
@@ -732,7 +732,7 @@ public class ProjectsController : ControllerBase
         {
             return BadRequest("IR firmware version not found");
         }
-        var newIrVariant = newIrDataPack.VariantsFile.Variants.FirstOrDefault(x => (string)x.Name == variantChangeDto.irVariant);
+        var newIrVariant = newIrDataPack.VariantsFile.Variants.FirstOrDefault(x => x.Name == variantChangeDto.irVariant);
         if (newIrVariant == null)
         {
             return BadRequest("IR variant not found");
@@ -807,8 +807,8 @@ public class ProjectsController : ControllerBase
                 // Common defaults are taken from the TPMS variant. For names in commonDefinitions,
                 // the IR default is equal by construction.
                 newCommonLayer.SetValuesFromSensorConfig(commonDefinitions.Select(cd => newTpmsVariant.Defaults[new CharacteristicName(cd)]));
-                newTpmsSpecificLayer.SetValuesFromSensorConfig(tpmsDefinitions.Where(kvp => !commonDefinitions.Contains((string)kvp.Key)).Select(kvp => newTpmsVariant.Defaults[kvp.Key]));
-                newIrSpecificLayer.SetValuesFromSensorConfig(irDefinitions.Where(kvp => !commonDefinitions.Contains((string)kvp.Key)).Select(kvp => newIrVariant.Defaults[kvp.Key]));
+                newTpmsSpecificLayer.SetValuesFromSensorConfig(tpmsDefinitions.Where(kvp => !commonDefinitions.Contains(kvp.Key)).Select(kvp => newTpmsVariant.Defaults[kvp.Key]));
+                newIrSpecificLayer.SetValuesFromSensorConfig(irDefinitions.Where(kvp => !commonDefinitions.Contains(kvp.Key)).Select(kvp => newIrVariant.Defaults[kvp.Key]));
             }
             else
             {

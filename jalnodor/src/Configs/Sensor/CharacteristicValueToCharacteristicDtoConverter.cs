@@ -150,7 +150,7 @@ public class
 
         public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Text definition)
         {
-            return (CharacteristicDto)new CharacteristicDto(
+            return new CharacteristicDto(
                 name: definition.Name,
                 title: definition.Title,
                 description: definition.Description,
@@ -183,7 +183,7 @@ public class
         /// </summary>
         public Result<CharacteristicDto, string> Visit(CharacteristicDefinition.Enum definition)
         {
-            return (CharacteristicDto)new CharacteristicDto(
+            return new CharacteristicDto(
                 name: definition.Name,
                 title: definition.Title,
                 description: definition.Description,
