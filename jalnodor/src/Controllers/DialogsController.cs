@@ -108,22 +108,21 @@ namespace jalnodor.Controllers
             var appInfo = await Client.GetAppInfo();
             if (appInfo != null)
             {
-                var includedAppInfo = appInfo;
-                if (includedAppInfo.FullInfoPackageContents != null && includedAppInfo.FullInfoPackageContents.Length > 0)
+                if (appInfo.FullInfoPackageContents != null && appInfo.FullInfoPackageContents.Length > 0)
                 {
                     // Each archive is disposed at the end of its if block, so the zip is written
                     // and closed before the second block opens the same file again.
                     using var archive = System.IO.Compression.ZipFile.Open(filePath, System.IO.Compression.ZipArchiveMode.Update);
                     var entry = archive.CreateEntry("DCS.zip", System.IO.Compression.CompressionLevel.NoCompression);
                     using var stream = entry.Open();
-                    stream.Write(includedAppInfo.FullInfoPackageContents);
+                    stream.Write(appInfo.FullInfoPackageContents);
                 }
-                if (includedAppInfo.DongleTrace != null && includedAppInfo.DongleTrace.Length > 0)
+                if (appInfo.DongleTrace != null && appInfo.DongleTrace.Length > 0)
                 {
                     using var archive = System.IO.Compression.ZipFile.Open(filePath, System.IO.Compression.ZipArchiveMode.Update);
                     var entry = archive.CreateEntry("DongleTrace.zip", System.IO.Compression.CompressionLevel.NoCompression);
                     using var stream = entry.Open();
-                    stream.Write(includedAppInfo.DongleTrace);
+                    stream.Write(appInfo.DongleTrace);
                 }
             }
             // The dialog opens only after both entries have been written, so the file that gets

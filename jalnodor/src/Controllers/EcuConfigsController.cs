@@ -39,7 +39,7 @@ public class EcuConfigsController : ControllerBase
     public async Task<object> Get(string location, ConfigValueSource configValueSource)
     {
         var l = Location.FromString(location);
-        var result = await l.Either<Task<object>>(
+        return await l.Either<Task<object>>(
             async l =>
             {
                 // While this unit's firmware update runs, it is reported offline without being
@@ -100,7 +100,6 @@ public class EcuConfigsController : ControllerBase
                 // A location that does not parse gives 500 with UnknownError.
                 return SetStatusAndGetEcuErrorDto(500, ErrorType.UnknownError);
             });
-        return result;
     }
 
     [HttpPost]
@@ -108,12 +107,12 @@ public class EcuConfigsController : ControllerBase
     {
         var l = Location.FromString(location);
 
-        var result = await l.Either<Task<object>>(
+        return await l.Either<Task<object>>(
             async l =>
             {
                 var newConfig = EcuConfigsDto.CreateEcuConfig(ecuConfigsDto, LicenseCheck);
 
-                var ecuConfigResult = newConfig.Either(
+                return await newConfig.Either(
                     async config =>
                     {
                         var currentFirmwareVersion = EcuCharacteristicProvider.GetCurrentVersion(l);
@@ -130,7 +129,6 @@ public class EcuConfigsController : ControllerBase
                         return SetStatusAndGetEcuErrorDto(500, ErrorType.ECUOffline);
                     },
                     (error) => Task.FromResult((object)SetStatusAndGetEcuErrorDto(500, error)));
-                return await ecuConfigResult;
             },
             async _ =>
             {
@@ -138,7 +136,6 @@ public class EcuConfigsController : ControllerBase
                 return SetStatusAndGetEcuErrorDto(500, ErrorType.UnknownError);
             }
         );
-        return result;
     }
 
     [HttpPost("factoryReset")]

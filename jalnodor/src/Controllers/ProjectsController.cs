@@ -1053,7 +1053,7 @@ public class ProjectsController : ControllerBase
         var bytes = ProjectExporter.ExportProject(loaded);
 
         // Cancelling the save dialog returns 204 and writes nothing.
-        var rslt = await DialogsController.WriteFile<Task<IActionResult>>("1SYSTEM project file|*.bf1project", "Save project file", loaded.Name!+".bf1project", () =>
+        return await DialogsController.WriteFile<Task<IActionResult>>("1SYSTEM project file|*.bf1project", "Save project file", loaded.Name!+".bf1project", () =>
         {
             return Task.FromResult<IActionResult>(NoContent());
         }, async filePath =>
@@ -1062,8 +1062,6 @@ public class ProjectsController : ControllerBase
 
             return Ok();
         });
-
-        return rslt;
     }
 
     [HttpPost("import")]
