@@ -388,7 +388,7 @@ public class ProjectsController : ControllerBase
 
             var (irDataPack, irVariant) = GetLatestAvailalbleDatapack(SensorType.IR);
             List<jalnodor.Core.FirmwareDataPack.Sensor.CharacteristicValue> commonValues = [];
-            List<jalnodor.Core.FirmwareDataPack.Sensor.CharacteristicValue> irSpecificDefaults = [];
+            List<jalnodor.Core.FirmwareDataPack.Sensor.CharacteristicValue> tpmsSpecificDefaults = [];
 
             var ecuDefaults = ecuVariantValues.Defaults;
 
@@ -414,7 +414,7 @@ public class ProjectsController : ControllerBase
                     }
                 }
 
-                irSpecificDefaults.Add(tpmsDefault);
+                tpmsSpecificDefaults.Add(tpmsDefault);
             }
 
             var tpmsIdCharacteristicNames = new[] { dataPack.GattFile.ManufacturerId, dataPack.GattFile.SeriesId, dataPack.GattFile.TeamId }.Select(x => x.Name);
@@ -428,13 +428,13 @@ public class ProjectsController : ControllerBase
                     if (tpmsIdCharacteristicNames.Contains(cv.Name))
                     {
                         commonValues.Remove(cv);
-                        irSpecificDefaults.Add(cv);
+                        tpmsSpecificDefaults.Add(cv);
                     }
                 }
             }
 
             var commonCharacteristics = commonValues.Select(x => x.Name).ToHashSet();
-            var tpmsSpecificDefaults = irDefinitions
+            var irSpecificDefaults = irDefinitions
                 .Where(c => c.Value.CanWrite && !commonCharacteristics.Contains(c.Key))
                 .Select(kvp => irVariant.Defaults[kvp.Key])
                 .ToList()
@@ -442,8 +442,8 @@ public class ProjectsController : ControllerBase
 
             project.EcuConfigurationLayer.SetValuesFromEcuConfig(ecuDefaults.Values);
             project.CommonSensorConfigurationLayer.SetValuesFromSensorConfig(commonValues);
-            project.TPMSSpecificConfigurationLayer.SetValuesFromSensorConfig(irSpecificDefaults);
-            project.IRSpecificConfigurationLayer.SetValuesFromSensorConfig(tpmsSpecificDefaults);
+            project.TPMSSpecificConfigurationLayer.SetValuesFromSensorConfig(tpmsSpecificDefaults);
+            project.IRSpecificConfigurationLayer.SetValuesFromSensorConfig(irSpecificDefaults);
 
             var tyreSet = CreateNewTyreSet(project);
             tyreSet.Name = "Set #001";
