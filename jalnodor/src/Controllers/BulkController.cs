@@ -94,9 +94,9 @@ namespace jalnodor.Controllers
 
             // This query is lazy and runs only once, in the foreach below, so the configuration
             // conversion is done per sensor at that point.
-            var bulkUpdateTasks = sensors.Select(sTs =>
+            var bulkUpdateTasks = sensors.Select(entry =>
             {
-                var (tyreSet, sensor) = sTs;
+                var (tyreSet, sensor) = entry;
                 // Every sensor type other than Tpms takes the IR firmware version. The
                 // null-forgiving operator only silences the compiler, so a project without an IR
                 // version still produces a task with a null target version.

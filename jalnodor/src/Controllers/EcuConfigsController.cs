@@ -38,8 +38,8 @@ public class EcuConfigsController : ControllerBase
     [HttpGet]
     public async Task<object> Get(string location, ConfigValueSource configValueSource)
     {
-        var l = Location.FromString(location);
-        return await l.Either<Task<object>>(
+        var parsedLocation = Location.FromString(location);
+        return await parsedLocation.Either<Task<object>>(
             async l =>
             {
                 // While this unit's firmware update runs, it is reported offline without being
@@ -105,9 +105,9 @@ public class EcuConfigsController : ControllerBase
     [HttpPost]
     public async Task<object> SetEcuConfig(string location, EcuConfigsDto ecuConfigsDto)
     {
-        var l = Location.FromString(location);
+        var parsedLocation = Location.FromString(location);
 
-        return await l.Either<Task<object>>(
+        return await parsedLocation.Either<Task<object>>(
             async l =>
             {
                 var newConfig = EcuConfigsDto.CreateEcuConfig(ecuConfigsDto, LicenseCheck);

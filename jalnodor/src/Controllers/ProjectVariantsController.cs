@@ -106,15 +106,15 @@ public class ProjectVariantsController(
         {
             var rawData = await System.IO.File.ReadAllBytesAsync(filePath);
             using var db = new LiteDB.LiteDatabase(IDataPackRepositoryLite.DecryptDataPackDatabase(rawData));
-            var m = DataPackRepository.ImportDataPack(db, true);
+            var result = DataPackRepository.ImportDataPack(db, true);
 
-            if (m.IsSuccess)
+            if (result.IsSuccess)
             {
                 // On success the caller gets the refreshed list, in the same shape as GET.
                 return Get();
             }
 
-            return BadRequest(m.ForceError());
+            return BadRequest(result.ForceError());
         });
     }
 
@@ -123,10 +123,10 @@ public class ProjectVariantsController(
     {
         var embeddedData = EmbeddedDataPacks.GetEmbeddedDataPacksDatabase();
         // Any failure is returned as 400 with its error. Success returns the refreshed list.
-        var r = DataPackRepository.ResetDataPacks(embeddedData);
-        if (!r.IsSuccess)
+        var result = DataPackRepository.ResetDataPacks(embeddedData);
+        if (!result.IsSuccess)
         {
-            return BadRequest(r.ForceError());
+            return BadRequest(result.ForceError());
         }
 
         return Get();

@@ -208,7 +208,7 @@ public class ProjectsController : ControllerBase
 
     private readonly LicenseCheck? LicenseCheck;
 
-    private const string fmtMissingDataOack = "Missing Data pack ({0})";
+    private const string fmtMissingDataPack = "Missing Data pack ({0})";
 
     public ProjectsController(ProjectControllerState state, ProjectRepository projectRepository, ISensorConfigurationSyncMonitor sensorConfigurationSyncMonitor, IEcuConfigurationSyncMonitor ecuConfigurationSyncMonitor, LicenseCheck? licenseCheck, ISensorFirmwareDataPackRepository sensorDataPackRepository, IEcuFirmwareDataPackRepository ecuDataPackRepository, SensorStateMonitor sensorStateMonitor, IEcuCharacteristicProvider ecuCharacteristicProvider)
     {
@@ -227,7 +227,7 @@ public class ProjectsController : ControllerBase
     public IEnumerable<ProjectDto> Get(bool? includeUnsaved = true)
     {
         var saved = ProjectRepository.Projects
-            .Select(project => LoadedProjects.TryGetValue(project.Id, out Project some) ? some : project)
+            .Select(project => LoadedProjects.TryGetValue(project.Id, out Project loaded) ? loaded : project)
             .ToList();
         // These ids are loaded but not yet in the repository, meaning new projects that were never
         // saved.
@@ -331,16 +331,16 @@ public class ProjectsController : ControllerBase
                 .Select(b => (b.dpi, b.v!))
                 .OrderBy(x => x.dpi.Version)
                 .Last();
-            var fd = EcuDataPackRepository.TryGetEcuDataPackByVersion(dataPack.Version);
-            var variantValues = fd.VariantsFile.Variants.First(x => x.Name == variant.Name);
-            return (fd, variantValues);
+            var ecuDataPack = EcuDataPackRepository.TryGetEcuDataPackByVersion(dataPack.Version);
+            var variantValues = ecuDataPack.VariantsFile.Variants.First(x => x.Name == variant.Name);
+            return (ecuDataPack, variantValues);
         }
         catch
         {
             // Every failure above is reported as the same missing-data-pack message. This includes
             // an empty result, a variant name not in the variants file, and a pack that can't be
             // loaded.
-            throw new Exception(string.Format(fmtMissingDataOack, "ECU"));
+            throw new Exception(string.Format(fmtMissingDataPack, "ECU"));
         }
     }
 
@@ -354,13 +354,13 @@ public class ProjectsController : ControllerBase
                 .Select(b => (b.dpi, b.v!))
                 .OrderBy(x => x.dpi.Version)
                 .Last();
-            var fd = SensorDataPackRepository.TryGetSensorDataPackByVersion(type, dataPack.Version);
-            var variantValues = fd.VariantsFile.Variants.First(x => x.Name == variant.Name);
-            return (fd, variantValues);
+            var sensorDataPack = SensorDataPackRepository.TryGetSensorDataPackByVersion(type, dataPack.Version);
+            var variantValues = sensorDataPack.VariantsFile.Variants.First(x => x.Name == variant.Name);
+            return (sensorDataPack, variantValues);
         }
         catch
         {
-            throw new Exception(string.Format(fmtMissingDataOack, type.ToString()));
+            throw new Exception(string.Format(fmtMissingDataPack, type.ToString()));
         }
     }
 
@@ -383,7 +383,7 @@ public class ProjectsController : ControllerBase
 
         try
         {
-            var (fd, ecuVariantValues) = GetLatestAvailalbleDatapack();
+            var (ecuDataPack, ecuVariantValues) = GetLatestAvailalbleDatapack();
             var (dataPack, tpmsVariantValues) = GetLatestAvailalbleDatapack(SensorType.TPMS);
 
             var (irDataPack, irVariant) = GetLatestAvailalbleDatapack(SensorType.IR);
@@ -456,7 +456,7 @@ public class ProjectsController : ControllerBase
 
             // The versions and variants must be set before Get, because FromProject rejects a
             // project whose firmware versions are null.
-            project.EcuFirmwareVersion = MakeVersionString(fd.Version);
+            project.EcuFirmwareVersion = MakeVersionString(ecuDataPack.Version);
             project.EcuVariant = ecuVariantValues.Name;
             project.TpmsFirmwareVersion = MakeVersionString(dataPack.Version);
             project.TpmsVariant = tpmsVariantValues.Name;
@@ -528,19 +528,19 @@ public class ProjectsController : ControllerBase
         // Locations with no readable ECU still get an ECU entry. It is created disabled only for
         // manual-positioning projects.
         var ecusToBeCreated = ecuLocations.Except(availableECUs.Select(t => t.location));
-        foreach (var to in ecusToBeCreated)
+        foreach (var location in ecusToBeCreated)
         {
             var disabled = project.PositioningMode == PositioningMode.ManualPositioning;
-            CreateNewEcu(vehicle, to, disabled);
+            CreateNewEcu(vehicle, location, disabled);
         }
 
         foreach (var (location, values) in availableECUs)
         {
             // Only the values that differ from the vehicle-level common set go into the per-ECU
             // layer.
-            var some = values.Where(kvp => !commonCharacteristics.ContainsKey(kvp.Key)).Select(kvp => kvp.Value);
+            var ecuSpecificValues = values.Where(kvp => !commonCharacteristics.ContainsKey(kvp.Key)).Select(kvp => kvp.Value);
             var ecu = CreateNewEcu(vehicle, location, false);
-            ecu.ConfigurationLayer.SetValuesFromEcuConfig(some);
+            ecu.ConfigurationLayer.SetValuesFromEcuConfig(ecuSpecificValues);
         }
 
         SendConfigSyncMessages(project);
@@ -602,24 +602,24 @@ public class ProjectsController : ControllerBase
         updatedProject.Id = loaded.Id;
 
         updatedProject.Name = project.name ?? "";
-        void fillLayer(ConfigurationLayer layer, EcuConfigsDto configDto)
+        void fillEcuLayer(ConfigurationLayer layer, EcuConfigsDto configDto)
         {
             // Throw turns a parse error into an exception. The surrounding try blocks return it as
             // BadRequest.
             var configDtoParsed = configDto.CreateEcuConfig(LicenseCheck).MapError(e => Configs.Ecu.ErrorDto.FromErrorType(e).description).Throw();
             layer.SetValuesFromEcuConfig(configDtoParsed);
         }
-        void fillLayer2(ConfigurationLayer layer, SensorConfigDto configDto)
+        void fillSensorLayer(ConfigurationLayer layer, SensorConfigDto configDto)
         {
             var configDtoParsed = configDto.CreateCharacteristicValues(LicenseCheck).Throw();
             layer.SetValuesFromSensorConfig(configDtoParsed);
         }
         try
         {
-            fillLayer(updatedProject.EcuConfigurationLayer, project.ecuConfiguration!);
-            fillLayer2(updatedProject.CommonSensorConfigurationLayer, project.commonSensorConfiguration);
-            fillLayer2(updatedProject.TPMSSpecificConfigurationLayer, project.tpmsSpecificSensorConfiguration);
-            fillLayer2(updatedProject.IRSpecificConfigurationLayer, project.irSpecificSensorConfiguration);
+            fillEcuLayer(updatedProject.EcuConfigurationLayer, project.ecuConfiguration!);
+            fillSensorLayer(updatedProject.CommonSensorConfigurationLayer, project.commonSensorConfiguration);
+            fillSensorLayer(updatedProject.TPMSSpecificConfigurationLayer, project.tpmsSpecificSensorConfiguration);
+            fillSensorLayer(updatedProject.IRSpecificConfigurationLayer, project.irSpecificSensorConfiguration);
         }
         catch (Exception ex)
         {
@@ -634,7 +634,7 @@ public class ProjectsController : ControllerBase
                 var vehicle = CreateNewVehicle(updatedProject);
                 vehicle.Name = vehicleDto.name;
 
-                fillLayer(vehicle.ConfigurationLayer, vehicleDto.ecuConfiguration!);
+                fillEcuLayer(vehicle.ConfigurationLayer, vehicleDto.ecuConfiguration!);
 
                 foreach (var ecuDto in vehicleDto.ecus)
                 {
@@ -644,7 +644,7 @@ public class ProjectsController : ControllerBase
                         .Select(location => CreateNewEcu(vehicle, location, ecuDto.disabled))
                         .MapError(_ => "Invalid location: " + ecuDto.location)
                         .Throw();
-                    fillLayer(ecu.ConfigurationLayer, ecuDto.ecuConfiguration!);
+                    fillEcuLayer(ecu.ConfigurationLayer, ecuDto.ecuConfiguration!);
                 }
             }
         }
@@ -672,9 +672,9 @@ public class ProjectsController : ControllerBase
                 var commonCharacteristics = tyreSetDto.commonSensorConfiguration is null
                     ? new SensorConfigDto(new[] { tyreSetCharacteristic, tyreTypeCharacteristic })
                     : new SensorConfigDto((tyreSetDto.commonSensorConfiguration?.characteristics ?? Enumerable.Empty<CharacteristicDto>()).Append(tyreSetCharacteristic).Append(tyreTypeCharacteristic));
-                fillLayer2(tyreSet.CommonSensorConfigurationLayer, commonCharacteristics);
-                fillLayer2(tyreSet.TPMSSpecificConfigurationLayer, tyreSetDto.tpmsSpecificSensorConfiguration!);
-                fillLayer2(tyreSet.IRSpecificConfigurationLayer, tyreSetDto.irSpecificSensorConfiguration!);
+                fillSensorLayer(tyreSet.CommonSensorConfigurationLayer, commonCharacteristics);
+                fillSensorLayer(tyreSet.TPMSSpecificConfigurationLayer, tyreSetDto.tpmsSpecificSensorConfiguration!);
+                fillSensorLayer(tyreSet.IRSpecificConfigurationLayer, tyreSetDto.irSpecificSensorConfiguration!);
 
                 foreach (var sensorDto in tyreSetDto.sensors)
                 {
@@ -682,8 +682,8 @@ public class ProjectsController : ControllerBase
                     // type defaults to TPMS.
                     var address = PhysicalAddress.TryParse(sensorDto.address, out var parsed) ? parsed : PhysicalAddress.None;
                     var sensor = CreateNewSensor(tyreSet, address!, sensorDto.sensorType ?? SensorType.TPMS);
-                    fillLayer2(sensor.CommonSensorConfigurationLayer, sensorDto.commonSensorConfiguration!);
-                    fillLayer2(sensor.SensorSpecificConfigurationLayer, sensorDto.sensorSpecificConfigurationLayer!);
+                    fillSensorLayer(sensor.CommonSensorConfigurationLayer, sensorDto.commonSensorConfiguration!);
+                    fillSensorLayer(sensor.SensorSpecificConfigurationLayer, sensorDto.sensorSpecificConfigurationLayer!);
                 }
             }
         }

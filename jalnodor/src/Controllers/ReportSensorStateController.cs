@@ -59,15 +59,15 @@ public class ReportSensorStateController : ControllerBase
         // Disposing this token at the end of the request, whatever the outcome, is what ends the
         // sensor connection opened for reading.
         using var _ = BluetoothClientWrapper.MakeDisconnectToken(address);
-        var r = await BluetoothClientWrapper.GetAllValues(address, cancellationToken);
-        if (!r.IsSuccess)
+        var valuesResult = await BluetoothClientWrapper.GetAllValues(address, cancellationToken);
+        if (!valuesResult.IsSuccess)
         {
             Response.StatusCode = 500;
-            var errorDto = ErrorDto.FromErrorType(r.ForceError());
+            var errorDto = ErrorDto.FromErrorType(valuesResult.ForceError());
             return new GetReportResult { description = errorDto.description };
         }
 
-        var characteristics = r.Force();
+        var characteristics = valuesResult.Force();
         var result = new GetReportResult();
         // Keyed by characteristic Guid; ToDictionary throws if two entries share a Guid.
         var values = characteristics.ToDictionary(

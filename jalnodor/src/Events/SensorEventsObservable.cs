@@ -176,12 +176,12 @@ public static class SensorEventsObservable
     }
 
     private static SensorDto ApplyChangesAndReturn(
-        SensorDto dto, IEnumerable<ObjectDifference> ds)
+        SensorDto dto, IEnumerable<ObjectDifference> differences)
     {
         // The changed event is built from the address plus the differences, not from the full new
         // snapshot.
         dto = new SensorDto(dto.address);
-        dto.Apply(ds);
+        dto.Apply(differences);
         return dto;
     }
 }

@@ -39,10 +39,10 @@ public record SensorConfigDto(IEnumerable<CharacteristicDto> characteristics)
                             }
                         }
 
-                        // SecurityCode has no arm here, so v is null and the code itself is never
+                        // SecurityCode has no arm here, so value is null and the code itself is never
                         // added; only the three ids above reach the device. No-name entries and
                         // entries with no value for their type are skipped.
-                        CharacteristicValue? v = characteristic.type switch
+                        CharacteristicValue? value = characteristic.type switch
                         {
                             Type.Number when characteristic.numberValue != null => new CharacteristicValue.Number(
                                 name, characteristic.numberValue.Value),
@@ -59,9 +59,9 @@ public record SensorConfigDto(IEnumerable<CharacteristicDto> characteristics)
                                 name, characteristic.textValue),
                             _ => null
                         };
-                        if (v != null)
+                        if (value != null)
                         {
-                            result.Add(v);
+                            result.Add(value);
                         }
                     }
                     catch (Exception e) when (e is FormatException or OverflowException or InvalidCastException or ArgumentException)
@@ -131,11 +131,11 @@ public record SensorConfigDto(IEnumerable<CharacteristicDto> characteristics)
         SensorConfigProvider.GetConfigResult getConfigResult,
         LicenseCheck licenseCheck)
     {
-        var gFP = getConfigResult.DataPack;
+        var dataPack = getConfigResult.DataPack;
         var sensorConfig = getConfigResult.SensorConfig;
         var variantName = getConfigResult.VariantName;
 
-        GattFile gattFile = gFP.GattFile;
+        GattFile gattFile = dataPack.GattFile;
         // Strict: any stored characteristic missing from the GATT file fails the whole conversion.
         // Two values that resolve to the same definition make the Dictionary constructor throw.
         Result<Dictionary<CharacteristicDefinition, CharacteristicValue>, string> traversedResult =
@@ -203,7 +203,7 @@ public record SensorConfigDto(IEnumerable<CharacteristicDto> characteristics)
                 }
 
                 CharacteristicVisibility visibility =
-                    gFP.GetCharacteristicVisibilityForVariant(definition, variantName);
+                    dataPack.GetCharacteristicVisibilityForVariant(definition, variantName);
                 return licenseCheck.AccessOfCharacteristicAllowed(visibility);
             })
             .OrderBy(kvp => kvp.Key.SortOrder)
@@ -238,7 +238,7 @@ public record SensorConfigDto(IEnumerable<CharacteristicDto> characteristics)
             true,
             false, Type.Enum, null, null, null
             , variantName?.Value ?? "Unknown Variant", null, null, null, null, null,
-            gFP.VariantsFile.Variants.Select(x => x.Name.Value).ToArray(), null,
+            dataPack.VariantsFile.Variants.Select(x => x.Name.Value).ToArray(), null,
             null, null);
 
         // Prepend runs last-first, so the final order is Variant, then Security Code, then the
