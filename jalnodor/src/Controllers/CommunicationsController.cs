@@ -46,7 +46,7 @@ namespace jalnodor.Controllers
 
             // Broadcast id and timeout are read from stored XCP settings on every request, so
             // changed settings apply to the next discovery.
-            var discoverResponse = EcuCharacteristicProvider.Discover(settings.BroadcastId, (uint)settings.BroadcastTimeout);
+            var discoverResponse = EcuCharacteristicProvider.Discover(settings.BroadcastId, settings.BroadcastTimeout);
             var detailedResult = new StringBuilder(discoverResponse.Result.ToString());
             switch (discoverResponse.Result)
             {
