@@ -238,8 +238,8 @@ public class
         {
             // The Iot output bytes are read as an unsigned big-endian number. For example, bytes
             // 01 02 give 258, and an empty array gives 0.
-            var uint64Value = PointMap.GetBytes(CharacteristicValue.PointMap.PointMapOutputType.Iot);
-            var uint64ValueInt = new BigInteger(uint64Value, true, true);
+            var iotBytes = PointMap.GetBytes(CharacteristicValue.PointMap.PointMapOutputType.Iot);
+            var number = new BigInteger(iotBytes, true, true);
             
             // The value goes out as a double, so more than four significant bytes are kept too. The
             // arguments are positional, so they must keep the order of the DTO's constructor
@@ -254,7 +254,7 @@ public class
                 Type.PointMap,
                 null,
                 null,
-                (double)uint64ValueInt,
+                (double)number,
                 null,
                 null,
                 null,
