@@ -142,7 +142,7 @@ public class DongleApi : IDisposable, IAdvertisementFeed
         {
             return SerialPortWrapper.Messages.Subscribe(raw =>
             {
-                var deserialized = DongleMessage.Deserialize(NormalizeResponse(raw))!;
+                var deserialized = DongleMessage.Deserialize(NormalizeResponse(raw));
 
                 if(deserialized == null)
                 {
@@ -572,7 +572,7 @@ public class DongleApi : IDisposable, IAdvertisementFeed
         {
             return Result<Unit, CommandProcessorError>.Error(new CommandFailed(
                 command,
-                response.err!.Value,
+                response.err.Value,
                 response.errMsg
             ));
         }
