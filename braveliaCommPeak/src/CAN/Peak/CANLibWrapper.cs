@@ -698,10 +698,10 @@ namespace bravelia.Comm.CAN.Peak
         /// </summary>
         private static bool isDataFrame(CANMsgType type)
         {
-            return (byte)(type & CANMsgType.RTR) == 0 &&
-                (byte)(type & CANMsgType.ESI) == 0 &&
-                (byte)(type & CANMsgType.ERRFRAME) == 0 &&
-                (byte)(type & CANMsgType.STATUS) == 0;
+            return (type & CANMsgType.RTR) == 0 &&
+                (type & CANMsgType.ESI) == 0 &&
+                (type & CANMsgType.ERRFRAME) == 0 &&
+                (type & CANMsgType.STATUS) == 0;
         }
 
         /// <summary>
