@@ -719,14 +719,14 @@ namespace bravelia.Comm.CAN.Peak
                 {
                     if (idx == 1)
                     {
-                        int n = 0;
+                        int frameCount = 0;
                         while (readFrame(out var frame))
                         {
-                            ++n;
+                            ++frameCount;
                             lock (mReceiveBuffer)
                                 mReceiveBuffer.Enqueue(frame);
                         }
-                        if (n > 0)
+                        if (frameCount > 0)
                             mRxEvent.Set();
                     }
 
