@@ -221,7 +221,7 @@ namespace bravelia.Comm.LIN.Peak
 
             // Disconnect only when hardware was connected; RemoveClient still runs for a
             // registered-only client.
-            if ((ushort)mHardware > 0)
+            if (mHardware != HardwareType.Undefined)
             {
                 DisconnectClient(mLINHandle, mHardware);
                 mHardware = HardwareType.Undefined;
@@ -251,7 +251,7 @@ namespace bravelia.Comm.LIN.Peak
         {
             // A zero hardware value means not opened or already closed; sending then reports 0
             // bytes instead of calling the driver.
-            if ((ushort)mHardware == 0)
+            if (mHardware == HardwareType.Undefined)
                 return 0;
 
             // Published as bus master, so this node supplies the frame's data.
@@ -271,7 +271,7 @@ namespace bravelia.Comm.LIN.Peak
             frame = null;
             // Returns false only when no hardware is connected; otherwise true with frame left
             // null.
-            if ((ushort)mHardware == 0)
+            if (mHardware == HardwareType.Undefined)
                 return false;
 
             return true;
