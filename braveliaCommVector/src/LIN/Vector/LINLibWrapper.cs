@@ -353,7 +353,7 @@ namespace bravelia.Comm.LIN.Vector
                                             if ((linMsg.Flags & MsgFlags.CRCERROR) == 0)
                                             {
                                                 lock (mReceiveBuffer)
-                                                    mReceiveBuffer.Enqueue(new LINFrame(ref mConfig!.BusId, linMsg.ID, linMsg.Data, linMsg.DLC, ((byte)linMsg.Flags & (byte)MsgFlags.TX) > 0));
+                                                    mReceiveBuffer.Enqueue(new LINFrame(ref mConfig!.BusId, linMsg.ID, linMsg.Data, linMsg.DLC, (linMsg.Flags & MsgFlags.TX) > 0));
                                             }
                                         }
                                         break;
