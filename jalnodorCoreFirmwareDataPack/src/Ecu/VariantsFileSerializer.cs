@@ -125,7 +125,7 @@ namespace jalnodor.Core.FirmwareDataPack.Ecu
                 {
                     // Every defined characteristic needs a default in every variant. Lookup is by
                     // the characteristic name as a string against the JSON symbol.
-                    if (!defaults.TryGetValue((string)characteristic.Name, out var variantDefault))
+                    if (!defaults.TryGetValue(characteristic.Name, out var variantDefault))
                     {
                         return ValidationResult<(CharacteristicValue, CharacteristicVisibility?), ValidationError>
                             .Error(new ValidationError("Variant " + variantName.Value + " does not contain a default value for characteristic " + characteristic.Name.Value));

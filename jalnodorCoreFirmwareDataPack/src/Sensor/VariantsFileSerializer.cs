@@ -192,7 +192,7 @@ public class VariantsFileSerializer
         // every variant. A default whose symbol names no characteristic is not looked at.
         return ValidationResult.Traverse(Characteristics.Values, characteristic =>
         {
-            if (!defaults.TryGetValue((string)characteristic.Name, out var json))
+            if (!defaults.TryGetValue(characteristic.Name, out var json))
             {
                 var missingDefaultErrorString
                     = $"Variant {variantName.Value} does not" +
