@@ -125,7 +125,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
             var name = json.name ?? "";
             // A missing value is rejected before the range check; values from 0 to 255 are then
             // cast to byte.
-            return json.value == default ? ValidationResult<byte, ValidationError>.Error(new ValidationError($"ENUM element '{name}' is invalid: 'value' property is missing")) :
+            return json.value == null ? ValidationResult<byte, ValidationError>.Error(new ValidationError($"ENUM element '{name}' is invalid: 'value' property is missing")) :
                 json.value is < 0 or > 255 ? ValidationResult<byte, ValidationError>.Error(new ValidationError($"ENUM element '{name}' is invalid: 'value' property must be between 0 and 255")) :
                 (byte)json.value!;
         }

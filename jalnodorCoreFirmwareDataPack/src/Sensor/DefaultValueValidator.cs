@@ -89,7 +89,7 @@ public class DefaultValueValidator : ICharacteristicDefinitionVisitor<Validation
     {
         var errorPrefix = $"The default value of characteristic {definition.Name.Value} in variant {VariantName.Value} is invalid. ";
         var defaultFromJson = VariantDefault.ARRAY;
-        if (defaultFromJson == default)
+        if (defaultFromJson == null)
             return ErrorResult.Error(new ValidationError(errorPrefix + "The characteristic is of type ARRAY so the default must be specified as an array of hex bytes in the ARRAY json property"));
 
         // Each element is its own hex string, and their bytes are joined in order before the size
