@@ -24,11 +24,11 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
                 1 => (ValidationResult<CharacteristicTypeJson, ValidationError>)type,
                 _ => ValidationResult<CharacteristicTypeJson, ValidationError>.Error(new ValidationError($"Duplicate type definitions are not allowed"))
             })
-            .Bind(_ => _.NUMBER is not null ? ValidateNumberCharacteristic(_.NUMBER) :
-                _.ARRAY is not null ? ValidateArrayCharacteristic(_.ARRAY) :
-                _.ENUM is not null ? ValidateEnumCharacteristic(_.ENUM) :
-                _.TEXT is not null ? ValidateTextCharacteristic(_.TEXT) :
-                _.POINT_MAP is not null ? ValidatePointMapCharacteristic(_.POINT_MAP) :
+            .Bind(type => type.NUMBER is not null ? ValidateNumberCharacteristic(type.NUMBER) :
+                type.ARRAY is not null ? ValidateArrayCharacteristic(type.ARRAY) :
+                type.ENUM is not null ? ValidateEnumCharacteristic(type.ENUM) :
+                type.TEXT is not null ? ValidateTextCharacteristic(type.TEXT) :
+                type.POINT_MAP is not null ? ValidatePointMapCharacteristic(type.POINT_MAP) :
                 ValidationResult<CharacteristicDefinition, ValidationError>.Error(new ValidationError($"Characteristic type must be specified"))
             );
 
