@@ -17,7 +17,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
     {
         // Exactly one of the five type kinds must be present: none gives "must be specified", two
         // or more give "Duplicate type definitions".
-        var typeValidation = RequireCharacteristicProperty(_ => _.type)
+        var typeValidation = RequireCharacteristicProperty(x => x.type)
             .Bind(type => new[] { type.NUMBER != null, type.ARRAY != null, type.ENUM != null, type.TEXT != null, type.POINT_MAP != null }.Count(b => b) switch
             {
                 0 => ValidationResult<CharacteristicTypeJson, ValidationError>.Error(new ValidationError($"Characteristic type must be specified")),
@@ -46,12 +46,12 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
             .Apply(sizeValidation);
         // The flags must be present and add only their errors; the value returned comes from the
         // UUID and size.
-        return RequireCharacteristicProperty(_ => _.writeable)
-            .Combine(RequireCharacteristicProperty(_ => _.readable))
+        return RequireCharacteristicProperty(x => x.writeable)
+            .Combine(RequireCharacteristicProperty(x => x.readable))
             .Combine(sensorProperties);
     }
 
-    private ValidationResult<Guid, ValidationError> ValidateUuid() => RequireCharacteristicProperty(_ => _.uuid).Bind(uuid => Guid.TryParse(uuid, out Guid result) ? result : ValidationResult<Guid, ValidationError>.Error(new ValidationError($"'{uuid}' is not a valid UUID")));
+    private ValidationResult<Guid, ValidationError> ValidateUuid() => RequireCharacteristicProperty(x => x.uuid).Bind(uuid => Guid.TryParse(uuid, out Guid result) ? result : ValidationResult<Guid, ValidationError>.Error(new ValidationError($"'{uuid}' is not a valid UUID")));
     /// <summary>
     /// The size must be present and between 1 and maxSize inclusive, so 0 and 256 both fail for the
     /// default 255.
@@ -74,9 +74,9 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
     {
         // min, max, signed and bigendian are all required. A missing scale becomes 1, and missing
         // bounds become the full double range.
-        var validationResult = ValidateMinMax(typeJson, _ => _.min, _ => _.max)
-            .Combine(RequireNumberProperty<bool?>(_ => _.signed))
-            .Combine(RequireNumberProperty<bool?>(_ => _.bigendian))
+        var validationResult = ValidateMinMax(typeJson, x => x.min, x => x.max)
+            .Combine(RequireNumberProperty<bool?>(x => x.signed))
+            .Combine(RequireNumberProperty<bool?>(x => x.bigendian))
             .Combine(ValidateSize(255))
             .Map(size => new CharacteristicDefinition.NumberValueConverter(
                 size,
@@ -140,7 +140,7 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
         // A missing 'elements' property stops here; otherwise each element is checked, and only if
         // all pass are the list-wide rules applied. Distinct keeps repeated messages to one: two
         // nameless elements yield a single "without a name" error.
-        var elementValues = RequireProperty(typeJson, _ => _.elements, "Property '{0}' is required for ENUM type definitions")
+        var elementValues = RequireProperty(typeJson, x => x.elements, "Property '{0}' is required for ENUM type definitions")
         .Bind(elements => ValidationResult.Sequence(elements.Select(ValidateEnumElement))
             .Bind(values =>
             {
