@@ -42,11 +42,11 @@ public static class EcuProfileSerializer
         // versions. Uniqueness must come before ToImmutableDictionary, which throws on duplicate
         // keys.
         return ValidationResult
-               .Bind<ImmutableList<CharacteristicDefinition>, EcuProfile, ValidationError>(
+               .Bind(
                     ValidationResult
-                        .Bind<ImmutableList<CharacteristicDefinition>, ImmutableList<CharacteristicDefinition>, ValidationError>(
+                        .Bind(
                             ValidationResult
-                                .Bind<List<CharacteristicDefinitionJson>, ImmutableList<CharacteristicDefinition>, ValidationError>(
+                                .Bind(
                                     json.characteristics is not null
                                         ? ValidationResult<List<CharacteristicDefinitionJson>, ValidationError>.Success(json.characteristics)
                                         : ValidationResult<List<CharacteristicDefinitionJson>, ValidationError>.Error(new ValidationError("Provided ECU profile contains invalid JSON. Characteristics are missing")),

@@ -75,8 +75,8 @@ public class CharacteristicValidator(CharacteristicDefinitionJson json, int sort
         // min, max, signed and bigendian are all required. A missing scale becomes 1, and missing
         // bounds become the full double range.
         var validationResult = ValidateMinMax(typeJson, x => x.min, x => x.max)
-            .Combine(RequireNumberProperty<bool?>(x => x.signed))
-            .Combine(RequireNumberProperty<bool?>(x => x.bigendian))
+            .Combine(RequireNumberProperty(x => x.signed))
+            .Combine(RequireNumberProperty(x => x.bigendian))
             .Combine(ValidateSize(255))
             .Map(size => new CharacteristicDefinition.NumberValueConverter(
                 size,
