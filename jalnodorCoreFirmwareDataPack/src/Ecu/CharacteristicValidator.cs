@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Immutable;
 using System.Linq;
 using System.Linq.Expressions;
 using jalnodor.Core.FirmwareDataPack.Common;
@@ -148,7 +149,7 @@ public class CharacteristicValidator : CharacteristicValidatorBase<Characteristi
             // one copy. With three unnamed elements the caller sees that message once.
             return ValidationResult.MapErrors(
                 ValidationResult.Bind(elements.Select(ValidateEnumElement).Sequence(), CheckForDuplicates),
-                es => System.Collections.Immutable.ImmutableList.ToImmutableList(es.Distinct()));
+                es => es.Distinct().ToImmutableList());
         }
 
         return ValidationResult.Apply(
