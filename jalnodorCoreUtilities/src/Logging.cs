@@ -77,9 +77,8 @@ public static class Logging
             info.AppendLine($"Virt. memsize: {proc.VirtualMemorySize64 / 1024000:N0} MBytes");
             info.AppendLine($"Log Dir: {logDir}");
 
-            foreach (var tuple in extraInfo)
+            foreach (var (key, value) in extraInfo)
             {
-                var (key, value) = tuple;
                 // Each extra item is preceded by a blank line.
                 info.AppendLine($"{Environment.NewLine}{key}: {value}");
             }
