@@ -31,8 +31,7 @@ public class ReceiverClients : IDisposable
         // null check. Subscribing before reading CurrentValue means a change that lands in between
         // still triggers a rebuild.
         OptionsSubscription = configMonitor.OnChange(UpdateReceivers) ?? Disposable.Empty;
-        var config = configMonitor.CurrentValue;
-        UpdateReceivers(config);
+        UpdateReceivers(configMonitor.CurrentValue);
     }
 
     private void UpdateReceivers(ApiConfiguration apiConfiguration)
