@@ -49,9 +49,9 @@ public class AdvertisementsController : ControllerBase
             // changed. Right's pixels then overwrite matching indices and keep the rest, and the
             // result is ordered by pixel index.
             advTemperatures = new SortedDictionary<byte, double>(new Dictionary<byte, double>(pixelTemperatures));
-            foreach (var (k, v) in right.pixelTemperatures ?? ImmutableDictionary<byte, double>.Empty)
+            foreach (var (pixel, temperature) in right.pixelTemperatures ?? ImmutableDictionary<byte, double>.Empty)
             {
-                advTemperatures[k] = v;
+                advTemperatures[pixel] = temperature;
             }
         }
 
