@@ -461,17 +461,17 @@ public class AdvertisementsController : ControllerBase
                 }
             })
             .GroupBy(x => x.sensorAddress)
-            .Select(x =>
+            .Select(sensorAdvertisements =>
             {
                 // SampleTime is in seconds and defaults to 5 when unset. The receiver window
                 // further down uses the same value.
                 var timer = Observable.Interval(TimeSpan.FromSeconds(options.SampleTime ?? 5)).Select(_ => 0);
 
-                var changeForSensor = TagRepository.TagChanges.Where(tagChangeId => tagChangeId == x.Key).Select(_ => 0);
+                var changeForSensor = TagRepository.TagChanges.Where(tagChangeId => tagChangeId == sensorAdvertisements.Key).Select(_ => 0);
                 // Sample emits the newest merged DTO for this sensor on each timer tick or tag
                 // change, but only if a new DTO arrived since the previous sample. A tag change
                 // with no new reading sends nothing, and each sensor's group runs its own timer.
-                return x.Sample(Observable.Merge(timer, changeForSensor));
+                return sensorAdvertisements.Sample(Observable.Merge(timer, changeForSensor));
             })
             .Merge()
             // Serialize to json string for later transmission with server-sent-events.
