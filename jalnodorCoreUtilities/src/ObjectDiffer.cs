@@ -37,27 +37,27 @@ public class ObjectDiffer<T>
 
         var fieldDifferences =
             from fieldInfo in Fields
-            let fieldObj = new
+            let fieldWithLeftValue = new
             {
                 fieldInfo,
                 leftValue = left == null ? null : fieldInfo.GetValue(left),
             }
-            let rightValue = right == null ? null : fieldObj.fieldInfo.GetValue(right)
-            where !Equals(fieldObj.leftValue, rightValue)
-            select new ObjectDifference(fieldObj.fieldInfo, rightValue);
+            let rightValue = right == null ? null : fieldWithLeftValue.fieldInfo.GetValue(right)
+            where !Equals(fieldWithLeftValue.leftValue, rightValue)
+            select new ObjectDifference(fieldWithLeftValue.fieldInfo, rightValue);
 
         var propertyDifferences =
             from propertyInfo in Properties
-            let propertyObj = new
+            let propertyWithLeftValue = new
             {
                 propertyInfo,
                 leftValue =
                     left == null ? null : propertyInfo.GetValue(left)
             }
             let rightValue =
-                right == null ? null : propertyObj.propertyInfo.GetValue(right)
-            where !Equals(propertyObj.leftValue, rightValue)
-            select new ObjectDifference(propertyObj.propertyInfo, rightValue);
+                right == null ? null : propertyWithLeftValue.propertyInfo.GetValue(right)
+            where !Equals(propertyWithLeftValue.leftValue, rightValue)
+            select new ObjectDifference(propertyWithLeftValue.propertyInfo, rightValue);
 
         return fieldDifferences.Concat(propertyDifferences);
     }
