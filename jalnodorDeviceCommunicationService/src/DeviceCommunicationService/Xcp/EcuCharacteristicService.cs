@@ -45,14 +45,14 @@ namespace jalnodor.DeviceCommunicationService.Xcp
         {
           ErrorType = ErrorType.NotFound
         };
-        return Task.FromResult<ReadCharacteristicsResponse>(response);
+        return Task.FromResult(response);
       }
       // Default values come from the A2L file alone, so they need no CAN provider.
       if (request.RequestType == ReadCharacteristicsRequest.Types.RequestType.Default)
       {
         response.Success = new ReadCharacteristicsResponse.Types.SuccessData();
         response.Success.Characteristics.AddRange(EcuCharacteristicService.BuildCharacteristics(EcuCharacteristic.GetInitialCharacteristics(a2LOptions)));
-        return Task.FromResult<ReadCharacteristicsResponse>(response);
+        return Task.FromResult(response);
       }
       ICANProvider provider = this.CanListener?.Provider;
       if (provider == null)
@@ -61,9 +61,9 @@ namespace jalnodor.DeviceCommunicationService.Xcp
         {
           ErrorType = ErrorType.CanError
         };
-        return Task.FromResult<ReadCharacteristicsResponse>(response);
+        return Task.FromResult(response);
       }
-      EcuCharacteristic.ReadCharacteristics(a2LOptions, provider, this.DbcListener).Either<Unit>(chars =>
+      EcuCharacteristic.ReadCharacteristics(a2LOptions, provider, this.DbcListener).Either(chars =>
       {
         response.Success = new ReadCharacteristicsResponse.Types.SuccessData();
         response.Success.Characteristics.AddRange(EcuCharacteristicService.BuildCharacteristics(chars));
@@ -76,7 +76,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
         };
         return new Unit();
       });
-      return Task.FromResult<ReadCharacteristicsResponse>(response);
+      return Task.FromResult(response);
     }
 
     public override Task<WriteCharacteristicsResponse> WriteCharacteristics(
@@ -93,7 +93,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
         {
           ErrorType = ErrorType.NotFound
         };
-        return Task.FromResult<WriteCharacteristicsResponse>(response);
+        return Task.FromResult(response);
       }
       ICANProvider provider = this.CanListener?.Provider;
       if (provider == null)
@@ -102,7 +102,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
         {
           ErrorType = ErrorType.CanError
         };
-        return Task.FromResult<WriteCharacteristicsResponse>(response);
+        return Task.FromResult(response);
       }
       IList<ICharValue> writtenValues;
       // Entries that fail validation are dropped, and the remaining ones are still written. For
@@ -112,7 +112,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
       bool allWritten = WriteCharacteristicValuesToCharValues(request.Characteristics, a2LOptions, out writtenValues);
       // If the field is absent, the unit is reset.
       bool callProgramReset = !request.HasCallProgramReset || request.CallProgramReset;
-      EcuCharacteristic.WriteCharacteristics(a2LOptions, seedKeyDll, provider, writtenValues, callProgramReset).Either<Unit>(_ =>
+      EcuCharacteristic.WriteCharacteristics(a2LOptions, seedKeyDll, provider, writtenValues, callProgramReset).Either(_ =>
       {
         if (allWritten)
           response.Success = new WriteCharacteristicsResponse.Types.SuccessData();
@@ -130,7 +130,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
         };
         return new Unit();
       });
-      return Task.FromResult<WriteCharacteristicsResponse>(response);
+      return Task.FromResult(response);
     }
 
     private static IEnumerable<Characteristic> BuildCharacteristics(IEnumerable<ICharValue> chars)
@@ -244,7 +244,7 @@ namespace jalnodor.DeviceCommunicationService.Xcp
         Result = discoverResult
       };
       response.EcuResults.AddRange(ecuResults);
-      return Task.FromResult<DiscoverResponse>(response);
+      return Task.FromResult(response);
     }
   }
 }
