@@ -13,7 +13,7 @@ internal static class EcuDiscover
 
     private static readonly A2LXCP_PROTOCOL_LAYER protocol = new A2LXCP_PROTOCOL_LAYER
     {
-        Timings = Enumerable.ToArray(Enumerable.Repeat((ushort)100, 7)),
+        Timings = Enumerable.Repeat((ushort)100, 7).ToArray(),
         MaxCTO = 8,
         MaxDTO = 8,
         OptionalCmds =
@@ -68,7 +68,7 @@ internal static class EcuDiscover
         };
 
         var timeout = (ushort)Math.Max(200, request.Timeout);
-        protocol.Timings = Enumerable.ToArray(Enumerable.Repeat(timeout, 7));
+        protocol.Timings = Enumerable.Repeat(timeout, 7).ToArray();
 
         Dictionary<uint, uint> cmdIdRspIdMapping;
         using (var xcp = new XCPMaster(ConnectBehaviourType.Manual, provider, canParameters, protocol) { PreventDefaultRequests = true })
