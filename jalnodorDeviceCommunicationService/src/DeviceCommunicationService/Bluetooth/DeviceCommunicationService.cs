@@ -105,12 +105,12 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth.Gatt
             // on the device.
             var characteristics = service.Characteristics.Where(c => c.Properties.HasFlag(CharacteristicProperties.Read));
 
-            foreach (var c in characteristics)
+            foreach (var characteristic in characteristics)
             {
                 // Checked before each read so cancellation stops the walk between characteristics;
                 // a read that is already running is not interrupted.
                 cancellationToken.ThrowIfCancellationRequested();
-                var result = await Read(c);
+                var result = await Read(characteristic);
                 yield return result;
             }
         }

@@ -32,9 +32,9 @@ public class EcuFileUploadService : Interface.EcuFileUploadService.EcuFileUpload
             || (request.FileType == UploadFileRequest.Types.FileType.Dll64 && Environment.Is64BitProcess))
         {
             success = XcpUtilities.GetSeedKeyDll(request.Contents.ToByteArray()).Either(
-                skd =>
+                seedKeyDll =>
                 {
-                    SeedKeyDll = skd;
+                    SeedKeyDll = seedKeyDll;
                     return true;
                 },
                 _ => false);
