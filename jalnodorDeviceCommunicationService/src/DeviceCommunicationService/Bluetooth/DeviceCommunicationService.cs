@@ -110,8 +110,7 @@ namespace jalnodor.DeviceCommunicationService.Bluetooth.Gatt
                 // Checked before each read so cancellation stops the walk between characteristics;
                 // a read that is already running is not interrupted.
                 cancellationToken.ThrowIfCancellationRequested();
-                var result = await Read(characteristic);
-                yield return result;
+                yield return await Read(characteristic);
             }
         }
 
