@@ -318,7 +318,7 @@ public class ProjectsController : ControllerBase
         return Put(newProject.Id.ToString(), project);
     }
 
-    private (IEcuFirmwareDataPackRepository.EcuDataPack, Variant<jalnodor.Core.FirmwareDataPack.Ecu.CharacteristicValue>) GetLatestAvailalbleDatapack()
+    private (IEcuFirmwareDataPackRepository.EcuDataPack, Variant<jalnodor.Core.FirmwareDataPack.Ecu.CharacteristicValue>) GetLatestAvailableDataPack()
     {
         try
         {
@@ -344,7 +344,7 @@ public class ProjectsController : ControllerBase
         }
     }
 
-    private (ISensorFirmwareDataPackRepository.SensorDataPack, Variant<jalnodor.Core.FirmwareDataPack.Sensor.CharacteristicValue>) GetLatestAvailalbleDatapack(SensorType type)
+    private (ISensorFirmwareDataPackRepository.SensorDataPack, Variant<jalnodor.Core.FirmwareDataPack.Sensor.CharacteristicValue>) GetLatestAvailableDataPack(SensorType type)
     {
         try
         {
@@ -383,10 +383,10 @@ public class ProjectsController : ControllerBase
 
         try
         {
-            var (ecuDataPack, ecuVariantValues) = GetLatestAvailalbleDatapack();
-            var (dataPack, tpmsVariantValues) = GetLatestAvailalbleDatapack(SensorType.TPMS);
+            var (ecuDataPack, ecuVariantValues) = GetLatestAvailableDataPack();
+            var (dataPack, tpmsVariantValues) = GetLatestAvailableDataPack(SensorType.TPMS);
 
-            var (irDataPack, irVariant) = GetLatestAvailalbleDatapack(SensorType.IR);
+            var (irDataPack, irVariant) = GetLatestAvailableDataPack(SensorType.IR);
             List<jalnodor.Core.FirmwareDataPack.Sensor.CharacteristicValue> commonValues = [];
             List<jalnodor.Core.FirmwareDataPack.Sensor.CharacteristicValue> tpmsSpecificDefaults = [];
 
