@@ -517,8 +517,8 @@ public class ProjectsController : ControllerBase
                         .Value
                 )
             )
-            .Where(b => availableECUs.All(x => !x.values.TryGetValue(b.characteristicName, out var value) || value.Equals(b.firstValue)))
-            .Select(b => b.firstValue)
+            .Where(entry => availableECUs.All(x => !x.values.TryGetValue(entry.characteristicName, out var value) || value.Equals(entry.firstValue)))
+            .Select(entry => entry.firstValue)
             .ToDictionary(x => x.Name);
 
         var vehicle = CreateNewVehicle(project);
@@ -658,16 +658,16 @@ public class ProjectsController : ControllerBase
         // BadRequest as well.
         try
         {
-            for (int tsi = 0; tsi < tyreSetDtos.Length; tsi++)
+            for (int tyreSetIndex = 0; tyreSetIndex < tyreSetDtos.Length; tyreSetIndex++)
             {
-                var tyreSetDto = tyreSetDtos[tsi];
+                var tyreSetDto = tyreSetDtos[tyreSetIndex];
 
                 var tyreSet = CreateNewTyreSet(updatedProject);
                 tyreSet.Name = tyreSetDto.name ?? "";
 
                 // TYRE_SET carries the tyre set's position in the request, for example 2 for the third
                 // set. TYRE_TYPE is fixed at 0.
-                var tyreSetCharacteristic = new CharacteristicDto("TYRE_SET", default, default, default, default, default, Configs.Sensor.Type.Number, tsi, default, default, default, default, default, default, default, default, default, default, default, default);
+                var tyreSetCharacteristic = new CharacteristicDto("TYRE_SET", default, default, default, default, default, Configs.Sensor.Type.Number, tyreSetIndex, default, default, default, default, default, default, default, default, default, default, default, default);
                 var tyreTypeCharacteristic = new CharacteristicDto("TYRE_TYPE", default, default, default, default, default, Configs.Sensor.Type.Number, 0, default, default, default, default, default, default, default, default, default, default, default, default);
                 var commonCharacteristics = tyreSetDto.commonSensorConfiguration is null
                     ? new SensorConfigDto(new[] { tyreSetCharacteristic, tyreTypeCharacteristic })
@@ -746,8 +746,8 @@ public class ProjectsController : ControllerBase
         // identically, it has the same visibility for the chosen variants, and both variants have
         // the same default.
         var commonDefinitions = irDefinitions
-            .Where(kvp => tpmsDefinitions.TryGetValue(kvp.Key, out var d) && d.Equals(kvp.Value)
-                && newTpmsDataPack.GetCharacteristicVisibilityForVariant(d, newTpmsVariant.Name).Equals(newIrDataPack.GetCharacteristicVisibilityForVariant(kvp.Value, newIrVariant.Name))
+            .Where(kvp => tpmsDefinitions.TryGetValue(kvp.Key, out var tpmsDefinition) && tpmsDefinition.Equals(kvp.Value)
+                && newTpmsDataPack.GetCharacteristicVisibilityForVariant(tpmsDefinition, newTpmsVariant.Name).Equals(newIrDataPack.GetCharacteristicVisibilityForVariant(kvp.Value, newIrVariant.Name))
                 && newTpmsVariant.Defaults[kvp.Key].Equals(newIrVariant.Defaults[kvp.Key]))
             .Select(kvp => kvp.Key.Value)
             .ToHashSet();
@@ -758,9 +758,9 @@ public class ProjectsController : ControllerBase
         if (!tpmsIdCharacteristicNames.All(x => commonDefinitions.Contains(x)))
         {
             // treat the TPMS sensor ID characteristics as sensor specific
-            foreach (var cd in tpmsIdCharacteristicNames)
+            foreach (var name in tpmsIdCharacteristicNames)
             {
-                commonDefinitions.Remove(cd);
+                commonDefinitions.Remove(name);
             }
         }
 
@@ -806,7 +806,7 @@ public class ProjectsController : ControllerBase
             {
                 // Common defaults are taken from the TPMS variant. For names in commonDefinitions,
                 // the IR default is equal by construction.
-                newCommonLayer.SetValuesFromSensorConfig(commonDefinitions.Select(cd => newTpmsVariant.Defaults[new CharacteristicName(cd)]));
+                newCommonLayer.SetValuesFromSensorConfig(commonDefinitions.Select(name => newTpmsVariant.Defaults[new CharacteristicName(name)]));
                 newTpmsSpecificLayer.SetValuesFromSensorConfig(tpmsDefinitions.Where(kvp => !commonDefinitions.Contains(kvp.Key)).Select(kvp => newTpmsVariant.Defaults[kvp.Key]));
                 newIrSpecificLayer.SetValuesFromSensorConfig(irDefinitions.Where(kvp => !commonDefinitions.Contains(kvp.Key)).Select(kvp => newIrVariant.Defaults[kvp.Key]));
             }
@@ -962,12 +962,12 @@ public class ProjectsController : ControllerBase
         // Strings that don't parse as an address, and sensors with no last reading or no sensor
         // type, are skipped.
         var sensors = sensorsToAdd
-          .Select(sensor => (sensor, address: PhysicalAddress.TryParse(sensor, out var res) ? res : null))
-          .Where(b => b.address != null)
-          .Select(b => (b.address, lastReading: SensorStateMonitor.GetLastReading(b.address!, false)))
-          .Select(b => (b.address, sensorType: b.lastReading?.SensorType))
-          .Where(b => b.sensorType.HasValue)
-          .Select(b => (b.address!, b.sensorType!.Value));
+          .Select(sensor => (sensor, address: PhysicalAddress.TryParse(sensor, out var parsed) ? parsed : null))
+          .Where(entry => entry.address != null)
+          .Select(entry => (entry.address, lastReading: SensorStateMonitor.GetLastReading(entry.address!, false)))
+          .Select(entry => (entry.address, sensorType: entry.lastReading?.SensorType))
+          .Where(entry => entry.sensorType.HasValue)
+          .Select(entry => (entry.address!, entry.sensorType!.Value));
 
         bool isManualPositioningProject = project.PositioningMode == PositioningMode.ManualPositioning;
         string[] sensorPositions = ["FL", "FR", "RL", "RR"];

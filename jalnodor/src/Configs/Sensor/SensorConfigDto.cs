@@ -141,8 +141,8 @@ public record SensorConfigDto(IEnumerable<CharacteristicDto> characteristics)
         Result<Dictionary<CharacteristicDefinition, CharacteristicValue>, string> traversedResult =
             sensorConfig.Characteristics
                 .Traverse(v => gattFile.CharacteristicsByName.TryGetValue(new CharacteristicName(v.Name),
-                                   out CharacteristicDefinition? cd)
-                               ? new KeyValuePair<CharacteristicDefinition, CharacteristicValue>(cd, v)
+                                   out CharacteristicDefinition? definition)
+                               ? new KeyValuePair<CharacteristicDefinition, CharacteristicValue>(definition, v)
                                : Result<KeyValuePair<CharacteristicDefinition, CharacteristicValue>, string>.Error(
                                    $"Characteristic {v.Name} not found")
                 )
