@@ -384,7 +384,7 @@ public class ProjectsController : ControllerBase
         try
         {
             var (ecuDataPack, ecuVariantValues) = GetLatestAvailableDataPack();
-            var (dataPack, tpmsVariantValues) = GetLatestAvailableDataPack(SensorType.TPMS);
+            var (tpmsDataPack, tpmsVariantValues) = GetLatestAvailableDataPack(SensorType.TPMS);
 
             var (irDataPack, irVariant) = GetLatestAvailableDataPack(SensorType.IR);
             List<jalnodor.Core.FirmwareDataPack.Sensor.CharacteristicValue> commonValues = [];
@@ -392,7 +392,7 @@ public class ProjectsController : ControllerBase
 
             var ecuDefaults = ecuVariantValues.Defaults;
 
-            var tpmsDefinitions = dataPack.GattFile.CharacteristicsByName;
+            var tpmsDefinitions = tpmsDataPack.GattFile.CharacteristicsByName;
             var irDefinitions = irDataPack.GattFile.CharacteristicsByName;
             // Only writable TPMS characteristics are considered. One becomes common only if IR has
             // an equal definition, an equal default and equal visibility for the chosen variants.
@@ -405,7 +405,7 @@ public class ProjectsController : ControllerBase
                 if (irDefinitions.TryGetValue(definition.Name, out var irDef) && irDef.Equals(definition))
                 {
                     var irDefault = irVariant.Defaults[definition.Name];
-                    var tpmsVis = dataPack.GetCharacteristicVisibilityForVariant(definition, tpmsVariantValues.Name);
+                    var tpmsVis = tpmsDataPack.GetCharacteristicVisibilityForVariant(definition, tpmsVariantValues.Name);
                     var irVis = irDataPack.GetCharacteristicVisibilityForVariant(irDef, irVariant.Name);
                     if (tpmsDefault.Equals(irDefault) && tpmsVis.Equals(irVis))
                     {
@@ -417,7 +417,7 @@ public class ProjectsController : ControllerBase
                 tpmsSpecificDefaults.Add(tpmsDefault);
             }
 
-            var tpmsIdCharacteristicNames = new[] { dataPack.GattFile.ManufacturerId, dataPack.GattFile.SeriesId, dataPack.GattFile.TeamId }.Select(x => x.Name);
+            var tpmsIdCharacteristicNames = new[] { tpmsDataPack.GattFile.ManufacturerId, tpmsDataPack.GattFile.SeriesId, tpmsDataPack.GattFile.TeamId }.Select(x => x.Name);
             // The manufacturer, series and team IDs are kept together. For example, if
             // manufacturer and series ended up common but team did not, the first two are moved
             // out as well.
@@ -458,7 +458,7 @@ public class ProjectsController : ControllerBase
             // project whose firmware versions are null.
             project.EcuFirmwareVersion = MakeVersionString(ecuDataPack.Version);
             project.EcuVariant = ecuVariantValues.Name;
-            project.TpmsFirmwareVersion = MakeVersionString(dataPack.Version);
+            project.TpmsFirmwareVersion = MakeVersionString(tpmsDataPack.Version);
             project.TpmsVariant = tpmsVariantValues.Name;
             project.IrFirmwareVersion = MakeVersionString(irDataPack.Version);
             project.IrVariant = irVariant.Name;

@@ -263,9 +263,9 @@ public record SensorConfigDto(IEnumerable<CharacteristicDto> characteristics)
                 {
                     var characteristicName = new CharacteristicName(kvp.Key);
                     return gattFile.CharacteristicsByName.TryGetValue(characteristicName,
-                               out CharacteristicDefinition? value)
+                               out CharacteristicDefinition? definition)
                         ? Result<KeyValuePair<CharacteristicDefinition, CharacteristicValue>, string>.Success(
-                            new KeyValuePair<CharacteristicDefinition, CharacteristicValue>(value,
+                            new KeyValuePair<CharacteristicDefinition, CharacteristicValue>(definition,
                                 kvp.Value.ToSensorCharacteristicValue(
                                     characteristicName)))
                         : Result<KeyValuePair<CharacteristicDefinition, CharacteristicValue>, string>.Error(
