@@ -121,8 +121,8 @@ class Program
         services.AddSingleton<EcuCharacteristicService>(provider =>
         {
             var can = provider.GetService<CanListener>()!;
-            var db = provider.GetService<DbcListener>()!;
-            return new EcuCharacteristicService(can, db, ecuFileUploadService);
+            var dbc = provider.GetService<DbcListener>()!;
+            return new EcuCharacteristicService(can, dbc, ecuFileUploadService);
         });
         services.AddSingleton<EcuUpdateService>(provider =>
         {
