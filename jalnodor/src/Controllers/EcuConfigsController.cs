@@ -143,16 +143,16 @@ public class EcuConfigsController : ControllerBase
     {
         // An unparsable location is answered with 500 and UnknownError, the same as in Get and
         // SetEcuConfig.
-        var result = Location.FromString(location);
-        if (!result.IsSuccess)
+        var parsedLocation = Location.FromString(location);
+        if (!parsedLocation.IsSuccess)
             return SetStatusAndGetEcuErrorDto(500, ErrorType.UnknownError);
 
-        var res = await EcuConfigProvider.ResetToVariantDefaults(result.Force());
-        if (res.IsSuccess)
+        var resetResult = await EcuConfigProvider.ResetToVariantDefaults(parsedLocation.Force());
+        if (resetResult.IsSuccess)
             return await Get(location, ConfigValueSource.CachedValue);
 
         Response.StatusCode = 500;
-        return new ErrorDto(res.ForceError());
+        return new ErrorDto(resetResult.ForceError());
     }
 
     public record SyncEcuStatus(string location, string status);
