@@ -24,7 +24,7 @@ public class EcuUpdateService : Interface.EcuUpdateService.EcuUpdateServiceBase
     public override async Task Update(UpdateRequest request, IServerStreamWriter<UpdateProgress> responseStream, ServerCallContext context)
     {
         var updateProgress = new UpdateProgress();
-        var seedKeyDll = XcpInfoProvider.GetSeedKeyDll()!;
+        var seedKeyDll = XcpInfoProvider.GetSeedKeyDll();
         if (!XcpInfoProvider.TryGetA2lOptions(request.FileToken, out A2LOptions? a2lOptions)
             || seedKeyDll == null)
         {
